@@ -1,0 +1,366 @@
+/*
+ * Builds the rows of a dialog for hiding, showing and reordering libraries, and holds the small
+ * state objects that async work captures. Edits in the dialog go through ApplyLayout, which saves
+ * the new layout and rebuilds every row. The library-order sync and auto-cloud checks tie work to
+ * the user who started it. A per-server refresh fetches favourites, recent items, resume lists and
+ * shelves with bounded concurrency and tags each item with its server. After each await the code
+ * re-checks owner, cycle and session, so results from a signed-out user, a superseded refresh or a
+ * replaced session are dropped.
+ */
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using PelleNor.Models;
+using PelleNor.Services;
+using PelleNor.ViewModels;
+using WpfSystemColors = System.Windows.SystemColors;
+
+namespace PelleNor.Views;
+
+public sealed partial class WatchView : UserControl
+{
+    private sealed partial class tn
+    {
+        /// <summary>
+        /// Rebuilds the whole list from scratch on every call: a header row with the close button,
+        /// then one row per library in the current layout order, each with a toggle and up/down
+        /// buttons.
+        /// </summary>
+        internal void RenderRows()
+        {
+            // Clearing first keeps a re-render after an edit from appending a second copy of every
+            // row.
+            rows.Children.Clear();
+            System.Windows.Controls.DockPanel dockPanel = new System.Windows.Controls.DockPanel
+            {
+                Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 14.0)
+            };
+            System.Windows.Controls.Button button = new System.Windows.Controls.Button();
+            button.Content = "完成";
+            System.Windows.Controls.Button button2 = button;
+            button2.Click += CloseDialog;
+            // The title TextBlock is added last and undocked, so it fills the space left of the
+            // right-docked button.
+            System.Windows.Controls.DockPanel.SetDock(button2, Dock.Right);
+            dockPanel.Children.Add(button2);
+            dockPanel.Children.Add(new System.Windows.Controls.TextBlock
+            {
+                Text = "媒体库显隐与排序",
+                FontSize = 21.0,
+                FontWeight = System.Windows.FontWeights.Bold
+            });
+            rows.Children.Add(dockPanel);
+            // Maps each entry of gpc's _allShelves to an EmbyLibrary through a cached delegate,
+            // then lets the current layout put them in order. The same list is passed to Move, so
+            // moves work on the order the user sees.
+            System.Collections.Generic.IReadOnlyList<EmbyLibrary> libraries = gpc._libraryLayout.Ordered(System.Linq.Enumerable.Select<EmbyShelf, EmbyLibrary>(gpc._allShelves, WatchView.sp.gcq ?? (WatchView.sp.gcq = new System.Func<EmbyShelf, EmbyLibrary>(WatchView.sp.fzl.gjj))));
+            for (int i = 0; i < libraries.Count; i++)
+            {
+                // Declared inside the loop so each button's closure captures its own library
+                // rather than the last one.
+                EmbyLibrary library = libraries[i];
+                System.Windows.Controls.DockPanel dockPanel2 = new System.Windows.Controls.DockPanel
+                {
+                    Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 10.0)
+                };
+                System.Windows.Controls.Button button3 = new System.Windows.Controls.Button();
+                // The label follows whether the library's Id is in the layout's Hidden set;
+                // pressing it toggles that membership.
+                button3.Content = (!gpc._libraryLayout.Hidden.Contains(library.Id)) ? "隐藏" : "显示";
+                button3.Margin = new System.Windows.Thickness(0.0, 0.0, 10.0, 0.0);
+                System.Windows.Controls.Button button4 = button3;
+                // Toggle yields the layout to apply; ApplyLayout saves it and re-renders, which
+                // also flips this label.
+                button4.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Toggle(library.Id));
+                System.Windows.Controls.DockPanel.SetDock(button4, Dock.Left);
+                dockPanel2.Children.Add(button4);
+                System.Windows.Controls.Button downButton = new System.Windows.Controls.Button
+                {
+                    Content = "↓",
+                    IsEnabled = (i < libraries.Count - 1),
+                    ToolTip = ("下移" + library.Name)
+                };
+                downButton.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Move(libraries, library.Id, 1));
+                // Docked right before the up button, so it sits at the far right with the up
+                // button to its left.
+                System.Windows.Controls.DockPanel.SetDock(downButton, Dock.Right);
+                dockPanel2.Children.Add(downButton);
+                System.Windows.Controls.Button button5 = new System.Windows.Controls.Button();
+                button5.Content = "↑";
+                // Disabled on the first row, matching the down button's guard at the other end.
+                button5.IsEnabled = (i > 0);
+                button5.ToolTip = ("上移" + library.Name);
+                button5.Margin = new System.Windows.Thickness(0.0, 0.0, 6.0, 0.0);
+                System.Windows.Controls.Button button6 = button5;
+                button6.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Move(libraries, library.Id, -1));
+                System.Windows.Controls.DockPanel.SetDock(button6, Dock.Right);
+                dockPanel2.Children.Add(button6);
+                dockPanel2.Children.Add(new System.Windows.Controls.TextBlock
+                {
+                    Text = library.Name,
+                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                    TextTrimming = System.Windows.TextTrimming.CharacterEllipsis
+                });
+                rows.Children.Add(dockPanel2);
+            }
+        }
+
+        internal void CloseDialog(object sender, System.Windows.RoutedEventArgs e)
+        {
+            dialog.Close();
+        }
+
+        /// <summary>
+        /// Saves first, then re-renders, so button labels and enabled states come from the layout
+        /// just stored.
+        /// </summary>
+        internal void ApplyLayout(LibraryLayout layout)
+        {
+            gpc.SaveLibraryLayoutEdit(layout);
+            RenderRows();
+        }
+    }
+
+    private sealed class LibraryOrderSyncScope
+    {
+        public WatchView view;
+        public long uid;
+        public MainViewModel model;
+        public string key;
+        public LibraryOrderSync sync;
+
+        /// <summary>
+        /// Throws OperationCanceledException if the view's layout user, the sign-in state or the
+        /// profile Uid no longer match the captured uid, so one user's order is never saved under a
+        /// key read for another.
+        /// </summary>
+        internal void PersistState(LibraryOrderState value)
+        {
+            if (view._layoutUid != uid || !model.IsAuthenticated || model.Profile?.Uid != uid)
+            {
+                throw new System.OperationCanceledException();
+            }
+
+            LocalPreferences.Save(key, value);
+        }
+
+        internal void ApplySyncedLayout()
+        {
+            // A newer sync has replaced this one; applying its state would overwrite the newer
+            // layout.
+            if (view._layoutSync != sync)
+            {
+                return;
+            }
+
+            view._libraryLayout = sync.State.Layout;
+            view.ApplyLibraryLayout();
+        }
+    }
+
+    private sealed class AutoCloudScope
+    {
+        public WatchView view;
+        public long uid;
+        public MainViewModel main;
+
+        internal bool IsStillCurrent()
+        {
+            // True only while the captured uid is still the view's auto-cloud user, the model is
+            // signed in and the view has no _session.
+            return view._autoCloudUid == uid && main.IsAuthenticated && view._session == null;
+        }
+    }
+
+    private sealed class MultiServerRefresh
+    {
+        public string onlyServer;
+        public WatchView view;
+        public System.Threading.SemaphoreSlim slots;
+        public System.Threading.CancellationTokenSource cycle;
+        public long owner;
+
+        internal bool IsSelected(EmbyServerAccount account)
+        {
+            // A null onlyServer selects every account; otherwise only the one whose Id matches.
+            return onlyServer == null || account.Id == onlyServer;
+        }
+
+        internal System.Threading.Tasks.Task RefreshWithCurrentSession(EmbyServerAccount account)
+        {
+            // Prefers the session the view currently holds for this server and falls back to the
+            // account's stored session.
+            return RefreshAccountAsync(account with
+            {
+                Session = (view.SessionForServer(account.Id) ?? account.Session)
+            });
+        }
+
+        internal async System.Threading.Tasks.Task RefreshAccountAsync(EmbyServerAccount account)
+        {
+            try
+            {
+                // Waits for a concurrency slot. If the cycle is cancelled while waiting, it
+                // returns before the try/finally, so no slot that was never taken gets released.
+                await slots.WaitAsync(cycle.Token);
+            }
+            catch (System.OperationCanceledException)
+            {
+                return;
+            }
+
+            try
+            {
+                try
+                {
+                    using System.Threading.CancellationTokenSource cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cycle.Token);
+                    // Each account gets at most 20 seconds, and cancelling the whole cycle also
+                    // cancels this account's requests.
+                    cts.CancelAfter(System.TimeSpan.FromSeconds(20.0));
+                    bool builtIn = account.Id == "obvirel";
+                    System.Threading.CancellationToken token = cts.Token;
+                    System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> favorites = view._emby.GetFavoritesAsync(account.Session, token);
+                    System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> recentMovies = view._emby.GetRecentEpisodesAsync(account.Session, false, token);
+                    System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> recentEpisodes = view._emby.GetRecentEpisodesAsync(account.Session, true, token);
+                    // The built-in account reads its resume list through the view's synced source;
+                    // external servers use their own continue-watching list, capped at 200.
+                    System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> resume = (builtIn ? view.ReadSyncedResumeAsync(account.Session, token) : view._emby.GetContinueWatchingAsync(account.Session, token, 200));
+                    System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> shelves = view.ReadServerShelvesAsync(account.Session, token);
+                    // All five requests run concurrently; a failure in any one lands in the catch
+                    // below.
+                    await System.Threading.Tasks.Task.WhenAll(favorites, recentMovies, recentEpisodes, resume, shelves);
+                    // Drops the result if the cycle was cancelled, the resume owner changed, or a
+                    // newer refresh cycle has started.
+                    if (cycle.IsCancellationRequested || view.ResumeOwner != owner || view._multiRefresh != cycle)
+                    {
+                        return;
+                    }
+                    // For the built-in account, also drops it if the view's built-in session was
+                    // replaced during the requests.
+                    if (builtIn && !ReferenceEquals(view.BuiltInSession, account.Session))
+                    {
+                        return;
+                    }
+
+                    System.Collections.Generic.IReadOnlyDictionary<string, EmbyItem> series = new System.Collections.Generic.Dictionary<string, EmbyItem>();
+                    try
+                    {
+                        // Looks up series identity for every resume and recent item in one call.
+                        // Any failure is swallowed and leaves the dictionary empty, so items are
+                        // still shown, just without series ids and year.
+                        series = await view._emby.ReadResumeSeriesIdentityAsync(account.Session, (await resume).Concat(await recentEpisodes).Concat(await recentMovies), token);
+                    }
+                    catch (System.Exception)
+                    {
+                    }
+
+                    // Checked again because the series lookup awaited, and this time the current
+                    // session for the server must still be the one used.
+                    if (cycle.IsCancellationRequested || view.ResumeOwner != owner || view._multiRefresh != cycle || !ReferenceEquals(view.SessionForServer(account.Id), account.Session))
+                    {
+                        return;
+                    }
+
+                    // Tags each item with the account's Id and Label, and copies series provider
+                    // ids and year when the lookup found the item's series.
+                    EmbyItem[] ItemsForAccount(System.Collections.Generic.IEnumerable<EmbyItem> items)
+                    {
+                        return items.Select((EmbyItem item) =>
+                        {
+                            EmbyItem embyItem = EmbyMultiServer.Tag(item, account.Id, account.Label);
+                            if (!series.TryGetValue(item.SeriesId, out var value))
+                            {
+                                return embyItem;
+                            }
+
+                            return embyItem with
+                            {
+                                SeriesProviderIds = value.ProviderIds,
+                                SeriesYear = value.Year
+                            };
+                        }).ToArray();
+                    }
+
+                    EmbyServerFeed value2 = new EmbyServerFeed(ItemsForAccount(await resume), ItemsForAccount(await favorites), ItemsForAccount(await recentMovies), ItemsForAccount(await recentEpisodes), await shelves);
+                    if (builtIn)
+                    {
+                        view._mainEmbyFeed = value2;
+                    }
+                    else
+                    {
+                        view._externalFeeds[account.Id] = value2;
+                    }
+                    // A successful refresh clears any earlier error for this account before the
+                    // combined view is rebuilt.
+                    view._externalErrors.Remove(account.Id);
+                    view.ApplyMultiEmbyPresentation();
+                }
+                catch (System.Exception) when (cycle.IsCancellationRequested)
+                {
+                }
+                catch (System.Exception)
+                {
+                    // Records an error only for the current owner and cycle. The stored feed is
+                    // left as it was, so the last good results stay visible.
+                    if (view.ResumeOwner == owner && view._multiRefresh == cycle)
+                    {
+                        view._externalErrors[account.Id] = "连接暂不可用，保留上次结果";
+                    }
+                }
+            }
+            finally
+            {
+                // Runs for every path that acquired a slot, including the early returns, so other
+                // accounts waiting on the semaphore are not starved.
+                slots.Release();
+            }
+        }
+    }
+
+    private sealed class ResumeProgressUpdate
+    {
+        public string server;
+        public EmbyItem item;
+        public double seconds;
+        public EmbyItem updated;
+
+        internal bool IsServer(EmbyServerAccount row)
+        {
+            return row.Id == server;
+        }
+
+        internal System.Collections.Generic.IReadOnlyList<EmbyItem> ReplaceResume(System.Collections.Generic.IReadOnlyList<EmbyItem> previous)
+        {
+            System.Collections.Generic.IEnumerable<EmbyItem> enumerable = previous.Where((EmbyItem row) => row.Id != item.Id);
+            // Removes any existing row with the same Id, then puts the updated item first unless
+            // it is at least 95% watched. With 3600 s runtime, 1800 s (0.5) goes to the front,
+            // while 3500 s (about 0.97) leaves it out. A runtime of zero or less always keeps it.
+            return ((item.RuntimeSeconds <= 0.0 || seconds / item.RuntimeSeconds < 0.95) ? enumerable.Prepend(updated) : enumerable).ToArray();
+        }
+    }
+
+    private sealed partial class uk
+    {
+        public WatchView view;
+        public EmbyItem item;
+        public System.Threading.SemaphoreSlim slots;
+        public System.Threading.CancellationToken token;
+        public bool episode;
+        public System.Func<EmbyItem, bool> firstFilter;
+        public System.Func<EmbyItem, bool> secondFilter;
+
+        internal EmbySession CurrentSession(EmbyServerAccount account)
+        {
+            // Uses the same fallback as the refresh: the view's current session for the server,
+            // otherwise the account's own.
+            return view.SessionForServer(account.Id) ?? account.Session;
+        }
+
+        internal bool IsFromOtherServer(EmbySession session)
+        {
+            // Compares the session's source account with the server the item was tagged with.
+            return session.SourceAccountId != item.ServerAccountId;
+        }
+    }
+}
