@@ -13,7 +13,6 @@ using System.Windows.Media;
 using PelleNor.Models;
 using PelleNor.ViewModels;
 using PelleNor.Services;
-using GameUi = PelleNor.Theme.Game;
 using System.Linq;
 
 namespace PelleNor.Controls;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using PelleNor.Models;
-using GameUi = PelleNor.Theme.Game;
 using System.Text.Json;
 
 namespace PelleNor.Controls;

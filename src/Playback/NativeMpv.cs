@@ -5,6 +5,7 @@
  * directory once, under a lock, and keeps both handles for the life of the process. A failed load
  * becomes a DllNotFoundException whose message carries the Windows error code.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace PelleNor.Playback;

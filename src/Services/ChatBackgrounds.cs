@@ -6,6 +6,7 @@
  * its orientation, re-encodes it, drops the stale cache entry and then records "Local" through
  * Save, which raises Changed.
  */
+using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 

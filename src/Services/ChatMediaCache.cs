@@ -6,6 +6,7 @@
  * is missing or bad, and passes the bytes to Decode. Decode flattens each frame into a full
  * canvas. Memory and Order are only touched while holding the lock on Memory.
  */
+using System.IO;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;

@@ -5,6 +5,7 @@
  * finishes. Every portal call goes through RetryAsync after the optional beforeRequest hook, and
  * once a sync token exists a close call always follows.
  */
+using System.IO;
 using System.Text.Json;
 
 namespace PelleNor.Services;

@@ -5,6 +5,7 @@
  * group, remember and write. Items returned from memory or disk are rebound to the calling
  * session.
  */
+using System.IO;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Models=PelleNor.Models;

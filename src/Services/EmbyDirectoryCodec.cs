@@ -3,6 +3,7 @@
  * format, and the output must equal the expected length within RawLimit. The compressed data must
  * end exactly at the trailer, and the trailer's size and CRC must match the output.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Text;

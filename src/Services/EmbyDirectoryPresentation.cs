@@ -5,6 +5,7 @@
  * and by Apply. Parse builds a catalogue through the Emby service and then runs Apply over each
  * related item.
  */
+using System.IO;
 using PelleNor.Models;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -2,6 +2,7 @@
  * Persists one item list per session scope as a JSON file. Reads return an empty array on any
  * failure or when the file exceeds 64 MiB. Writes go through a single gate.
  */
+using System.IO;
 using System.Text.Json;
 using Models=PelleNor.Models;
 namespace PelleNor.Services;

@@ -6,6 +6,7 @@
  * DownloadAsync is still checked. One HttpClient serves every call until the updater is disposed,
  * and a download replaces the destination only after every check passes.
  */
+using System.IO;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using PelleNor.Controls;
-using PelleNor.Effects;
 using PelleNor.Models;
 using PelleNor.Services;
 using PelleNor.ViewModels;

@@ -6,6 +6,7 @@
  * is dropped. `ReviewAsync` saves the form with `Spec`, checks it locally, shows a summary dialog,
  * and only then sends it to the server.
  */
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using PelleNor.Emulator;
 using PelleNor.Models;
 using PelleNor.Playback;
 using PelleNor.Services;

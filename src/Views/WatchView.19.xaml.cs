@@ -18,7 +18,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using PelleNor.Models;
-using PelleNor.Native;
 using PelleNor.Services;
 
 namespace PelleNor.Views;

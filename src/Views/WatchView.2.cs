@@ -19,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PelleNor.Data;
 using PelleNor.Models;
 using PelleNor.Playback;
 using PelleNor.Services;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers;
 using System.Globalization;
 using System.Net.Http;
@@ -9,7 +10,6 @@ using PelleNor.Controls;
 using PelleNor.Models;
 using PelleNor.Services;
 using PelleNor.ViewModels;
-using PelleNor.Windows;
 using Button = System.Windows.Controls.Button;
 using Control = System.Windows.Controls.Control;
 using FlowDirection = System.Windows.FlowDirection;
