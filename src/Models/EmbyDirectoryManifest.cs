@@ -15,4 +15,10 @@ public sealed record EmbyDirectoryRecord(string Id, string Digest, byte[] Body, 
 /// <summary>
 /// Stale defaults to false, so a detail built without it counts as current.
 /// </summary>
-public sealed record EmbyPublicDetail(EmbyCatalog Catalog, string Work, string ContentVersion, bool Stale = false);
+public sealed record EmbyPublicDetail(EmbyCatalog Catalog, string Work, string ContentVersion, bool Stale = false)
+{
+    /// <summary>
+    /// The form EmbyHybridCatalog builds: a detail read for the current summary version, or not.
+    /// </summary>
+    public EmbyPublicDetail(EmbyCatalog catalog, bool current) : this(catalog, "", "", !current) { }
+}

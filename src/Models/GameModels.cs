@@ -351,6 +351,13 @@ public static partial class GameMenuOrder
         ["zhajinhua", "showhand", "tenhalf", "texas", "horse", "lucky", "dice", "scratch"];
 
     public static string[] Home(IEnumerable<string>? saved) => Normalize(saved);
+
+    /// <summary>
+    /// Keeps the saved kinds that Default knows, in their saved order and once each, then appends
+    /// the kinds the saved list lacks in Default order; null or empty gives Default.
+    /// </summary>
+    public static string[] Normalize(IEnumerable<string>? saved) =>
+        [.. (saved ?? []).Where(Default.Contains).Concat(Default).Distinct()];
 }
 
 /// <summary>复用待处理请求号，避免批量重复触发时重复扣费/写账本。</summary>

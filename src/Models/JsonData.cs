@@ -13,7 +13,7 @@ public static class JsonData
         => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var found)
             ? found : default;
 
-    public static string Text(JsonElement value, string key, string fallback = "")
+    public static string Text(this JsonElement value, string key, string fallback = "")
     {
         var found = Get(value, key);
         // Numbers are returned as their raw JSON text.
@@ -21,7 +21,7 @@ public static class JsonData
             : found.ValueKind == JsonValueKind.Number ? found.ToString() : fallback;
     }
 
-    public static long Number(JsonElement value, string key, long fallback = 0)
+    public static long Number(this JsonElement value, string key, long fallback = 0)
     {
         var found = Get(value, key);
         // A string such as "42" also parses, while fractional values like 3.5 fall to the
@@ -30,7 +30,7 @@ public static class JsonData
             : long.TryParse(found.ToString(), out number) ? number : fallback;
     }
 
-    public static double Decimal(JsonElement value, string key, double fallback = 0)
+    public static double Decimal(this JsonElement value, string key, double fallback = 0)
     {
         var found = Get(value, key);
         // NaN and infinities are rejected in favour of the fallback.
@@ -38,7 +38,7 @@ public static class JsonData
             && double.IsFinite(number) ? number : fallback;
     }
 
-    public static bool Flag(JsonElement value, string key, bool fallback = false)
+    public static bool Flag(this JsonElement value, string key, bool fallback = false)
     {
         var found = Get(value, key);
         return found.ValueKind switch
@@ -54,6 +54,6 @@ public static class JsonData
     /// <summary>
     /// Anything that is not an array becomes an empty array.
     /// </summary>
-    public static JsonElement[] Items(JsonElement value) =>
+    public static JsonElement[] Items(this JsonElement value) =>
         value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().ToArray() : [];
 }

@@ -320,7 +320,7 @@ public sealed partial class DownloaderClient:IDisposable{
         if(config.Kind=="qbittorrent"){
             // Tasks are requested newest first. All five qBittorrent requests run one after
             // another.
-            var tasks=Parse(await QbAsync(config,password,"/api/v2/torrents/info?sort=added_on&reverse=true",token:token));
+            var torrents=Parse(await QbAsync(config,password,"/api/v2/torrents/info?sort=added_on&reverse=true",token:token));
             var info=Parse(await QbAsync(config,password,"/api/v2/transfer/info",token:token));
             var main=Parse(await QbAsync(config,password,"/api/v2/sync/maindata?rid=0",token:token));
             var state=JsonData.Get(main,"server_state");
@@ -328,7 +328,7 @@ public sealed partial class DownloaderClient:IDisposable{
             // The version endpoint returns plain text, so it is decoded as UTF-8 instead of
             // parsed. Free space is read with -1 as its second argument, and all-time totals are
             // read with the alternate spelling of each field.
-            return new(Encoding.UTF8.GetString(await QbAsync(config,password,"/api/v2/app/version",token:token)),info.Number("dl_info_speed"),info.Number("up_info_speed"),state.Number("free_space_on_disk",-1),limits.Text("save_path"),tasks.Items().Select(DownloaderTaskParser.Qb).ToArray(),state.Number("alltime_dl",state.Number("all_time_dl")),state.Number("alltime_ul",state.Number("all_time_ul")),info.Number("dl_rate_limit"),info.Number("up_rate_limit"),info.Number("dl_info_data"),info.Number("up_info_data"));
+            return new(Encoding.UTF8.GetString(await QbAsync(config,password,"/api/v2/app/version",token:token)),info.Number("dl_info_speed"),info.Number("up_info_speed"),state.Number("free_space_on_disk",-1),limits.Text("save_path"),torrents.Items().Select(DownloaderTaskParser.Qb).ToArray(),state.Number("alltime_dl",state.Number("all_time_dl")),state.Number("alltime_ul",state.Number("all_time_ul")),info.Number("dl_rate_limit"),info.Number("up_rate_limit"),info.Number("dl_info_data"),info.Number("up_info_data"));
         }
         var session=await TransmissionAsync(config,password,"session-get",token:token);
         var stats=await TransmissionAsync(config,password,"session-stats",token:token);

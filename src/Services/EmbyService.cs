@@ -973,7 +973,7 @@ public sealed partial class EmbyService : IDisposable
             await slots.WaitAsync(stop.Token);
             try
             {
-                var session = await AuthenticateAsync(server, config.Username,
+                var session = await AuthenticateAsync(server, config.LoginName,
                     config.Password, stop.Token, false, false);
                 stop.Token.ThrowIfCancellationRequested();
                 // Prove installation/scope before any destructive local replacement.

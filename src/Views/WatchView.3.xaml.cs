@@ -48,7 +48,7 @@ public sealed partial class WatchView : UserControl
         // Copies favorite and progress from the prior copy with the same Id onto the freshly read
         // item, so the refresh keeps the user's state. Items missing from the map pass through as
         // read.
-        EmbyItem Known(EmbyItem i) => known.TryGetValue(i.Id, out var old) ? i with { Favorite = old.Favorite, Progress = old.Progress } : i;
+        EmbyItem Known(EmbyItem i) => known.TryGetValue(i.Id, out var old) ? i with { IsFavorite = old.IsFavorite, ResumeSeconds = old.ResumeSeconds } : i;
         var next = detail.Catalog with
         {
             Related = detail.Catalog.Related.Select(Known).ToArray(),
