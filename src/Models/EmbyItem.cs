@@ -53,7 +53,7 @@ public sealed record EmbyItem(
     /// own series fields.
     /// </summary>
     public bool InferredEpisode { get; set; }
-    public int[] AvailableSeasons { get; set; } = [];
+    public IReadOnlyList<int> AvailableSeasons { get; set; } = [];
     /// <summary>
     /// Every version of this work, the item itself included, once grouping has run.
     /// </summary>
