@@ -18,5 +18,17 @@ public sealed record EmbyHybridScope(string ServerKey, string[] RootIds, bool Un
 }
 public sealed record EmbyHybridSnapshot(JsonElement Data, string Version, string ServerKey, string[] RootIds, EmbyLibrary[] Libraries, EmbyItem[] Items, double UpdatedAt);
 public sealed record EmbySession(string ServerUrl, string AccessToken, string UserId, string UserName, string DeviceId, string? PrimaryServerUrl = null)
-{ public string SourceAccountId { get; init; } = "obvirel"; public string SourceLabel { get; init; } = ""; }
+{
+    public string SourceAccountId { get; init; } = "obvirel"; public string SourceLabel { get; init; } = "";
+    /// <summary>
+    /// External when an outside player opens the files the server's items point to, so details ask
+    /// the site for symlink targets instead of server streams.
+    /// </summary>
+    public PlaybackSource Playback { get; init; } = PlaybackSource.Server;
+    /// <summary>
+    /// The SQLite schema of EmbyService.Connection() that holds this session's UserData rows.
+    /// </summary>
+    public string Schema { get; init; } = "main";
+}
+public enum PlaybackSource { Server, External }
 public sealed record EmbyLibrary(string Id, string Name, string CollectionType);

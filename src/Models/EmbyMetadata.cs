@@ -11,6 +11,14 @@ public sealed record EmbyCatalog(IReadOnlyList<EmbyItem> Related, IReadOnlyList<
         new Dictionary<string, string>();
 
     /// <summary>
+    /// The item the catalog is shown for. Unless set, the best related version, else the first
+    /// episode; an empty catalog gives an empty item whose Id is "".
+    /// </summary>
+    public EmbyItem Main { get => _main ?? Related.FirstOrDefault() ?? Episodes.FirstOrDefault() ?? None; init => _main = value; }
+    private readonly EmbyItem? _main;
+    private static readonly EmbyItem None = new("", "", "", "", "", "", "", 0, 0, 0, 0, false, false, false, false, null);
+
+    /// <summary>
     /// Reads the unmerged list, so every duplicate source of an episode is returned.
     /// </summary>
     public IEnumerable<EmbyItem> Season(int number) => Episodes.Where(e => e.SeasonNumber == number);

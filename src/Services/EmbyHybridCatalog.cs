@@ -197,7 +197,7 @@ public sealed class EmbyHybridCatalog
             return new(await Task.Run(()=>EmbyDirectoryPresentation.Parse(document.RootElement,_emby,_session,false),token),row.Item2==snapshot.Version);
         }
         // The id may be either the item id or its catalogue work key.
-        var entry=snapshot.Changes.Items.FirstOrDefault(i=>i.Id==id||i.CatalogWorkKey==id);if(entry is null)return null;
+        var entry=snapshot.Items.FirstOrDefault(i=>i.Id==id||i.CatalogWorkKey==id);if(entry is null)return null;
         var key=PublicDetailKey(entry,snapshot.Version);
         var cached=await _store.ReadAsync(key,token);if(cached.HasValue)return new(await Task.Run(()=>EmbyDirectoryPresentation.Parse(cached.Value,_emby,_session,false),token),true);
         DetailRequests++;var url=_portal.SitePublicApi+"/emby/detail?entry="+Uri.EscapeDataString(EmbyHybridData.Source(entry))+

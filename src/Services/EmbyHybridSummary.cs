@@ -22,6 +22,11 @@ public static class EmbyHybridData
     /// </summary>
     public static bool Hash(string value)=>value.Length==64&&value.All(Uri.IsHexDigit);
     /// <summary>
+    /// The work an entry belongs to, as the site's detail endpoint names it: the catalogue work key
+    /// (the summary's workKey or the directory's workID), or the item's own id when it has none.
+    /// </summary>
+    public static string Source(EmbyItem entry)=>entry.CatalogWorkKey.Length>0?entry.CatalogWorkKey:entry.Id;
+    /// <summary>
     /// Walks every nested object and array and throws if any property name at any depth is on the
     /// list, compared case-insensitively. Only names are checked; values are never changed.
     /// </summary>
@@ -246,6 +251,22 @@ public sealed class EmbyHybridStore
         await SaveAsync("scope",JsonSerializer.SerializeToElement(new{scope,verifiedAt=now}),token);
         ScopeExpires=now.AddDays(7);
     }
+    /// <summary>
+    /// The stored "old" summary when it belongs to this server and root set, otherwise a summary
+    /// with no entries, against which a merge needs every entry from the pages.
+    /// </summary>
+    public async Task<JsonElement> SummaryBaselineAsync(string serverKey,string[] rootIds,CancellationToken token)
+    {
+        var old=await ReadAsync("old",token);
+        if(old is{} value&&JsonData.Get(value,"entries").ValueKind==JsonValueKind.Array&&Matches(value,new EmbyHybridScope(serverKey,rootIds,true)))return value;
+        return JsonSerializer.SerializeToElement(new{entries=Array.Empty<object>()});
+    }
+    /// <summary>
+    /// True while scope.json holds a scope verified within the last seven days that permits this
+    /// server and root set; InvalidateScope makes it false.
+    /// </summary>
+    public async Task<bool> HasScopeAsync(string serverKey,string[] rootIds,CancellationToken token)=>
+        await OfflineScopeAsync(token) is{} scope&&scope.Permits(serverKey,rootIds);
     public async Task<EmbyHybridScope?> OfflineScopeAsync(CancellationToken token)
     {
         try{
