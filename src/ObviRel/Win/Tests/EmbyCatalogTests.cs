@@ -31,7 +31,7 @@ public sealed class EmbyCatalogTests
                "MediaStreams":[{"Type":"Video","Width":3840,"Height":1600,"ColorTransfer":"smpte2084"}]},
               {"Name":"row without id"}]}
             """));
-        using var emby = new EmbyService(new MemorySessions(), server);
+        using var emby = new EmbyService(new MemorySessionStore(), server);
 
         var item = Assert.Single((await emby.GetLibraryItemsAsync(Session, "lib1"))!);
 
@@ -56,7 +56,7 @@ public sealed class EmbyCatalogTests
                 .Select(i => $$"""{"Id":"m{{i}}","Name":"Film {{i}}","Type":"Movie"}""");
             return (HttpStatusCode.OK, $$"""{"TotalRecordCount":250,"Items":[{{string.Join(",", rows)}}]}""");
         });
-        using var emby = new EmbyService(new MemorySessions(), server);
+        using var emby = new EmbyService(new MemorySessionStore(), server);
 
         var items = (await emby.GetLibraryItemsAsync(Session, libraryId))!;
 
@@ -72,7 +72,7 @@ public sealed class EmbyCatalogTests
     public async Task ServerErrorsBecomeHttpRequestExceptionsWithoutRetry(int status, string body, string message)
     {
         var server = new FakeEmby(_ => ((HttpStatusCode)status, body));
-        using var emby = new EmbyService(new MemorySessions(), server);
+        using var emby = new EmbyService(new MemorySessionStore(), server);
 
         var error = await Assert.ThrowsAsync<HttpRequestException>(() => emby.GetLibraryItemsAsync(Session, "lib1"));
 
@@ -162,7 +162,7 @@ public sealed class EmbyCatalogTests
         Assert.NotEqual(series.Id, EmbyEpisodeIdentity.PlaybackEpisode(Work("Movie", "怒火.S01E01", 0, "")).SeriesId);
 
         var server = new FakeEmby(_ => (HttpStatusCode.OK, """{"Items":[]}"""));
-        using var emby = new EmbyService(new MemorySessions(), server);
+        using var emby = new EmbyService(new MemorySessionStore(), server);
         await Assert.ThrowsAsync<InvalidOperationException>(() => emby.GetEpisodesAsync(Session, series.Id));
         Assert.Empty(server.Requests);
     }
@@ -319,14 +319,6 @@ public sealed class EmbyCatalogTests
         // The store's root sits one level down, so a path that escaped it would still land here.
         public string Root => System.IO.Path.Combine(Path, "root");
         public void Dispose() { if (Directory.Exists(Path)) Directory.Delete(Path, true); }
-    }
-
-    sealed class MemorySessions : ISessionStore
-    {
-        string _value = "";
-        public string Read() => _value;
-        public void Save(string value) => _value = value;
-        public void Clear() => _value = "";
     }
 
     sealed class FakeEmby(Func<HttpRequestMessage, (HttpStatusCode Status, string Body)> answer) : HttpMessageHandler

@@ -16,14 +16,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalChatTests
 {
-    private sealed class MemoryStore(string value) : ISessionStore
-    {
-        private string _value = value;
-        public string Read() => _value;
-        public void Save(string value) => _value = value;
-        public void Clear() => _value = "";
-    }
-
     private sealed class RequestStore : IRedPacketRequestStore
     {
         public readonly Dictionary<string, object?> Values = [];
@@ -46,7 +38,7 @@ public sealed class PortalChatTests
     }
 
     private readonly FakePortal _portal = new();
-    private PortalClient Client() => new(new MemoryStore("tok"), new Uri("https://portal.example"), _portal);
+    private PortalClient Client() => new(new MemorySessionStore("tok"), new Uri("https://portal.example"), _portal);
     private void Answer(string route, string body, HttpStatusCode status = HttpStatusCode.OK) => _portal.Replies[route] = (status, body);
     private JsonElement SentBody => JsonDocument.Parse(_portal.Requests.Single().Body).RootElement;
 

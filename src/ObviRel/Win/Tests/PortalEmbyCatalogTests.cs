@@ -19,14 +19,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalEmbyCatalogTests : IDisposable
 {
-    sealed class MemoryStore : ISessionStore
-    {
-        public string? Value { get; set; }
-        public string Read() => Value!;
-        public void Save(string value) => Value = value;
-        public void Clear() => Value = null;
-    }
-
     sealed class Fake(Func<string, string, (HttpStatusCode, object)> answer) : HttpMessageHandler
     {
         public List<(string Line, string? Bearer, string Body)> Requests { get; } = [];
@@ -46,7 +38,7 @@ public sealed class PortalEmbyCatalogTests : IDisposable
     static readonly string ServerKey = EmbyCatalogStore.Hash("srv"), Version = new('a', 64), WorkKey = new('b', 64), Digest = new('d', 64);
     static readonly (HttpStatusCode, object) Gone = (HttpStatusCode.Gone, "{}");
     readonly string _root = Path.Combine(Path.GetTempPath(), "portal-emby-" + Guid.NewGuid().ToString("N"));
-    readonly MemoryStore _store = new() { Value = "s-1" };
+    readonly MemorySessionStore _store = new() { Value = "s-1" };
 
     public void Dispose() { if (Directory.Exists(_root)) Directory.Delete(_root, true); }
 
@@ -131,7 +123,7 @@ public sealed class PortalEmbyCatalogTests : IDisposable
     {
         var portal = new Fake((line, _) => SummaryPortal(line));
         using var client = Client(portal);
-        using var emby = new EmbyService(new MemoryStore(), Emby());
+        using var emby = new EmbyService(new MemorySessionStore(), Emby());
         var hybrid = new EmbyHybridCatalog(emby, client, Session, 7, _root);
 
         Assert.True(await hybrid.RefreshAsync(CancellationToken.None));
@@ -148,7 +140,7 @@ public sealed class PortalEmbyCatalogTests : IDisposable
         var summaries = 0;
         var portal = new Fake((line, _) => line.EndsWith("/summary") && ++summaries == 1 ? (HttpStatusCode.Unauthorized, "{}") : SummaryPortal(line));
         using var client = Client(portal);
-        using var emby = new EmbyService(new MemoryStore(), Emby());
+        using var emby = new EmbyService(new MemorySessionStore(), Emby());
 
         Assert.True(await new EmbyHybridCatalog(emby, client, Session, 7, _root).RefreshAsync(CancellationToken.None));
 
@@ -162,7 +154,7 @@ public sealed class PortalEmbyCatalogTests : IDisposable
     public async Task RefusedOrTokenlessSummaryLeavesNoSnapshot(HttpStatusCode status, string body)
     {
         using var client = Client(new Fake((_, _) => (status, body)));
-        using var emby = new EmbyService(new MemoryStore(), Emby());
+        using var emby = new EmbyService(new MemorySessionStore(), Emby());
         var hybrid = new EmbyHybridCatalog(emby, client, Session, 7, _root);
 
         Assert.False(await hybrid.RefreshAsync(CancellationToken.None));

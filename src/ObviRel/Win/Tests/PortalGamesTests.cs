@@ -15,14 +15,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalGamesTests
 {
-    sealed class Store(string value) : ISessionStore
-    {
-        public string Value = value;
-        public string Read() => Value;
-        public void Save(string value) => Value = value;
-        public void Clear() => Value = "";
-    }
-
     sealed class Portal : HttpMessageHandler
     {
         public Dictionary<string, (HttpStatusCode Status, string Json)> Replies { get; } = [];
@@ -37,7 +29,7 @@ public sealed class PortalGamesTests
         }
     }
 
-    readonly Store _store = new("session-1");
+    readonly MemorySessionStore _store = new("session-1");
     readonly Portal _portal = new();
     PortalClient Client() => new(_store, new Uri("https://portal.example"), _portal);
 

@@ -16,14 +16,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalServicesTests
 {
-    sealed class Store(string value = "") : ISessionStore
-    {
-        public string Value = value;
-        public string Read() => Value;
-        public void Save(string value) => Value = value;
-        public void Clear() => Value = "";
-    }
-
     sealed record Request(string Method, string Path, string Body, string? Bearer);
 
     /// <summary>
@@ -53,7 +45,7 @@ public sealed class PortalServicesTests
         }
     }
 
-    static PortalClient Client(Portal portal) => new(new Store("tok"), new Uri("https://portal.example"), portal);
+    static PortalClient Client(Portal portal) => new(new MemorySessionStore("tok"), new Uri("https://portal.example"), portal);
 
     [Fact]
     public async Task LotteryListSendsTheReceiptKeyAndReadsThePage()
@@ -112,7 +104,7 @@ public sealed class PortalServicesTests
     public async Task SubmitKeepsItsKeyUntilTheDrawIsConfirmed()
     {
         var portal = new Portal().On("POST /api/portal/lottery/submit", """{"id":0}""").On("POST /api/portal/lottery/submit", """{"id":7,"held":100}""");
-        var store = new Store();
+        var store = new MemorySessionStore();
         var session = new LotterySession(Client(portal), 1, () => true, store);
         var spec = JsonSerializer.SerializeToElement(new { title = "T" });
         Assert.Equal(0, (await session.SubmitAsync(0, "create", spec)).Number("id"));
@@ -121,7 +113,7 @@ public sealed class PortalServicesTests
         Assert.Equal(7, (await session.SubmitAsync(0, "create", spec)).Number("id"));
         Assert.Equal(portal.Body(0).Text("requestKey"), portal.Body(1).Text("requestKey"));
         Assert.Equal("T", portal.Body().GetProperty("spec").Text("title"));
-        Assert.Equal((null, ""), (session.Pending, store.Value));
+        Assert.Equal((null, (string?)null), (session.Pending, store.Value));
     }
 
     [Theory]
@@ -131,7 +123,7 @@ public sealed class PortalServicesTests
     public async Task ASubmissionRefusedByThePortalDropsItsKey(HttpStatusCode status, bool kept)
     {
         var portal = new Portal().On("POST /api/portal/lottery/submit", """{"error":"no"}""", status);
-        var session = new LotterySession(Client(portal), 1, () => true, new Store());
+        var session = new LotterySession(Client(portal), 1, () => true, new MemorySessionStore());
         var error = await Assert.ThrowsAsync<HttpRequestException>(() => session.SubmitAsync(0, "create", JsonSerializer.SerializeToElement(new { })));
         Assert.Equal((status, kept, false), (error.StatusCode, session.Pending is not null, session.Busy));
     }

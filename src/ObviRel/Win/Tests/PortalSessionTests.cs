@@ -13,14 +13,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalSessionTests
 {
-    sealed class MemoryStore : ISessionStore
-    {
-        public string? Value { get; set; }
-        public string Read() => Value!;
-        public void Save(string value) => Value = value;
-        public void Clear() => Value = null;
-    }
-
     sealed class Portal(Func<HttpRequestMessage, string, (HttpStatusCode, string)> answer) : HttpMessageHandler
     {
         public List<(string Line, string? Bearer, string Body)> Requests { get; } = [];
@@ -40,7 +32,7 @@ public sealed class PortalSessionTests
     [Fact]
     public async Task CodeSignInIsStoredAndRestoredByANewClient()
     {
-        var store = new MemoryStore();
+        var store = new MemorySessionStore();
         var portal = new Portal((request, _) => request.RequestUri!.AbsolutePath switch
         {
             "/api/portal/auth/code" => (HttpStatusCode.OK, "{\"displayName\":\"Ann\",\"expiresIn\":120}"),
@@ -69,7 +61,7 @@ public sealed class PortalSessionTests
     [Fact]
     public async Task RejectedSessionIsClearedAndChangesTheIdentity()
     {
-        var store = new MemoryStore { Value = "old" };
+        var store = new MemorySessionStore { Value = "old" };
         var portal = new Portal((_, _) => (HttpStatusCode.Unauthorized, "{\"error\":\"请登录 ObviRel UID\"}"));
         using var client = new PortalClient(store, Origin, portal);
         var before = client.SessionIdentity;
@@ -89,7 +81,7 @@ public sealed class PortalSessionTests
     [InlineData(HttpStatusCode.BadGateway, "<html>bad gateway</html>", "社区服务请求失败（HTTP 502）。")]
     public async Task ServerErrorsKeepTheSessionAndCarryTheirText(HttpStatusCode status, string body, string message)
     {
-        var store = new MemoryStore { Value = "s-2" };
+        var store = new MemorySessionStore { Value = "s-2" };
         using var client = new PortalClient(store, Origin, new Portal((_, _) => (status, body)));
 
         var error = await Assert.ThrowsAsync<HttpRequestException>(() => client.RestoreSessionAsync());
@@ -101,7 +93,7 @@ public sealed class PortalSessionTests
     [Fact]
     public async Task TelegramConfirmationStoresTheSessionAndLogoutForgetsIt()
     {
-        var store = new MemoryStore();
+        var store = new MemorySessionStore();
         var portal = new Portal((request, _) => request.RequestUri!.AbsolutePath switch
         {
             "/api/portal/auth/telegram" => (HttpStatusCode.OK, "{\"challenge\":\"c1\",\"deepLink\":\"https://t.me/bot?start=c1\",\"expiresIn\":90}"),

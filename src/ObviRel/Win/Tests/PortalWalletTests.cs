@@ -16,14 +16,6 @@ namespace ObviRel.Win.Tests;
 
 public sealed class PortalWalletTests
 {
-    sealed class Store : ISessionStore
-    {
-        string _value = "session-1";
-        public string Read() => _value;
-        public void Save(string value) => _value = value;
-        public void Clear() => _value = "";
-    }
-
     sealed class Portal : HttpMessageHandler
     {
         readonly Dictionary<string, (HttpStatusCode Status, object Body)> _replies = [];
@@ -47,7 +39,7 @@ public sealed class PortalWalletTests
     const string Avatar = "{\"avatar\":{\"accountId\":5,\"revision\":4,\"source\":\"upload\",\"avatarId\":\"\",\"url\":\"/api/portal/avatar/files/5.png\"}}";
     static readonly PortalAvatar State = new(5, 3, "system", "bot-1", "");
 
-    static PortalClient Client(Portal portal) => new(new Store(), new Uri("https://portal.example"), portal);
+    static PortalClient Client(Portal portal) => new(new MemorySessionStore("session-1"), new Uri("https://portal.example"), portal);
 
     // The signature and the start of the IHDR chunk, which holds the width and height.
     static byte[] Png(int width, int height) =>
