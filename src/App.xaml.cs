@@ -145,11 +145,6 @@ namespace PelleNor
             if (_diagnosticModel is not null) _diagnosticModel.PropertyChanged -= DiagnosticAccountChanged;
         }
 
-        /// <summary>
-        /// Checked on every flush; while it is set, nothing is uploaded.
-        /// </summary>
-        internal static bool IsOfflineChatInspection { get; set; }
-
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);

@@ -72,8 +72,12 @@ internal static class GameUi
         CornerRadius = new(20), Padding = new(padding), Margin = new(0, 0, 0, 14)
     };
 
+    /// <summary>
+    /// secondary draws an outlined button and subtle a borderless one over the plain default;
+    /// compact makes it smaller; fill false keeps it to its content's width instead of stretching.
+    /// </summary>
     public static Button Button(string label, Func<Task> action, bool primary = false, bool enabled = true,
-        bool gold = false)
+        bool gold = false, bool secondary = false, bool compact = false, bool subtle = false, bool fill = true)
     {
         // The label is its own TextBlock with an explicit Foreground, so it does not inherit the
         // button's Foreground set below.
@@ -92,6 +96,21 @@ internal static class GameUi
             button.Background = gold ? Gold : Cyan;
             button.Foreground = Color(Services.AppAppearance.Light ? "#FFFFFF" : "#08131E");
         }
+
+        else if (secondary || subtle)
+        {
+            button.Background = Brushes.Transparent;
+            button.BorderBrush = subtle ? Brushes.Transparent : Theme("LineColor", "#284353");
+            button.BorderThickness = new(subtle ? 0 : 1);
+        }
+        if (compact)
+        {
+            button.Height = 32;
+            button.Padding = new(10, 0, 10, 0);
+            button.Margin = new(0, 0, 6, 6);
+            ((TextBlock)button.Content).FontSize = 12;
+        }
+        if (!fill) button.HorizontalAlignment = HorizontalAlignment.Left;
 
         // Each click starts action again, even while an earlier run is still awaiting.
         button.Click += async (_, _) => await action();

@@ -497,6 +497,41 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
+    /// Sends a queued message under its outbox entry's request key, so a retry can't post twice. A
+    /// red-packet command goes to RedPacketRequests and leaves the chat once the portal answers;
+    /// other text goes to the portal's chat, whose reply is merged so the server copy replaces the
+    /// local one. Until then, or after a failure, the message reads "未确认" and can be retried.
+    /// </summary>
+    private async Task DeliverChatAsync(CommunityChatMessage message)
+    {
+        if (!_chatOutbox.TryGetValue(message.Id, out var send)) return;
+        var identity = _portal.SessionIdentity;
+        ReplaceDelivery(message.Id, "发送中…");
+        try
+        {
+            if (RedPacketCommand.IsCommand(message.Text))
+            {
+                var response = await new RedPacketRequests(_portal, send.Owner).CreateAsync(message.Text, send.Key);
+                if (_portal.SessionIdentity != identity) return;
+                ChatStatus = response.Message;
+                if (response.Code == "processing") { ReplaceDelivery(message.Id, "未确认：红包处理中，可重试查询"); return; }
+                _chatOutbox.Remove(message.Id);
+                if (ChatMessages.FirstOrDefault(m => m.Id == message.Id) is { } sent) ChatMessages.Remove(sent);
+                await RefreshChatAsync(true);
+                return;
+            }
+            var snapshot = await _portal.SendChatAsync(message.Text, send.Route, send.Reply, send.Key);
+            if (_portal.SessionIdentity != identity || Profile?.Uid != send.Owner) return;
+            MergeChat(snapshot);
+            if (_chatOutbox.ContainsKey(message.Id)) ReplaceDelivery(message.Id, "未确认：等待服务器回执");
+        }
+        catch (Exception error)
+        {
+            if (_portal.SessionIdentity == identity && _chatOutbox.ContainsKey(message.Id)) ReplaceDelivery(message.Id, "未确认：" + error.Message);
+        }
+    }
+
+    /// <summary>
     /// For each pending send, it looks for the lowest unreceipted self message above its AfterId
     /// with the same text, reply id, room, game kind and round. A match removes the local copy,
     /// because the server copy is added by MergeChat. Sends owned by another uid are skipped.
