@@ -67,6 +67,33 @@ public sealed partial class RedPacketWindow : Window
         }
     }
 
+    /// <summary>
+    /// Claims under the key RedPacketRequests keeps for this packet, shows the portal's answer,
+    /// then has the owner refresh the wallet and the packets, which refreshes this window too.
+    /// </summary>
+    private async Task ClaimAsync()
+    {
+        if (_busy || !_ready || !_packet.CanClaim) return;
+        _busy = true;
+        Render();
+        var claimed = false;
+        try
+        {
+            var response = await _requests.ClaimAsync(_packet.Id);
+            _packet = response.Packet ?? _packet;
+            _notice = response.Code == "processing" ? "领取结果确认中，请稍后刷新状态。"
+                : response.Amount is { } amount ? $"领取成功：{amount:N0} 银元" : response.Message ?? "";
+            claimed = true;
+        }
+        catch (Exception ex) { _notice = "领取失败：" + ex.Message; }
+        finally
+        {
+            _busy = false;
+            Render();
+        }
+        if (claimed) await _wallet();
+    }
+
     private TextBlock Text(string value, double size = 15, Brush? color = null) => new() { Text = value, FontSize = size, Foreground = color ?? Foreground, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 14) };
 
     private void Render()

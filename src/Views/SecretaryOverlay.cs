@@ -70,7 +70,7 @@ public sealed class SecretaryOverlay : StackPanel
         Loaded += (_, _) => { _timer.Start(); AppAppearance.Changed += Render; };
         Unloaded += (_, _) => { _timer.Stop(); AppAppearance.Changed -= Render; };
     }
-    public void Bind(SecretaryActivitySession session)
+    public void Bind(SecretaryActivitySession? session)
     {
         // Rebinding the same session does nothing, so any open detail windows stay open.
         if (ReferenceEquals(_session, session)) return;
