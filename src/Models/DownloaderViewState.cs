@@ -29,6 +29,12 @@ namespace PelleNor.Models
             { "全部", "做种", "上传中", "下载中", "暂停上传", "暂停下载", "校验状态", "等待状态", "错误", "其他" };
         public static readonly string[] SortNames = { "添加时间", "名称", "大小", "进度" };
         /// <summary>
+        /// The groups Status returns, each at the index of its StatusNames entry: 做种, 上传中 (a
+        /// task uploading, qBittorrent's uploading and forcedUP), 下载中, 暂停上传 (finished, then
+        /// paused), 暂停下载, 校验, 等待 and 错误; 9 (其他) has no name of its own.
+        /// </summary>
+        public const int Seeding = 1, Stalled = 2, Downloading = 3, Completed = 4, Paused = 5, Checking = 6, Queued = 7, Error = 8;
+        /// <summary>
         /// Checks run in priority order and the first match wins, so a task that is both erroring
         /// and paused gives 8. Returns 1 to 9, never 0. A generic paused task at progress 0.9995
         /// gives 4, and at 0.5 gives 5.

@@ -2,7 +2,8 @@
  * The member's Emby data kept on the portal and the portal's other services: the Emby cloud
  * config (account, token and routes), the backup of external Emby accounts, resume dates exchanged
  * per server scope, the library order with its revision (a stale revision comes back as 409
- * Conflict), watch-drop claims, the shared metadata supplement and the site resource relay.
+ * Conflict), watch-drop claims, the shared metadata supplement, the site resource relay, the
+ * backed-up site cookie and the member's cloud downloaders.
  * Records travel in the portal's camelCase JSON; replies that lack the fields a record needs are
  * rejected or left out rather than handed on half empty.
  */
@@ -134,4 +135,29 @@ public sealed partial class PortalClient : ILibraryOrderApi
     /// </summary>
     public Task<JsonElement> ResourceRelayAsync(string action, string query, CancellationToken token = default) =>
         PostAsync("resources/relay", new { action, query }, token);
+
+    /// <summary>
+    /// The member's site cookie as backed up on the portal; Cookie is null when there is none.
+    /// </summary>
+    public async Task<SiteCookieCloud> SiteCookieAsync(CancellationToken token = default)
+    {
+        var reply = await GetAsync("resources/cookie", token);
+        return new SiteCookieCloud(reply.Flag("hasCookie"), reply.Text("cookie") is { Length: > 0 } cookie ? cookie : null, reply.Number("updatedAtMs"));
+    }
+
+    public Task BackupSiteCookieAsync(string cookie, CancellationToken token = default) =>
+        PostAsync("resources/cookie", new { cookie }, token);
+
+    public Task ClearSiteCookieAsync(CancellationToken token = default) =>
+        SendAsync(HttpMethod.Delete, "resources/cookie", null, token);
+
+    /// <summary>
+    /// The downloaders the member keeps on the portal, passwords included; entries without an
+    /// address are left out.
+    /// </summary>
+    public async Task<CloudDownloaderConfig[]> CloudDownloadersAsync(CancellationToken token = default) =>
+        JsonData.Array(await GetAsync("downloaders", token), "downloaders")
+            .Select(d => new CloudDownloaderConfig(d.Number("id"), d.Text("kind"), d.Text("name"), d.Text("url"), d.Text("username"),
+                d.Text("password"), d.Text("group", "default"), d.Flag("hideUrl"), d.Flag("isDefault")))
+            .Where(d => d.Url.Length > 0).ToArray();
 }

@@ -5,7 +5,8 @@
  * in OnLoaded. Every user-triggered load passes through RunAsync, which allows one operation at a
  * time and disables the site panel meanwhile. Details, decoded posters and in-flight poster loads
  * are cached per torrent id in dictionaries shared by the list, the hover popup and the detail
- * dialog. One cancellation source, cancelled on unload, ends every pending request.
+ * dialog. One cancellation source, cancelled when the application shuts down, ends every pending
+ * request.
  */
 using PelleNor.Controls;
 using PelleNor.Models;
@@ -94,8 +95,10 @@ public partial class ResourcesView : UserControl
         Category.SelectedIndex = 0;
         Status.Text = _site.HasCookie ? "站点 Cookie 已保存在 Windows 凭据管理器" : "导入站点 Cookie，或从社区云端恢复";
         // Cancelling _lifetime first makes every awaited site, poster and delay call stop before
-        // the service and poster cache are disposed.
-        Unloaded += (_, _) => { _lifetime.Cancel(); _site.Dispose(); _posterCache.Dispose(); };
+        // the service and poster cache are disposed. That happens when the application shuts down,
+        // not on Unloaded: the main window keeps this page and unloads it whenever another section
+        // is shown.
+        Dispatcher.ShutdownStarted += (_, _) => { _lifetime.Cancel(); _site.Dispose(); _posterCache.Dispose(); };
         Torrents.SelectionChanged += (_, _) => ResourceSelectedCount.Text = $"已选 {Torrents.SelectedItems.Count} 个";
         UpdateResourceHeader();
         RebuildCategories();
