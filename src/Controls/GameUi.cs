@@ -33,9 +33,12 @@ internal static class GameUi
     public static Brush Muted => Theme("MutedText", "#A4BAC7");
     public static Brush Mint => Theme("MintColor", "#96E2BC");
 
-    public static TextBlock Text(string value, double size = 13, Brush? color = null, bool bold = false) => new()
+    /// <summary>
+    /// width fixes the block's width, as for a table column; by default it sizes to its text.
+    /// </summary>
+    public static TextBlock Text(string value, double size = 13, Brush? color = null, bool bold = false, double width = double.NaN) => new()
     {
-        Text = value, FontSize = size,
+        Text = value, FontSize = size, Width = width,
         Foreground = color ?? Theme("PrimaryText", "#F0F6FA"),
         FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
         TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8)
@@ -175,6 +178,16 @@ internal static class GameUi
 """);
         return field;
     }
+
+    public static CheckBox CheckBox(string label, bool value, Brush? color = null) => new()
+    {
+        Content = label, IsChecked = value, Foreground = color ?? Theme("PrimaryText", "#F0F6FA"), Margin = new(0, 0, 0, 10)
+    };
+
+    /// <summary>
+    /// A muted caption above the input, as the game cards label their fields.
+    /// </summary>
+    public static StackPanel Field(string label, UIElement input) => Stack(Text(label, 12, Muted), input);
 
     public static Grid Columns(UIElement left, UIElement right)
     {

@@ -252,6 +252,12 @@ public static class GameLobby
         return CanCreate("tenhalf", game) ? "" : "当前不满足开局条件，请刷新后重试。";
     }
 
+    /// <summary>
+    /// The game kind and round of a lobby table entry.
+    /// </summary>
+    public static string Kind(JsonElement table) => JsonData.Text(table, "kind");
+    public static long Round(JsonElement table) => JsonData.Number(table, "roundId");
+
     public static long AnteStep(string kind, JsonElement limits) =>
         Math.Max(1, JsonData.Number(limits, "anteStep", kind == "tenhalf" ? 1 : 100));
 }

@@ -106,6 +106,14 @@ internal sealed class FormDialog : Window
         _content.Children.Add(box);
         return box;
     }
+    /// <summary>
+    /// Refills a list made by MultiChoice with items and selects selected.
+    /// </summary>
+    public void SetMultiChoice<T>(ListBox box, IEnumerable<T> items, T selected)
+    {
+        box.ItemsSource = items;
+        box.SelectedItem = selected;
+    }
     public void Notice(string message) => _status.Text = message;
     /// <summary>
     /// Each call adds another handler, so every registered action runs on one click. Submit stays

@@ -1,7 +1,7 @@
 /*
  * Loads and refreshes the games page through asynchronous Portal calls. Each call snapshots the
  * profile uid and one or more generation counters before awaiting, and drops its result if any of
- * them changed meanwhile. EnsureGameAsync routes to a dedicated loader or the generic fetch, and
+ * them changed meanwhile. LoadAsync routes to a dedicated loader or the generic fetch, and
  * the generic and texas paths start leaderboard refreshes without awaiting them. Chat and drop
  * polling each combine a busy flag, a minimum interval and their own generation, so overlapping
  * ticks skip instead of queueing. Cancellation from _lifetime.Token is swallowed silently.
@@ -21,7 +21,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
     /// A pending signup session takes priority over _kind; scratch and texas have their own
     /// loaders, and every other kind uses the generic fetch with _round.
     /// </summary>
-    private async Task EnsureGameAsync()
+    private async Task LoadAsync()
     {
         if (_signupSession != null)
         {
@@ -139,7 +139,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         catch (Exception ex) { _texasBoardError = "排行榜暂不可用：" + ex.Message; }
     }
 
-    private async Task EnsureChatSubscriptionAsync()
+    private async Task RefreshChatDockAsync()
     {
         var window = System.Windows.Window.GetWindow(this);
         // A minimized window skips both subscription syncing and polling.
@@ -174,7 +174,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         finally { _roomBusy = false; }
     }
 
-    private async Task EnsureDropSubscriptionAsync()
+    private async Task PollGameDropsAsync()
     {
         // The owner is reset before it is read, so the snapshot reflects the current user.
         ResetDropOwner();

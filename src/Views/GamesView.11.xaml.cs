@@ -15,7 +15,7 @@ namespace PelleNor.Views;
 
 public partial class GamesView : System.Windows.Controls.UserControl
 {
-    async Task DiceAutomationAsync(bool automation)
+    async Task SubmitDicePageAsync(bool automation)
     {
         List<(string Type, long Amount)> bets = new();
         List<string> paused = new();
@@ -75,7 +75,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         if (!automation) { _diceBatchIdentity = ""; _diceRequestKeys.Clear(); _diceCompleted.Clear(); }
     }
 
-    async Task TexasActionAsync(string action, long amount)
+    async Task SubmitTexasAsync(string action, long amount)
     {
         await EnsureTexasAsync();
         // The owner is captured before the await, so a result that arrives after the signed-in

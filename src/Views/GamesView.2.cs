@@ -209,6 +209,20 @@ public partial class GamesView : UserControl
             if (remaining <= 0) Dismiss();
         });
     }
+    /// <summary>
+    /// A number input prefilled with value, read back as text by the caller.
+    /// </summary>
+    private static TextBox NumberBox(long value) => GameUi.Amount(value.ToString(), _ => { });
+    /// <summary>
+    /// Shows content in a dialog over the page that only closes; nothing is submitted.
+    /// </summary>
+    private void ShowModal(string title, UIElement content)
+    {
+        var dialog = new FormDialog(this, title, 640);
+        dialog.AddElement(content);
+        dialog.Submit.Visibility = Visibility.Collapsed;
+        dialog.ShowDialog();
+    }
     private async Task SendTexasEmoteAsync(JsonElement item, long uid)
     {
         // The busy flag drops a second emote while one is in flight, and finally always clears it.

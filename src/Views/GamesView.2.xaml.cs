@@ -1,11 +1,9 @@
 /*
- * Builds the horse-stable detail page from a server JSON snapshot, adds a leaderboard tab strip,
- * opens games from route strings, and keeps the lobby's game cards current. Every horse button
- * goes through HorseActionAsync, which checks names and then calls SubmitHorseAsync; that posts to
- * the portal, renders the returned outcome and refreshes the main window. RefreshLobbyAsync
- * fetches each game kind, stores the response in _lobbyStates, and either patches one card in
- * _lobbyPanel or rebuilds the whole panel. The _lobbyRefreshing flag and the refresh generation
- * keep lobby refreshes from overlapping, and deep refreshes are spaced at least a minute apart.
+ * Builds the horse-stable detail page from a server JSON snapshot, opens games from route
+ * strings, and keeps the lobby's game cards current. Every horse button goes through
+ * HorseActionAsync, which checks names and then calls SubmitHorseAsync; that posts to the portal,
+ * renders the returned outcome and refreshes the main window. UpdateLobbyCard patches one card in
+ * _lobbyPanel and BuildLobby rebuilds the whole panel.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -33,7 +31,7 @@ public partial class GamesView
         DetailBody.Children.Add(GameUi.Card(GameUi.Stack(
             GameUi.Text("♞ 我的马厩", 24, GameUi.Gold, true),
             GameUi.Text("官方赛 · Horse2 玩家养马赛 · 赛果自动同步", 13, GameUi.Muted)),
-            borderHex: "#7B6944"));
+            border: "#7B6944"));
         var left = GameUi.Stack();
         var right = GameUi.Stack();
         // A horse counts as adopted only when profile.horse_name is non-empty; there is no
@@ -49,7 +47,7 @@ public partial class GamesView
                 v => LocalPreferences.Save("games.horseAdoption", v));
             name.MaxLength = 12;
             left.Children.Add(GameUi.Card(GameUi.Stack(GameUi.Text("认养你的第一匹马", 20, null, true), GameUi.Text("养马可以参加玩家赛和每日官方赛。马名为 2–12 个字符。", 13, GameUi.Muted), name,
-                GameUi.Button("确认认养", () => RunAsync(() => HorseActionAsync("adopt", name.Text.Trim()), true))), borderHex: "#284353"));
+                GameUi.Button("确认认养", () => RunAsync(() => HorseActionAsync("adopt", name.Text.Trim()), true))), border: "#284353"));
         }
         else
         {
@@ -64,7 +62,7 @@ public partial class GamesView
             // Daily counters prefer the "...Today" fields and fall back to the plain counts.
             // Limits default to 3 feeds and 4 walks when the server omits them.
             status.Children.Add(GameUi.Text($"喂养 {JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount"))}/{JsonData.Number(stats, "feedMax", 3)} · 遛马 {JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount"))}/{JsonData.Number(stats, "walkMax", 4)}", 12, GameUi.Cyan));
-            left.Children.Add(GameUi.Card(status, borderHex: "#284353"));
+            left.Children.Add(GameUi.Card(status, border: "#284353"));
             // Competitions
             var competitions = GameUi.Stack(GameUi.Text("赛马", 20, null, true));
             var competitions2 = JsonData.Get(horse, "competitions");
@@ -93,7 +91,7 @@ public partial class GamesView
                 // "abc" throws before any request, while "100" creates the race and joins it.
                 competitions.Children.Add(GameUi.Button("创建并加入", () => RunAsync(() => { if (!long.TryParse(amount.Text, out var value) || value < 100) throw new InvalidOperationException("报名額应至少为 100 银元。"); return QuickCreateHorseAsync(value); }, true), primary: true, enabled: !dead));
             }
-            left.Children.Add(GameUi.Card(competitions, borderHex: "#284353"));
+            left.Children.Add(GameUi.Card(competitions, border: "#284353"));
             // Feeding
             var feed = GameUi.Stack(GameUi.Text("马匹养护", 20, null, true));
             foreach (var item in JsonData.Array(horse, "feeds"))
@@ -101,13 +99,13 @@ public partial class GamesView
             // A dead horse turns this into an always-enabled revive button. Otherwise it is the
             // walk button, limited by walkCountToday against walkMax.
             feed.Children.Add(GameUi.Button(dead ? "复活" : "遛马", () => RunAsync(() => HorseActionAsync(dead ? "revive" : "walk"), true), enabled: dead || JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount")) < JsonData.Number(stats, "walkMax", 4)));
-            left.Children.Add(GameUi.Card(feed, borderHex: "#284353"));
+            left.Children.Add(GameUi.Card(feed, border: "#284353"));
             // Rename
             var rename = GameUi.Amount(JsonData.Text(profile, "horse_name"), _ => { });
             rename.MaxLength = 12;
             right.Children.Add(GameUi.Card(GameUi.Stack(GameUi.Text("马匹改名", 20, null, true),
                 GameUi.Text($"改名费用 {JsonData.Number(profile, "renameCost"):N0} 银元", 12, GameUi.Muted), rename,
-                GameUi.Button("确认改名", () => RunAsync(() => HorseActionAsync("rename", rename.Text.Trim()), true))), borderHex: "#284353"));
+                GameUi.Button("确认改名", () => RunAsync(() => HorseActionAsync("rename", rename.Text.Trim()), true))), border: "#284353"));
             // History
             var history = GameUi.Stack(GameUi.Text("最近赛果", 20, GameUi.Cyan, true));
             // History rows may be plain strings or objects, and only the first 10 are shown. An
@@ -116,7 +114,7 @@ public partial class GamesView
                 history.Children.Add(GameUi.Text(row.ValueKind == System.Text.Json.JsonValueKind.String ? row.GetString()! : JsonData.Text(row, "label", $"#{JsonData.Number(row, "roundId")} · {JsonData.Text(row, "winner")}"), 13, GameUi.Muted));
             if (JsonData.Array(horse, "history").Length == 0)
                 history.Children.Add(GameUi.Text("暂无赛果记录", 13, GameUi.Muted));
-            right.Children.Add(GameUi.Card(history, borderHex: "#284353"));
+            right.Children.Add(GameUi.Card(history, border: "#284353"));
         }
         // Leaderboard
         var leaderboard = GameUi.Stack(GameUi.Text("马匹排行榜", 20, GameUi.Cyan, true));
@@ -127,7 +125,7 @@ public partial class GamesView
         // key first, then the camelCase key, then a default.
         foreach (var (entry, index) in leaderboardEntries.Take(10).Select((entry, index) => (entry, index)))
             leaderboard.Children.Add(GameUi.Stack(GameUi.Text($"#{index + 1}  {JsonData.Text(entry, "horse_name", JsonData.Text(entry, "horseName", "系统新手马"))} · Lv.{JsonData.Number(entry, "level", 1)}", 14, null, true), GameUi.Text($"马主 {GameIdentity.Name(entry, "神秘马主")} · {JsonData.Number(entry, "win_count", JsonData.Number(entry, "wins"))} 胜 / {JsonData.Number(entry, "race_count", JsonData.Number(entry, "races"))} 场", 12, GameUi.Muted), GameUi.Text(JsonData.Number(entry, "training_points", JsonData.Number(entry, "trainingPoints")).ToString("N0"), 12, GameUi.Cyan)));
-        right.Children.Add(GameUi.Card(leaderboard, borderHex: "#284353"));
+        right.Children.Add(GameUi.Card(leaderboard, border: "#284353"));
         DetailBody.Children.Add(GameUi.Columns(left, right));
     }
 
@@ -144,37 +142,6 @@ public partial class GamesView
         // The mutation key is built from every argument, so identical submissions get the same
         // key. The outcome is rendered before the main window refreshes its balance and state.
         var key = MutationKey($"horse:{action}:{race}:{value}:{amount}"); var outcome = await Portal.HorseActionAsync(action, value, race, amount, key, _lifetime.Token); _requestKeys.Complete(key); Render(outcome); await Main.RefreshAfterGameAsync();
-    }
-
-    private async Task LoadLeaderboardAsync()
-    {
-        // Leaderboards load only for a signed-in user; otherwise the method returns without adding
-        // tabs.
-        if (Main?.IsAuthenticated != true) return;
-        try
-        {
-            var kind = Norm(_kind);
-            var title = GameUi.Text(Title(kind), 15, GameUi.Gold, true);
-            // Choosing the current tab does nothing. Otherwise the busy hint is shown and
-            // LoadAsync is deferred to ContextIdle so the hint can paint first. The finally block
-            // hides the bar even if loading fails.
-            Action<string> select = value =>
-            {
-                if (Norm(value) == kind) return;
-                BusyBar.Visibility = Visibility.Visible;
-                BusyHint.Text = $"正在切换到 {Title(value)}…";
-                Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, async () =>
-                {
-                    try { await LoadAsync(value); }
-                    finally { BusyBar.Visibility = Visibility.Collapsed; }
-                });
-            };
-            var response = await Portal.ListGamesAsync("leaderboard", GameActivities.Official, _lifetime.Token);
-            // Inserting at index 0 puts the tab strip above whatever the detail body already
-            // contains.
-            DetailBody.Children.Insert(0, GameSurface.Tabs(GameLeaderboardTabs.Build(response, kind, title), select));
-        }
-        catch { /* leaderboards are secondary; they never disturb the active table */ }
     }
 
     public async Task OpenReadOnlyRouteAsync(string route)
@@ -206,58 +173,6 @@ public partial class GamesView
     private static string Symbol(string kind) => kind switch { "zhajinhua" => "spade", "showhand" => "cards", "tenhalf" => "ten", "texas" => "cards", "lucky" => "sparkle", "horse" => "horse", "scratch" => "scratch", _ => "dice" };
     private static string Subtitle(string kind) => kind switch { "zhajinhua" => "跨端实时牌桌", "showhand" => "五张比牌 · 四轮下注", "tenhalf" => "轻量庄闲对决", "texas" => "公牌对决 · 主池与边池", "lucky" => "转动今日好运", "horse" => "培养与参加赛事", "scratch" => "九格惊喜 · TG 同步", _ => "论坛下注 · 服务端同步" };
 
-    /// <summary>One lobby snapshot per visit, with a full refresh of every game at most once a minute.</summary>
-    private async Task RefreshLobbyAsync()
-    {
-        // Returns at once if a refresh is already running, the user is signed out, or fixture mode
-        // is on.
-        if (_lobbyRefreshing || Main?.IsAuthenticated != true || _fixtureMode) return;
-        _lobbyRefreshing = true;
-        // The generation and uid are captured now. The validity check below stops applying results
-        // if the user changes, and finally clears the flag only when the generation still matches.
-        var generation = _lobbyRefreshGeneration; var uid = Main.Profile?.Uid;
-        // A deep cycle runs when more than 60 s have passed since the last one. A refresh 45 s
-        // later takes the quick path.
-        var deepCycle = DateTime.UtcNow - _slowLobbyRefresh > TimeSpan.FromSeconds(60);
-        // Quick cycles fetch only the first three kinds plus texas, so the card order differs from
-        // that of deep cycles.
-        var kinds = deepCycle ? GameKinds : GameKinds.Take(3).Append("texas");
-        try
-        {
-            // Results apply only while the view is alive, the same user is signed in and the lobby
-            // is showing. On error, the matching card's text gets a failure note once, keeping its
-            // last entry and bet figures, and a short status message appears.
-            var work = Services.GameLobbyRefresh.RunAsync(kinds,
-                kind => Portal.ListGamesAsync(kind, GameActivities.Op, _lifetime.Token),
-                () => !_lifetime.IsCancellationRequested && Main?.IsAuthenticated == true && Main.Profile?.Uid == uid && _kind == "lobby",
-                (kind, response) =>
-                {
-                    var oldCount = _lobbyOrder?.Length ?? 0;
-                    // On a quick cycle with the same order, a card whose active count already
-                    // matches the new response is left alone.
-                    var unchanged = !deepCycle && _lobbyOrder is not null && oldCount == kinds.Count() && _lobbyOrder.SequenceEqual(kinds) && UiUpdate.TryMetric(response, "activeCount", out var active) && UiUpdate.TryMetric(_lobbyPanel.Children[kinds.TakeWhile(item => item != kind).Count()], "lobby_card", active);
-                    // The state and order are stored before the early return, so later rebuilds
-                    // use the newest data even for skipped cards.
-                    _lobbyStates[kind] = response; _lobbyOrder = [.. kinds]; _lobbyLoadedSections.Add(kind);
-                    if (unchanged) return;
-                    // A changed card count means positions shifted, so the panel is rebuilt. An
-                    // InvalidOperationException while patching also falls back to a full rebuild.
-                    try { if (oldCount != kinds.Count()) BuildLobby(); else UpdateLobbyCard(kind); }
-                    catch (InvalidOperationException) { BuildLobby(); }
-                },
-                (kind, error) => { if (_lobbyOrder is null) return; var previous = ((System.Windows.Controls.TextBlock)((System.Windows.Controls.Border)_lobbyPanel.Children[kinds.TakeWhile(k => k != kind).Count()]).Child).Text; ((System.Windows.Controls.TextBlock)((System.Windows.Controls.Border)_lobbyPanel.Children[kinds.TakeWhile(k => k != kind).Count()]).Child).Text = previous.Contains("刷新失败") ? previous : $"今日活跃 — · {Entries(kind)} 位 · {BetText(kind)} · 刷新失败（显示上次结果）"; Main?.SetTransientStatus($"{Title(kind)} 暂不可用，已保留上一份结果。"); }
-            );
-            if (deepCycle)
-            {
-                // The time is stamped when the deep cycle starts, and the leaderboard load is
-                // started without awaiting it, so it runs alongside the card fetches.
-                _slowLobbyRefresh = DateTime.UtcNow;
-                _ = LoadLeaderboardAsync();
-            }
-            await work;
-        }
-        finally { if (generation == _lobbyRefreshGeneration) _lobbyRefreshing = false; }
-    }
     private void UpdateLobbyCard(string kind)
     {
         var index = Array.IndexOf(_lobbyOrder!, kind);

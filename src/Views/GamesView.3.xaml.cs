@@ -85,7 +85,7 @@ namespace PelleNor.Views
             // deferred to Loaded, which fires once the wheel is in the visual tree.
             if (_fixtureMode && JsonData.Flag(root, "previewAnimateWheel") && settledIndex >= 0)
             {
-                wheel.Loaded += (_, _) => wheel.SpinTo(settledIndex);
+                wheel.Loaded += (_, _) => _ = wheel.StopAtAsync(settledIndex, _lifetime.Token);
             }
             var spinCard = GameUi.Card(spinPanel, "#284353", 18);
             string savedCount = LocalPreferences.Read("games.luckyCount", "1");
@@ -313,7 +313,7 @@ namespace PelleNor.Views
         /// </summary>
         private Task HorseDialogAsync(string action, string title, bool name = false, string value = "", bool race = false)
         {
-            if (!name && action != "start") return SubmitHorseAsync(action, value, race);
+            if (!name && action != "start") return SubmitHorseAsync(action, value, race, 0);
             var dialog = new FormDialog(this, title, 540);
             // The field asks for a name or for an entry amount that defaults to "100". The early
             // return above means input is never null when used.

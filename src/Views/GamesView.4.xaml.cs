@@ -91,7 +91,7 @@ public partial class GamesView : UserControl
                     if (!long.TryParse(field.Text, out var stake) || stake < min ||
                         stake > max || (stake - min) % step != 0)
                         throw new InvalidOperationException("底注超出允许范围或不符合步长。");
-                    await SubmitCardAsync(new GameAction("start", "创建牌桌", stake));
+                    await SubmitCardAsync(new GameAction("start", "创建牌桌", stake, false));
                 }), true, true, true);
                 lobby.Children.Add(GameVisuals.QuickRow(field, start));
             }
@@ -166,14 +166,14 @@ public partial class GamesView : UserControl
             if (!start && (!long.TryParse(max.Text, out upper) || upper < 100 || upper < lower)) throw new InvalidOperationException("请检查最高金额。");
             // The key string includes lower, upper and total, so changed settings produce a
             // different key.
-            var key = _requestKeys.Mutation((start ? "signup:stop:" : "signup:start-next:") + lower + ":" + upper + ":" + total);
-            // RefreshAsync starts after GameA returns and is not awaited.
+            var key = MutationKey((start ? "signup:stop:" : "signup:start-next:") + lower + ":" + upper + ":" + total);
+            // The page reload starts after GameA returns and is not awaited.
             await Portal.GameA(async token =>
             {
                 var response = await Portal.AutomaticGameActionAsync(_kind, start, enabled.IsChecked == true, lower, upper, total, key, token);
                 _requestKeys.Complete(key); ShowCreatedGame(_kind, response, true);
                 _ = Main?.RefreshAfterGameAsync() ?? Task.CompletedTask;
-            }); _ = RefreshAsync();
+            }); _ = RunAsync(LoadAsync, false);
         }, true, true);
         // Apply runs once right away so the fields and the Save button match the toggle's initial
         // state; turning the toggle off disables both.
@@ -247,6 +247,15 @@ public partial class GamesView : UserControl
                     GameUi.Text($"{JsonData.Text(r,"amountText","")} · {JsonData.Number(r,"games",0):N0} 局", 13, color)));
             }
         }
+    }
+
+    /// <summary>
+    /// Redraws the card-game page that shows kind's leaderboard card from the cached
+    /// _leaderboards; other pages do not show it.
+    /// </summary>
+    private void RenderLeaderboards(string kind)
+    {
+        if (kind == _kind && kind is "zhajinhua" or "showhand" or "tenhalf") RenderPokerPage(JsonData.Get(_root, "game"));
     }
 
     /// <summary>
@@ -349,7 +358,7 @@ public partial class GamesView : UserControl
                 SetChatHeight();
                 ResetChatRoom();
                 MergeRoom(new CommunityChatSnapshot([
-                    new(1, "星海旅人", "祝大家好牌！", DateTimeOffset.Now.AddMinutes(-2)),
+                    new(1, "星海旅人", "祝大家好牌！", DateTimeOffset.Now.AddMinutes(-2), false),
                     new(2, "小野马", "测试消息：游戏保持运行，可边玩边聊。", DateTimeOffset.Now, true),
                     new(3, "星海旅人", "收到，继续这局。", DateTimeOffset.Now, false, null,
                         "↪ @小野马  测试消息")

@@ -21,7 +21,6 @@ using System.Media;
 using System.Text.Json;
 using PelleNor.Models;
 using PelleNor.Controls;
-using static PelleNor.Models.GameChat;
 using PelleNor.Services;
 namespace PelleNor.Views;
 
@@ -190,8 +189,8 @@ public partial class GamesView : UserControl
         {
             // The timer is stopped first so no tick fires after removal. Nulling
             // _settlementOverlay reopens the gate at the top of this method for the next
-            // settlement, and reward resolution then runs without being awaited.
-            _settlementTimer?.Stop();_settlementTimer=null;if(Surface.Children.Contains(_settlementOverlay))Surface.Children.Remove(_settlementOverlay);_settlementOverlay=null;_ = ResolveRewardsAsync();
+            // settlement, and the reward check then runs without being awaited.
+            _settlementTimer?.Stop();_settlementTimer=null;if(Surface.Children.Contains(_settlementOverlay))Surface.Children.Remove(_settlementOverlay);_settlementOverlay=null;_ = CheckGameRewardsAsync();
         };
         // In a held fixture preview no timer starts, so the overlay stays until confirm is
         // clicked.
@@ -290,9 +289,9 @@ public partial class GamesView : UserControl
         // The user id and cookie identity are captured now for comparison later. The token is
         // linked to _lifetime, so tearing down the view also cancels the route.
         var uid=model.Profile?.Uid;var cookie=Portal.SessionIdentity;_signupLifetime=CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);var token=_signupLifetime.Token;
-        // Every await is followed by this predicate: same route, still signed in, this view still
-        // current, same user, same cookie. If any one of them fails, the continuation is dropped.
-        Func<bool> current=()=>_signupNavigation==navigation&&Main?.IsAuthenticated==true&&ReferenceEquals(this,Main!.CurrentView)&&Main.Profile?.Uid==uid&&Portal.SessionIdentity==cookie;
+        // Every await is followed by this predicate: same route, still signed in, the Games section
+        // still shown, same user, same cookie. If any one of them fails, the continuation is dropped.
+        Func<bool> current=()=>_signupNavigation==navigation&&Main?.IsAuthenticated==true&&Main!.CurrentSection=="Games"&&Main.Profile?.Uid==uid&&Portal.SessionIdentity==cookie;
         var session=new GameSignupSession(Portal,uid.GetValueOrDefault(),target,current,()=>model.GameSignupNow,null);
         _signupSession=session;
         // Ensure opening from another section still lands on Games before the

@@ -127,61 +127,6 @@ public partial class GamesView : UserControl
             Render(_root);
     }
 
-    private async Task SubmitTexasAsync(string action, long amount = 0)
-    {
-        try
-        {
-            // Without a session only "create" is accepted, and the buy-in in DockAmount must parse
-            // as a positive whole number; "0" or "abc" throws before any request is sent.
-            if (_texas is null)
-            {
-                if (action != "create")
-                    throw new InvalidOperationException("请先点击“创建 / 加入牌局”。");
-                if (!long.TryParse(DockAmount.Text, out var amount1) || amount1 <= 0)
-                    throw new InvalidOperationException("创建牌局必须填写买入银元。");
-                // A resumed table id above zero means an older table exists. Declining the prompt
-                // skips CreateAsync but still subscribes to the resumed session.
-                _texas = await GameResumeStore.ReadAsync("texas", _gameAccountCookie, Portal);
-                bool resumed = _texas.ResumedTableId > 0;
-                if (!resumed || Prompt.Confirm(this, "只创建新牌局", $"当前有牌局 #{_texas.ResumedTableId}，确认仍创建新牌局？旧牌局会保留在房间列表。"))
-                    await _texas.CreateAsync(amount1, resumed, _texas.Snapshot.Self);
-                BeginSubscription("texas", _texas);
-                Status.Text = $"已进入德州牌局 #{_texas.Snapshot.RoundId}";
-                return;
-            }
-
-            // An unacknowledged operation is reused as is. Otherwise CreateAsync(1, true, …)
-            // fetches the current table so the code below can read its snapshot.
-            var operation = _texas.Pending(false) ?? new TexasOperation(await _texas.CreateAsync(1, true, _texas.Snapshot.Self));
-            if (_texas.Pending(false) is null)
-            {
-                var target = operation.Snapshot;
-                // Only live phases are accepted; any other phase, such as a settled table, stops
-                // here with a message.
-                if (target.Phase is not ("waiting" or "joining" or "preflop" or "flop" or "turn" or "river"))
-                    throw new InvalidOperationException("这桌已结算，请回到房间列表重新选择当前牌局。");
-                // Counts as joined only when self.joined is the JSON literal true. Otherwise
-                // "join" is sent whatever button was pressed.
-                bool joined = target.ValueKind == JsonValueKind.Object && target.TryGetProperty("self", out var self) && self.TryGetProperty("joined", out var value) && value.ValueKind == JsonValueKind.True;
-                operation = await _texas.OperateAsync(joined ? action : "join", action == "create" ? "" : action == "join" ? action : action, amount, operation.Snapshot.RoundId);
-            }
-            // Pending is checked again after OperateAsync, so any operation left unacknowledged is
-            // the one acknowledged and rendered.
-            var result = _texas.Pending(false) ?? operation;
-            await _texas.AcknowledgeAsync(result);
-            RenderTexas(result.Snapshot);
-            Status.Text = JsonData.Text(result.Result, "message", "德州操作已提交");
-        }
-        catch (Exception exception)
-        {
-            // The second callback drops the session, which forces the next submit through the
-            // create path. Any exception the helper does not handle is shown as plain status text.
-            var handled = await HandleResumeFailureAsync(exception, _texas, () => Status.Text = "无法确认牌局，已停止操作", () => { _texas = null; Status.Text = "请重新进入当前牌局"; });
-            if (!handled)
-                Status.Text = exception.Message;
-        }
-    }
-
     private void RenderTexas(JsonElement root)
     {
         // While a signup session is active, snapshots go to RenderSignupTarget and leave _root and

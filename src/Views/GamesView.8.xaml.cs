@@ -1,10 +1,11 @@
 /*
  * Nested helpers behind the games view handle dice bets, game chat and horse races. Dice
  * submission checks the ticked options and saves every field's choices. It then either starts
- * automation with all ticked kinds or sends each option as its own bet, and finally reloads the
- * view. The dice panel keeps the running total current and sends its button actions through
- * view.RunAsync. Game chat polls and sends messages, merging snapshots by id, and the horse panel
- * turns the picked feed or the official flag into horse actions.
+ * automation with the ticked kinds, pausing on the outcomes whose pause box is ticked, or sends
+ * each option as its own bet, and finally reloads the view. The dice panel keeps the running
+ * total current and sends its button actions through view.RunAsync. Game chat polls and sends
+ * messages, merging snapshots by id, and the horse panel turns the picked feed or the official
+ * flag into horse actions.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json;
@@ -17,6 +18,14 @@ namespace PelleNor.Views; public partial class GamesView: UserControl, System.Wi
 {
 sealed partial class DiceSubmission
 {
+public GamesView view=null!;
+public FormDialog dialog=null!;
+public List<(string Kind,CheckBox Check,TextBox Amount,CheckBox? Pause)> fields=null!;
+public bool automation;
+public TextBox rounds=null!;
+public CancellationTokenSource cancellation=null!;
+public Dictionary<string,string> requests=null!;
+public HashSet<string> submitted=null!;
 /// <summary>
 /// Every checked amount is validated before any preference is saved or any request is sent, so one
 /// bad amount throws and nothing is stored or submitted.
@@ -32,7 +41,7 @@ if(automation){
 // Zero rounds passes this check; only negative or non-numeric text throws.
 if(!int.TryParse(rounds.Text,out int ar)||ar<0) throw new InvalidOperationException("轮数必须为非负整数。");
 Services.LocalPreferences.Save("dice.rounds",rounds.Text);
-await view.Portal.DiceAutomationAsync("start",options,ar,fields.Where(f=>f.Check.IsChecked==true).Select(f=>f.Kind).ToArray(),cancellation.Token);
+await view.Portal.DiceAutomationAsync("start",options,ar,fields.Where(f=>f.Pause?.IsChecked==true).Select(f=>f.Kind).ToArray(),cancellation.Token);
 }
 else{
 int sent=0;
@@ -165,7 +174,7 @@ if(picker.SelectedIndex<0)return;
 var feed=feeds[picker.SelectedIndex];
 // The horse game is opened before the bet choice is sent.
 await view.OpenGameAsync("horse",0,false,false);
-await view.RunAsync(()=>view.HorseActionAsync("bet_choose",PelleNor.Models.JsonData.Text(feed,"race_key"),false,PelleNor.Models.JsonData.Long(feed,"option_id")),true);
+await view.RunAsync(()=>view.HorseActionAsync("bet_choose",PelleNor.Models.JsonData.Text(feed,"race_key"),false,PelleNor.Models.JsonData.Number(feed,"option_id")),true);
 }
 internal Task StartWalkAsync()=>view.HorseActionAsync("walk","",false,0);
 /// <summary>

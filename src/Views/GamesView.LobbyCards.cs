@@ -11,6 +11,7 @@ using System.Text.Json;
 using PelleNor.Models;
 using PelleNor.Services;
 using PelleNor.Controls;
+using PelleNor.ViewModels;
 
 namespace PelleNor.Views;
 
@@ -31,7 +32,7 @@ public partial class GamesView : UserControl
         void RememberAmount(string value) => LocalPreferences.Save("game.amount." + kind, value);
         // Restores the last stake typed for this kind. Every keystroke is saved, valid or not, and
         // the value is checked only on create.
-        var @field = new TextBox { Width = 90, Text = LocalPreferences.Load("game.amount." + kind, ante.ToString(), this), HorizontalContentAlignment = HorizontalAlignment.Center };
+        var @field = new TextBox { Width = 90, Text = LocalPreferences.Read("game.amount." + kind, ante.ToString()), HorizontalContentAlignment = HorizontalAlignment.Center };
         @field.TextChanged += (_, _) => RememberAmount(@field.Text);
         Task CreateAsync()
         {
@@ -44,8 +45,8 @@ public partial class GamesView : UserControl
         return new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0), Children = {
             new TextBlock { Text = "底注", Style = (Style)FindResource("Sub"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) },
             @field,
-            new Button { Content = "快速开桌", Style = (Style)FindResource("P"), Margin = new Thickness(10, 0, 0, 0), Command = new Async2(async () => await RunAsync(CreateAsync)) },
-            new Button { Content = "进入", Margin = new Thickness(10, 0, 0, 0), Command = new Async2(() => OpenGameAsync(kind, 0, false)) }
+            new Button { Content = "快速开桌", Style = (Style)FindResource("P"), Margin = new Thickness(10, 0, 0, 0), Command = new AsyncRelayCommand(async () => await RunAsync(CreateAsync)) },
+            new Button { Content = "进入", Margin = new Thickness(10, 0, 0, 0), Command = new AsyncRelayCommand(() => OpenGameAsync(kind, 0, false)) }
         } };
     }
     /// <summary>
@@ -90,21 +91,8 @@ public partial class GamesView : UserControl
             _lobbyErrors[kind] = error.Message;
             if (Channels.IsVisible) UpdateLobbyCard(kind);
         }
-        // Kinds are fetched one after another. A failure is recorded only for that kind, and the
-        // loop moves on to the next.
-        foreach (var kind in GameKinds)
-        {
-            try
-            {
-                var root = await Fetch(kind);
-                if (!Current()) return;
-                Loaded(kind, root);
-            }
-            catch (Exception error)
-            {
-                if (!Current()) return;
-                Failed(kind, error);
-            }
-        }
+        // Kinds are fetched together. A failure is recorded only for that kind, and the others
+        // still load.
+        await GameLobbyRefresh.RunAsync(GameKinds, Fetch, Current, Loaded, Failed);
     }
 }

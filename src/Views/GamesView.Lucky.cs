@@ -12,26 +12,23 @@ using System.Text.Json;
 using PelleNor.Models;
 using PelleNor.Services;
 using PelleNor.Controls;
+using PelleNor.ViewModels;
 
 namespace PelleNor.Views;
 
 public partial class GamesView : UserControl
 {
-    // 上次输入的次数（跨页会话保留）
-    string _luckyVisitCount = "";
-
     UIElement LuckyCard(JsonElement lucky)
     {
         var maximum = Models.JsonData.Number(lucky, "maxSpins", 100);
-        var savedCount = LocalPreferences.Load("games.luckyCount", "1", this);
+        var savedCount = LocalPreferences.Read("games.luckyCount", "1");
         // A saved count that is not a number, or lies outside 1..maxSpins (default 100), falls
         // back to 1. For example, a stored 150 with maxSpins 100 shows 1.
         _luckyVisitCount = int.TryParse(savedCount, out var parsedSpins) && parsedSpins >= 1 && parsedSpins <= maximum
             ? savedCount
             : "1";
-        var prizes = Models.JsonData.Items(lucky, "prizes");
-        var wheel = new LuckyWheel();
-        wheel.SetPrizes(CaptionedPrizes(prizes));
+        var prizes = Models.JsonData.Array(lucky, "prizes");
+        var wheel = new LuckyWheel(prizes);
         var stopKey = Models.GameLuckyAnimation.StopKey(Models.JsonData.Get(lucky, "result"));
         // Index of the prize named by the result already in the loaded data, or -1 if none
         // matches. Only the stop button uses it.
@@ -109,7 +106,7 @@ public partial class GamesView : UserControl
             wheel,
             new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0), Children = {
                 stopButton,
-                new Button { Content = "✨ 抽奖", Style = (Style)FindResource("P"), Margin = new Thickness(0, 0, 10, 0), Command = new Async2(() => RunAsync(SpinAsync)) },
+                new Button { Content = "✨ 抽奖", Style = (Style)FindResource("P"), Margin = new Thickness(0, 0, 10, 0), Command = new AsyncRelayCommand(() => RunAsync(SpinAsync)) },
                 new TextBlock { Text = "次数", Style = (Style)FindResource("Sub"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) },
                 @field, cost } },
             new TextBlock { Text = "页面加载顺序：先读取 fruits.php?n=N 的奖项计划；视觉动画与 gameapi.php?act=luckySpin 并行，成功结果出现后才把实测停靠停在对应奖项。", Style = (Style)FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) }

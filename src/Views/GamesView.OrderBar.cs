@@ -11,6 +11,7 @@ using System.Text.Json;
 using PelleNor.Models;
 using PelleNor.Services;
 using PelleNor.Controls;
+using PelleNor.ViewModels;
 
 namespace PelleNor.Views;
 
@@ -50,10 +51,10 @@ public partial class GamesView : UserControl
         return new StackPanel { Margin = new Thickness(0, 12, 0, 0), Children = {
             list,
             new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0), Children = {
-                new Button { Content = "上移", Margin = new Thickness(0, 0, 8, 0), Command = new Async2(() => { Move(list.SelectedIndex, list.SelectedIndex - 1); return Task.CompletedTask; }) },
-                new Button { Content = "下移", Margin = new Thickness(0, 0, 8, 0), Command = new Async2(() => { Move(list.SelectedIndex, list.SelectedIndex + 1); return Task.CompletedTask; }) },
-                new Button { Content = "恢复默认", Margin = new Thickness(0, 0, 8, 0), Command = new Async2(() => { order = GameKinds.ToList(); Refresh(); return Task.CompletedTask; }) },
-                new Button { Content = "保存顺序", Style = (Style)FindResource("P"), Command = new Async2(() =>
+                new Button { Content = "上移", Margin = new Thickness(0, 0, 8, 0), Command = new AsyncRelayCommand(() => { Move(list.SelectedIndex, list.SelectedIndex - 1); return Task.CompletedTask; }) },
+                new Button { Content = "下移", Margin = new Thickness(0, 0, 8, 0), Command = new AsyncRelayCommand(() => { Move(list.SelectedIndex, list.SelectedIndex + 1); return Task.CompletedTask; }) },
+                new Button { Content = "恢复默认", Margin = new Thickness(0, 0, 8, 0), Command = new AsyncRelayCommand(() => { order = GameKinds.ToList(); Refresh(); return Task.CompletedTask; }) },
+                new Button { Content = "保存顺序", Style = (Style)FindResource("P"), Command = new AsyncRelayCommand(() =>
                 {
                     // Restore default resets only the local copy; nothing is kept until this save
                     // runs.

@@ -67,9 +67,8 @@ public partial class GamesView
             var maximum = JsonData.Number(limits, "maxAnte", JsonData.Number(limits, "maxAmount", 10000));
             var step = GameLobby.AnteStep(kind, limits);
             // The field is prefilled from the per-kind preference key, or the minimum if none is
-            // stored. Each edit is persisted fire-and-forget, so the next card build shows the
-            // last stake.
-            var field = GameUi.Amount(LocalPreferences.Read($"game.amount.{kind}", minimum.ToString()), value => _ = RememberAmountAsync(kind, value));
+            // stored. Each edit is persisted, so the next card build shows the last stake.
+            var field = GameUi.Amount(LocalPreferences.Read($"game.amount.{kind}", minimum.ToString()), value => LocalPreferences.Save($"game.amount.{kind}", value));
             var canCreate = GameLobby.CanCreate(kind, game);
             var busy = JsonData.Flag(game, "active");
             // An active flag only counts as "round in progress" for tenhalf and texas; for other
@@ -231,23 +230,25 @@ public partial class GamesView
             // Drops not on a row, or with a non-string row context, are ignored.
             if (hit is not ListBoxItem item || item.DataContext is not string target) return;
             var dragged = dropEvent.Data.GetData(typeof(string));
-            var from = order.IndexOf((string)dragged);
-            var to = order.IndexOf(target);
+            // The rows show titles, so both are looked up by the title of each kind.
+            var from = order.FindIndex(kind => Title(kind) == (string)dragged);
+            var to = order.FindIndex(kind => Title(kind) == target);
             // Unknown values or a drop onto itself change nothing.
             if (from < 0 || to < 0 || from == to) return;
             // Remove then insert at the target index: dragging index 0 onto index 2 of [a,b,c,d]
             // gives [b,c,a,d].
+            var moved = order[from];
             order.RemoveAt(from);
-            order.Insert(to, (string)dragged);
+            order.Insert(to, moved);
             dialog.SetMultiChoice(list, order.Select(Title).ToArray(), (string)dragged);
         };
         // Up and down swap adjacent entries and reselect the moved one, so repeated clicks keep
         // moving it; the first row cannot go up and the last cannot go down. Restore replaces the
         // copy with GameKinds and selects the first kind.
         dialog.AddElement(GameUi.Row(
-            GameUi.Button("↑ 上移", async () => { var index = list.SelectedIndex; if (index <= 0) return; (order[index - 1], order[index]) = (order[index], order[index - 1]); dialog.SetMultiChoice(list, order.Select(Title).ToArray(), order[index - 1]); await Task.CompletedTask; }, false),
-            GameUi.Button("↓ 下移", async () => { var index = list.SelectedIndex; if (index < 0 || index >= order.Count - 1) return; (order[index + 1], order[index]) = (order[index], order[index + 1]); dialog.SetMultiChoice(list, order.Select(Title).ToArray(), order[index + 1]); await Task.CompletedTask; }, false),
-            GameUi.Button("恢复默认", async () => { order.Clear(); order.AddRange(GameKinds); dialog.SetMultiChoice(list, GameKinds.Select(Title).ToArray(), GameKinds.First()); await Task.CompletedTask; }, false)));
+            GameUi.Button("↑ 上移", async () => { var index = list.SelectedIndex; if (index <= 0) return; (order[index - 1], order[index]) = (order[index], order[index - 1]); dialog.SetMultiChoice(list, order.Select(Title).ToArray(), Title(order[index - 1])); await Task.CompletedTask; }, false),
+            GameUi.Button("↓ 下移", async () => { var index = list.SelectedIndex; if (index < 0 || index >= order.Count - 1) return; (order[index + 1], order[index]) = (order[index], order[index + 1]); dialog.SetMultiChoice(list, order.Select(Title).ToArray(), Title(order[index + 1])); await Task.CompletedTask; }, false),
+            GameUi.Button("恢复默认", async () => { order.Clear(); order.AddRange(GameKinds); dialog.SetMultiChoice(list, GameKinds.Select(Title).ToArray(), Title(GameKinds.First())); await Task.CompletedTask; }, false)));
         dialog.OnSubmit(async () =>
         {
             if (list.SelectedIndex < 0) throw new InvalidOperationException("请选择一个频道。");
@@ -259,6 +260,32 @@ public partial class GamesView
             await SetLobbyOrderAsync(next);
         });
         dialog.ShowDialog();
+    }
+
+    /// <summary>
+    /// Creates a table of kind with the typed ante, which must fit the limits of the kind's lobby
+    /// card, as the card shows them.
+    /// </summary>
+    private Task CreateTableAsync(string kind, string text) => RunAsync(() =>
+    {
+        var limits = JsonData.Get(JsonData.Get(_lobby.GetValueOrDefault(kind), "game"), "limits");
+        var min = JsonData.Number(limits, "minAnte", JsonData.Number(limits, "minAmount", 100));
+        var max = JsonData.Number(limits, "maxAnte", JsonData.Number(limits, "maxAmount", 10000));
+        var step = GameLobby.AnteStep(kind, limits);
+        if (!long.TryParse(text, out var amount) || amount < min || amount > max || (amount - min) % step != 0)
+            throw new InvalidOperationException($"底注应为 {min:N0}–{max:N0}，步长 {step:N0}。");
+        return kind == "texas" ? QuickCreateTexasAsync(amount) : QuickCreateCardAsync(kind, amount);
+    });
+
+    /// <summary>
+    /// Keeps order as the lobby's channel order, saved for the next visit, and rebuilds the lobby.
+    /// </summary>
+    private Task SetLobbyOrderAsync(string[] order)
+    {
+        _lobbyOrder = order;
+        LocalPreferences.Save("games.lobbyOrder", order);
+        BuildLobby();
+        return Task.CompletedTask;
     }
 
     private void RenderSpecialPage(JsonElement root)

@@ -140,83 +140,41 @@ public partial class GamesView : UserControl
     /// <summary>
     /// Opens a modal room view. Kind and round are copied at open, so everything the dialog sends,
     /// loads and subscribes to targets that room even if the screen navigates elsewhere meanwhile.
+    /// The dialog's state and handlers live in a GameChat: it polls the room once a second while
+    /// open, sends one message at a time and saves the subscription on submit.
     /// </summary>
-    async void AdvancedGameChat_Click(object sender, RoutedEventArgs e)
+    void AdvancedGameChat_Click(object sender, RoutedEventArgs e)
     {
         if (Main?.IsAuthenticated != true) return;
-        string kind = _kind;
-        long round = _round;
-        var dialog = new FormDialog(this, $"{GameTitle.Text} · 房间 #{round}", 640);
+        var dialog = new FormDialog(this, $"{GameTitle.Text} · 房间 #{_round}", 640);
         var messages = new ObservableCollection<CommunityChatMessage>();
-        var timeline = dialog.MultiChoice("房间消息（选中一条可引用回复）", messages, nameof(CommunityChatMessage.Text));
-        var draft = dialog.Field("消息", "", true);
-        draft.MaxLength = 240;
-        var subscribed = dialog.Check("订阅这个游戏房间的消息", false);
-        bool busy = false, sending = false, subscriptionChanged = false;
-        subscribed.Checked += (_, _) => subscriptionChanged = true;
-        subscribed.Unchecked += (_, _) => subscriptionChanged = true;
-        CancellationTokenSource cancel = new();
+        var chat = new GameChat
+        {
+            kind = _kind, round = _round, view = this, dialog = dialog, messages = messages,
+            timeline = dialog.MultiChoice("房间消息（选中一条可引用回复）", messages, nameof(CommunityChatMessage.Text)),
+            draft = dialog.Field("消息", "", true),
+            subscribed = dialog.Check("订阅这个游戏房间的消息", false),
+            send = new Button { Content = "发送消息", Margin = new Thickness(0, 12, 0, 0) },
+            cancel = new(), timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            lastText = "", requestKey = ""
+        };
         try
         {
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            string lastText = "", requestKey = "";
-            long lastReply = 0;
-            var send = new Button
-            {
-                Content = "发送消息",
-                Margin = new Thickness(0, 12, 0, 0)
-            };
-            dialog.AddElement(send);
-            send.Click += (_, _) =>
-            {
-                // Only one message can be sent per dialog; the button stays disabled afterwards
-                // and the draft is cleared at once.
-                if (sending) return;
-                string text = draft.Text.Trim();
-                if (text.Length == 0) return;
-                sending = true;
-                send.IsEnabled = false;
-                draft.Clear();
-                // The route carries the subscribe checkbox state, so sending can also subscribe
-                // the user to this room.
-                Main.QueueChatMessage(text, null, new GameChatRoute(kind, round, subscribed.IsChecked == true));
-            };
+            chat.draft.MaxLength = 240;
+            dialog.AddElement(chat.send);
+            chat.send.Click += chat.SendMessage;
+            chat.subscribed.Checked += chat.SubscriptionChecked;
+            chat.subscribed.Unchecked += chat.SubscriptionUnchecked;
             dialog.Submit.Content = "保存订阅并关闭";
-            // The stored subscription is overwritten whenever the checkbox was toggled during this
-            // dialog; the actual server update happens in SyncChatSubscriptionAsync when the
-            // dialog closes.
-            dialog.OnSubmit(() =>
-            {
-                if (subscriptionChanged || ReferenceEquals(_chatSubscription,
-                    subscribed.IsChecked == true ? (kind, round) : null))
-                    _chatSubscription = subscribed.IsChecked == true ? (kind, round) : null;
-                return Task.CompletedTask;
-            });
-            timer.Tick += async (_, _) =>
-            {
-                // Keep rebinding the helper to this immutable generation; binding
-                // once to the ambient state allows a delayed dialog tick to ask a
-                // replacement/different room for this generation's message.
-                void Merge(CommunityChatSnapshot loaded) => WithChatGeneration(kind, round, requestKey,
-                    cancel, () => FillDialogRoom(messages, requestKey, loaded));
-                async Task Load(CancellationToken cancellation) =>
-                    Merge(await Portal.GameChatSnapshotAsync(kind, round, cancellation));
-                // Polls once a second; the busy flag skips a tick while the previous load is still
-                // running.
-                try { if (!busy) { busy = true; await Load(cancel.Token); } }
-                catch (OperationCanceledException) { }
-                catch (Exception x) when (sending) { dialog.Close(); WithChatGeneration(kind, round, requestKey, cancel, () => FeedbackDialog.ShowFailure(this, "消息发送失败", $"你的消息没有发出：{HumanizeNetworkMessage(x.Message)}")); }
-                catch (Exception x) { draft.Text = x.Message + " 房间不会自动重试。关闭并重新打开后再发送。"; draft.IsReadOnly = true; sending = false; } finally { busy = false; }
-                if (messages.Count > 0 && (!lastReply.Equals(messages.Last().ReplyId) || !lastText.Equals(draft.Text))) { lastReply = messages.Last().ReplyId; lastText = draft.Text; }
-            };
-            dialog.Loaded += async (_, _) => { timer.Start(); await RefreshDialogMessages(kind, round, messages, requestKey, cancel.Token); };
-            // Closing stops polling, cancels any in-flight load, and reconciles the server
-            // subscription with what is now visible.
-            dialog.Closed += (_, _) => { timer.Stop(); cancel.Cancel(); _ = SyncChatSubscriptionAsync(); ScrollRoomLatest(); };
+            dialog.OnSubmit(chat.SaveSubscriptionAsync);
+            chat.timer.Tick += async (_, _) => await chat.SyncAsync();
+            dialog.Loaded += chat.StartupSync;
+            dialog.Activated += chat.OnOpened;
+            // Closing stops polling and cancels any in-flight load or send.
+            dialog.Closed += chat.OnClosed;
             dialog.ShowDialog();
-            await Task.CompletedTask;
         }
-        finally { cancel.Dispose(); }
+        finally { chat.cancel.Dispose(); }
     }
     string RoomKind => _kind;
     /// <summary>
@@ -499,71 +457,12 @@ public partial class GamesView : UserControl
         {
             dialog.Closing += (_, _) => cancellation.Cancel();
             var requests = new Dictionary<string, string>();
-            // Codes already placed in this dialog are skipped if Submit is pressed again after a
+            // Bets already placed in this dialog are skipped if Submit is pressed again after a
             // partial failure, so a retry does not bet the same outcome twice.
             var submitted = new HashSet<string>();
-            // Maps the displayed outcome to its request code; anything not listed, including 小,
-            // becomes small.
-            static string Code(string kind) => kind switch { "大" => "big", "豹子" => "triple", "顺子" => "straight", _ => "small" };
-            dialog.OnSubmit(async () =>
-            {
-                CancellationToken token = cancellation.Token;
-                token.ThrowIfCancellationRequested();
-                var selected = fields.Where(item => item.Selected.IsChecked == true).ToArray();
-                if (selected.Length == 0) throw new UserFacingException("请至少选择一项下注");
-                var amounts = new long[selected.Length];
-                // Every selected amount must parse as an integer of at least 30. For example, 20
-                // or 1.5 rejects the whole submission before anything is sent.
-                for (int index = 0; index < selected.Length; index++)
-                    if (!long.TryParse(selected[index].Amount.Text.Trim(), out amounts[index]) || amounts[index] < 30)
-                        throw new UserFacingException("每次投注必须是至少 30 的整数魔力");
-                if (automation)
-                {
-                    // Zero rounds means continuous running, as the field label states.
-                    int count = DialogValueValidator.NonNegativeInteger(rounds!.Text, "总轮数", 1000);
-                    // Example: 小 at 100 and 豹子 at 50 selected gives bets [(small, 100), (triple,
-                    // 50)], while pauses lists every outcome with its pause box ticked, selected
-                    // or not.
-                    var bets = selected.Select((field, index) => (Code(field.Kind), amounts[index])).ToArray();
-                    var pauses = fields.Where(item => item.Pause?.IsChecked == true).Select(item => Code(item.Kind)).ToArray();
-                    await Portal.DiceAutomationAsync("start", bets, count, pauses, token);
-                }
-                else
-                {
-                    // Manual bets first submit the site's dice form, then capture a snapshot of
-                    // the returned action, whose signature and hashes are reused for every bet
-                    // below.
-                    var result = await AdvancedForm.SubmitAsync(dialog, "骰子下注", null, new(), "小", "improve_dice_btn", "bet", [], token);
-                    var snapshot = await FormSnapshot.CaptureAsync(result.Action, token);
-                    var form = result.Form;
-                    bool first = true;
-                    for (int index = 0; index < selected.Length; index++)
-                    {
-                        string code = Code(selected[index].Kind), value = amounts[index].ToString();
-                        if (submitted.Contains(code)) continue;
-                        // Waits 30 seconds between consecutive bets, the interval announced in the
-                        // dialog text.
-                        if (!first) await Task.Delay(TimeSpan.FromSeconds(30), token);
-                        first = false;
-                        // Starts from the form's own values, writes the bet code into the first
-                        // non-file control and the amount into the amount input found on the
-                        // rendered page.
-                        var values = new Dictionary<string, string>(form.Values) { [form.Controls.First(control => control.Type != "file").Name] = code, [RenderedForms.FindAmountInput(form.Page)!.Name] = value };
-                        // The dispatch key is stable for the same bet on the same captured form.
-                        // The first argument appends a fresh GUID after a NUL separator, so each
-                        // attempt also has its own identity.
-                        string dispatchKey = $"dice:manual:{result.Action}:{snapshot.SourceHashHex}:{code}:{value}";
-                        var child = await SubmissionAttempt.ProveOrCreateAsync(dialog, dispatchKey + "\u0000" + Guid.NewGuid().ToString("N"), dispatchKey, snapshot.SignatureHex, snapshot.ScopeTokenHex, () => Portal.DiceBetAsync(result.Action, values, snapshot.SignatureHex, token), proof => Portal.DiceProofAsync(token), token);
-                        requests[code] = child.RequestId;
-                        submitted.Add(code);
-                    }
-                }
-                if (automation) LocalPreferences.Save("dice.rounds", rounds!.Text);
-                foreach (var field in fields) LocalPreferences.Save("dice.selected." + field.Kind, field.Selected.IsChecked == true);
-                foreach (var field in fields) LocalPreferences.Save("dice.amount." + field.Kind, field.Amount.Text);
-                foreach (var field in fields.Where(item => item.Pause is not null)) LocalPreferences.Save("dice.pause." + field.Kind, field.Pause!.IsChecked == true);
-                await LoadAsync();
-            });
+            // The submission validates, saves the choices, then starts the automation or places
+            // the bets 30 seconds apart, and reloads the page.
+            dialog.OnSubmit(new DiceSubmission { view = this, dialog = dialog, fields = fields, automation = automation, rounds = rounds!, cancellation = cancellation, requests = requests, submitted = submitted }.SubmitQueueAsync);
             dialog.ShowDialog();
             return Task.CompletedTask;
         }

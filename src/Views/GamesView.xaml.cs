@@ -1,12 +1,11 @@
 /*
  * Builds the dice and horse parts of the games page from server JSON and sends the user's actions
- * back through Main.Api. RenderDicePage fills DetailBody with bet, auto-bet, streak and record
- * cards, and saves the user's choices in LocalPreferences. SubmitDicePageAsync later finds those
- * same controls again in DetailBody, checks them, asks for confirmation, posts a bet or an
- * auto-bet session and then reloads the page. StartDropMonitor sets up the drop pop-up and a
- * polling timer. On each tick PollGameDropsAsync fetches drops, lets _dropQueue pick one to show,
- * confirms it and shows the toast. When the signed-in user changes, ResetDropOwner bumps
- * _dropGeneration so that polls started for the old user throw their results away.
+ * through RunAsync. RenderDicePage fills DetailBody with bet, auto-bet, streak and record cards,
+ * and saves the user's choices in LocalPreferences, where SubmitDicePageAsync reads them to place
+ * the bets or start the automation. StartDropMonitor sets up the drop pop-up and a polling timer.
+ * On each tick PollGameDropsAsync fetches drops, lets _dropQueue pick one to show and shows the
+ * toast. When the signed-in user changes, ResetDropOwner bumps _dropGeneration so that polls
+ * started for the old user throw their results away.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -36,7 +35,7 @@ public partial class GamesView : UserControl
         // The badge text and its colour both follow cookie.configured, which also gates the submit
         // and auto-start buttons further down.
         DetailBody.Children.Add(GameUi.Card(GameUi.Stack(
-            GameUi.Text("🎲 OBVIREL 论坛骰子", 24, isBold: true),
+            GameUi.Text("🎲 OBVIREL 论坛骰子", 24, bold: true),
             GameUi.Text("由 VPS 读取论坛开奖记录并提交回帖", 12, GameUi.Muted),
             GameUi.Badge(JsonData.Flag(cookie, "configured")
                 ? "Cookie 正常" : "需要 Cookie",
@@ -45,9 +44,9 @@ public partial class GamesView : UserControl
             "#284353"));
 
         var status = GameUi.Stack(
-            GameUi.Text("当前下注主题", 20, isBold: true),
+            GameUi.Text("当前下注主题", 20, bold: true),
             GameUi.Text(JsonData.Text(round, "title", "尚未读取到开放主题"), 15,
-                isBold: true),
+                bold: true),
             GameUi.Row(
                 GameUi.Badge(JsonData.Flag(round, "canBet")
                     ? "开放下注" : "等待开奖"),
@@ -65,7 +64,7 @@ public partial class GamesView : UserControl
         }
 
         // Keeps each kind together with its checkbox and amount box so UpdateTotal can read them.
-        // The submit path does not use this list; it searches DetailBody instead.
+        // The submit path does not use this list; it reads the choices saved below.
         var form = new List<(string Kind, CheckBox Checked,
             System.Windows.Controls.TextBox Amount)>();
         var grid = new UniformGrid { Columns = 2 };
@@ -117,16 +116,16 @@ public partial class GamesView : UserControl
         // Submitting is enabled only when the round reports canBet and the cookie reports
         // configured.
         var betCard = GameUi.Card(GameUi.Stack(
-            GameUi.Text("本轮下注", 20, isBold: true),
+            GameUi.Text("本轮下注", 20, bold: true),
             GameUi.Text("多选按 30 秒间隔依次回帖", 12, GameUi.Muted),
             grid, total,
-            GameUi.Button("提交下注", () => SubmitDicePageAsync(false),
-                isPrimary: true,
+            GameUi.Button("提交下注", () => RunAsync(() => SubmitDicePageAsync(false)),
+                primary: true,
                 enabled: JsonData.Flag(round, "canBet") &&
                          JsonData.Flag(cookie, "configured"))), "#7B6944");
 
         var autoBox = GameUi.Stack(
-            GameUi.Text("自动下注", 20, isBold: true),
+            GameUi.Text("自动下注", 20, bold: true),
             GameUi.Badge(JsonData.Text(auto, "status", "未开启")),
             GameUi.Text(
                 $"已完成 {JsonData.Number(auto, "completedRounds")}/" +
@@ -139,8 +138,8 @@ public partial class GamesView : UserControl
         autoBox.Children.Add(GameUi.Text("轮数（0 = 持续运行）", 12, GameUi.Muted));
         autoBox.Children.Add(rounds);
         var pauses = new WrapPanel();
-        // Labels are built as 命中 + kind + 暂停. SubmitDicePageAsync depends on exactly this shape to
-        // recover the kind, so changing the label text changes the pause conditions that are sent.
+        // Each pause box is saved under dice.pause.<kind>, where SubmitDicePageAsync reads the pause
+        // conditions it sends.
         foreach (var kind in new[] { "小", "大", "豹子", "顺子" })
         {
             var check = new CheckBox
@@ -157,21 +156,21 @@ public partial class GamesView : UserControl
         }
         autoBox.Children.Add(pauses);
         var state = JsonData.Text(auto, "status", "");
-        // A session in RUNNING, PAUSED or ERROR gets buttons that send toggle or stop. Any other
-        // status, including an empty one, gets a start button that is gated only on the cookie,
-        // not on canBet.
+        // A session in RUNNING, PAUSED or ERROR gets buttons that pause or resume it, or stop it.
+        // Any other status, including an empty one, gets a start button that is gated only on the
+        // cookie, not on canBet.
         if (state is "RUNNING" or "PAUSED" or "ERROR")
         {
             autoBox.Children.Add(GameUi.Row(
                 GameUi.Button(state is "RUNNING" ? "暂停" : "继续",
-                    () => UpdateAutoAsync("toggle")),
+                    () => RunAsync(() => DiceControlAsync(state is "RUNNING" ? "pause" : "resume"))),
                 GameUi.Button("停止",
-                    () => UpdateAutoAsync("stop"))));
+                    () => RunAsync(() => DiceControlAsync("stop")))));
         }
         else
         {
             autoBox.Children.Add(GameUi.Button("开始自动下注",
-                () => SubmitDicePageAsync(true), isPrimary: true,
+                () => RunAsync(() => SubmitDicePageAsync(true)), primary: true,
                 enabled: JsonData.Flag(cookie, "configured")));
         }
         autoBox.Children.Add(GameUi.Text(
@@ -198,7 +197,7 @@ public partial class GamesView : UserControl
         foreach (JsonElement record in JsonData.Array(root, "records").Take(30))
         {
             records.Children.Add(GameUi.Card(GameUi.Stack(
-                GameUi.Text(JsonData.Text(record, "title"), 14, isBold: true),
+                GameUi.Text(JsonData.Text(record, "title"), 14, bold: true),
                 GameUi.Text(JsonData.Text(record, "dice") + " · " +
                     JsonData.Text(record, "at"), 12, GameUi.Muted),
                 GameUi.Text(JsonData.Text(record, "result") + " · 本期盈亏 " +
@@ -217,191 +216,6 @@ public partial class GamesView : UserControl
                 GameUi.Card(autoBox, "#284353")),
             GameUi.Stack(GameUi.Card(currentMisses, "#7B6944"),
                 GameUi.Card(records, "#284353"))));
-    }
-
-    /// <summary>
-    /// Reads the page controls back from DetailBody rather than from RenderDicePage's locals, so it
-    /// sees whatever DetailBody holds right now. If no dice checkboxes are present, it stops at the
-    /// 请至少选择 message.
-    /// </summary>
-    private async Task SubmitDicePageAsync(bool automation)
-    {
-        long total = 0;
-        var selected = new List<(string Kind, long Amount)>();
-        // The exact-match filter keeps the 命中…暂停 pause checkboxes out. Each kind is paired with
-        // the first TextBox whose Tag equals 骰子, a space and the kind.
-        var form = DetailBody.Descendants<CheckBox>()
-            .Where(box => box.Content is string kinds &&
-                kinds is "小" or "大" or "豹子" or "顺子")
-            .Select(box => new
-            {
-                Kind = (string)box.Content,
-                Check = box,
-                Amount = DetailBody.Descendants<System.Windows.Controls.TextBox>()
-                    .FirstOrDefault(item => item.Tag is string label &&
-                        label == ("骰子 " + (string)box.Content))
-            })
-            .ToArray();
-        foreach (var item in form.Where(item => item.Check.IsChecked == true))
-        {
-            // A blank, non-numeric, zero or negative amount on any checked kind stops the whole
-            // submission before anything is sent. A missing amount box is treated the same way
-            // through the null-conditional.
-            if (!long.TryParse(item.Amount?.Text.Trim(), out long amount) || amount <= 0)
-            {
-                await Main!.RunBusyAsync("骰子", async () => await Task.CompletedTask);
-                System.Windows.MessageBox.Show("请填写有效的下注金额",
-                    "ObviRel 游戏", MessageBoxButton.OK);
-                return;
-            }
-            selected.Add((item.Kind, amount));
-            total += amount;
-        }
-        if (selected.Count == 0)
-        {
-            System.Windows.MessageBox.Show("请至少选择一个下注选项",
-                "ObviRel 游戏", MessageBoxButton.OK);
-            return;
-        }
-        // Manual bets keep rounds at 1. For automation, the box tagged 自动下注轮数 must parse to 0 or
-        // more, where 0 means run until stopped.
-        long rounds = 1;
-        if (automation)
-        {
-            var rounds2 = DetailBody.Descendants<System.Windows.Controls.TextBox>()
-                .FirstOrDefault(item => item.Tag is string label2 && label2 == "自动下注轮数");
-            if (!long.TryParse(rounds2?.Text.Trim(), out rounds) || rounds < 0)
-            {
-                await Main!.RunBusyAsync("骰子自动下注",
-                    async () => await Task.CompletedTask);
-                System.Windows.MessageBox.Show("自动下注轮数必须是 0 或正整数",
-                    "ObviRel 游戏", MessageBoxButton.OK);
-                return;
-            }
-        }
-        // Nothing is sent unless the user answers Yes. The total is the sum of the checked
-        // amounts, so 小 100 and 顺子 200 show 300.
-        var confirm = System.Windows.MessageBox.Show(
-            automation
-                ? $"将用 {total:N0} 魔力开始自动下注（每轮 30 秒间隔）。消息内容由本地小程序随机生成，不向论坛透露账号或 Mana。是否继续？"
-                : $"将用 {total:N0} 魔力回复论坛下注：{string.Join("、", selected.Select(item => $"{item.Kind} {item.Amount:N0}"))}。是否继续？",
-            automation ? "开启骰子自动下注" : "确认骰子下注",
-            MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (confirm != MessageBoxResult.Yes) return;
-        string action = automation ? "骰子自动下注" : "骰子下注";
-        // The server round-trip runs inside Main.RunBusyAsync. The page reload after it runs only
-        // once that call has completed.
-        await Main!.RunBusyAsync(action, async () =>
-        {
-            string message;
-            if (automation)
-            {
-                // Before starting, the games list is fetched again and the item whose kind is dice
-                // is taken, so the running check uses the current server state rather than the
-                // rendered page.
-                JsonElement[] items = JsonData.Array(
-                    await Main.Api.GetGamesAsync(Main.Profile.Uid,
-                        Main.Profile.Passkey), "items");
-                JsonElement dice = items.FirstOrDefault(item =>
-                    item.ValueKind == JsonValueKind.Object &&
-                    item.TryGetProperty("kind", out var kind) &&
-                    kind.GetString() == "dice");
-                // FirstOrDefault yields a default JsonElement, whose ValueKind is Undefined, when
-                // no item matches, so that case also throws here.
-                if (dice.ValueKind != JsonValueKind.Object)
-                {
-                    throw new InvalidOperationException("没有读取到骰子数据。");
-                }
-                JsonElement dices = JsonData.Get(dice, "dice");
-                JsonElement auto = JsonData.Get(dices, "autoBet");
-                string state = JsonData.Text(auto, "status");
-                // A session that is already RUNNING or STARTING is not restarted; the user only
-                // gets a message telling them to pause or stop it first.
-                if (state is "RUNNING" or "STARTING")
-                {
-                    message = "骰子自动下注会话已经在运行。若要调整选项、轮数或暂停条件，请先在此页面点击“暂停”或“停止”。";
-                }
-                else
-                {
-                    // Pause conditions come from the checked 命中…暂停 boxes. The [2..^2] slice drops
-                    // two characters from each end, so 命中豹子暂停 becomes 豹子.
-                    var body = new
-                    {
-                        options = selected.Select(item => new
-                        {
-                            kind = item.Kind,
-                            amount = item.Amount
-                        }).ToArray(),
-                        totalRounds = rounds,
-                        intervalMs = 30000,
-                        pauseConditions = DetailBody.Descendants<CheckBox>()
-                            .Where(box => box.Content is string kinds2 &&
-                                kinds2.StartsWith("命中") && kinds2.EndsWith("暂停") &&
-                                box.IsChecked == true)
-                            .Select(box => ((string)box.Content)[2..^2])
-                            .ToArray()
-                    };
-                    // The reply text is read from the root's message property; GetProperty throws
-                    // if that property is absent.
-                    message = (await Main.Api.PostGameAsync("dice",
-                        Main.Profile.Uid, Main.Profile.Passkey,
-                        "autobet", JsonSerializer.Serialize(body)))
-                        .RootElement.GetProperty("message").GetString() ?? "";
-                }
-            }
-            else
-            {
-                // Manual bets go out as one choices object that maps each kind to its amount, for
-                // example {"小":100,"顺子":200}.
-                var body = new
-                {
-                    choices = selected.ToDictionary(item => item.Kind,
-                        item => item.Amount)
-                };
-                using var response = await Main.Api.PostGameAsync("dice",
-                    Main.Profile.Uid, Main.Profile.Passkey, "bet",
-                    JsonSerializer.Serialize(body));
-                JsonElement result = response.RootElement.GetProperty("data");
-                message = JsonData.Text(result, "message");
-                // When the reply sets manualRetry, the user is asked to post the bet by hand. A
-                // verify request is then sent with retry=1 when forceRetry is set, and the final
-                // message depends on the Yes/No answer.
-                if (JsonData.Flag(result, "manualRetry"))
-                {
-                    // kind and amount are read as text. The diagnostic suffix in the dialog is
-                    // left out when either one is empty.
-                    string kind = JsonData.Text(result, "kind");
-                    string amount = JsonData.Text(result, "amount");
-                    System.Windows.MessageBox.Show(
-                        $"论坛尚未返回 [quote…]开奖[/quote] 引用编号，系统没有写入 Cookie 验证标记，也不会再次扣费。\n\n请打开论坛骰子页面，手动发送论坛容许的下注消息：小/大/豹子/顺子，并选择上面的金额{(kind.Length == 0 || amount.Length == 0 ? "" : $"（当前诊断：{kind} {amount}）")}。\n\n发送成功后再点击“我已人工发送”；发送失败或金额/选项有误请点击“取消并重试”。最近结构：{JsonData.Text(result, "structure")}",
-                        "需要人工验证骰子开奖编号",
-                        MessageBoxButton.OKCancel,
-                        MessageBoxImage.Warning);
-                    await Main.Api.PostGameAsync("dice", Main.Profile.Uid,
-                        Main.Profile.Passkey,
-                        $"bet?verify=1&retry={(JsonData.Flag(result, "forceRetry") ? 1 : 0)}",
-                        JsonSerializer.Serialize(new { kind, amount }));
-                    message = System.Windows.MessageBox.Show(
-                        "请确认这笔骰子是否已经手动发送到论坛。若论坛产生费用但系统没有记录，会导致余额不一致。",
-                        "确认骰子下注结果",
-                        MessageBoxButton.YesNo,
-                        MessageBoxImage.Question) == MessageBoxResult.Yes
-                        ? "Cookie 已人工验证并锁定；系统将不会再次自动下注这笔费用。"
-                        : "已取消等待验证的骰子下注；请修正选项/金额后重新手动发送并点击提交。";
-                }
-                else
-                {
-                    message = "下注提交成功。开奖可能有延迟，页面将按轮询状态更新。";
-                }
-            }
-            // The page is switched to GamesLoading before the result message is shown.
-            // LoadCurrentPageAsync then rebuilds it once RunBusyAsync returns.
-            CurrentPage = AppPage.GamesLoading;
-            await Task.CompletedTask;
-            System.Windows.MessageBox.Show(message, "ObviRel 游戏",
-                MessageBoxButton.OK);
-        });
-        await LoadCurrentPageAsync(true);
     }
 
     /// <summary>
@@ -443,8 +257,8 @@ public partial class GamesView : UserControl
 
     /// <summary>
     /// Replaces the toast content and restarts _dropClose by stopping and starting it. It also sets
-    /// _dropExpires to five seconds from now in Unix milliseconds, which overrides the expiry
-    /// PollGameDropsAsync stores just before calling this.
+    /// _dropExpires to five seconds from now in Unix milliseconds, after which PollGameDropsAsync
+    /// hides the toast.
     /// </summary>
     private void ShowDropToast(Models.GameDropEvent drop)
     {
@@ -468,8 +282,8 @@ public partial class GamesView : UserControl
 
     /// <summary>
     /// The owner is the signed-in uid, or 0 when signed out. Bumping _dropGeneration makes polls
-    /// still awaiting for the previous owner fail IsCurrentOwner. Setting _lastDropRead to 0 sends
-    /// the next poll through the initial confirm step.
+    /// still awaiting for the previous owner drop their results. Setting _lastDropRead to 0 lets
+    /// the next poll read at once, and the reset queue takes its first batch as the starting point.
     /// </summary>
     private void ResetDropOwner()
     {
@@ -480,87 +294,6 @@ public partial class GamesView : UserControl
         _lastDropRead = 0;
         _dropClose.Stop();
         _dropToast.Visibility = Visibility.Collapsed;
-    }
-
-    /// <summary>
-    /// Runs on each _dropPoll tick and returns at once when no user is signed in. generation and
-    /// owner are captured before any await, so results can be matched to the user who asked for
-    /// them.
-    /// </summary>
-    private async Task PollGameDropsAsync()
-    {
-        if (Main is not { IsAuthenticated: true } main)
-        {
-            return;
-        }
-        int generation = _dropGeneration;
-        long owner = main.Profile.Uid;
-        try
-        {
-            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            // Because && binds tighter than ||, this branch runs when nothing has been read yet,
-            // or when an expiry is set and has passed. It confirms with no event id, stores now in
-            // both fields and skips the fetch for this tick.
-            if (_lastDropRead == 0 || _dropExpires > 0 && now >= _dropExpires)
-            {
-                await main.Api.ConfirmGameDropAsync(
-                    main.Profile.Uid, main.Profile.Passkey, null);
-                _lastDropRead = _dropExpires = now;
-                return;
-            }
-            (JsonElement root, IReadOnlyList<Models.GameDropEvent> drops) =
-                await main.Api.GetGameDropsAsync(
-                    main.Profile.Uid, main.Profile.Passkey);
-            // The user may change during the await. Results for a stale owner are dropped, and
-            // _dropQueue.RestoreOwner is called instead of accepting them.
-            if (!IsCurrentOwner(generation, owner))
-            {
-                _dropQueue.RestoreOwner();
-                return;
-            }
-            // _dropQueue.Accept returns the drop to show, or null. Only a drop that will be shown
-            // is confirmed by its EventId, and ownership is checked again after that await.
-            var displayed = _dropQueue.Accept(drops);
-            if (displayed is not null)
-            {
-                await main.Api.ConfirmGameDropAsync(
-                    main.Profile.Uid, main.Profile.Passkey,
-                    displayed.EventId);
-            }
-            if (!IsCurrentOwner(generation, owner))
-            {
-                _dropQueue.RestoreOwner();
-                return;
-            }
-            // The server's minimumPollMs (2500 by default) sets the next interval, clamped to 2–10
-            // s, so 500 becomes 2000 and 30000 becomes 10000. observedAtMs, or the local clock
-            // when it is absent, becomes _lastDropRead.
-            long interval = JsonData.Number(root, "minimumPollMs", 2500);
-            _dropPoll.Interval = TimeSpan.FromMilliseconds(
-                Math.Clamp(interval, 2000, 10000));
-            _lastDropRead = JsonData.Number(root, "observedAtMs",
-                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            if (displayed is not null)
-            {
-                _dropExpires = displayed.ExpiresAtMs;
-                ShowDropToast(displayed);
-            }
-        }
-        catch (ApiAuthenticationException)
-        {
-            // An authentication failure resets the queue to owner 0 and hides the toast. Resetting
-            // _lastDropRead sends the next signed-in poll through the confirm step.
-            _dropQueue.Reset(0);
-            _lastDropRead = 0;
-            _dropClose.Stop();
-            _dropToast.Visibility = Visibility.Collapsed;
-        }
-        catch
-        {
-            // Any other failure is swallowed and only slows polling to 5.5 s, until a successful
-            // poll sets the interval again.
-            _dropPoll.Interval = TimeSpan.FromSeconds(5.5);
-        }
     }
 
     /// <summary>
@@ -600,7 +333,7 @@ public partial class GamesView : UserControl
         bool adopted = JsonData.Text(profile, "horse_name").Length > 0;
         panel.Children.Add(GameUi.Text(adopted
             ? $"{JsonData.Text(profile, "horse_name")} · Lv.{JsonData.Number(profile, "level", 1)} · {JsonData.Number(profile, "win_count")} 胜"
-            : "我的马厩 · 认养一匹马并参加比赛", 14, isBold: true));
+            : "我的马厩 · 认养一匹马并参加比赛", 14, bold: true));
 
         var attributes = new UniformGrid { Columns = 3 };
         foreach ((string key, string label) in new[] { ("stamina", "体力"), ("mood", "心情"), ("satiety", "饱腹") })
@@ -625,9 +358,9 @@ public partial class GamesView : UserControl
         // feeds.
         panel.Children.Add(GameUi.Row(
             picker,
-            GameUi.Button("喂马", () => HorseCareAsync("feed"), enabled: feeds.Length > 0 && !locked &&
+            GameUi.Button("喂马", () => RunAsync(() => HorseActionAsync("feed", JsonData.Text(feeds[picker.SelectedIndex], "key"))), enabled: feeds.Length > 0 && !locked &&
                 JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount")) < JsonData.Number(stats, "feedMax", 3)),
-            GameUi.Button("遛马", () => HorseCareAsync("walk"), enabled: !locked && JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount")) < JsonData.Number(stats, "walkMax", 4))));
+            GameUi.Button("遛马", () => RunAsync(() => HorseActionAsync("walk")), enabled: !locked && JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount")) < JsonData.Number(stats, "walkMax", 4))));
         panel.Children.Add(GameUi.Text($"今日喂养 {JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount"))}/{JsonData.Number(stats, "feedMax", 3)} · 遛马 {JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount"))}/{JsonData.Number(stats, "walkMax", 4)}", 11, GameUi.Muted));
 
         JsonElement competitions = JsonData.Get(horse, "competitions");
@@ -636,17 +369,18 @@ public partial class GamesView : UserControl
         var race = GameUi.Amount(LocalPreferences.Read("games.horseRaceAmount", "100"), value => LocalPreferences.Save("games.horseRaceAmount", value));
         JsonElement match = JsonData.Get(competitions, "match"), official = JsonData.Get(competitions, "official");
         // The match button reads 已报名 when the match is active and joined, and is then disabled. It
-        // reads 参加玩家赛 when active but not joined, and 快捷创建养马赛 otherwise. HorseRaceAsync receives
-        // the active and joined flags.
+        // reads 参加玩家赛 when active but not joined, and 快捷创建养马赛 otherwise. The entry amount
+        // must be at least 100; it joins the active match or creates one.
         panel.Children.Add(GameVisuals.QuickRow(race, GameUi.Button(
             JsonData.Flag(match, "active")
                 ? JsonData.Flag(match, "joined") ? "已报名" : "参加玩家赛"
                 : "快捷创建养马赛",
-            () => HorseRaceAsync(JsonData.Flag(match, "active"),
-                JsonData.Flag(match, "joined")),
-            isPrimary: true, enabled: !locked && !JsonData.Flag(match, "joined"), horizontal: true)));
-        // The official-race button always passes true as the first argument and the joined flag as
-        // the second; it is labelled 退出官方赛 once joined.
-        panel.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "立即报名官方赛", () => HorseRaceAsync(true, JsonData.Flag(official, "joined")), enabled: !locked));
+            () => RunAsync(() => !long.TryParse(race.Text, out var amount) || amount < 100
+                ? throw new InvalidOperationException("报名額应至少为 100 银元。")
+                : JsonData.Flag(match, "active") ? HorseActionAsync("join", "", true, amount) : QuickCreateHorseAsync(amount)),
+            primary: true, enabled: !locked && !JsonData.Flag(match, "joined"))));
+        // The official-race button joins the official race, or leaves it once joined, when it is
+        // labelled 退出官方赛.
+        panel.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "立即报名官方赛", () => RunAsync(() => HorseActionAsync(JsonData.Flag(official, "joined") ? "official_leave" : "official_join", "", true)), enabled: !locked));
     }
 }
