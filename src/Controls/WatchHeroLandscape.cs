@@ -42,6 +42,30 @@ public sealed class WatchHero : Grid
     /// </summary>
     public bool AtTop { get; set; }
 
+    /// <summary>
+    /// Builds the banner: two artwork layers (the old one for the slide-out), the shade, the title
+    /// block with its open button, and the dots. The timer moves on every 8 s until a dot is used.
+    /// </summary>
+    public WatchHero()
+    {
+        _previous=new Image{Stretch=Stretch.UniformToFill};_image=new Image{Stretch=Stretch.UniformToFill};
+        _art=new Grid{ClipToBounds=true,Children={_previous,_image}};
+        _shade=new Border();
+        _title=new TextBlock{FontWeight=FontWeights.Bold,TextWrapping=TextWrapping.Wrap,TextTrimming=TextTrimming.CharacterEllipsis};
+        _summary=new TextBlock{FontSize=14,MaxHeight=60,TextWrapping=TextWrapping.Wrap,TextTrimming=TextTrimming.CharacterEllipsis,Margin=new Thickness(0,8,0,16)};
+        _openLabel=new TextBlock{Text="查看详情",FontWeight=FontWeights.SemiBold};
+        _openButton=new Button{Content=_openLabel,HorizontalAlignment=HorizontalAlignment.Left};
+        _openButton.SetResourceReference(StyleProperty,"PrimaryButtonStyle");
+        _openButton.Click+=OnOpenClick;
+        _dots=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Bottom,Margin=new Thickness(0,0,28,20)};
+        ClipToBounds=true;
+        Children.Add(_art);Children.Add(_shade);
+        Children.Add(new StackPanel{MaxWidth=640,HorizontalAlignment=HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Bottom,Margin=new Thickness(36,0,36,28),Children={_title,_summary,_openButton}});
+        Children.Add(_dots);
+        _timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(8)};_timer.Tick+=OnTick;
+        Loaded+=OnLoaded;Unloaded+=OnUnloaded;SizeChanged+=OnSizeChanged;
+    }
+
     public void SetItems(IReadOnlyList<(EmbyItem Item,BitmapSource Art)> items)
     {
         // An empty list clears both images and the dots and collapses the banner. _index keeps its

@@ -44,6 +44,11 @@ internal sealed class MpvInstance : IDisposable
     private bool _wasEncoded; private double _pcmVolume = 100;
     private long _lastAudioPoll;
     public bool IsBitstream => _bitstream;
+    /// <summary>
+    /// Reads back the flag LoadAsync stores for the current source: true while it is a 127.0.0.1
+    /// address (the media relay).
+    /// </summary>
+    public bool IsLoopback => ReadFlag("user-data/obvirel-source-loopback");
     public string AudioStatus => _audioStatus;
     /// <summary>
     /// "auto" is sent to the engine as the device name "wasapi"; any other stored value is passed

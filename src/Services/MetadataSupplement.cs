@@ -1,6 +1,7 @@
 /*
  * Turns a library item into a normalized lookup query, hashes it, and looks for a cached
- * supplement first in memory and then in a per-query JSON file on disk. The on/off switch is kept
+ * supplement first in memory and then in a per-query JSON file on disk; ResolveAsync asks the
+ * portal when neither holds an unexpired one and stores the answer. The on/off switch is kept
  * as a marker file beside that cache. MetadataQuery.From must succeed before any cache read,
  * because the SHA-256 of its Key names both the dictionary entry and the file.
  * EmbyPublicCacheIdentity hashes a validated server, user and root scope into a catalogue key, and
@@ -107,6 +108,43 @@ public static class EmbyMetadataFallback
     /// </summary>
     public static bool Enabled => !File.Exists(Path.Combine(DirectoryPath, "disabled"));
     public static void SaveSettings(bool enabled) { Directory.CreateDirectory(DirectoryPath); var marker = Path.Combine(DirectoryPath, "disabled"); if (!enabled) File.WriteAllText(marker, "1"); else File.Delete(marker); Failures.Clear(); SettingsChanged?.Invoke(); }
+    /// <summary>
+    /// Returns an unexpired cached supplement, otherwise asks the portal: one request per query at
+    /// a time (Locks), at most two at once (Slots). A miss or failure is not asked again for ten
+    /// minutes and gives back the expired copy if there is one; an HTTP 429 also raises RateLimited.
+    /// </summary>
+    public static async Task<MetadataSupplement?> ResolveAsync(EmbyItem item, CancellationToken token = default)
+    {
+        var cached = await CachedOnlyAsync(item, token);
+        if (!Enabled || cached?.Expires > DateTimeOffset.UtcNow || MetadataQuery.From(item) is not { } query) return cached;
+        var key = QueryHash(query);
+        var gate = Locks[Convert.ToByte(key[..2], 16) % Locks.Length];
+        await gate.WaitAsync(token);
+        try
+        {
+            // Another caller may have fetched this query while this one waited.
+            if (Cached.TryGetValue(key, out var memory) && memory.Expires > DateTimeOffset.UtcNow) return memory;
+            if (Failures.TryGetValue(key, out var until) && until > DateTimeOffset.UtcNow) return cached;
+            await Slots.WaitAsync(token);
+            try
+            {
+                if (await FetchAsync(query, token) is not { } value) { Failures[key] = DateTimeOffset.UtcNow.AddMinutes(10); return cached; }
+                if (Cached.Count >= 2000) Cached.Clear();
+                Cached[key] = value;
+                try { Directory.CreateDirectory(DirectoryPath); await File.WriteAllTextAsync(Path.Combine(DirectoryPath, key + ".json"), JsonSerializer.Serialize(value), CancellationToken.None); }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+                return value;
+            }
+            catch (Exception error) when (!token.IsCancellationRequested)
+            {
+                Failures[key] = DateTimeOffset.UtcNow.AddMinutes(10);
+                if (error is HttpRequestException { StatusCode: System.Net.HttpStatusCode.TooManyRequests }) RateLimited?.Invoke(error.Message);
+                return cached;
+            }
+            finally { Slots.Release(); }
+        }
+        finally { gate.Release(); }
+    }
     private static async Task<MetadataSupplement?> FetchAsync(MetadataQuery query, CancellationToken ct)
     {
         using var portal = new PortalClient(new WindowsCredentialStore("PelleNor/PortalSession"), null, null);
