@@ -268,6 +268,14 @@ public sealed partial class EmbyService : IDisposable
         }, cancellationToken, 2000);
     }
 
+    /// <summary>
+    /// One item with every field the detail page and playback read, personal state included.
+    /// </summary>
+    public async Task<EmbyItem> GetItemDetailAsync(EmbySession session, string id, CancellationToken cancellationToken = default) =>
+        ParseItem(await GetJsonAsync(session, $"Users/{Uri.EscapeDataString(session.UserId)}/Items/{Uri.EscapeDataString(id)}",
+            new Dictionary<string, string> { ["Fields"] = ItemFields }, cancellationToken), session)
+        ?? throw new HttpRequestException("Emby 没有返回影片详情。");
+
     public async Task<EmbyPlayback> GetPlaybackAsync(EmbySession session, EmbyItem item, CancellationToken cancellationToken = default)
     {
         // Describes what the player accepts: direct play over HTTP for the listed containers and

@@ -24,7 +24,7 @@ public sealed class EmbySharedCatalog(EmbyService emby, EmbySession session, lon
     /// inside it is named by the hash of the candidate id.
     /// </summary>
     private readonly string _folder = Path.Combine(root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObviRel", "detail-catalog"), WatchRefreshPolicy.Identity(session.ServerUrl, session.UserId, uid));
-    public async Task<EmbyCatalog?> ResolveAsync(EmbySession session, EmbyItem item, IEnumerable<EmbyItem> siblings, CancellationToken token)
+    public async Task<EmbyCatalog?> ResolveAsync(EmbySession session, EmbyItem item, IEnumerable<EmbyItem> siblings, CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         if (_memory.TryGetValue(item.Id, out EmbyCatalog? memory)) return memory;

@@ -11,4 +11,5 @@ public enum MediaContainerKind
     TransportStream = 3,
     Avi = 4,
     Ogg = 5,
+    Iso = 6,
 }

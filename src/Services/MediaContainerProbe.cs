@@ -1,7 +1,7 @@
 /*
  * Classifies a video container from its leading bytes. ReadAsync downloads at most the first 1024
  * bytes of a URL and passes them to Identify, which tests signatures in a fixed order and returns
- * Unknown when none match.
+ * Unknown when none match; an unknown start is then checked for a disc image's volume descriptor.
  */
 namespace PelleNor.Services;
 
@@ -26,12 +26,31 @@ public static class MediaContainerProbe
     public static async Task<MediaContainerKind> ReadAsync(Uri source, CancellationToken token = default)
     {
         using var http = new HttpClient(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(25) };
+        // Only the bytes actually received are passed, so a short file is judged on what it
+        // contains. A disc image starts with an empty system area, so when the leading bytes match
+        // nothing, the volume descriptor of sector 16 is read as well.
+        var kind = Identify(await ReadRangeAsync(http, source, 0, 1024, token));
+        return kind == MediaContainerKind.Unknown && DiscVolume(await ReadRangeAsync(http, source, 32768, 6, token))
+            ? MediaContainerKind.Iso : kind;
+    }
+
+    /// <summary>
+    /// Sector 16 of an ISO 9660 or UDF image opens with a descriptor type byte and the standard
+    /// identifier CD001 (ISO 9660) or BEA01 (the UDF recognition sequence).
+    /// </summary>
+    public static bool DiscVolume(ReadOnlySpan<byte> bytes) =>
+        bytes.Length >= 6 && (bytes[1..6].SequenceEqual("CD001"u8) || bytes[1..6].SequenceEqual("BEA01"u8));
+
+    private static async Task<byte[]> ReadRangeAsync(HttpClient http, Uri source, long from, int length, CancellationToken token)
+    {
         using var request = new HttpRequestMessage(HttpMethod.Get, source)
-        { Headers = { Range = new(0, 1023) } };
+        { Headers = { Range = new(from, from + length - 1) } };
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        // A file shorter than the range start has no such bytes.
+        if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) return [];
         response.EnsureSuccessStatusCode();
         using var stream = await response.Content.ReadAsStreamAsync(token);
-        var buffer = new byte[1024];
+        var buffer = new byte[length];
         int count = 0;
         // A single read may return fewer bytes than asked, so this loop runs until the buffer is
         // full or the stream ends.
@@ -41,8 +60,6 @@ public static class MediaContainerProbe
             if (read == 0) break;
             count += read;
         }
-        // Only the bytes actually received are passed, so a short file is judged on what it
-        // contains.
-        return Identify(buffer.AsSpan(0, count));
+        return buffer[..count];
     }
 }

@@ -59,7 +59,7 @@ public sealed partial class WatchView : UserControl
     private void Fullscreen_Click(object sender, RoutedEventArgs e)
     {
         // Leave picture-in-picture first so the toggle acts on the normal window.
-        if (_pipWindow != null) RestorePictureInPicture(restoreFullscreen: true);
+        if (_pipWindow != null) RestorePictureInPicture(activate: true);
         _playerFullscreen = !_playerFullscreen;
         FullscreenButton.ToolTip = _playerFullscreen ? "退出全屏（Esc）" : "全屏（F）";
         // Only the flag and tooltip change here; listeners receive the new state.
@@ -148,7 +148,7 @@ public sealed partial class WatchView : UserControl
         NewPlaybackGeneration();
         _refreshTimer.Stop();
         _autoCloudRequest?.Cancel();
-        RestorePictureInPicture(restoreFullscreen: false);
+        RestorePictureInPicture(activate: false);
         _timer.Stop();
         _watchDropTimer.Stop();
         await StopEmbyReportAsync();

@@ -19,7 +19,7 @@ namespace PelleNor.Views;
 
 public sealed partial class WatchView : UserControl
 {
-    private async Task ReplayKey(Key key)
+    private async Task KeyAsync(Key key)
     {
         // The event is built against this view's presentation source and passed to the handler
         // directly, not raised through the input system.
@@ -39,8 +39,8 @@ public sealed partial class WatchView : UserControl
     /// 4 集更新". Progress is ResumeBarWidth divided by 220.
     /// </summary>
     internal static HomeWatchEntry HomeWatchFromItem(EmbyItem item, HomeWatchKind kind, string label, int episodes = 0) =>
-        new(item.Id, kind == HomeWatchKind.Continue ? item.ContinueWatchingTitle : EmbyGrouping.SearchTitle(item),
-            kind == HomeWatchKind.Continue ? item.ResumeRemaining :
+        new(item.Id, kind == HomeWatchKind.Resume ? item.ContinueWatchingTitle : EmbyGrouping.SearchTitle(item),
+            kind == HomeWatchKind.Resume ? item.ResumeRemaining :
             item.IndexNumber > 0 ? $"第 {item.SeasonNumber} 季 · 第 {item.IndexNumber} 集" + (episodes > 1 ? $" · {episodes} 集更新" : "") :
             item.PosterCaption, item.ParentBackdropUrl ?? item.ParentThumbUrl ?? item.LandscapeUrl ?? item.DirectoryPosterUrl,
             kind, item.ResumeBarWidth / 220d, item.ServerAccountId, label);
@@ -54,12 +54,12 @@ public sealed partial class WatchView : UserControl
         items.Add(notice);
     }
 
-    internal static void TestAssert(bool value, string text)
+    internal static void Require(bool value, string text)
     {
         if (!value) throw new InvalidOperationException(text);
     }
 
-    private async Task ReplayPipKey(Key key)
+    private async Task HandlePlayerShortcutAsync(Key key)
     {
         // This uses the picture-in-picture window's source, so _pipWindow must already exist.
         var source = PresentationSource.FromVisual(_pipWindow!);

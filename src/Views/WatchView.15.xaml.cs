@@ -1,9 +1,8 @@
 /*
- * Builds the rows of a dialog for hiding, showing and reordering libraries, and holds the small
- * state objects that async work captures. Edits in the dialog go through ApplyLayout, which saves
- * the new layout and rebuilds every row. The library-order sync and auto-cloud checks tie work to
- * the user who started it. A per-server refresh fetches favourites, recent items, resume lists and
- * shelves with bounded concurrency and tags each item with its server. After each await the code
+ * Holds the small state objects that async work captures. The library-order sync and auto-cloud
+ * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
+ * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
+ * and shelves with bounded concurrency and tags each item with its server. After each await the code
  * re-checks owner, cycle and session, so results from a signed-out user, a superseded refresh or a
  * replaced session are dropped.
  */
@@ -20,108 +19,6 @@ namespace PelleNor.Views;
 
 public sealed partial class WatchView : UserControl
 {
-    private sealed partial class tn
-    {
-        /// <summary>
-        /// Rebuilds the whole list from scratch on every call: a header row with the close button,
-        /// then one row per library in the current layout order, each with a toggle and up/down
-        /// buttons.
-        /// </summary>
-        internal void RenderRows()
-        {
-            // Clearing first keeps a re-render after an edit from appending a second copy of every
-            // row.
-            rows.Children.Clear();
-            System.Windows.Controls.DockPanel dockPanel = new System.Windows.Controls.DockPanel
-            {
-                Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 14.0)
-            };
-            System.Windows.Controls.Button button = new System.Windows.Controls.Button();
-            button.Content = "完成";
-            System.Windows.Controls.Button button2 = button;
-            button2.Click += CloseDialog;
-            // The title TextBlock is added last and undocked, so it fills the space left of the
-            // right-docked button.
-            System.Windows.Controls.DockPanel.SetDock(button2, Dock.Right);
-            dockPanel.Children.Add(button2);
-            dockPanel.Children.Add(new System.Windows.Controls.TextBlock
-            {
-                Text = "媒体库显隐与排序",
-                FontSize = 21.0,
-                FontWeight = System.Windows.FontWeights.Bold
-            });
-            rows.Children.Add(dockPanel);
-            // Maps each entry of gpc's _allShelves to an EmbyLibrary through a cached delegate,
-            // then lets the current layout put them in order. The same list is passed to Move, so
-            // moves work on the order the user sees.
-            System.Collections.Generic.IReadOnlyList<EmbyLibrary> libraries = gpc._libraryLayout.Ordered(System.Linq.Enumerable.Select<EmbyShelf, EmbyLibrary>(gpc._allShelves, WatchView.sp.gcq ?? (WatchView.sp.gcq = new System.Func<EmbyShelf, EmbyLibrary>(WatchView.sp.fzl.gjj))));
-            for (int i = 0; i < libraries.Count; i++)
-            {
-                // Declared inside the loop so each button's closure captures its own library
-                // rather than the last one.
-                EmbyLibrary library = libraries[i];
-                System.Windows.Controls.DockPanel dockPanel2 = new System.Windows.Controls.DockPanel
-                {
-                    Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 10.0)
-                };
-                System.Windows.Controls.Button button3 = new System.Windows.Controls.Button();
-                // The label follows whether the library's Id is in the layout's Hidden set;
-                // pressing it toggles that membership.
-                button3.Content = (!gpc._libraryLayout.Hidden.Contains(library.Id)) ? "隐藏" : "显示";
-                button3.Margin = new System.Windows.Thickness(0.0, 0.0, 10.0, 0.0);
-                System.Windows.Controls.Button button4 = button3;
-                // Toggle yields the layout to apply; ApplyLayout saves it and re-renders, which
-                // also flips this label.
-                button4.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Toggle(library.Id));
-                System.Windows.Controls.DockPanel.SetDock(button4, Dock.Left);
-                dockPanel2.Children.Add(button4);
-                System.Windows.Controls.Button downButton = new System.Windows.Controls.Button
-                {
-                    Content = "↓",
-                    IsEnabled = (i < libraries.Count - 1),
-                    ToolTip = ("下移" + library.Name)
-                };
-                downButton.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Move(libraries, library.Id, 1));
-                // Docked right before the up button, so it sits at the far right with the up
-                // button to its left.
-                System.Windows.Controls.DockPanel.SetDock(downButton, Dock.Right);
-                dockPanel2.Children.Add(downButton);
-                System.Windows.Controls.Button button5 = new System.Windows.Controls.Button();
-                button5.Content = "↑";
-                // Disabled on the first row, matching the down button's guard at the other end.
-                button5.IsEnabled = (i > 0);
-                button5.ToolTip = ("上移" + library.Name);
-                button5.Margin = new System.Windows.Thickness(0.0, 0.0, 6.0, 0.0);
-                System.Windows.Controls.Button button6 = button5;
-                button6.Click += (_, _) => ApplyLayout(gpc._libraryLayout.Move(libraries, library.Id, -1));
-                System.Windows.Controls.DockPanel.SetDock(button6, Dock.Right);
-                dockPanel2.Children.Add(button6);
-                dockPanel2.Children.Add(new System.Windows.Controls.TextBlock
-                {
-                    Text = library.Name,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    TextTrimming = System.Windows.TextTrimming.CharacterEllipsis
-                });
-                rows.Children.Add(dockPanel2);
-            }
-        }
-
-        internal void CloseDialog(object sender, System.Windows.RoutedEventArgs e)
-        {
-            dialog.Close();
-        }
-
-        /// <summary>
-        /// Saves first, then re-renders, so button labels and enabled states come from the layout
-        /// just stored.
-        /// </summary>
-        internal void ApplyLayout(LibraryLayout layout)
-        {
-            gpc.SaveLibraryLayoutEdit(layout);
-            RenderRows();
-        }
-    }
-
     private sealed class LibraryOrderSyncScope
     {
         public WatchView view;

@@ -2,9 +2,9 @@
  * Merges the Emby continue-watching list with resume dates from the cloud exchange, and builds a
  * modal route manager in code. The manager's local closures share one set of route lists and UI
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
- * back to the plain list when the cloud side is late. EmbyRoutes_Click renders one row per route
- * and tests every route when the dialog loads. Add, delete and switch update the saved cloud
- * config, the main view and the rows. Boolean flags and a render generation counter keep tests,
+ * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
+ * and tests every route when the dialog loads, timing a library read on each route's address.
+ * Add, delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */
 using System;
@@ -28,7 +28,7 @@ public sealed partial class WatchView
     /// Returns the continue-watching items with cloud resume dates applied, or the unmerged items
     /// when the cloud dates miss their deadline.
     /// </summary>
-    private async Task<IReadOnlyList<EmbyItem>> RefreshHistoryAsync(EmbySession session, Grid owner)
+    private async Task<IReadOnlyList<EmbyItem>> RefreshHistoryAsync(EmbySession session, long owner)
     {
         using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(12));
         // Started before the Emby request so both run at once; it is awaited only after the list
@@ -53,10 +53,14 @@ public sealed partial class WatchView
 
     /// <summary>
     /// Opens the route manager as a modal window built entirely in code; the method returns only
-    /// after the window closes.
+    /// after the window closes. measureThroughput also runs the throughput test once the dialog
+    /// has loaded. An external server opens its own route form, and with no session the login card
+    /// is shown instead.
     /// </summary>
-    private void EmbyRoutes_Click(object sender, RoutedEventArgs args)
+    private void ShowRoutesPopup(bool measureThroughput = false)
     {
+        if (ExternalEmbyActive) { ShowExternalRoutes(); return; }
+        if (_session is null) { LoginCard.Visibility = Visibility.Visible; return; }
         // Both the session and the cloud config are needed; without them only an information box
         // is shown.
         if (_session is null || _cloudConfig is null)
@@ -150,8 +154,7 @@ public sealed partial class WatchView
         Button test = new() { Content = "批量测速", Width = 92, Style = (Style)FindResource("FlatButton") };
         Button throughputButton = new() { Content = "速度测试", Width = 92, Style = (Style)FindResource("FlatButton") };
         Button close = new() { Content = "关闭", Width = 72, Style = (Style)FindResource("FlatButton") };
-        bool measureThroughput = false;
-        if (EmbyCloudConfigStore.IsMacintosh)
+        if (OperatingSystem.IsMacOS())
         {
             throughputButton.Content = "闪电速度";
             throughputButton.RenderTransformOrigin = new Point(.5, .5);
@@ -167,7 +170,7 @@ public sealed partial class WatchView
             testing = true;
             refreshAddEnabled();
             int batchGeneration = renderGeneration;
-            // Snapshot, because routes is replaced as each result arrives.
+            // Snapshot, because an add or delete can replace routes while the batch runs.
             EmbyRoute[] measured = routes.ToArray();
             test.IsEnabled = false;
             delays.Clear();
@@ -185,32 +188,23 @@ public sealed partial class WatchView
                     await limiter.WaitAsync();
                     try
                     {
-                        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(12));
-                        // A separate client per route leaves the live session untouched.
-                        EmbyClient client = new(url, new DeviceProfile());
-                        _ = await client.AuthenticateAsync(session.UserName, "", timeout.Token);
-                        EmbyHealth result = await client.CheckHealthAsync(timeout.Token);
+                        using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(popupToken);
+                        timeout.CancelAfter(TimeSpan.FromSeconds(12));
+                        // The current session is tried against the route's address, so the live
+                        // session stays untouched; the latency is the wall time of that request.
+                        var clock = System.Diagnostics.Stopwatch.StartNew();
+                        await _emby.GetLibrariesAsync(session with { ServerUrl = url }, timeout.Token);
                         // Rows were rebuilt while this route was measured, so its text block is
-                        // detached; the client logs out and the result is discarded.
-                        if (batchGeneration != renderGeneration)
-                        {
-                            await client.LogoutAsync();
-                            return;
-                        }
-                        // Stores the health result in the route list, stamped with local time.
-                        routes = EmbyRouteHealth.Apply(routes, EmbyRouteHealth.FromHealth(route, result, DateTime.Now));
-                        health[route].Text = "连接测试：" + (result.Passed ? result.ServerName + "，监听" + result.ListeningPort : result.Diagnostic);
-                        health[route].Foreground = (Brush)FindResource(result.Passed ? "MintColor" : "DangerColor");
+                        // detached and the result is discarded.
+                        if (batchGeneration != renderGeneration) return;
+                        health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
+                        health[route].Foreground = (Brush)FindResource("MintColor");
                         // Only passing routes take part in the recommendation.
-                        if (result.Passed) delays[route] = result.Delay;
-                        await client.LogoutAsync();
+                        delays[route] = clock.Elapsed.TotalMilliseconds;
                     }
                     catch (Exception exception)
                     {
-                        // A failure is stored with EmbyCloud.MaximumLatencyMilliseconds as latency
-                        // and the exception message, even when the rows were rebuilt; only the UI
-                        // update is skipped then.
-                        routes = EmbyRouteHealth.Apply(routes, new EmbyRouteHealthResult(EmbyRouteHealth.Key(route.Url), EmbyRouteHealth.Failed, "", 0, EmbyCloud.MaximumLatencyMilliseconds, DateTime.Now, exception.Message, false));
+                        // Only the UI update is skipped when the rows were rebuilt meanwhile.
                         if (batchGeneration != renderGeneration) return;
                         health[route].Text = "连接测试：" + exception.Message;
                         health[route].Foreground = (Brush)FindResource("DangerColor");
@@ -316,13 +310,12 @@ public sealed partial class WatchView
         Grid.SetRow(footer, 6);
         grid.Children.Add(footer);
 
-        // Owned by this view's window; the width grows when EmbyCloudConfigStore.IsMacintosh is
-        // set.
+        // Owned by this view's window; the width grows on macOS.
         Window dialog = new()
         {
             Title = "Emby 晨星CloudFlare线路",
             Owner = Window.GetWindow(this),
-            Width = EmbyCloudConfigStore.IsMacintosh ? 640 : 520,
+            Width = OperatingSystem.IsMacOS() ? 640 : 520,
             Height = 600,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,

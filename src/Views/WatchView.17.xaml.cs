@@ -1,11 +1,9 @@
 /*
  * Restores and drives the Emby connection behind the watch view. It restores a signed-in cloud
- * user's session and routes, probes and switches routes, matches items against an initial item,
- * and toggles an item's favorite or played flag. Route probes in wc share one SemaphoreSlim and
- * drop any result once gvk.renderGeneration has moved past the batch they were started for.
- * AutoRestoreCloudAsync keys all its state on the cloud uid and tracks a single in-flight request
- * in _autoCloudRequest. ToggleDetailStateAsync snapshots the session and the detail generation
- * before awaiting, and applies the result only if both are unchanged.
+ * user's session and routes, matches items against an initial item, and toggles an item's
+ * favorite or played flag. AutoRestoreCloudAsync keys all its state on the cloud uid and tracks
+ * a single in-flight request in _autoCloudRequest. ChangeDetailStateAsync snapshots the session
+ * and the detail generation before awaiting, and applies the result only if both are unchanged.
  */
 using System;
 using System.Globalization;
@@ -28,85 +26,6 @@ namespace PelleNor.Views;
 
 public sealed partial class WatchView : UserControl
 {
-    /// <summary>
-    /// Shared state for one batch of route probes: the limiter that bounds concurrent probes, the
-    /// generation the batch belongs to, and gvk.
-    /// </summary>
-    private sealed class wc
-    {
-        public SemaphoreSlim limiter;
-        public int batchGeneration;
-        public vz gvk;
-        public wc()
-        {
-        }
-        /// <summary>
-        /// Times one GetLibrariesAsync call against the route's URL using the current session, then
-        /// writes status to the route's entry in gvk.health and the latency to gvk.delays. The
-        /// generation checks before and after the await discard results for a replaced batch or a
-        /// route no longer listed.
-        /// </summary>
-        internal async Task gvl(EmbyRoute route)
-        {
-            await limiter.WaitAsync(gvk.popupToken);
-            try
-            {
-                if (batchGeneration != gvk.renderGeneration || !gvk.health.TryGetValue(route, out var text)) return;
-                text.Text = "连接测试：正在测试…";
-                using var budget = CancellationTokenSource.CreateLinkedTokenSource(gvk.popupToken);
-                // Each probe gets at most 10 seconds; popup cancellation also ends it, and both
-                // cases reach the OperationCanceledException branch.
-                budget.CancelAfter(TimeSpan.FromSeconds(10));
-                var clock = System.Diagnostics.Stopwatch.StartNew();
-                await gvk.gup._emby.GetLibrariesAsync(gvk.session with { ServerUrl = route.Url }, budget.Token);
-                if (batchGeneration != gvk.renderGeneration || !gvk.health.ContainsKey(route)) return;
-                // Latency is the wall time of the whole request, stored unrounded; for example
-                // 183.4 ms is kept as is and shown as 183 ms.
-                gvk.delays[route] = clock.Elapsed.TotalMilliseconds;
-                gvk.health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
-            }
-            catch (OperationCanceledException)
-            {
-                if (batchGeneration == gvk.renderGeneration && gvk.health.TryGetValue(route, out var text)) text.Text = "连接测试：超时或取消";
-            }
-            catch (Exception)
-            {
-                if (batchGeneration == gvk.renderGeneration && gvk.health.TryGetValue(route, out var text)) text.Text = "连接测试：不可用，请检查地址、线路或账号";
-            }
-            finally
-            {
-                // Releasing in finally frees the slot even after a failed or cancelled probe;
-                // gvk.gut runs after every probe unless the popup token was cancelled.
-                limiter.Release();
-                if (!gvk.popupToken.IsCancellationRequested) gvk.gut();
-            }
-        }
-    }
-
-    private sealed partial class wb
-    {
-        /// <summary>
-        /// Does nothing while editing or while another switch runs; the switching flag and the
-        /// disabled button keep a second click from starting an overlapping switch.
-        /// </summary>
-        internal async void ApplyRoute_Click(object sender, RoutedEventArgs e)
-        {
-            if (gvi.gvg.editing || gvi.gvg.switching) return;
-            gvi.gvg.switching = true;
-            button.IsEnabled = false;
-            try
-            {
-                await gvi.gvg.gup.SwitchRouteAsync(gvi.route);
-                gvi.gvg.gut();
-                // Success is judged by comparing URLs without trailing slashes, so a URL ending in
-                // / matches the same URL without it; a mismatch or a null session reports failure.
-                gvi.gvg.notice.Text = gvi.route.Url.TrimEnd('/') == gvi.gvg.gup._session?.ServerUrl.TrimEnd('/')
-                    ? $"已选择：{gvi.route.Name}" : "线路切换失败，请检查连接测试结果。";
-            }
-            finally { gvi.gvg.switching = false; button.IsEnabled = true; }
-        }
-    }
-
     /// <summary>
     /// Captured state for one catalog lookup. gwy and gxa accept an item that is the initial item
     /// or that lists it among its RelatedVersions, and their predicates are created once and cached
@@ -257,7 +176,7 @@ public sealed partial class WatchView : UserControl
     /// session and detail generation are unchanged, so a late result never lands on another item or
     /// server.
     /// </summary>
-    private async Task ToggleDetailStateAsync(bool favorite)
+    private async Task ChangeDetailStateAsync(bool favorite)
     {
         if (_session is null || _detailItem is null || !_detailItem.PersonalStateKnown) return;
         var session = _session;

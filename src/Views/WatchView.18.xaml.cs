@@ -49,24 +49,24 @@ public sealed partial class WatchView
                 await sync.RunAsync(token, null, WaitRefreshIdleAsync);
                 var home = store.Home();
                 var map = store.LibraryMap();
-                // Entries that ItemFromCatalogEntry cannot turn into an EmbyItem are dropped by
+                // Entries that ParseCatalogEntry cannot turn into an EmbyItem are dropped by
                 // OfType before the library mapping is applied.
                 return home.Item2.Values
-                    .Select(entry => ItemFromCatalogEntry(entry, session))
+                    .Select(entry => ParseCatalogEntry(session, entry))
                     .OfType<EmbyItem>()
-                    .Select(item => WithLibrary(item, map))
+                    .Select(item => MapEpisodeLibrary(map, item))
                     .ToArray();
             }
         }
 
         List<EmbyItem> items = new List<EmbyItem>();
-        foreach (EmbyLibrary library in _libraries.Where(library => IncludeLibraryInCatalog(library, session)))
+        foreach (EmbyLibrary library in _libraries.Where(IsLibraryVisible))
         {
             // Each library fetch waits for refresh to go idle first, so the fetches run one after
             // another and never overlap a refresh.
             await WaitRefreshIdleAsync(token);
             IReadOnlyList<EmbyItem> libraryItems = await _emby.GetLibraryItemsAsync(session, library.Id, token);
-            items.AddRange(libraryItems.Select(item => WithLibrary(item, library)));
+            items.AddRange(libraryItems.Select(item => WithLibrary(library, item)));
         }
         // The same item can come back from more than one library, so only the first occurrence of
         // each Id is kept, in library order. It is then mapped through PlaybackEpisode.
@@ -79,7 +79,7 @@ public sealed partial class WatchView
     /// speed-reload to close-return. A thrown check skips every later stage and adds one failure
     /// record that holds the full exception text.
     /// </summary>
-    private async Task RunPictureInPictureValidationAsync()
+    internal async Task InspectPictureInPictureAsync()
     {
         List<object> results = new List<object>();
         string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleNor", "pip-validation.json");

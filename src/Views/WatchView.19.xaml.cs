@@ -25,10 +25,12 @@ namespace PelleNor.Views;
 public sealed partial class WatchView
 {
     /// <summary>
-    /// Episode lists are keyed by SeriesId. For an Episode, related versions come from matching it
-    /// against those lists rather than from the source's own Related array.
+    /// The versions of an item and the episodes of each version, from the first source that has
+    /// them: an inspection fixture, the hybrid detail, the shared catalog, then the directory and a
+    /// title search. Episode lists are keyed by SeriesId. For an Episode, related versions come
+    /// from matching it against those lists rather than from the source's own Related array.
     /// </summary>
-    private async Task<(EmbyItem[] Related, Dictionary<string, IReadOnlyList<EmbyItem>> Episodes)> LoadCatalogAsync(EmbySession session, EmbyItem initial, CancellationToken token)
+    private async Task<(EmbyItem[] Versions, Dictionary<string, IReadOnlyList<EmbyItem>> Groups)> LoadVersionMetadataAsync(EmbySession session, EmbyItem initial, CancellationToken token = default)
     {
         initial = RepairHistory(initial);
         var episodes = new Dictionary<string, IReadOnlyList<EmbyItem>>();
@@ -55,7 +57,7 @@ public sealed partial class WatchView
             {
                 _sharedCatalogIdentity = identity;
                 _sharedCatalog = new EmbySharedCatalog(_emby, session, main.Profile?.Uid ?? 0,
-                    (path, cancellation) => main.CloudAsync("GET", $"{WatchDetailWireFormat.SharedCatalogPath}?http_path={Uri.EscapeDataString(path)}", null, cancellation));
+                    (id, cancellation) => main.Portal.EmbyCatalogAsync(session, id, cancellation));
             }
             // Groups the item's known versions, the item itself and the direct directory, then
             // takes the RelatedVersions of the group whose Id equals the item's; with no such
@@ -81,8 +83,8 @@ public sealed partial class WatchView
         try { directory = directory.Concat(await _emby.SearchAsync(session, EmbyGrouping.SearchTitle(initial), token)).ToArray(); }
         catch { }
         token.ThrowIfCancellationRequested();
-        var match = EmbyGrouping.Group(directory).FirstOrDefault(v => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, initial.Id)
-            || initial.RelatedVersions.Any(r => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, r.Id)));
+        var match = EmbyGrouping.Group(directory).FirstOrDefault(v => v.Id == initial.Id
+            || initial.RelatedVersions.Any(r => v.Id == r.Id));
         // The item is appended before DistinctBy, so the member list always holds at least the
         // item itself.
         var members = (match?.RelatedVersions ?? initial.RelatedVersions).Append(initial).DistinctBy(v => v.Id).Select(PelleNor.Models.EmbyEpisodeIdentity.PlaybackEpisode).ToArray();
@@ -101,8 +103,7 @@ public sealed partial class WatchView
                 await limit.WaitAsync(token);
                 try
                 {
-                    var page = await _emby.EpisodesAsync(session, seriesId, token);
-                    episodes[seriesId] = page.Episodes;
+                    episodes[seriesId] = await _emby.GetEpisodesAsync(session, seriesId, token);
                 }
                 catch { episodes[seriesId] = []; }
                 finally { limit.Release(); }

@@ -179,8 +179,8 @@ public sealed partial class WatchView : UserControl
                     SaveLibraryLayoutEdit(_libraryLayout with { Hidden = hidden });
                 };
                 Grid.SetColumn(visible, 0);
-                var name = new TextBlock { Text = library.DisplayName, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-                ToolTipService.SetToolTip(name, library.DisplayName); Grid.SetColumn(name, 1); row.Children.Add(visible); row.Children.Add(name);
+                var name = new TextBlock { Text = library.Name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                ToolTipService.SetToolTip(name, library.Name); Grid.SetColumn(name, 1); row.Children.Add(visible); row.Children.Add(name);
 
                 // Moves this library one step within the full ordered id list; an id missing from
                 // that list is appended first. Example: with order [A,B,C], moving C by -1 gives

@@ -20,7 +20,7 @@ using PelleNor.Services;
 
 namespace PelleNor.Views;
 
-public partial class WatchView
+public sealed partial class WatchView
 {
     /// <summary>
     /// Rebuilds DetailVersions with one button per distinct key after EmbySourceOrdering.Sort, so

@@ -1,8 +1,9 @@
 /*
  * Builds, on demand, a dark pop-up menu for whichever player button was clicked, fills it
- * according to the button's Tag, and wires each entry to an async action on the video host; the
- * open menu is remembered in _activePlayerMenu so that only that menu's Closed handler hides or
- * re-arms the controls. It also prepares the hybrid catalogue: it hashes the session and cloud
+ * according to the button's Tag, and wires each entry to one of the player actions (source,
+ * variant, rate, aspect, seek, sleep, episode); the open menu is remembered in _activePlayerMenu,
+ * and its opening and closing drive _playerMenuOpen through PlayerMenu_Opened and
+ * PlayerMenu_Closed. It also prepares the hybrid catalogue: it hashes the session and cloud
  * profile into an identity, rebuilds the EmbyHybridCatalog when that identity changes, loads it
  * under a lifetime token, and applies the result only if the session and catalogue are still
  * current once loading ends.
@@ -20,9 +21,9 @@ using PelleNor.Services;
 
 namespace PelleNor.Views;
 
-public partial class WatchView
+public sealed partial class WatchView
 {
-   private async void SourceButton_Click(object sender, RoutedEventArgs e)
+   private async void PlayerMenu_Click(object sender, RoutedEventArgs e)
     {
         // Does nothing unless the sender is a Button and the video host is ready; the "route" tag
         // opens the routes popup instead of a menu.
@@ -54,26 +55,9 @@ public partial class WatchView
         menu.Resources = new ResourceDictionary { MergedDictionaries = { Resources } };
         AppAppearance.InstallDark(menu);
         menu.Style = (Style)FindResource(typeof(ContextMenu));
-        menu.Opened += (_, _) => { StopControlsHideTimer(); _popupJustOpened = true; };
-        menu.Closed += (_, _) =>
-        {
-            // Only the menu recorded as active reacts when it closes.
-            if (!ReferenceEquals(_activePlayerMenu, menu))
-                return;
-            // If the pointer has left the view, the controls and cursor hide at once; if it is
-            // still over the view and playback is running, the hide timers restart; if playback is
-            // paused, the controls stay visible.
-            if (IsMouseDirectlyOver == false)
-            {
-                HideControlsNow();
-                HidePlayerCursor();
-            }
-            else if (IsPlaybackRunning)
-            {
-                ResetControlsTimer();
-                RestartStaleCursorHider();
-            }
-        };
+        // The open flag follows the menu, and closing it shows the player controls again.
+        menu.Opened += PlayerMenu_Opened;
+        menu.Closed += PlayerMenu_Closed;
 
         // Every await below is inside this try, so any failure goes to the status text and the
         // menu is not opened.
@@ -95,10 +79,7 @@ public partial class WatchView
                         // An entry is checked only when the item id, the media source id of the
                         // current variant and availability all match; unavailable sources are
                         // added disabled.
-                        AddMenuItem(menu, label, async () =>
-                        {
-                            await OpenChoiceAsync(source);
-                        }, source.Item.Id == _playingEmbyItem?.Id
+                        AddMenuItem(menu, label, SelectSourceAction(source), source.Item.Id == _playingEmbyItem?.Id
                            && source.MediaSourceId == _playback?.Variant.MediaSourceId
                            && source.IsAvailable, source.IsAvailable);
                     }
@@ -119,7 +100,7 @@ public partial class WatchView
                             if (ReferenceEquals(_playback, current))
                                 foreach (var (otherItem, variant) in others)
                                     AddMenuItem(menu, $"{otherItem.ServerLabel} · {variant.Name}",
-                                        async () => await PlayEmbyVariantAsync(otherItem, variant));
+                                        PlayVariantAction(otherItem, variant));
                         }
                         catch (OperationCanceledException) when (timeout.IsCancellationRequested)
                         {
@@ -165,13 +146,13 @@ public partial class WatchView
                     _rate = rate.GetDouble();
                     foreach (double value in new[] { 0.50, 0.75, 1.00, 1.25, 1.50, 2.00 })
                         AddMenuItem(menu, $"{value.ToString("0.##", CultureInfo.InvariantCulture)}×",
-                            async () => await _videoHost.SetSpeedAsync(value), Math.Abs(_rate - value) < 0.01);
+                            SetRateAction(value), Math.Abs(_rate - value) < 0.01);
                     break;
                 case "aspect":
                     foreach (var (label, value) in new[] { ("适应画面", "fit"), ("填满屏幕", "fill"), ("拉伸铺满", "stretch") })
-                        AddMenuItem(menu, label, async () => await _videoHost.SetAspectAsync(value),
+                        AddMenuItem(menu, label, SetAspectAction(value),
                             _aspect == value || (_aspect == "-1" && value == "fit"));
-                    AddMenuItem(menu, "更多播放设置（音频 / 字幕）…", ShowMoreAsync);
+                    AddMenuItem(menu, "更多播放设置（音频 / 字幕）…", PlayerSettingsAction(button, e));
                     break;
                 case "chapter":
                     var chapters = await _videoHost.GetPropertyAsync("chapter-list");
@@ -186,27 +167,23 @@ public partial class WatchView
                             // A chapter without "time" throws here and ends in the outer catch.
                             double seek = chapter.GetProperty("time").GetDouble();
                             string title = chapter.TryGetProperty("title", out var value) ? value.GetString() : $"第 {index} 章";
-                            AddMenuItem(menu, $"{EmbyItem.FormatTime(seek)}  {title}", async () => await _videoHost.SeekAsync(seek));
+                            AddMenuItem(menu, $"{EmbyItem.FormatTime(seek)}  {title}", SeekAction(seek));
                         }
                     }
                     break;
                 case "timer":
                     foreach (int minutes in new[] { 0, 15, 30, 60 })
-                        AddMenuItem(menu, minutes == 0 ? "关闭定时" : $"{minutes} 分钟后暂停", async () =>
-                        {
-                            // Choosing 30 sets the deadline to UTC now plus 30 minutes and labels
-                            // the button "30分钟"; choosing 0 clears it. Only the "off" entry can be
-                            // checked, and only when no deadline is set.
-                            _sleepDeadline = minutes == 0 ? null : DateTime.UtcNow.AddMinutes(minutes);
-                            SleepButton.Content = minutes == 0 ? "定时" : $"{minutes}分钟";
-                            await Task.CompletedTask;
-                        }, minutes == 0 && _sleepDeadline is null);
+                        // Choosing 30 sets the deadline to UTC now plus 30 minutes and labels the
+                        // button "30m"; choosing 0 clears it. Only the "off" entry can be checked,
+                        // and only when no deadline is set.
+                        AddMenuItem(menu, minutes == 0 ? "关闭定时" : $"{minutes} 分钟后暂停", SleepAction(minutes),
+                            minutes == 0 && _sleepDeadline is null);
                     break;
                 case "episode":
                     // Lists only Episode items from the queue and checks the one that is playing.
-                    foreach (var item in _embyQueue.Where(item => item.Type == "Episode"))
-                        AddMenuItem(menu, $"第{item.SeasonNumber}季 · {item.ContinueWatchingTitle}",
-                            async () => await LoadEpisodePageAsync(item.Id, true), item.Id == _playingEmbyItem?.Id);
+                    foreach (var episode in _embyQueue.Where(queued => queued.Type == "Episode"))
+                        AddMenuItem(menu, $"第{episode.SeasonNumber}季 · {episode.ContinueWatchingTitle}",
+                            PlayEmbyItemAction(episode), episode.Id == _playingEmbyItem?.Id);
 
                     if (_isLocalPlayback)
                         for (int i = 0; i < _localQueue.Count; i++)
@@ -215,13 +192,7 @@ public partial class WatchView
                             // closure captures its own copy; without it every entry would open the
                             // last index.
                             int position = i;
-                            AddMenuItem(menu, Path.GetFileName(_localQueue[position]), async () =>
-                            {
-                                // The local window is rebuilt around the chosen position before
-                                // the file is replaced.
-                                RebuildLocalWindow(position);
-                                await _videoHost.ReplaceAsync(_localQueue[position]);
-                            }, position == _localIndex);
+                            AddMenuItem(menu, Path.GetFileName(_localQueue[position]), PlayLocalAction(position), position == _localIndex);
                         }
                     break;
             }
@@ -230,7 +201,7 @@ public partial class WatchView
             if (menu.Items.Count == 0)
                 AddMenuItem(menu, "当前媒体暂无可用选项", () => Task.CompletedTask, isEnabled: false);
 
-            // The menu is recorded as active before it opens, so its Closed handler recognises it.
+            // The menu is recorded as active before it opens, so the next menu can close it.
             _activePlayerMenu = menu;
             button.ContextMenu = menu;
             menu.IsOpen = true;
@@ -262,7 +233,7 @@ public partial class WatchView
             _hybridLifetime = new();
             _hybrid = new EmbyHybridCatalog(_emby, _cloudModel.Portal, session, uid,
                 routes: _cloudConfig?.Routes.Select(route => route.Url),
-                fallbackEmbyTokens: _cloudConfig?.UserId == session.UserId
+                legacyTokens: _cloudConfig?.UserId == session.UserId
                     ? [_cloudConfig.AccessToken]
                     : Array.Empty<string>());
         }

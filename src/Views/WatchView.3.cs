@@ -80,7 +80,7 @@ public sealed partial class WatchView : UserControl
             else
             {
                 // Plain-HTTP addresses are refused here.
-                var session = await _emby.AuthenticateAsync(address.Text, user.Text, password.Password, timeout.Token, allowPlaintext: false, externalServer: true);
+                var session = await _emby.AuthenticateAsync(address.Text, user.Text, password.Password, timeout.Token, persist: false, external: true);
                 var server = await _emby.ExternalServerIdAsync(session, timeout.Token);
                 // An account with the same server id and user id keeps its Id, so a re-login
                 // replaces that entry instead of adding one. The 30-account limit therefore
@@ -121,70 +121,20 @@ public sealed partial class WatchView : UserControl
         using var cycle = new CancellationTokenSource(); _multiRefresh = cycle; if (onlyServer is null) { _multiDue = DateTimeOffset.UtcNow.AddMinutes(1); }
         var accounts = _externalEmby.Where(account => onlyServer is null || account.Id == onlyServer).ToArray();
         var builtIn = BuiltInSession;
-        // At most three account reads run at once; the semaphore is handed to the aggregation
-        // policy.
+        // At most three account reads run at once; every read shares this semaphore.
         using var slots = new SemaphoreSlim(3);
         // The finally block clears _multiRefresh only if no newer cycle has replaced it.
         try
         {
-            var refreshes = accounts.Select(async account =>
-            {
-                try
-                {
-                    // The fallback shelves come from the stored feed, or otherwise are rebuilt
-                    // from the merged _allShelves for this account and re-tagged. Either way the
-                    // policy has earlier shelves to keep.
-                    IReadOnlyList<EmbyServerShelf> previousShelves = _externalFeeds.TryGetValue(account.Id, out var previous)
-                        ? previous.Shelves
-                        : _allShelves.Where(shelf => shelf.ServerAccountId == account.Id)
-                            .Select(shelf => new EmbyServerShelf(
-                                shelf.Library,
-                                shelf.Total,
-                                [.. shelf.Items.Select(item => EmbyMultiServer.Tag(item, account.Id, account.Label))]))
-                            .ToArray();
-                    var progress = await EmbyAggregationPolicy.RefreshAccountAsync(
-                        slots,
-                        account.Id,
-                        ct => ReadFeedAsync(account, ct),
-                        previousShelves,
-                        cycle.Token);
-                    // The result is discarded if a newer cycle started, the owner changed, or the
-                    // policy returned no server id.
-                    if (_multiRefresh != cycle || ResumeOwner != owner || progress.ServerId is null) { return; }
-                    var snapshot = progress.Snapshot!;
-                    _externalFeeds[account.Id] = snapshot;
-                    var selectedRoute = EmbyAggregationPolicy.SelectedExternalSession(
-                        _selectedExternalRoute,
-                        account.Id,
-                        snapshot.WorkingSession);
-                    // The snapshot is persisted to the cache file. If that write fails, the status
-                    // reports it and the route map is left unchanged.
-                    if (!JsonlStateFile.TryCommit(JellyfinCacheDirectory, EmbyFeedFileName(account.Id), snapshot, s_jsonl))
-                    { BrowserStatusText.Text = progress.Message ?? $"已加载 {account.Label}，但本机账号列表写入失败。"; }
-                    else if (selectedRoute is null) { _selectedExternalRoute.Remove(account.Id); }
-                    else if (ReferenceEquals(selectedRoute, snapshot.WorkingSession)) { _selectedExternalRoute[account.Id] = selectedRoute; }
-                    // If the account no longer has a selected route and the current session is
-                    // this snapshot's working session, browsing falls back to the built-in server.
-                    if (selectedRoute is null && ReferenceEquals(_session, snapshot.WorkingSession)) { ReturnToBuiltInContext(); }
-                    ApplyMultiEmbyPresentation();
-                    BrowserStatusText.Text = progress.Message ?? $"已加载 {account.Label}。";
-                }
-                catch (Exception candidateFailure) when (candidateFailure is not OperationCanceledException)
-                {
-                    if (_multiRefresh != cycle || ResumeOwner != owner) { return; }
-                    // On failure the feed keeps only the earlier shelves plus the error message,
-                    // so the shelves stay visible while the other lists go empty.
-                    _externalFeeds[account.Id] = new EmbyServerFeed([], [], [], _externalFeeds.TryGetValue(account.Id, out var earlier) ? earlier.Shelves : [], "", candidateFailure.Message);
-                    BrowserStatusText.Text = $"{account.Label} 暂时无法访问：{candidateFailure.Message}";
-                    ApplyMultiEmbyPresentation();
-                }
-            });
-            var tasks = refreshes.ToList();
+            // One MultiServerRefresh reads every selected account, each through the session the
+            // view currently holds for that server, and stores its feed or its error.
+            var refresh = new MultiServerRefresh { onlyServer = onlyServer, view = this, slots = slots, cycle = cycle, owner = owner };
+            var tasks = accounts.Select(refresh.RefreshWithCurrentSession).ToList();
             // The built-in feed is refreshed on a full refresh or when "obvirel" alone is
             // requested.
             if (builtIn is not null && (onlyServer is null || onlyServer == "obvirel"))
             {
-                tasks.Add(RefreshBuiltInFeedAsync(new EmbyServerAccount("obvirel", "ObviRel", "", builtIn), owner, cycle));
+                tasks.Add(refresh.RefreshAccountAsync(new EmbyServerAccount("obvirel", "ObviRel", "", builtIn)));
             }
             await Task.WhenAll(tasks);
         }

@@ -184,7 +184,7 @@ public sealed partial class WatchView : UserControl
                     Password = EmbyPasswordBox.Password
                 }, ServerUrlBox.Text, request.Token)
                 : await _emby.AuthenticateAsync(ServerUrlBox.Text, EmbyUsernameBox.Text, EmbyPasswordBox.Password,
-                    request.Token, cacheMetadata: true, persist: false);
+                    request.Token);
             // Stops here if a newer connect or a disconnect cancelled this one during the await.
             // The filtered catch swallows that cancellation.
             request.Token.ThrowIfCancellationRequested();
@@ -243,7 +243,7 @@ public sealed partial class WatchView : UserControl
         var session = _session;
         var owner = _autoCloudUid;
         // A successful hybrid load supplies the libraries, so the regular Emby request is skipped.
-        if (await TryLoadHybridAsync(session)) { UpdateConnection(); await LoadLibraryHomeAsync(); return; }
+        if (await PrepareHybridCatalogAsync(session, default)) { UpdateConnection(); await LoadLibraryHomeAsync(); return; }
         if (session != _session) return;
         var loaded = await _emby.GetLibrariesAsync(session);
         if (session != _session || owner != _autoCloudUid) return;

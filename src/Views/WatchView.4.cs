@@ -1,6 +1,6 @@
 /*
  * Builds the actions behind the player's context menu and the resume list's buttons, and searches
- * one server for the same title or episode. AddPlayerItem turns each Func<Task> into a menu entry
+ * one server for the same title or episode. AddMenuItem turns each Func<Task> into a menu entry
  * that reports failures in the status text and reveals the player controls afterwards. The small
  * factory methods build those actions: they set pickers, set video host properties, or update
  * _rate, _aspect and _sleepDeadline. The resume handlers play, restart, show details or hide an
@@ -97,16 +97,16 @@ public sealed partial class WatchView : UserControl
       RevealPlayerControls();
    }
 
-   private void AddPlayerItem(
+   private void AddMenuItem(
        ContextMenu menu,
        string title,
        Func<Task> action,
        bool selected = false,
-       bool enabled = true)
+       bool isEnabled = true)
    {
       // Only the selected entry is checkable, so it shows a checkmark and clicking the others does
       // not toggle them.
-      var item = new MenuItem { Header = title, IsCheckable = selected, IsChecked = selected, IsEnabled = enabled };
+      var item = new MenuItem { Header = title, IsCheckable = selected, IsChecked = selected, IsEnabled = isEnabled };
       item.Click += async (_, _) =>
       {
          try

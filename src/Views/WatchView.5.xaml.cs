@@ -39,11 +39,11 @@ public sealed partial class WatchView
         if (MultiEmbyEnabled)
             return _resumeItems
                 .Take(8)
-                .Select(item => new HomeWatchEntry(item, HomeWatchKind.Resume, item.ServerLabel, 0))
+                .Select(item => HomeWatchFromItem(item, HomeWatchKind.Resume, item.ServerLabel, 0))
                 .Concat(HomeMultiCards(HomeWatchKind.Following)
-                    .Select(card => new HomeWatchEntry(card.Item, HomeWatchKind.Following, card.Label, card.EpisodeCount)))
+                    .Select(card => HomeWatchFromItem(card.Item, HomeWatchKind.Following, card.Label, card.EpisodeCount)))
                 .Concat(HomeMultiCards(HomeWatchKind.Update)
-                    .Select(card => new HomeWatchEntry(card.Item, HomeWatchKind.Update, card.Label, card.EpisodeCount)))
+                    .Select(card => HomeWatchFromItem(card.Item, HomeWatchKind.Update, card.Label, card.EpisodeCount)))
                 .ToArray();
         if (_session is null) return [];
         // The virtual recently-added shelf is preferred. When it is missing or empty, the preview
@@ -57,16 +57,16 @@ public sealed partial class WatchView
         // items become update entries, and the episode count is left at its default.
         IEnumerable<HomeWatchEntry> updates = _homePreviewUpdates.Count > 0
             ? _homePreviewUpdates.Select(card =>
-                new HomeWatchEntry(card.Item, HomeWatchKind.Update, card.Label, card.EpisodeCount))
+                HomeWatchFromItem(card.Item, HomeWatchKind.Update, card.Label, card.EpisodeCount))
             : contentSource
                 .Take(10)
-                .Select(item => new HomeWatchEntry(item, HomeWatchKind.Update, "ObviRel"));
+                .Select(item => HomeWatchFromItem(item, HomeWatchKind.Update, "ObviRel"));
         return
         [
             .. HomeResumeItems
                 .Where(item => !ResumeHidden(item))
                 .Take(8)
-                .Select(item => new HomeWatchEntry(item, HomeWatchKind.Resume, "ObviRel")),
+                .Select(item => HomeWatchFromItem(item, HomeWatchKind.Resume, "ObviRel")),
             .. updates
         ];
     }

@@ -138,7 +138,7 @@ public sealed partial class WatchView
     /// </summary>
     private async Task ShowDetailAsync(EmbyItem item)
     {
-        if (!await ActivateItemServerAsync(item, restoreBrowser: true)) return;
+        if (!await ActivateItemServerAsync(item, remember: true)) return;
         _detailEmbyServer = _activeEmbyServer; SaveBrowserPosition(); DetailPanel.ScrollToTop();
         _detailItem = item; ApplyPosterTone(null, true);
         DetailPlayButton.Tag = null; UpdateDetailStateButtons(item);
@@ -244,7 +244,10 @@ public sealed partial class WatchView
     /// </summary>
     private void PlayerSettings_Click(object sender, RoutedEventArgs e)
     {
-        _ = new PlayerSettingsWindow(_videoHost){Owner = Window.GetWindow(this)}.ShowDialog();
+        // The player overlay is hidden while the settings window is open, so it cannot cover it.
+        _settingsCardOpen = true; PositionPlayerOverlay();
+        try { _ = new PlayerSettingsWindow(_videoHost){Owner = Window.GetWindow(this)}.ShowDialog(); }
+        finally { _settingsCardOpen = false; PositionPlayerOverlay(); }
         _rate = PlayerPreferences.Load().Speed; SpeedLabel.Text = $"{_rate:0.##}×";
     }
 

@@ -302,7 +302,7 @@ public sealed partial class WatchView : System.Windows.Controls.UserControl
         // schedule.
         if (manual && (!HybridEnabled || _hybrid is null))
         {
-            await LoadLibrariesAsync(force: false);
+            await LoadLibrariesAsync(selectFirst: false);
             return;
         }
         if (HybridEnabled && _hybrid is { } hybrid)
@@ -368,7 +368,7 @@ public sealed partial class WatchView : System.Windows.Controls.UserControl
             var full = signature != state.Signature || state.Pending || WatchRefreshPolicy.FullDue(state, DateTimeOffset.UtcNow);
             if (full)
             {
-                var items = await GatherRefreshDirectoryAsync(session, uid, token);
+                var items = await LoadCatalogItemsAsync(session, uid, token);
                 token.ThrowIfCancellationRequested();
                 if (!IsRefreshCurrent(session, uid, token)) return;
                 // Saved through EmbyLocalDirectory before waiting for idle, so cancellation during

@@ -175,12 +175,12 @@ public sealed partial class WatchView : UserControl
         if (sender is not Button { DataContext: EmbyItem item } button) return;
         e.Handled = true;
         ContextMenu menu = BrowseMenu(button);
-        MenuAction(menu, "继续播放", (_, _) => _ = PlayResumeAsync(item), false);
+        MenuAction(menu, "继续播放", ResumePlayHandler(item), false);
         foreach (EmbyItem alternative in item.ResumeAlternatives.Where(n => n.ResumeSeconds > 0))
-            MenuAction(menu, $"从 {alternative.ServerLabel} 继续 · {EmbyItem.FormatTime(alternative.ResumeSeconds)}", (_, _) => _ = PlayAlternativeAsync(alternative), false);
-        MenuAction(menu, "从头播放", (_, _) => _ = PlayFromStartAsync(item), false);
-        MenuAction(menu, "查看详情", (_, _) => _ = ShowDetailsAsync(item), false);
-        MenuAction(menu, "从继续观看移除", (_, _) => _ = RemoveResumeAsync(item), false);
+            MenuAction(menu, $"从 {alternative.ServerLabel} 继续 · {EmbyItem.FormatTime(alternative.ResumeSeconds)}", AlternativePlayHandler(alternative), false);
+        MenuAction(menu, "从头播放", ResumeRestartHandler(item), false);
+        MenuAction(menu, "查看详情", ResumeDetailHandler(item), false);
+        MenuAction(menu, "从继续观看移除", ResumeHideHandler(item), false);
         menu.IsOpen = true;
     }
 
@@ -303,7 +303,7 @@ public sealed partial class WatchView : UserControl
     private static string ResumeQueueKey(long owner, string scope) => $"watch.emby-resume.pending.{owner}.{scope}";
 
     /// <summary>
-    /// Callers with the same session instance and owner share one ReadResumeAsync task. A new read
+    /// Callers with the same session instance and owner share one RefreshHistoryAsync task. A new read
     /// starts when there is none, the last one has finished, or the context has changed. The token
     /// cancels only this caller's wait, not the shared read, and a context change while waiting
     /// throws OperationCanceledException.
@@ -316,7 +316,7 @@ public sealed partial class WatchView : UserControl
         {
             _resumeReadSession = session;
             _resumeReadOwner = owner;
-            _resumeRead = ReadResumeAsync();
+            _resumeRead = RefreshHistoryAsync(session, owner);
         }
         IReadOnlyList<EmbyItem> playback = await _resumeRead.WaitAsync(token);
         if (!BuiltInResumeCurrent(session, owner)) throw new OperationCanceledException();

@@ -107,7 +107,7 @@ public sealed partial class WatchView
             // Index 1 logs in to a new address with plain HTTP refused; otherwise the chosen saved
             // route is used as it is.
             var next = mode.SelectedIndex == 1
-                ? await _emby.AuthenticateAsync(address.Text, user.Text, password.Password, timeout.Token, allowPlainHttp: false, allowReservedAddress: true)
+                ? await _emby.AuthenticateAsync(address.Text, user.Text, password.Password, timeout.Token, persist: false, external: true)
                 : available.SelectedItem as EmbySession
                   ?? throw new InvalidOperationException("请选择线路。");
             // Rejects a route whose user id or reported server id differs from the account, so a
@@ -169,18 +169,12 @@ public sealed partial class WatchView
             (!episode || BuiltInSession != null ||
                 new Uri(EmbyService.NormalizeExternalServer(widget.ServerUrl))
                     .IsLoopback != _videoHost.IsLoopback))
-            .Select(async widget =>
-        {
-            await slots.WaitAsync(token);
-            try { return await Relink.OtherServerWorksAsync(_emby, widget, item, episode, token); }
-            catch (Exception) when (!token.IsCancellationRequested) { return Array.Empty<EmbyItem>(); }
-            finally { slots.Release(); }
-        }));
+            .Select(widget => SearchMultiEmbySessionAsync(widget, item, episode, slots, token)));
         // Results are discarded if the owner changed while waiting; duplicates are merged by TMDb
         // id and name.
         return owner == ResumeOwner
             ? groups.SelectMany(rows => rows)
-                .DistinctBy(row => (row.TmdbId, row.Name)).ToArray()
+                .DistinctBy(row => (row.ProviderIds.GetValueOrDefault("Tmdb"), row.Name)).ToArray()
             : Array.Empty<EmbyItem>();
     }
 

@@ -3,7 +3,9 @@ using System.Buffers;
 using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
+using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using PelleNor.Controls;
@@ -48,7 +50,7 @@ public sealed partial class WatchView
         BrowserPanel.Visibility = Visibility.Visible;
         ResumeEmptyText.Visibility = FavoritesStatusText.Visibility = Visibility.Collapsed;
         _heroCount = 0;
-        if (items.FirstOrDefault() is { } heroItem && await ArtworkImageCache.LoadAsync(new Uri(heroItem.PosterUrl!), 1000, "public", ArtworkLoadGate.Shared) is { } poster)
+        if (items.FirstOrDefault() is { } heroItem && await ArtworkImageCache.LoadAsync(new Uri(heroItem.PosterUrl!), 1000, "public", ArtworkLoadGate.Shared, CancellationToken.None) is { } poster)
         {
             HomeHero.SetItems([(heroItem, poster)]);
             _heroCount = 1;
@@ -202,7 +204,7 @@ public sealed partial class WatchView
         DetailPlayButton.Foreground = watchLight ? Brushes.White : Brushes.Black;
         if (DetailOverview.ActualWidth > 0)
         {
-            var unclamped = new FormattedText(DetailOverview.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(DetailOverview.FontFamily), 14, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip) { MaxTextWidth = Math.Max(1, Math.Min(1000, width - horizontal * 2)), LineHeight = 22 };
+            var unclamped = new FormattedText(DetailOverview.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(DetailOverview.FontFamily.Source), 14, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip) { MaxTextWidth = Math.Max(1, Math.Min(1000, width - horizontal * 2)), LineHeight = 22 };
             DetailOverviewMore.Visibility = unclamped.Height > 67 ? Visibility.Visible : Visibility.Collapsed;
         }
     }
