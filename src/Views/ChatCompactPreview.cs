@@ -33,7 +33,7 @@ internal static class ChatCompactPreview
                 model.NavigateCommand.Execute("Chat");
                 await model.RefreshChatInspectionAsync();
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var chat = window.SectionHost.Content as ChatView ?? throw new InvalidOperationException("Chat page not shown");
+                var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
                 await chat.OpenReplyInspectionAsync();
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
                 if (model.ChatReply is null) throw new InvalidOperationException("No reply target: " + model.ChatStatus);

@@ -31,7 +31,7 @@ internal static class CommunitySmokePreview
                 model.NavigateCommand.Execute("Chat");
                 await model.RefreshChatInspectionAsync();
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var chat = window.SectionHost.Content as ChatView ?? throw new InvalidOperationException("Chat page not shown");
+                var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
                 if (model.ChatMessages.Count == 0) throw new InvalidOperationException("Chat not synchronised: " + model.ChatStatus);
                 chat.InspectPickerClose();
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
