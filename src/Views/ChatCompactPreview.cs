@@ -7,7 +7,6 @@
  * whatever the outcome.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -15,37 +14,22 @@ namespace PelleNor.Views;
 
 internal static class ChatCompactPreview
 {
-    internal static void Show(string folder)
+    internal static void Show(string folder) => DesktopLayoutPreview.RunOffline(folder, model =>
     {
-        App.IsOfflineChatInspection = true;
-        Directory.CreateDirectory(folder);
-        var model = DesktopLayoutPreview.CreateFixtureModel();
         var window = new MainWindow(model);
         window.Width = window.MinWidth;
         window.Height = window.MinHeight;
-        Application.Current.MainWindow = window;
-        window.Loaded += async (_, _) =>
-        {
-            var report = Path.Combine(folder, "report.json");
-            try
-            {
-                await model.RestoreSessionAsync();
-                model.NavigateCommand.Execute("Chat");
-                await model.RefreshChatInspectionAsync();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
-                await chat.OpenReplyInspectionAsync();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                if (model.ChatReply is null) throw new InvalidOperationException("No reply target: " + model.ChatStatus);
-                PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, "compact.png"));
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = true, offline = true, width = window.ActualWidth, height = window.ActualHeight, messages = model.ChatMessages.Count, replyId = model.ChatReply.Id, pickerOpen = chat.MediaPanelHost.Visibility == Visibility.Visible }));
-            }
-            catch (Exception error)
-            {
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
-            }
-            finally { window.ExitApplication(); }
-        };
-        window.Show();
-    }
+        return window;
+    }, async (model, window) =>
+    {
+        model.NavigateCommand.Execute("Chat");
+        await model.RefreshChatInspectionAsync();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
+        await chat.OpenReplyInspectionAsync();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        if (model.ChatReply is null) throw new InvalidOperationException("No reply target: " + model.ChatStatus);
+        PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, "compact.png"));
+        return new { passed = true, offline = true, width = window.ActualWidth, height = window.ActualHeight, messages = model.ChatMessages.Count, replyId = model.ChatReply.Id, pickerOpen = chat.MediaPanelHost.Visibility == Visibility.Visible };
+    });
 }

@@ -6,7 +6,6 @@
  * shuts down whatever the outcome.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -14,34 +13,20 @@ namespace PelleNor.Views;
 
 internal static class ChatSidebarPreview
 {
-    internal static void Show(string folder)
+    internal static void Show(string folder) => DesktopLayoutPreview.RunOffline(folder, model =>
     {
-        App.IsOfflineChatInspection = true;
-        Directory.CreateDirectory(folder);
-        var model = DesktopLayoutPreview.CreateFixtureModel();
         var chat = new ChatView { DataContext = model };
         chat.SetSidebarMode(true);
         var window = new Window { Title = "聊天侧栏离线预览", Width = 420, Height = 760, Content = chat };
         window.SetResourceReference(Window.BackgroundProperty, "AppBackground");
-        Application.Current.MainWindow = window;
-        window.Loaded += async (_, _) =>
-        {
-            var report = Path.Combine(folder, "report.json");
-            try
-            {
-                await model.RestoreSessionAsync();
-                await model.RefreshChatInspectionAsync();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                if (model.ChatMessages.Count == 0) throw new InvalidOperationException("Chat not synchronised: " + model.ChatStatus);
-                PlayerPolishPreview.Save(chat, Path.Combine(folder, "sidebar.png"));
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = true, offline = true, width = chat.ActualWidth, height = chat.ActualHeight, titleSize = chat.ChatTitle.FontSize, messages = model.ChatMessages.Count }));
-            }
-            catch (Exception error)
-            {
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
-            }
-            finally { Application.Current.Shutdown(); }
-        };
-        window.Show();
-    }
+        return window;
+    }, async (model, window) =>
+    {
+        var chat = (ChatView)window.Content;
+        await model.RefreshChatInspectionAsync();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        if (model.ChatMessages.Count == 0) throw new InvalidOperationException("Chat not synchronised: " + model.ChatStatus);
+        PlayerPolishPreview.Save(chat, Path.Combine(folder, "sidebar.png"));
+        return new { passed = true, offline = true, width = chat.ActualWidth, height = chat.ActualHeight, titleSize = chat.ChatTitle.FontSize, messages = model.ChatMessages.Count };
+    });
 }

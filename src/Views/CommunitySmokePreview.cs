@@ -7,7 +7,6 @@
  * application whatever the outcome.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -15,35 +14,16 @@ namespace PelleNor.Views;
 
 internal static class CommunitySmokePreview
 {
-    internal static void Show(string folder)
+    internal static void Show(string folder) => DesktopLayoutPreview.RunOffline(folder, model => new MainWindow(model), async (model, window) =>
     {
-        App.IsOfflineChatInspection = true;
-        Directory.CreateDirectory(folder);
-        var model = DesktopLayoutPreview.CreateFixtureModel();
-        var window = new MainWindow(model);
-        Application.Current.MainWindow = window;
-        window.Loaded += async (_, _) =>
-        {
-            var report = Path.Combine(folder, "report.json");
-            try
-            {
-                await model.RestoreSessionAsync();
-                model.NavigateCommand.Execute("Chat");
-                await model.RefreshChatInspectionAsync();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
-                if (model.ChatMessages.Count == 0) throw new InvalidOperationException("Chat not synchronised: " + model.ChatStatus);
-                chat.InspectPickerClose();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, "community.png"));
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = true, offline = true, signedIn = model.IsAuthenticated, section = model.CurrentSection, messages = model.ChatMessages.Count, chatStatus = model.ChatStatus, pickerClosed = true }));
-            }
-            catch (Exception error)
-            {
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
-            }
-            finally { window.ExitApplication(); }
-        };
-        window.Show();
-    }
+        model.NavigateCommand.Execute("Chat");
+        await model.RefreshChatInspectionAsync();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        var chat = window.SectionHost.Children.OfType<ChatView>().FirstOrDefault() ?? throw new InvalidOperationException("Chat page not shown");
+        if (model.ChatMessages.Count == 0) throw new InvalidOperationException("Chat not synchronised: " + model.ChatStatus);
+        chat.InspectPickerClose();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, "community.png"));
+        return new { passed = true, offline = true, signedIn = model.IsAuthenticated, section = model.CurrentSection, messages = model.ChatMessages.Count, chatStatus = model.ChatStatus, pickerClosed = true };
+    });
 }

@@ -4,12 +4,15 @@
  * answers inside the process, so RestoreSessionAsync signs in without the network. The handler
  * serves a preview profile, a few lobby chat messages and two prize draws; any other read answers
  * an empty object, and every write is refused, so nothing a preview clicks leaves the machine.
- * Show (DesktopLayoutPreview.Watch.cs) runs the desktop layout check over this model.
+ * RunOffline is the frame the offline previews share around it. Show (DesktopLayoutPreview.Watch.cs)
+ * runs the desktop layout check over this model.
  */
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Windows;
 using PelleNor.Services;
 using PelleNor.ViewModels;
 
@@ -18,6 +21,35 @@ namespace PelleNor.Views;
 internal static partial class DesktopLayoutPreview
 {
     internal static MainViewModel CreateFixtureModel() => new(new PortalClient(new FixtureSession(), null, new FixturePortal()));
+
+    /// <summary>
+    /// Offline, opens the window open builds over a fixture model; once it has loaded, restores
+    /// the fixture session and runs check, whose result is written as report.json into folder
+    /// (passed false with the error instead). The application then ends.
+    /// </summary>
+    internal static void RunOffline<TWindow>(string folder, Func<MainViewModel, TWindow> open, Func<MainViewModel, TWindow, Task<object>> check) where TWindow : Window
+    {
+        App.IsOfflineChatInspection = true;
+        Directory.CreateDirectory(folder);
+        var model = CreateFixtureModel();
+        var window = open(model);
+        Application.Current.MainWindow = window;
+        window.Loaded += async (_, _) =>
+        {
+            var report = Path.Combine(folder, "report.json");
+            try
+            {
+                await model.RestoreSessionAsync();
+                File.WriteAllText(report, JsonSerializer.Serialize(await check(model, window)));
+            }
+            catch (Exception error)
+            {
+                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
+            }
+            finally { if (window is MainWindow main) main.ExitApplication(); else Application.Current.Shutdown(); }
+        };
+        window.Show();
+    }
 
     /// <summary>
     /// Starts with a token so the restore goes ahead; saves and clears stay in memory.

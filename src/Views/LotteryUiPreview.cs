@@ -6,7 +6,6 @@
  * report.json with passed false instead. The application shuts down whatever the outcome.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -14,43 +13,28 @@ namespace PelleNor.Views;
 
 internal static class LotteryUiPreview
 {
-    internal static void Show(string folder)
+    internal static void Show(string folder) => DesktopLayoutPreview.RunOffline(folder, model =>
     {
-        App.IsOfflineChatInspection = true;
-        Directory.CreateDirectory(folder);
-        var model = DesktopLayoutPreview.CreateFixtureModel();
-        var chat = new ChatView { DataContext = model };
-        var window = new Window { Title = "抽奖界面离线预览", Width = 1100, Height = 780, Content = chat };
+        var window = new Window { Title = "抽奖界面离线预览", Width = 1100, Height = 780, Content = new ChatView { DataContext = model } };
         window.SetResourceReference(Window.BackgroundProperty, "AppBackground");
-        Application.Current.MainWindow = window;
-        window.Loaded += async (_, _) =>
-        {
-            var report = Path.Combine(folder, "report.json");
-            try
-            {
-                await model.RestoreSessionAsync();
-                await model.RefreshChatInspectionAsync();
-                await model.Lottery.RefreshAsync();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                if (model.Lottery.Items.Length == 0) throw new InvalidOperationException("No draws listed: " + model.Lottery.Message);
-                PlayerPolishPreview.Save(chat, Path.Combine(folder, "chat.png"));
-                model.OpenLottery();
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var center = Application.Current.Windows.OfType<LotteryCenterWindow>().Single();
-                PlayerPolishPreview.Save((FrameworkElement)center.Content, Path.Combine(folder, "center.png"));
-                var first = model.Lottery.Items[0].Id;
-                model.OpenLottery(first);
-                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-                var detail = Application.Current.Windows.OfType<LotteryDetailWindow>().Single(w => w.LotteryId == first);
-                PlayerPolishPreview.Save((FrameworkElement)detail.Content, Path.Combine(folder, "detail.png"));
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = true, offline = true, draws = model.Lottery.Items.Length, detailId = first, centerShown = center.IsVisible, detailShown = detail.IsVisible }));
-            }
-            catch (Exception error)
-            {
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
-            }
-            finally { Application.Current.Shutdown(); }
-        };
-        window.Show();
-    }
+        return window;
+    }, async (model, window) =>
+    {
+        var chat = (ChatView)window.Content;
+        await model.RefreshChatInspectionAsync();
+        await model.Lottery.RefreshAsync();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        if (model.Lottery.Items.Length == 0) throw new InvalidOperationException("No draws listed: " + model.Lottery.Message);
+        PlayerPolishPreview.Save(chat, Path.Combine(folder, "chat.png"));
+        model.OpenLottery();
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        var center = Application.Current.Windows.OfType<LotteryCenterWindow>().Single();
+        PlayerPolishPreview.Save((FrameworkElement)center.Content, Path.Combine(folder, "center.png"));
+        var first = model.Lottery.Items[0].Id;
+        model.OpenLottery(first);
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+        var detail = Application.Current.Windows.OfType<LotteryDetailWindow>().Single(w => w.LotteryId == first);
+        PlayerPolishPreview.Save((FrameworkElement)detail.Content, Path.Combine(folder, "detail.png"));
+        return new { passed = true, offline = true, draws = model.Lottery.Items.Length, detailId = first, centerShown = center.IsVisible, detailShown = detail.IsVisible };
+    });
 }
