@@ -1,7 +1,6 @@
 /*
- * The offline-inspection switch of partial class App, beside App.xaml.cs so the view model and
- * controls that read it build while the start-up file still waits for the preview classes. The
- * preview modes set it; diagnostics flushes, preference saves and animations consult it.
+ * The offline-inspection switch of partial class App, in a piece of its own beside App.xaml.cs.
+ * The preview modes set it; diagnostics flushes, preference saves and animations consult it.
  */
 namespace PelleNor
 {

@@ -23,13 +23,14 @@ public static class ChatGrouping
     }
 
     private static bool Continues(CommunityChatMessage first, CommunityChatMessage next) =>
-        Sender(first) == Sender(next) && first.RoomType == next.RoomType && first.Kind == "text" && next.Kind == "text"
+        Sender(first) == Sender(next) && (first.RoomType, first.GameKind, first.RoundId) == (next.RoomType, next.GameKind, next.RoundId)
+        && first.Kind == "text" && next.Kind == "text"
         && next.CreatedAt - first.CreatedAt is var gap && gap >= TimeSpan.Zero && gap <= Window;
 
     /// <summary>
-    /// The portal's sender key when the message has one; otherwise own or other by nickname, so a
-    /// local pending message joins the member's own run.
+    /// The member's own messages form one sender, sent or still pending; others are told apart by
+    /// the portal's sender key, or by nickname without one.
     /// </summary>
     private static string Sender(CommunityChatMessage message) =>
-        message.SenderKey.Length > 0 ? message.SenderKey : (message.IsSelf ? "self:" : "user:") + message.Nickname;
+        message.IsSelf ? "self" : message.SenderKey.Length > 0 ? message.SenderKey : "user:" + message.Nickname;
 }

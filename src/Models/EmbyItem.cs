@@ -26,7 +26,8 @@ public sealed record EmbyItem(
     public string LastPlayedDate { get; set; } = "";
     public long? ResumePositionMilliseconds { get; set; }
     /// <summary>
-    /// False until favourite, played and resume state have been read for the signed-in user.
+    /// Whether favourite, played and resume state were read for the signed-in user: true for items
+    /// the user's own server lists, false for shared catalogue entries until that state is merged.
     /// </summary>
     public bool PersonalStateKnown { get; set; } = true;
     public string MediaPath { get; set; } = "";
@@ -66,15 +67,6 @@ public sealed record EmbyItem(
     public string ServerAccountId { get; set; } = "";
     public string ServerLabel { get; set; } = "";
 
-    /// <summary>
-    /// Movies, episodes and videos are playable versions; series, seasons and sets are not.
-    /// </summary>
-    public bool IsVersion => Type is "Movie" or "Episode" or "Video";
-    /// <summary>
-    /// The other versions of this work, without the item itself.
-    /// </summary>
-    public IReadOnlyList<EmbyItem> GroupedVersions => RelatedVersions.Where(version => version.Id != Id).ToArray();
-    public int? EpisodeNumber => Type == "Episode" && IndexNumber > 0 ? IndexNumber : null;
     public string? LandscapeUrl => ThumbUrl ?? BackdropUrl;
 
     public string TypeLabel => Type switch

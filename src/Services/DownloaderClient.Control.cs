@@ -1,7 +1,6 @@
 /*
  * The task controls of DownloaderClient: pause, resume, recheck, reannounce and delete for a list
- * of tasks, on qBittorrent by info hash and on Transmission by numeric id. DeleteSelectedAsync
- * hands whole tasks in, the task pages hand ids.
+ * of task ids, on qBittorrent by info hash and on Transmission by numeric id.
  */
 using System.Net;
 using PelleNor.Models;
@@ -9,8 +8,6 @@ using PelleNor.Models;
 namespace PelleNor.Services;
 
 public sealed partial class DownloaderClient{
-    public Task ControlAsync(DownloaderConfig config,string password,DownloadTaskItem[] tasks,string action,bool deleteFiles,CancellationToken token=default)
-        =>ControlAsync(config,password,tasks.Select(task=>task.Id).ToArray(),action,deleteFiles,token);
     /// <summary>
     /// deleteFiles counts only for "delete". qBittorrent 5 names pause and resume stop and start;
     /// an older server answers 404 to those and gets the old names.

@@ -73,10 +73,5 @@ public sealed partial class PortalClient
     /// carries user info, gives "" rather than null, so a picture from elsewhere is never loaded
     /// even by a caller that falls back to the raw address on null.
     /// </summary>
-    public string ResolveAvatarUrl(string value)
-    {
-        if (string.IsNullOrWhiteSpace(value) || !Uri.TryCreate(_origin, value.Trim(), out var uri)) return "";
-        return uri.Scheme == _origin.Scheme && string.Equals(uri.IdnHost, _origin.IdnHost, StringComparison.OrdinalIgnoreCase) &&
-            uri.Port == _origin.Port && uri.UserInfo.Length == 0 ? uri.AbsoluteUri : "";
-    }
+    public string ResolveAvatarUrl(string value) => OnOrigin(value) ?? "";
 }

@@ -51,12 +51,7 @@ public sealed partial class PortalClient
     /// portal origin; null for an empty value or one that points anywhere but the portal origin,
     /// so a notice cannot make the program fetch from another host.
     /// </summary>
-    public string? LotteryPosterUrl(string url)
-    {
-        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(_origin, url.Trim(), out var poster)) return null;
-        return poster.Scheme == _origin.Scheme && poster.Port == _origin.Port && poster.UserInfo.Length == 0
-            && string.Equals(poster.Host, _origin.Host, StringComparison.OrdinalIgnoreCase) ? poster.AbsoluteUri : null;
-    }
+    public string? LotteryPosterUrl(string url) => OnOrigin(url);
 
     /// <summary>
     /// Sends one submission for draw id (0 when creating) with spec as its content. The portal

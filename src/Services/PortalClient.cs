@@ -74,6 +74,15 @@ public sealed partial class PortalClient : IDisposable
 
     private Uri Endpoint(string path) => new(_origin, "/api/portal/" + path.TrimStart('/'));
 
+    /// <summary>
+    /// An address from the portal (relative, or absolute on the portal) resolved against the
+    /// origin; null when it lands on another scheme, host or port, or carries user info.
+    /// </summary>
+    private string? OnOrigin(string value) =>
+        !string.IsNullOrWhiteSpace(value) && Uri.TryCreate(_origin, value.Trim(), out var uri) && uri.Scheme == _origin.Scheme
+        && string.Equals(uri.IdnHost, _origin.IdnHost, StringComparison.OrdinalIgnoreCase) && uri.Port == _origin.Port
+        && uri.UserInfo.Length == 0 ? uri.AbsoluteUri : null;
+
     private void SetToken(string token)
     {
         lock (_gate)

@@ -50,7 +50,7 @@ public sealed class TexasSession(PortalClient portal, long uid, IRedPacketReques
             _store.Save<TexasOperation?>(storage, null);
             return new(state, true);
         }
-        catch (HttpRequestException error) when ((int?)error.StatusCode < 500)
+        catch (HttpRequestException error) when ((int?)error.StatusCode is < 500 and not 408 and not 429)
         {
             _store.Save<TexasOperation?>(storage, null);
             throw;

@@ -8,7 +8,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Media;
 
 namespace PelleNor.Views;
 
@@ -63,7 +62,7 @@ public sealed class NavigationSidebar : UserControl
         foreach (var button in _buttons)
         {
             if ((string)button.Tag == section) button.SetResourceReference(BackgroundProperty, "AccentSoft");
-            else button.Background = Brushes.Transparent;
+            else button.ClearValue(BackgroundProperty);
         }
     }
 }

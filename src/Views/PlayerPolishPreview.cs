@@ -1,5 +1,5 @@
 /*
- * The player polish check, and the capture every preview uses. Show (PlayerPolishPreview.Watch.cs)
+ * The player polish check, and a capture helper. Show (PlayerPolishPreview.Watch.cs)
  * runs the watch page's player self-check offline and writes player.json into the folder; Save
  * renders one element at 96 DPI into a PNG file, as the watch inspections and the other preview
  * modes do for their screenshots.
