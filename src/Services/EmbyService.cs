@@ -961,6 +961,7 @@ public sealed partial class EmbyService : IDisposable
                 result[Text(value, "Id")] = data.Clone();
             }
         }
+        SavePersonalState(session, result);
         return result;
     }
 

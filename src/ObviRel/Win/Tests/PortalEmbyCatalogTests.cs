@@ -56,6 +56,22 @@ public sealed class PortalEmbyCatalogTests : IDisposable
     };
 
     [Fact]
+    public async Task PersonalStateReadFromTheServerIsMergedIntoSharedDetails()
+    {
+        var session = Session with { UserId = "user-" + Guid.NewGuid().ToString("N") };
+        var server = new Fake((_, _) => (HttpStatusCode.OK, new { Items = new[] { new { Id = "m1", UserData = new { IsFavorite = true, Played = false, PlaybackPositionTicks = 18_000_000_000L } } } }));
+        using var emby = new EmbyService(new MemorySessionStore(), server);
+        await emby.GetHybridUserDataAsync(session, ["m1"]);
+        var hybrid = new EmbyHybridCatalog(emby, Client(new Fake((_, _) => Gone)), session, 7, _root);
+        var shared = new EmbyItem("m1", "Dune", "Movie", "", "", "", "", 2021, 0, 0, 7200, false, false, false, false, null) { PersonalStateKnown = false };
+
+        var merged = (await hybrid.HydratePersonalAsync(new EmbyCatalog([shared, shared with { Id = "m2" }], []), ["m1", "m2"], default)).Related;
+
+        Assert.Equal((true, true, 1800.0), (merged[0].PersonalStateKnown, merged[0].IsFavorite, merged[0].ResumeSeconds));
+        Assert.False(merged[1].PersonalStateKnown);
+    }
+
+    [Fact]
     public async Task CatalogSyncBeginsPollsFetchesPagesAndCloses()
     {
         var portal = new Fake((line, _) => CatalogPortal(line, "st-1"));
