@@ -7,7 +7,6 @@
  * whatever the outcome.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -17,43 +16,27 @@ internal static partial class DesktopLayoutPreview
 {
     internal static void Show(string summaryPath)
     {
-        App.IsOfflineChatInspection = true;
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleNor", "DesktopLayoutInspection");
-        Directory.CreateDirectory(folder);
-        var model = CreateFixtureModel();
-        var window = new MainWindow(model);
-        Application.Current.MainWindow = window;
-        // Layout and bindings queued by the previous step run before each capture.
-        async Task Capture(string name)
+        RunOffline(folder, model => new MainWindow(model), async (model, window) =>
         {
-            await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
-            PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, name + ".png"));
-        }
-        window.Loaded += async (_, _) =>
-        {
-            var report = Path.Combine(folder, "report.json");
-            try
+            // Layout and bindings queued by the previous step run before each capture.
+            async Task Capture(string name)
             {
-                await model.RestoreSessionAsync();
-                model.NavigateCommand.Execute("Watch");
-                var watch = window.WatchPage;
-                await watch.InspectDesktopHomeAsync(summaryPath);
-                await Capture("home");
-                watch.InspectDesktopScroll(true);
-                await Capture("home-shelves");
-                watch.InspectDesktopLibrary();
-                await Capture("library");
-                watch.VerifyLibraryTopEdge();
-                watch.InspectDesktopLibrary(true);
-                await Capture("library-scrolled");
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = true, signedIn = model.IsAuthenticated, section = model.CurrentSection, libraryTopEdge = true }));
+                await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+                PlayerPolishPreview.Save((FrameworkElement)window.Content, Path.Combine(folder, name + ".png"));
             }
-            catch (Exception error)
-            {
-                File.WriteAllText(report, JsonSerializer.Serialize(new { passed = false, errorType = error.GetType().Name, error = error.Message }));
-            }
-            finally { window.ExitApplication(); }
-        };
-        window.Show();
+            model.NavigateCommand.Execute("Watch");
+            var watch = window.WatchPage;
+            await watch.InspectDesktopHomeAsync(summaryPath);
+            await Capture("home");
+            watch.InspectDesktopScroll(true);
+            await Capture("home-shelves");
+            watch.InspectDesktopLibrary();
+            await Capture("library");
+            watch.VerifyLibraryTopEdge();
+            watch.InspectDesktopLibrary(true);
+            await Capture("library-scrolled");
+            return new { passed = true, signedIn = model.IsAuthenticated, section = model.CurrentSection, libraryTopEdge = true };
+        });
     }
 }
