@@ -155,10 +155,13 @@ public sealed class ChatActivityTests : IDisposable
     }
 
     [Fact]
-    public async Task AnArchiveThatArrivesAfterAnotherLifeIsDropped()
+    public async Task OnlyTheCurrentLifesArchiveIsKept()
     {
         var session = Session();
         session.Accept(J("""{"life":{"lifeId":"L1"}}"""));
+        _secretary.Archive = _ => Task.FromResult(J("""{"lifeId":"L1","totalCount":9}"""));
+        await session.LoadArchiveAsync(session.Life);
+        Assert.Equal(9, session.Archive.Number("totalCount"));
         var late = new TaskCompletionSource<JsonElement>();
         _secretary.Archive = _ => late.Task;
         var load = session.LoadArchiveAsync(session.Life);

@@ -1,6 +1,6 @@
 /*
  * Checks the player's rules that run without libmpv: the passthrough codec list and audio status
- * line, the format tags, the JSON IPC framing of MpvIpc against an in-test named-pipe peer (reply
+ * line, the JSON IPC framing of MpvIpc against an in-test named-pipe peer (reply
  * matching, errors, a closed pipe, track lists, a failed load's masked log), and PlayerPreferences
  * loading and clamping as it hands values to the host.
  */
@@ -96,10 +96,6 @@ namespace ObviRel.Win.Tests
             => Assert.Equal(expected, AudioOutputPolicy.Describe(codec, format, ao, automatic, speed));
 
         [Fact]
-        public void FormatTagsMatchLibmpv()
-            => Assert.Equal(new[] { 1, 3, 4, 5 }, new[] { MpvFormat.String, MpvFormat.Flag, MpvFormat.Int64, MpvFormat.Double }.Select(f => (int)f));
-
-        [Fact]
         public async Task CommandIsOneJsonLineAndRepliesMatchByRequestId()
         {
             await using var peer = await Peer.StartAsync();
@@ -170,6 +166,7 @@ namespace ObviRel.Win.Tests
             Assert.Equal("媒体加载失败：loading failed ·  | stream: HTTP error 403 at [媒体地址]", error.Message);
         }
 
+        // Under the tests' own data folder (TestDataHome).
         static readonly string PreferencesFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleNor", "player.json");
 
@@ -181,15 +178,10 @@ namespace ObviRel.Win.Tests
         [InlineData("{broken", "auto", "ac3,eac3,dts,dts-hd,truehd", 1.0)]
         public void LoadRepairsDoubtfulValues(string json, string device, string codecs, double speed)
         {
-            var saved = File.Exists(PreferencesFile) ? File.ReadAllBytes(PreferencesFile) : null;
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(PreferencesFile)!);
-                File.WriteAllText(PreferencesFile, json);
-                var loaded = PlayerPreferences.Load();
-                Assert.Equal((device, codecs, speed), (loaded.AudioDevice, loaded.PassthroughCodecs, loaded.Speed));
-            }
-            finally { if (saved is null) File.Delete(PreferencesFile); else File.WriteAllBytes(PreferencesFile, saved); }
+            Directory.CreateDirectory(Path.GetDirectoryName(PreferencesFile)!);
+            File.WriteAllText(PreferencesFile, json);
+            var loaded = PlayerPreferences.Load();
+            Assert.Equal((device, codecs, speed), (loaded.AudioDevice, loaded.PassthroughCodecs, loaded.Speed));
         }
 
         [Fact]

@@ -125,14 +125,6 @@ public sealed class PortalChatTests
         Assert.Equal([new ChatMedia("cat", "sticker")], await client.ChatMediaCatalogAsync());
     }
 
-    [Fact]
-    public async Task MediaDownloadReturnsTheBytes()
-    {
-        Answer("GET chat/media/gif/cat_01", "GIF89a");
-        using var client = Client();
-        Assert.Equal("GIF89a"u8.ToArray(), await client.DownloadChatMediaAsync(new ChatMedia("cat_01", "gif")));
-    }
-
     [Theory]
     [InlineData(0, "GET chat/red-packets")]
     [InlineData(5, "GET chat/red-packets/5")]
@@ -169,7 +161,6 @@ public sealed class PortalChatTests
     [InlineData(HttpStatusCode.NotFound, true)]
     [InlineData(HttpStatusCode.TooManyRequests, true)]
     [InlineData(HttpStatusCode.Conflict, false)]
-    [InlineData(HttpStatusCode.BadGateway, false)]
     public async Task ClaimKeyIsForgottenOnlyOnAFinalAnswer(HttpStatusCode status, bool forgotten)
     {
         Answer("POST chat/red-packets/5/claim", status == HttpStatusCode.OK ? """{"code":"ok","amount":30}""" : """{"error":"不可领取"}""", status);

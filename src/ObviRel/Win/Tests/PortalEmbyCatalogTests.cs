@@ -95,14 +95,18 @@ public sealed class PortalEmbyCatalogTests : IDisposable
         var portal = new Fake((line, body) =>
         {
             if (line.EndsWith("/sync")) rounds++;
-            return rounds == 1 && line.EndsWith("/status") ? Gone : CatalogPortal(line, "st-" + rounds);
+            return CatalogPortal(line, "st-" + rounds);
         });
         using var client = Client(portal);
         var store = new EmbyCatalogStore(Session, 7, _root);
+        // The 410 comes before the first round's first poll, without RetryAsync's back-off, which a
+        // 410 from the portal itself would wait through (about 16 s) before reaching the same restart.
+        var hooks = 0;
+        Task Gone410(CancellationToken _) => ++hooks == 2 ? throw new HttpRequestException("gone", null, HttpStatusCode.Gone) : Task.CompletedTask;
 
-        await new EmbyCatalogSync(client, Session, store).RunAsync(CancellationToken.None);
+        await new EmbyCatalogSync(client, Session, store).RunAsync(CancellationToken.None, beforeRequest: Gone410);
 
-        Assert.Equal(7, portal.Lines.Count(l => l.EndsWith("/status")));
+        Assert.Equal(1, portal.Lines.Count(l => l.EndsWith("/status")));
         Assert.Contains(portal.Requests, r => r.Line.EndsWith("/close") && r.Body.Contains("\"st-1\""));
         Assert.Contains(portal.Requests, r => r.Line.EndsWith("/page") && r.Body.Contains("\"st-2\""));
         Assert.NotNull(store.Catalog("m1"));

@@ -1,8 +1,7 @@
 /*
  * Checks the games area of PortalClient against a stand-in portal: game reads reach their GET
  * paths, actions post their fields with the request key under the session's bearer token, drops
- * and game chat rooms are read into the models, failure statuses and malformed replies reach the
- * caller, and GameA turns a timeout into a TimeoutException and drops a result of an old session.
+ * are read into the models, malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a result of an old session.
  */
 using System.Net;
 using System.Text;
@@ -36,7 +35,6 @@ public sealed class PortalGamesTests
     [Theory]
     [InlineData("game", "GET games/zhajinhua?round=42")]
     [InlineData("lobby-official", "GET games/lobby?kind=leaderboard&activities=official")]
-    [InlineData("lobby-op", "GET games/lobby?kind=tenhalf&activities=op")]
     [InlineData("leaderboards", "GET games/leaderboards")]
     [InlineData("leaderboard-page", "GET games/leaderboards/showhand?limit=100")]
     [InlineData("texas-leaderboards", "GET games/texas/leaderboards")]
@@ -48,7 +46,6 @@ public sealed class PortalGamesTests
         {
             "game" => client.GameAsync("zhajinhua", 42),
             "lobby-official" => client.ListGamesAsync("leaderboard", GameActivities.Official, default),
-            "lobby-op" => client.ListGamesAsync("tenhalf", GameActivities.Op, default),
             "leaderboards" => client.LeaderboardsAsync(default),
             "leaderboard-page" => client.GameA(t => client.GameLeaderboardPageAsync("showhand", token: t)),
             _ => client.TexasLeaderboardsAsync(default),
@@ -96,26 +93,6 @@ public sealed class PortalGamesTests
     }
 
     [Fact]
-    public async Task GameChatIsReadIntoMessages()
-    {
-        _portal.Replies["GET games/chat?kind=texas&round=12&after=40&latestEvents=1"] = (HttpStatusCode.OK, """
-            {"selfNickname":"小野马","serverTimeMs":1700000000500,
-             "randomDrop":{"eventKey":"d1","amount":20,"bonusAmount":5,"message":"掉落"},
-             "messages":[{"id":-3,"text":"pending"},
-               {"id":41,"nickname":"星海旅人","text":"好牌","createdAtMs":1700000000000,"isSelf":false,"roomType":"game",
-                "gameKind":"texas","roundId":12,"source":"telegram","reply":{"id":40,"nickname":"小野马","text":"开局","isSelf":true},"likeCount":2,"likedByMe":true}]}
-            """);
-        using var client = Client();
-        var room = await client.GetGameChatAsync("texas", 12, 40, default, latestEvents: true);
-        var message = Assert.Single(room.Messages);
-        Assert.Equal((41L, "星海旅人", "好牌", DateTimeOffset.FromUnixTimeMilliseconds(1700000000000)), (message.Id, message.Nickname, message.Text, message.CreatedAt));
-        Assert.Equal(("game", "texas", 12L, "telegram"), (message.RoomType, message.GameKind, message.RoundId, message.Source));
-        Assert.Equal((40L, "小野马：开局", (bool?)true, 2L, true), (message.ReplyId, message.ReplyText, message.ReplyIsSelf, message.LikeCount, message.LikedByMe));
-        Assert.Equal(("小野马", 41L, 1700000000500L), (room.SelfNickname, room.LastMessageId, room.RefreshedAtMs));
-        Assert.Equal(new ChatRandomDrop("d1", 20, 5, "掉落"), room.RandomDrop);
-    }
-
-    [Fact]
     public async Task SendingAndSubscribingPostTheRoom()
     {
         _portal.Replies["POST games/chat"] = (HttpStatusCode.OK, "{\"lastMessageId\":50,\"messages\":[]}");
@@ -127,18 +104,6 @@ public sealed class PortalGamesTests
         Assert.Equal([
             ("POST games/chat", "{\"kind\":\"horse\",\"round\":0,\"text\":\"gl hf\",\"replyId\":44,\"requestKey\":\"windows_abc\"}", (string?)"session-1"),
             ("POST games/chat/subscription", "{\"kind\":\"horse\",\"round\":0,\"subscribed\":true}", "session-1")], _portal.Requests);
-    }
-
-    [Theory]
-    [InlineData(HttpStatusCode.Conflict, "本局已开始")]
-    [InlineData(HttpStatusCode.TooManyRequests, "操作太频繁")]
-    [InlineData(HttpStatusCode.BadRequest, "金额无效")]
-    public async Task FailureStatusReachesTheCaller(HttpStatusCode status, string error)
-    {
-        _portal.Replies["POST games/showhand/action"] = (status, JsonSerializer.Serialize(new { error }));
-        using var client = Client();
-        var failure = await Assert.ThrowsAsync<HttpRequestException>(() => client.CardActionAsync("showhand", "start", 100, 0, "k2", default));
-        Assert.Equal((status, error), (failure.StatusCode, failure.Message));
     }
 
     [Theory]

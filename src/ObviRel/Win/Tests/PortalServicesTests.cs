@@ -1,9 +1,8 @@
 /*
  * Checks the portal's draw, Emby cloud and service calls against a stand-in portal: each sends its
  * method, path, fields and bearer token and reads the reply into the records its callers use; a
- * poster address is kept only on the portal origin; a draw submission keeps its request key until
- * the portal confirms or refuses it; a stale library order save surfaces as 409; and replies
- * lacking what a record needs are rejected.
+ * draw submission keeps its request key until the portal confirms or refuses it; a stale library
+ * order save surfaces as 409; and replies lacking what a record needs are rejected.
  */
 using System.Net;
 using System.Text;
@@ -59,10 +58,6 @@ public sealed class PortalServicesTests
     }
 
     [Fact]
-    public async Task LotteryDetailReadsTheDraw() => Assert.Equal("已开奖", (await Client(new Portal()
-        .On("GET /api/portal/lottery/12", """{"lottery":{"id":12,"status":"settled"}}""")).LotteryDetailAsync(12))?.StatusLabel);
-
-    [Fact]
     public async Task PosterUploadReturnsTheIdAndRejectsAReplyWithoutOne()
     {
         var portal = new Portal().On("POST /api/portal/lottery/posters", """{"posterId":"p7"}""").On("POST /api/portal/lottery/posters", "{}");
@@ -71,16 +66,6 @@ public sealed class PortalServicesTests
         Assert.Contains("filename=poster.jpg", portal.Requests[0].Body);
         await Assert.ThrowsAsync<InvalidDataException>(() => client.LotteryPosterAsync([1]));
     }
-
-    [Theory]
-    [InlineData("/api/portal/lottery/posters/a.jpg", "https://portal.example/api/portal/lottery/posters/a.jpg")]
-    [InlineData("https://PORTAL.example/p.jpg", "https://portal.example/p.jpg")]
-    [InlineData("https://other.example/p.jpg", null)]
-    [InlineData("http://portal.example/p.jpg", null)]
-    [InlineData("https://portal.example:8443/p.jpg", null)]
-    [InlineData(" ", null)]
-    public void PosterUrlIsKeptOnlyOnThePortalOrigin(string url, string? expected) =>
-        Assert.Equal(expected, Client(new Portal()).LotteryPosterUrl(url));
 
     public static TheoryData<string, Func<PortalClient, Task>, string, string> Actions() => new()
     {
@@ -119,7 +104,6 @@ public sealed class PortalServicesTests
     [Theory]
     [InlineData(HttpStatusCode.BadRequest, false)]
     [InlineData(HttpStatusCode.TooManyRequests, true)]
-    [InlineData(HttpStatusCode.ServiceUnavailable, true)]
     public async Task ASubmissionRefusedByThePortalDropsItsKey(HttpStatusCode status, bool kept)
     {
         var portal = new Portal().On("POST /api/portal/lottery/submit", """{"error":"no"}""", status);

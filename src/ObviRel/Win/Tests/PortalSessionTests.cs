@@ -1,8 +1,9 @@
 /*
  * Checks the portal session: signing in by site code stores the session the portal returns and a
  * new client restores it from the store with the bearer token; a rejected session is cleared and
- * changes SessionIdentity; a server error reaches the caller with its status and text; and a
- * signed-out restore fails like a rejected one without touching the network.
+ * changes SessionIdentity; a server error reaches the caller with its status and the text of its
+ * error, its message or a fallback; and a signed-out restore fails like a rejected one without
+ * touching the network.
  */
 using System.Net;
 using System.Text;
@@ -77,6 +78,7 @@ public sealed class PortalSessionTests
     }
 
     [Theory]
+    [InlineData(HttpStatusCode.Conflict, "{\"error\":\"请稍后再试\",\"message\":\"冲突\"}", "请稍后再试")]
     [InlineData(HttpStatusCode.InternalServerError, "{\"message\":\"维护中\"}", "维护中")]
     [InlineData(HttpStatusCode.BadGateway, "<html>bad gateway</html>", "社区服务请求失败（HTTP 502）。")]
     public async Task ServerErrorsKeepTheSessionAndCarryTheirText(HttpStatusCode status, string body, string message)

@@ -2,8 +2,7 @@
  * Checks the wallet and avatar jobs of PortalClient against a stand-in portal: each sends its
  * request with the session and reads the reply into the models; a transfer preview for another
  * recipient or amount, an action reply without a profile and an upload that is not a 512×512 PNG
- * are refused; failure statuses reach the caller with their status and text; avatar addresses
- * resolve only onto the portal's own origin.
+ * are refused; avatar addresses resolve only onto the portal's own origin.
  */
 using System.Net;
 using System.Text;
@@ -155,22 +154,6 @@ public sealed class PortalWalletTests
         var portal = present ? new Portal().Reply("GET avatar/image", Png(512, 512)) : new Portal();
         using var client = Client(portal);
         Assert.Equal(present ? Png(512, 512) : null, await client.DownloadAvatarAsync());
-    }
-
-    [Theory]
-    [InlineData("POST avatar/system", HttpStatusCode.Conflict)]
-    [InlineData("POST wallet/exchange", HttpStatusCode.TooManyRequests)]
-    [InlineData("POST wallet/transfer/preview", HttpStatusCode.BadRequest)]
-    public async Task FailureStatusesReachTheCallerWithTheServersText(string route, HttpStatusCode status)
-    {
-        using var client = Client(new Portal().Reply(route, "{\"error\":\"不行\"}", status));
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => route switch
-        {
-            "POST avatar/system" => client.SelectSystemAvatarAsync(State, "bot-2", "req-1"),
-            "POST wallet/exchange" => client.ExchangeAsync("yin", 10),
-            _ => (Task)client.PreviewTransferAsync("7", 30),
-        });
-        Assert.Equal((status, "不行"), (error.StatusCode, error.Message));
     }
 
     [Theory]

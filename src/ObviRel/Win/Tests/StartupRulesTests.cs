@@ -87,11 +87,7 @@ public sealed class StartupRulesTests : IDisposable
             WindowClosePreferences.Current = (WindowCloseBehavior)9;
             Assert.Equal((other, 1), (WindowClosePreferences.Current, changes));
         }
-        finally
-        {
-            WindowClosePreferences.Changed -= Count;
-            WindowClosePreferences.Current = before;
-        }
+        finally { WindowClosePreferences.Changed -= Count; }
     }
 
     public void Dispose()

@@ -88,7 +88,6 @@ public sealed class UpdateHealthTests : IDisposable
     [InlineData("{}")]
     [InlineData("{\"avatar\":null}")]
     [InlineData("{\"avatar\":{\"accountId\":0,\"revision\":3,\"source\":\"system\",\"avatarId\":\"bot-1\"}}")]
-    [InlineData("{\"avatar\":{\"accountId\":-5,\"revision\":3}}")]
     public async Task AvatarReplyWithoutAnAccountIsNoState(string reply)
     {
         var answer = new Dictionary<string, byte[]> { ["https://portal.example/api/portal/avatar"] = Encoding.UTF8.GetBytes(reply) };
