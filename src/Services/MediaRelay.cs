@@ -92,13 +92,14 @@ public sealed partial class MediaRelay : IDisposable
         return new Uri($"http://127.0.0.1:{_port}/{_secret}/{key}");
     }
     /// <summary>
-    /// Each accepted client is passed to ServeAsync without awaiting it, so the loop returns to
-    /// accepting at once. Cancellation, socket and disposal exceptions, which Dispose triggers, end
-    /// the loop quietly.
+    /// Each accepted client is passed to ServeAsync on a worker thread without awaiting it, so the
+    /// loop returns to accepting at once, even while a registered file's open() blocks on a request
+    /// back through this relay; neither runs on the thread that made the relay. Cancellation,
+    /// socket and disposal exceptions, which Dispose triggers, end the loop quietly.
     /// </summary>
     private async Task AcceptAsync()
     {
-        try { while (!_shutdown.IsCancellationRequested) ServeAsync(await _listener.AcceptTcpClientAsync(_shutdown.Token)); }
+        try { while (!_shutdown.IsCancellationRequested) { var client = await _listener.AcceptTcpClientAsync(_shutdown.Token).ConfigureAwait(false); _ = Task.Run(() => ServeAsync(client)); } }
         catch (Exception error) when (error is OperationCanceledException or SocketException or ObjectDisposedException) { }
     }
 

@@ -1,8 +1,10 @@
 /*
  * Checks the loopback relay that mpv plays from: a source is fetched upstream through the relay
  * with the session token, an HLS playlist comes back with every line pointing at the relay, a
- * registered file answers byte ranges, and a path without the relay's secret is refused.
+ * registered file answers byte ranges, a path without the relay's secret is refused, and a
+ * registered file whose opening reads back through the relay (as a remote disc image does) is served.
  */
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using PelleNor.Models;
@@ -73,5 +75,31 @@ public sealed class MediaRelayTests
 
         var stranger = new UriBuilder(file) { Path = "/not-the-secret/" + file.Segments[^1] }.Uri;
         Assert.Equal(HttpStatusCode.NotFound, (await player.GetAsync(stranger)).StatusCode);
+    }
+
+    /// <summary>
+    /// Runs every posted callback in turn on one thread of its own, as a window's UI thread does.
+    /// </summary>
+    sealed class OneThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
+        public OneThread() => new Thread(() => { SetSynchronizationContext(this); foreach (var (callback, state) in _queue.GetConsumingEnumerable()) callback(state); }) { IsBackground = true }.Start();
+        public override void Post(SendOrPostCallback callback, object? state) => _queue.Add((callback, state));
+    }
+
+    [Fact]
+    public async Task RegisteredFileThatReadsThroughTheSameRelayIsServed()
+    {
+        // The relay is started under a single-threaded context, as the watch page starts it on its UI thread.
+        var caller = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new OneThread());
+        using var relay = new MediaRelay(Session, new Uri("https://emby.example/Videos/1/movie.mkv"), new Upstream());
+        SynchronizationContext.SetSynchronizationContext(caller);
+        using var nested = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        // Like RemoteBluray's reader, the stream is opened with a blocking request to the relay.
+        var file = relay.RegisterFile(() => nested.Send(new HttpRequestMessage(HttpMethod.Get, relay.Url)).Content.ReadAsStream());
+        using var player = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+        Assert.Equal("MOVIE-BYTES", await player.GetStringAsync(file));
     }
 }
