@@ -41,6 +41,14 @@ public static class MediaContainerProbe
     public static bool DiscVolume(ReadOnlySpan<byte> bytes) =>
         bytes.Length >= 6 && (bytes[1..6].SequenceEqual("CD001"u8) || bytes[1..6].SequenceEqual("BEA01"u8));
 
+    /// <summary>
+    /// Where the bytes asked for from <paramref name="from"/> begin in a ranged reply's body: a 206
+    /// starts with them, while a server that ignores Range answers 200 with the whole resource.
+    /// RemoteBluray's range reader keeps to the same rule.
+    /// </summary>
+    public static long RangeBodyOffset(HttpResponseMessage response, long from) =>
+        response.StatusCode == System.Net.HttpStatusCode.PartialContent ? 0 : from;
+
     private static async Task<byte[]> ReadRangeAsync(HttpClient http, Uri source, long from, int length, CancellationToken token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, source)
@@ -50,7 +58,8 @@ public static class MediaContainerProbe
         if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) return [];
         response.EnsureSuccessStatusCode();
         using var stream = await response.Content.ReadAsStreamAsync(token);
-        var buffer = new byte[length];
+        var skip = (int)RangeBodyOffset(response, from);
+        var buffer = new byte[skip + length];
         int count = 0;
         // A single read may return fewer bytes than asked, so this loop runs until the buffer is
         // full or the stream ends.
@@ -60,6 +69,6 @@ public static class MediaContainerProbe
             if (read == 0) break;
             count += read;
         }
-        return buffer[..count];
+        return buffer[Math.Min(skip, count)..count];
     }
 }
