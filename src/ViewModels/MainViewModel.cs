@@ -283,6 +283,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private string _walletStatus = "账户数据尚未同步。";
     private string _chatStatus = "进入聊天室后自动同步最新消息。";
     /// <summary>
+    /// The status line the chat sync last wrote (at first the opening text), which a quiet refresh
+    /// may replace.
+    /// </summary>
+    private string _chatSyncLine = "进入聊天室后自动同步最新消息。";
+    /// <summary>
     /// Polling needs both _chatVisible and _chatForeground, and _chatForeground starts true.
     /// _chatSyncBusy stops a poll tick and a manual refresh from overlapping.
     /// </summary>
@@ -342,7 +347,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Fetches messages after the cursor, or the whole snapshot when the list is empty or 30
     /// seconds have passed since the last full fetch, then merges them. Quiet mode, used by
-    /// polling, writes no status on start or failure. Results are discarded if the user signed out
+    /// polling and after a send, writes no status on start or failure, and its success line
+    /// replaces only the last such line, so a notice set meanwhile (a send's answer, a drop, a
+    /// reply) stays. Results are discarded if the user signed out
     /// or switched uid meanwhile. Example: cursor 120 and 10 seconds since the last full fetch
     /// gives after = 120; after 31 seconds it gives after = 0.
     /// </summary>
@@ -367,12 +374,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             _publicChatCursor = Math.Max(_publicChatCursor, snapshot.LastMessageId);
             if (after == 0) _lastChatIdentitySnapshot = DateTime.UtcNow;
             MergeChat(snapshot);
-            if (!IsChatBusy) ChatStatus = snapshot.SelfNickname + " · 消息实时同步";
+            if (!IsChatBusy && (!quiet || ChatStatus == _chatSyncLine)) ChatStatus = _chatSyncLine = snapshot.SelfNickname + " · 消息实时同步";
+            // The portal repeats a drop while it lasts; each event is announced once per sign-in.
+            if (snapshot.RandomDrop is { } drop && _chatDropKeys.Add(drop.EventKey)) ChatDropReceived?.Invoke(drop);
         }
         catch (OperationCanceledException)
         {
         }
-        catch (Exception ex) { if (!quiet) ChatStatus = "聊天室同步失败：" + ex.Message; }
+        catch (Exception ex) { if (!quiet) ChatStatus = _chatSyncLine = "聊天室同步失败：" + ex.Message; }
         finally { _chatSyncBusy = false; }
     }
 
@@ -1321,6 +1330,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _chatOutbox.Clear();
         _chatReceipts.Clear();
         _chatDropKeys.Clear();
+        // A notice meant for the previous account gives way to the last sync line.
+        ChatStatus = _chatSyncLine;
         WalletEntries.Clear();
         ChatMessages.Clear();
         ChatReply = null;
