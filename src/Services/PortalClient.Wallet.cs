@@ -15,7 +15,8 @@ public sealed partial class PortalClient
 {
     /// <summary>
     /// The reply is {items:[{time, amount, balanceAfter, description}]}, newest first, with time in
-    /// Unix milliseconds; rows that are not objects are skipped.
+    /// Unix milliseconds, given back in local time as the page shows it; rows that are not objects
+    /// are skipped.
     /// </summary>
     public async Task<IReadOnlyList<WalletLedgerItem>> GetWalletLedgerAsync(CancellationToken token = default)
     {
@@ -23,7 +24,7 @@ public sealed partial class PortalClient
         return JsonData.Array(reply, "items")
             .Where(row => row.ValueKind == JsonValueKind.Object)
             .Select(row => new WalletLedgerItem(
-                DateTimeOffset.FromUnixTimeMilliseconds(Math.Clamp(row.Number("time"), 0, 253_402_300_799_999)),
+                DateTimeOffset.FromUnixTimeMilliseconds(Math.Clamp(row.Number("time"), 0, 253_402_300_799_999)).ToLocalTime(),
                 row.Number("amount"),
                 row.Number("balanceAfter"),
                 row.Text("description")))

@@ -47,6 +47,10 @@ public sealed class DownloadersView : UserControl
     private DownloaderSnapshot? _snapshot;
     private DownloaderFilters _filters = new();
     private bool _refreshing, _loaded;
+    /// <summary>
+    /// The running poll, which a refresh asked for meanwhile waits for instead of starting another.
+    /// </summary>
+    private Task _refresh = Task.CompletedTask;
 
     /// <summary>
     /// Set by the layout preview before the view loads: no store, no network, no changes.
@@ -164,12 +168,15 @@ public sealed class DownloadersView : UserControl
     }
 
     /// <summary>
-    /// One poll of the chosen server; a poll that finishes after the choice changed is dropped.
+    /// One poll of the chosen server, or the one already running; a poll that finishes after the
+    /// choice changed is dropped.
     /// </summary>
-    private async Task RefreshAsync()
+    private Task RefreshAsync() => _refreshing ? _refresh : _refresh = PollAsync();
+
+    private async Task PollAsync()
     {
         if (IsFixture) { Render(); return; }
-        if (_refreshing || Current is not { } config) return;
+        if (Current is not { } config) return;
         _refreshing = true;
         try
         {

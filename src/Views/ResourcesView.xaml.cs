@@ -95,9 +95,9 @@ public partial class ResourcesView : UserControl
         Category.SelectedIndex = 0;
         Status.Text = _site.HasCookie ? "站点 Cookie 已保存在 Windows 凭据管理器" : "导入站点 Cookie，或从社区云端恢复";
         // Cancelling _lifetime first makes every awaited site, poster and delay call stop before
-        // the service and poster cache are disposed. That happens when the application shuts down,
-        // not on Unloaded: the main window keeps this page and unloads it whenever another section
-        // is shown.
+        // the service and poster cache are disposed. That happens when the application shuts down:
+        // the main window keeps this page in its tree for the whole run and only collapses it
+        // while another section is shown.
         Dispatcher.ShutdownStarted += (_, _) => { _lifetime.Cancel(); _site.Dispose(); _posterCache.Dispose(); };
         Torrents.SelectionChanged += (_, _) => ResourceSelectedCount.Text = $"已选 {Torrents.SelectedItems.Count} 个";
         UpdateResourceHeader();
@@ -418,7 +418,7 @@ public partial class ResourcesView : UserControl
         Torrents.SelectedItem = target;
         DetailClick(this, new RoutedEventArgs());
     }
-    public Task OpenDownloaderTasksInspectionAsync() => Downloaders.OpenTasksInspectionAsync();
+    public Task OpenDownloaderTasksInspectionAsync() { ShowDownloaders(this, new()); return Downloaders.OpenTasksInspectionAsync(); }
     /// <summary>
     /// Loads a page if needed, then scrolls 800 pixels down at ContextIdle priority, after layout
     /// has run so the offset can be applied.

@@ -3,7 +3,7 @@
  * request with the session and reads the reply into the models; a transfer preview for another
  * recipient or amount, an action reply without a profile and an upload that is not a 512×512 PNG
  * are refused; failure statuses reach the caller with their status and text; avatar addresses
- * resolve only onto the portal's own origin.
+ * resolve only onto the portal's own origin; ledger times come in local time.
  */
 using System.Net;
 using System.Text;
@@ -14,6 +14,13 @@ using Xunit;
 
 namespace ObviRel.Win.Tests;
 
+/// <summary>
+/// The ledger test sets the process's local zone, so this class runs alone.
+/// </summary>
+[CollectionDefinition("local time zone", DisableParallelization = true)]
+public sealed class LocalTimeZoneCollection;
+
+[Collection("local time zone")]
 public sealed class PortalWalletTests
 {
     sealed class Portal : HttpMessageHandler
@@ -56,6 +63,26 @@ public sealed class PortalWalletTests
 
         Assert.Equal(new WalletLedgerItem(DateTimeOffset.FromUnixTimeMilliseconds(1700000000000), -30, 870, "转赠"), row);
         Assert.Equal(("GET wallet/ledger", "session-1", ""), Assert.Single(portal.Requests));
+    }
+
+    [Fact]
+    public async Task LedgerTimesAreLocal()
+    {
+        // A zone eight hours off UTC (on Linux, TZ names the local zone), so a UTC time cannot pass.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            using var client = Client(new Portal().Reply("GET wallet/ledger", "{\"items\":[{\"time\":1700000000000}]}"));
+            var row = Assert.Single(await client.GetWalletLedgerAsync());
+            Assert.Equal(TimeZoneInfo.Local.GetUtcOffset(row.Time), row.Time.Offset);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Theory]
