@@ -258,6 +258,17 @@ public static class GameLobby
     public static string Kind(JsonElement table) => JsonData.Text(table, "kind");
     public static long Round(JsonElement table) => JsonData.Number(table, "roundId");
 
+    /// <summary>
+    /// A copy of a lobby table entry that carries kind, which Tables' entries leave out (the kind
+    /// is the card's), so Kind reads it back where the entry travels alone.
+    /// </summary>
+    public static JsonElement Entry(string kind, JsonElement table)
+    {
+        var node = System.Text.Json.Nodes.JsonNode.Parse(table.GetRawText())!.AsObject();
+        node["kind"] = kind;
+        return JsonSerializer.SerializeToElement(node);
+    }
+
     public static long AnteStep(string kind, JsonElement limits) =>
         Math.Max(1, JsonData.Number(limits, "anteStep", kind == "tenhalf" ? 1 : 100));
 }
@@ -388,4 +399,29 @@ public sealed class GameRequestKeys
         foreach (var pair in _pending.Where(pair => pair.Value == key).Select(pair => pair.Key).ToArray())
             _pending.Remove(pair);
     }
+}
+
+/// <summary>
+/// The forum dice's rule, one for the bet dialog and the dice page: the outcomes 小/大/豹子/顺子 go
+/// to the portal by their codes (bets and pauseOn alike), a bet is at least 30 魔力, and an
+/// automation runs at most 1000 rounds (0 runs until stopped).
+/// </summary>
+public static class GameDice
+{
+    /// <summary>
+    /// The amount typed for one bet; anything but an integer of at least 30 is refused.
+    /// </summary>
+    public static long Amount(string text) =>
+        long.TryParse(text.Trim(), out var amount) && amount >= 30 ? amount : throw new InvalidOperationException("每次投注必须是至少 30 的整数魔力。");
+
+    /// <summary>
+    /// The rounds typed for an automation, 0 to 1000.
+    /// </summary>
+    public static int Rounds(string text) =>
+        int.TryParse(text.Trim(), out var rounds) && rounds is >= 0 and <= 1000 ? rounds : throw new InvalidOperationException("轮数必须是 0–1000 的整数（0 表示持续运行）。");
+
+    /// <summary>
+    /// Anything not listed, including 小, becomes small.
+    /// </summary>
+    public static string Code(string kind) => kind switch { "大" => "big", "豹子" => "triple", "顺子" => "straight", _ => "small" };
 }

@@ -1,7 +1,7 @@
 /*
  * Loads every lobby kind concurrently and reports each result or failure only while current()
  * still returns true. Cancellations are dropped silently, and the returned task completes once
- * every kind has finished.
+ * every kind has finished. Cycle picks the kinds one lobby poll fetches.
  */
 using System.Text.Json;
 
@@ -26,4 +26,16 @@ public static class GameLobbyRefresh
                 if (current()) failed(kind, ex);
             }
         }));
+
+    /// <summary>
+    /// The kinds one lobby poll fetches. A deep cycle, due once more than a minute has passed since
+    /// the last one (last then becomes now), fetches every kind; the quick cycles in between fetch
+    /// the first three kinds and texas, the table games.
+    /// </summary>
+    public static (string[] Kinds, bool Deep) Cycle(IReadOnlyList<string> kinds, ref DateTime last, DateTime now)
+    {
+        if (now - last <= TimeSpan.FromSeconds(60)) return ([.. kinds.Take(3).Append("texas")], false);
+        last = now;
+        return ([.. kinds], true);
+    }
 }

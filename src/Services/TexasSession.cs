@@ -5,7 +5,7 @@
  * only the same action and amount may be sent. A refusal from the portal clears it; an unknown
  * outcome returns the table read again with Ok false. The table's operations and the ones of a
  * signup for an exact round are kept apart. The session also reads the leaderboard, keeping the
- * last rows of each period to show when a read fails, and sends table emotes.
+ * last rows of each period to show when a read fails.
  */
 using System.Net.Http;
 using System.Text.Json;
@@ -57,7 +57,7 @@ public sealed class TexasSession(PortalClient portal, long uid, IRedPacketReques
         }
         catch (Exception error) when (error is not OperationCanceledException || !token.IsCancellationRequested)
         {
-            return new(await portal.GameAsync("texas", 0, token), false);
+            return new(await portal.GameAsync("texas", operation.RoundId, token), false);
         }
     }
 
@@ -74,16 +74,5 @@ public sealed class TexasSession(PortalClient portal, long uid, IRedPacketReques
         {
             return new(default, fallback, error.Message);
         }
-    }
-
-    /// <summary>
-    /// Sends the emote at the member's current table. owner is the uid the emote was offered to; a
-    /// session of another account sends nothing.
-    /// </summary>
-    public async Task EmoteAsync(string kind, string owner)
-    {
-        if (owner != uid.ToString()) return;
-        var round = JsonData.Number(JsonData.Get(await portal.GameAsync("texas"), "game"), "roundId");
-        await portal.SendGameEmoteAsync(kind, round, CancellationToken.None);
     }
 }

@@ -112,7 +112,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         }
         var generation = _texasGeneration;
         var navigation = _gameNavigation;
-        var item = await Portal.GameAsync("texas", 0, _lifetime.Token);
+        var item = await Portal.GameAsync("texas", _round, _lifetime.Token);
         if (_kind != "texas" || Main?.Profile?.Uid != owner || generation != _texasGeneration ||
             navigation != _gameNavigation) return;
         RenderTexas(item);

@@ -23,20 +23,18 @@ public partial class GamesView : System.Windows.Controls.UserControl
         // types that are not being bet.
         foreach (string type in new[] { "小", "大", "豹子", "顺子" })
         {
-            if (LocalPreferences.Read($"dice.pause.{type}", false)) paused.Add(type);
+            if (LocalPreferences.Read($"dice.pause.{type}", false)) paused.Add(GameDice.Code(type));
             if (!LocalPreferences.Read($"dice.selected.{type}", false)) continue;
-            // A missing amount defaults to "100"; a zero, negative or non-numeric amount aborts
-            // the whole call before any request is sent.
-            if (!long.TryParse(LocalPreferences.Read<string>($"dice.amount.{type}", "100"), out long amount) || amount <= 0)
-                throw new InvalidOperationException("请输入有效的正整数金额。");
-            bets.Add((type, amount));
+            // A missing amount defaults to "100"; an amount below 30 or non-numeric aborts the
+            // whole call before any request is sent.
+            long amount = GameDice.Amount(LocalPreferences.Read<string>($"dice.amount.{type}", "100"));
+            bets.Add((GameDice.Code(type), amount));
         }
         if (bets.Count == 0) throw new InvalidOperationException("请至少选择一种下注类型。");
         if (automation)
         {
-            // Rounds default to "5", and zero is accepted.
-            if (!int.TryParse(LocalPreferences.Read<string>("dice.rounds", "5"), out int target) || target < 0)
-                throw new InvalidOperationException("轮数必须为非负整数。");
+            // Rounds default to "5"; zero is accepted, more than 1000 is not.
+            int target = GameDice.Rounds(LocalPreferences.Read<string>("dice.rounds", "5"));
             JsonElement progress = await Portal.DiceAutomationAsync("start", bets, target, paused.ToArray(), _lifetime.Token);
             await LoadAsync();
             await Main.RefreshAfterGameAsync();

@@ -1,7 +1,8 @@
 /*
  * Builds the leaderboard modals, the auto sign-up and auto-start dialog, the countdown on
- * settlement result overlays, and sending emotes at the poker table. Ordinary boards are read from
- * game/leaderboards/<kind> in _root. Texas boards come from _texasBoards after an async refresh.
+ * settlement result overlays, and sending emotes at the poker table. Ordinary boards are fetched
+ * from the portal's leaderboards for each opening. Texas boards come from _texasBoards after an
+ * async refresh.
  * Each modal redraws one panel in place when a period button is pressed. Both settlement
  * countdowns share one DispatcherTimer field and one overlay field. Work that resumes after an
  * await checks the current kind, profile uid or a generation or navigation counter, so a late
@@ -35,7 +36,12 @@ public partial class GamesView : UserControl
             return;
         }
         var contents = new StackPanel();
-        var pair = JsonData.Get(JsonData.Get(JsonData.Get(_root, "game"), "leaderboards"), _kind);
+        // The boards are fetched at each opening (the game's own reply carries none); after a
+        // failed fetch the dialog shows the boards fetched last.
+        try { _leaderboards = await Portal.LeaderboardsAsync(_lifetime.Token); }
+        catch (OperationCanceledException) { return; }
+        catch (Exception error) { Status.Text = "排行榜读取失败：" + error.Message; Status.Visibility = Visibility.Visible; }
+        var pair = JsonData.Get(JsonData.Get(_leaderboards, "leaderboards"), _kind);
         void Render(string period)
         {
             contents.Children.Clear();

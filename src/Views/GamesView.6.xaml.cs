@@ -400,20 +400,10 @@ public partial class GamesView : UserControl
         foreach (var emote in JsonData.Array(game, "emotes"))
         {
             var item = emote;
-            // The owner id is captured at render time. The busy flag is set before the await, and
-            // the finally block re-renders so the enabled state is worked out again.
-            icons.Children.Add(GameUi.Button(JsonData.Text(item, "icon") + " " + JsonData.Text(item, "label"), async () =>
-            {
-                _lastTexasEmote = DateTime.UtcNow;
-                _texasEmoteBusy = true;
-                try
-                {
-                    if (_texas is not null)
-                        await _texas.EmoteAsync(JsonData.Text(item, "kind"), uid.ToString());
-                    Status.Text = "云端台词已发送。";
-                }
-                finally { _texasEmoteBusy = false; RenderTexas(_root); }
-            }, false, participant && !_texasEmoteBusy && DateTime.UtcNow - _lastTexasEmote > TimeSpan.FromSeconds(10)));
+            // The owner id is captured at render time. SendTexasEmoteAsync drops a second emote
+            // while one is in flight and shows a refusal in Status.
+            icons.Children.Add(GameUi.Button(JsonData.Text(item, "icon") + " " + JsonData.Text(item, "label"), () => SendTexasEmoteAsync(item, uid),
+                false, participant && !_texasEmoteBusy && DateTime.UtcNow - _lastTexasEmote > TimeSpan.FromSeconds(10)));
         }
         panel.Children.Add(icons);
         if (!participant) panel.Children.Add(GameUi.Text("本局玩家可发送；旁观者不可发送。", 12, GameUi.Muted));

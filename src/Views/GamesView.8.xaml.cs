@@ -32,16 +32,16 @@ public HashSet<string> submitted=null!;
 /// </summary>
 internal async Task SubmitQueueAsync(){
 var options=new List<(string Kind,long Amount)>();
-foreach(var f in fields.Where(f=>f.Check.IsChecked==true)){if(!long.TryParse(f.Amount.Text,out long amount)||amount<=0) throw new InvalidOperationException("请输入有效的正整数金额。");options.Add((f.Kind,amount));}
+foreach(var f in fields.Where(f=>f.Check.IsChecked==true)){long amount=GameDice.Amount(f.Amount.Text);options.Add((GameDice.Code(f.Kind),amount));}
 if(options.Count==0) throw new InvalidOperationException("请至少选择一种下注类型。");
 // Unchecked fields are saved too, so their amounts and pause flags survive even when they are not
 // bet.
 foreach(var f in fields){Services.LocalPreferences.Save("dice.selected."+f.Kind,f.Check.IsChecked==true);Services.LocalPreferences.Save("dice.amount."+f.Kind,f.Amount.Text);if(automation)Services.LocalPreferences.Save("dice.pause."+f.Kind,f.Pause?.IsChecked==true);}
 if(automation){
-// Zero rounds passes this check; only negative or non-numeric text throws.
-if(!int.TryParse(rounds.Text,out int ar)||ar<0) throw new InvalidOperationException("轮数必须为非负整数。");
+// Zero rounds passes this check; negative, non-numeric or more than 1000 rounds throw.
+int ar=GameDice.Rounds(rounds.Text);
 Services.LocalPreferences.Save("dice.rounds",rounds.Text);
-await view.Portal.DiceAutomationAsync("start",options,ar,fields.Where(f=>f.Pause?.IsChecked==true).Select(f=>f.Kind).ToArray(),cancellation.Token);
+await view.Portal.DiceAutomationAsync("start",options,ar,fields.Where(f=>f.Pause?.IsChecked==true).Select(f=>GameDice.Code(f.Kind)).ToArray(),cancellation.Token);
 }
 else{
 int sent=0;

@@ -1,7 +1,8 @@
 /*
  * Handles the horse-race buttons. Each handler opens the horse game view where needed, then runs a
  * create, join or feed request through RunAsync. Any stake typed into the race box is checked
- * before a request is sent.
+ * before a request is sent. The handlers are HorsePanel's, whose race box and match they read;
+ * the lobby card's buttons reach the same rules through HorseRaceAsync and HorseCareAsync.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -15,10 +16,12 @@ namespace PelleNor.Views;
 
 public partial class GamesView : UserControl
 {
+sealed partial class HorsePanel
+{
     async void HorseQuick(object sender, RoutedEventArgs e)
     {
-        await OpenGameAsync("horse", 0, false);
-        await RunAsync(() => QuickCreateHorseAsync(100));
+        await view.OpenGameAsync("horse", 0, false);
+        await view.RunAsync(() => view.QuickCreateHorseAsync(100));
     }
     async void HorseStart(object sender, RoutedEventArgs e)
     {
@@ -26,24 +29,25 @@ public partial class GamesView : UserControl
         // nothing.
         if (!long.TryParse(race.Text, out var amount) || amount < 100)
         {
-            Status.Text = "报名額应至少为 100 银元。";
-            Status.Visibility = Visibility.Visible;
+            view.Status.Text = "报名額应至少为 100 银元。";
+            view.Status.Visibility = Visibility.Visible;
             return;
         }
         // With no active match there is nothing to join, so the entered stake starts a new race
         // instead.
         if (!Models.JsonData.Flag(match, "active", false))
         {
-            await RunAsync(() => QuickCreateHorseAsync(amount));
+            await view.RunAsync(() => view.QuickCreateHorseAsync(amount));
             return;
         }
-        await OpenGameAsync("horse", 0, false);
-        await RunAsync(() => HorseActionAsync("join", "", true, amount));
+        await view.OpenGameAsync("horse", 0, false);
+        await view.RunAsync(() => view.HorseActionAsync("join", "", true, amount));
     }
     async void HorseLobbyStart(object sender, RoutedEventArgs e)
     {
-        await OpenGameAsync("horse", 0, false);
-        await RunAsync(() => QuickCreateHorseAsync(100));
+        await view.OpenGameAsync("horse", 0, false);
+        await view.RunAsync(() => view.QuickCreateHorseAsync(100));
     }
-    async void HorseFeed(object sender, RoutedEventArgs e) { if (sender is Button { Tag: JsonElement feed }) await RunAsync(() => HorseActionAsync("feed", Models.JsonData.Text(feed, "key"), false)); }
+    async void HorseFeed(object sender, RoutedEventArgs e) { if (sender is Button { Tag: JsonElement feed }) await view.RunAsync(() => view.HorseActionAsync("feed", Models.JsonData.Text(feed, "key"), false)); }
+}
 }

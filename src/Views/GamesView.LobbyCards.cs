@@ -1,6 +1,6 @@
 /*
  * Builds the card-table lobby: a quick-create row for each game kind, join and open handlers for
- * listed tables, and a refresh that fetches the lobby of every kind into shared caches. Rule
+ * listed tables, and a refresh that fetches the lobby's kinds one at a time into shared caches. Rule
  * numbers come from the lobby JSON, with fallbacks. The chosen stake is remembered for each kind.
  * Table actions all go through RunAsync or OpenGameAsync.
  */
@@ -70,8 +70,16 @@ public partial class GamesView : UserControl
                 await OpenGameAsync(kind, round, true);
         };
     }
+    /// <summary>
+    /// One lobby poll: a quick cycle fetches the table kinds, a deep cycle (at most once a minute)
+    /// every kind and the leaderboards. A card whose reply did not change is left as it is, and a
+    /// failed fetch keeps the card's last result with a note.
+    /// </summary>
     async Task RefreshLobbyAsync()
     {
+        // A poll while a refresh runs returns at once, so ticks do not pile up behind a slow portal.
+        if (_lobbyRefreshing) return;
+        _lobbyRefreshing = true;
         // Each call bumps the generation. A slower earlier refresh, or one that outlives a logout
         // or account switch, then returns without writing stale data.
         var generation = ++_lobbyRefreshGeneration;
@@ -80,19 +88,40 @@ public partial class GamesView : UserControl
         Task<JsonElement> Fetch(string kind) => Portal.GameAsync(kind, 0, _lifetime.Token);
         void Loaded(string kind, JsonElement root)
         {
+            var unchanged = !_lobbyErrors.ContainsKey(kind) && _lobby.TryGetValue(kind, out var last) && last.GetRawText() == root.GetRawText();
             _lobby[kind] = root;
             _lobbyErrors.Remove(kind);
             // The cache is always updated, but the card is redrawn only while the channel list is
             // visible.
-            if (Channels.IsVisible) UpdateLobbyCard(kind);
+            if (Channels.IsVisible && !unchanged) UpdateLobbyCard(kind);
         }
         void Failed(string kind, Exception error)
         {
             _lobbyErrors[kind] = error.Message;
             if (Channels.IsVisible) UpdateLobbyCard(kind);
         }
-        // Kinds are fetched together. A failure is recorded only for that kind, and the others
-        // still load.
-        await GameLobbyRefresh.RunAsync(GameKinds, Fetch, Current, Loaded, Failed);
+        var (kinds, deep) = GameLobbyRefresh.Cycle(GameKinds, ref _slowLobbyRefresh, DateTime.UtcNow);
+        // The leaderboards load alongside a deep cycle's card fetches, without being awaited.
+        if (deep) _ = LoadLeaderboardAsync();
+        try
+        {
+        // Kinds are fetched one after another. A failure is recorded only for that kind, and the
+        // loop moves on to the next.
+        foreach (var kind in kinds)
+        {
+            try
+            {
+                var root = await Fetch(kind);
+                if (!Current()) return;
+                Loaded(kind, root);
+            }
+            catch (Exception error)
+            {
+                if (!Current()) return;
+                Failed(kind, error);
+            }
+        }
+        }
+        finally { if (generation == _lobbyRefreshGeneration) _lobbyRefreshing = false; }
     }
 }

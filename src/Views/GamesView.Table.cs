@@ -28,8 +28,9 @@ public partial class GamesView
         var game = JsonData.Get(summary, "game");
         var tables = GameLobby.Tables(game);
         // Arm order matters: the horse arm with a non-empty horse_name must come before the plain
-        // horse arm. The fallback arm shows the table count once loaded, a failure label if
-        // _lobbyErrors has an entry for the kind, and otherwise a syncing label.
+        // horse arm. The fallback arm shows the table count once loaded (noting a failed refresh
+        // that kept it), a failure label if _lobbyErrors has an entry for the kind, and otherwise a
+        // syncing label.
         var status = kind switch
         {
             "lucky" => summary.ValueKind == JsonValueKind.Object
@@ -38,7 +39,7 @@ public partial class GamesView
             "horse" => summary.ValueKind == JsonValueKind.Object ? "可认养" : "同步中",
             "scratch" => "100 银元 / 格",
             "dice" => "VPS 同步",
-            _ => summary.ValueKind == JsonValueKind.Object ? $"{tables.Length} 张桌" : _lobbyErrors.ContainsKey(kind) ? "获取失败" : "同步中"
+            _ => summary.ValueKind == JsonValueKind.Object ? $"{tables.Length} 张桌{(_lobbyErrors.ContainsKey(kind) ? " · 刷新失败（显示上次结果）" : "")}" : _lobbyErrors.ContainsKey(kind) ? "获取失败" : "同步中"
         };
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
         var badge = GameUi.Badge(status); DockPanel.SetDock(badge, Dock.Right); head.Children.Add(badge);
@@ -148,8 +149,11 @@ public partial class GamesView
                         $"{JsonData.Number(table, "playerCount", JsonData.Number(table, "players"))}{(kind == "texas" ? " 人" : $"/{JsonData.Number(table, "maxPlayers", 6)} 人")} · 奖池 {JsonData.Number(table, "pot"):N0}", 11, GameUi.Muted));
         // The primary button opens with table set to true; watching opens the same round without
         // it.
+        // "报名" joins through LobbyJoin, whose Tag is the entry with its kind and round.
+        var primary = GameUi.Button(action == "join" ? "报名" : action == "joined" ? "进入牌局" : "查看", () => action == "join" ? Task.CompletedTask : OpenGameAsync(kind, round, true), true);
+        if (action == "join") { primary.Tag = GameLobby.Entry(kind, table); primary.Click += LobbyJoin; }
         panel.Children.Add(GameUi.Row(
-            GameUi.Button(action == "join" ? "报名" : action == "joined" ? "进入牌局" : "查看", () => OpenGameAsync(kind, round, true), true),
+            primary,
             GameUi.Button("观战", () => OpenGameAsync(kind, round), false)));
         return GameUi.Card(panel, "#23465B", compact ? 12 : 16);
     }

@@ -140,42 +140,119 @@ public partial class GamesView : UserControl
     /// <summary>
     /// Opens a modal room view. Kind and round are copied at open, so everything the dialog sends,
     /// loads and subscribes to targets that room even if the screen navigates elsewhere meanwhile.
-    /// The dialog's state and handlers live in a GameChat: it polls the room once a second while
-    /// open, sends one message at a time and saves the subscription on submit.
     /// </summary>
-    void AdvancedGameChat_Click(object sender, RoutedEventArgs e)
+    async void AdvancedGameChat_Click(object sender, RoutedEventArgs e)
     {
         if (Main?.IsAuthenticated != true) return;
-        var dialog = new FormDialog(this, $"{GameTitle.Text} · 房间 #{_round}", 640);
+        string kind = _kind;
+        long round = _round;
+        var dialog = new FormDialog(this, $"{GameTitle.Text} · 房间 #{round}", 640);
         var messages = new ObservableCollection<CommunityChatMessage>();
-        var chat = new GameChat
-        {
-            kind = _kind, round = _round, view = this, dialog = dialog, messages = messages,
-            timeline = dialog.MultiChoice("房间消息（选中一条可引用回复）", messages, nameof(CommunityChatMessage.Text)),
-            draft = dialog.Field("消息", "", true),
-            subscribed = dialog.Check("订阅这个游戏房间的消息", false),
-            send = new Button { Content = "发送消息", Margin = new Thickness(0, 12, 0, 0) },
-            cancel = new(), timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
-            lastText = "", requestKey = ""
-        };
+        var timeline = dialog.MultiChoice("房间消息（选中一条可引用回复）", messages, nameof(CommunityChatMessage.Text));
+        var draft = dialog.Field("消息", "", true);
+        draft.MaxLength = 240;
+        var subscribed = dialog.Check("订阅这个游戏房间的消息", false);
+        bool busy = false, sending = false, subscriptionChanged = false;
+        subscribed.Checked += (_, _) => subscriptionChanged = true;
+        subscribed.Unchecked += (_, _) => subscriptionChanged = true;
+        CancellationTokenSource cancel = new();
         try
         {
-            chat.draft.MaxLength = 240;
-            dialog.AddElement(chat.send);
-            chat.send.Click += chat.SendMessage;
-            chat.subscribed.Checked += chat.SubscriptionChecked;
-            chat.subscribed.Unchecked += chat.SubscriptionUnchecked;
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            string lastText = "", requestKey = "";
+            long lastReply = 0;
+            var send = new Button
+            {
+                Content = "发送消息",
+                Margin = new Thickness(0, 12, 0, 0)
+            };
+            dialog.AddElement(send);
+            send.Click += (_, _) =>
+            {
+                // Only one message can be sent per dialog; the button stays disabled afterwards
+                // and the draft is cleared at once.
+                if (sending) return;
+                string text = draft.Text.Trim();
+                if (text.Length == 0) return;
+                sending = true;
+                send.IsEnabled = false;
+                draft.Clear();
+                // The route carries the subscribe checkbox state, so sending can also subscribe
+                // the user to this room.
+                Main.QueueChatMessage(text, null, new GameChatRoute(kind, round, subscribed.IsChecked == true));
+            };
             dialog.Submit.Content = "保存订阅并关闭";
-            dialog.OnSubmit(chat.SaveSubscriptionAsync);
-            chat.timer.Tick += async (_, _) => await chat.SyncAsync();
-            dialog.Loaded += chat.StartupSync;
-            dialog.Activated += chat.OnOpened;
-            // Closing stops polling and cancels any in-flight load or send.
-            dialog.Closed += chat.OnClosed;
+            // The stored subscription is overwritten whenever the checkbox was toggled during this
+            // dialog; the actual server update happens in SyncChatSubscriptionAsync when the
+            // dialog closes.
+            dialog.OnSubmit(() =>
+            {
+                if (subscriptionChanged || Equals(_chatSubscription,
+                    subscribed.IsChecked == true ? (kind, round) : null))
+                    _chatSubscription = subscribed.IsChecked == true ? (kind, round) : null;
+                return Task.CompletedTask;
+            });
+            timer.Tick += async (_, _) =>
+            {
+                // Keep rebinding the helper to this immutable generation; binding
+                // once to the ambient state allows a delayed dialog tick to ask a
+                // replacement/different room for this generation's message.
+                void Merge(CommunityChatSnapshot loaded) => WithChatGeneration(kind, round, requestKey,
+                    cancel, () => FillDialogRoom(messages, requestKey, loaded));
+                async Task Load(CancellationToken cancellation) =>
+                    Merge(await Portal.GameChatSnapshotAsync(kind, round, cancellation));
+                // Polls once a second; the busy flag skips a tick while the previous load is still
+                // running.
+                try { if (!busy) { busy = true; await Load(cancel.Token); } }
+                catch (OperationCanceledException) { }
+                catch (Exception x) when (sending) { dialog.Close(); WithChatGeneration(kind, round, requestKey, cancel, () => FeedbackDialog.ShowFailure(this, "消息发送失败", $"你的消息没有发出：{HumanizeNetworkMessage(x.Message)}")); }
+                catch (Exception x) { draft.Text = x.Message + " 房间不会自动重试。关闭并重新打开后再发送。"; draft.IsReadOnly = true; sending = false; } finally { busy = false; }
+                if (messages.Count > 0 && (!lastReply.Equals(messages.Last().ReplyId) || !lastText.Equals(draft.Text))) { lastReply = messages.Last().ReplyId; lastText = draft.Text; }
+            };
+            dialog.Loaded += async (_, _) => { timer.Start(); await RefreshDialogMessages(kind, round, messages, requestKey, cancel.Token); };
+            // Closing stops polling, cancels any in-flight load, and reconciles the server
+            // subscription with what is now visible.
+            dialog.Closed += (_, _) => { timer.Stop(); cancel.Cancel(); _ = SyncChatSubscriptionAsync(); ScrollRoomLatest(); };
             dialog.ShowDialog();
+            await Task.CompletedTask;
         }
-        finally { chat.cancel.Dispose(); }
+        finally { cancel.Dispose(); }
     }
+    /// <summary>
+    /// Runs one step of a room dialog for the generation the dialog opened with (its room, request
+    /// key and cancellation, all captured at open); nothing of the view's current room is read, so a
+    /// late tick acts for its own dialog only. It runs even after the dialog closed, as the send
+    /// failure shown after closing needs.
+    /// </summary>
+    static void WithChatGeneration(string kind, long round, string requestKey, CancellationTokenSource cancel, Action action) => action();
+    /// <summary>
+    /// Adds the snapshot's messages the dialog does not show yet, in id order after the shown ones,
+    /// and keeps the latest 80. requestKey is the dialog's generation key; the merge does not read it.
+    /// </summary>
+    static void FillDialogRoom(ObservableCollection<CommunityChatMessage> messages, string requestKey, CommunityChatSnapshot loaded)
+    {
+        var known = messages.Select(message => message.Id).ToHashSet();
+        foreach (var message in loaded.Messages.OrderBy(message => message.Id))
+            if (known.Add(message.Id)) messages.Add(message);
+        while (messages.Count > 80) messages.RemoveAt(0);
+    }
+    /// <summary>
+    /// The dialog's first read of its room. A failure is left to the dialog's next tick, which
+    /// shows it in the draft.
+    /// </summary>
+    async Task RefreshDialogMessages(string kind, long round, ObservableCollection<CommunityChatMessage> messages, string requestKey, CancellationToken token)
+    {
+        try { FillDialogRoom(messages, requestKey, await Portal.GameChatSnapshotAsync(kind, round, token)); }
+        catch (Exception) { }
+    }
+    /// <summary>
+    /// A transport failure's message in the member's words: time-outs and failed connections get one
+    /// Chinese line each; the portal's own messages pass unchanged.
+    /// </summary>
+    static string HumanizeNetworkMessage(string message) =>
+        message.Contains("timed out", StringComparison.OrdinalIgnoreCase) || message.Contains("timeout", StringComparison.OrdinalIgnoreCase) ? "网络请求超时，请稍后再试。"
+        : message.Contains("connection", StringComparison.OrdinalIgnoreCase) || message.Contains("host", StringComparison.OrdinalIgnoreCase) ? "网络连接失败，请检查网络后再试。"
+        : message;
     string RoomKind => _kind;
     /// <summary>
     /// Round 0 means the game-wide channel; a table's round is used only while the lobby channels

@@ -358,9 +358,9 @@ public partial class GamesView : UserControl
         // feeds.
         panel.Children.Add(GameUi.Row(
             picker,
-            GameUi.Button("喂马", () => RunAsync(() => HorseActionAsync("feed", JsonData.Text(feeds[picker.SelectedIndex], "key"))), enabled: feeds.Length > 0 && !locked &&
+            GameUi.Button("喂马", () => HorseCareAsync("feed"), enabled: feeds.Length > 0 && !locked &&
                 JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount")) < JsonData.Number(stats, "feedMax", 3)),
-            GameUi.Button("遛马", () => RunAsync(() => HorseActionAsync("walk")), enabled: !locked && JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount")) < JsonData.Number(stats, "walkMax", 4))));
+            GameUi.Button("遛马", () => HorseCareAsync("walk"), enabled: !locked && JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount")) < JsonData.Number(stats, "walkMax", 4))));
         panel.Children.Add(GameUi.Text($"今日喂养 {JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount"))}/{JsonData.Number(stats, "feedMax", 3)} · 遛马 {JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount"))}/{JsonData.Number(stats, "walkMax", 4)}", 11, GameUi.Muted));
 
         JsonElement competitions = JsonData.Get(horse, "competitions");
@@ -369,18 +369,58 @@ public partial class GamesView : UserControl
         var race = GameUi.Amount(LocalPreferences.Read("games.horseRaceAmount", "100"), value => LocalPreferences.Save("games.horseRaceAmount", value));
         JsonElement match = JsonData.Get(competitions, "match"), official = JsonData.Get(competitions, "official");
         // The match button reads 已报名 when the match is active and joined, and is then disabled. It
-        // reads 参加玩家赛 when active but not joined, and 快捷创建养马赛 otherwise. The entry amount
-        // must be at least 100; it joins the active match or creates one.
+        // reads 参加玩家赛 when active but not joined, and 快捷创建养马赛 otherwise. HorseRaceAsync receives
+        // the active and joined flags.
         panel.Children.Add(GameVisuals.QuickRow(race, GameUi.Button(
             JsonData.Flag(match, "active")
                 ? JsonData.Flag(match, "joined") ? "已报名" : "参加玩家赛"
                 : "快捷创建养马赛",
-            () => RunAsync(() => !long.TryParse(race.Text, out var amount) || amount < 100
-                ? throw new InvalidOperationException("报名額应至少为 100 银元。")
-                : JsonData.Flag(match, "active") ? HorseActionAsync("join", "", true, amount) : QuickCreateHorseAsync(amount)),
+            () => HorseRaceAsync(JsonData.Flag(match, "active"),
+                JsonData.Flag(match, "joined")),
             primary: true, enabled: !locked && !JsonData.Flag(match, "joined"))));
-        // The official-race button joins the official race, or leaves it once joined, when it is
-        // labelled 退出官方赛.
-        panel.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "立即报名官方赛", () => RunAsync(() => HorseActionAsync(JsonData.Flag(official, "joined") ? "official_leave" : "official_join", "", true)), enabled: !locked));
+        // The official-race button always passes true as the first argument and the joined flag as
+        // the second, and marks the race as the official one; it is labelled 退出官方赛 once joined.
+        panel.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "立即报名官方赛", () => HorseRaceAsync(true, JsonData.Flag(official, "joined"), official: true), enabled: !locked));
+    }
+
+    /// <summary>
+    /// The lobby card's race buttons. The horse game opens first, so the reply renders as the horse
+    /// page rather than as the game shown before. The official race is joined, or left once joined.
+    /// The player match takes the entry last typed in the card (kept in games.horseRaceAmount): one
+    /// below 100 is refused in Status; it joins the active match, or creates one.
+    /// </summary>
+    private async Task HorseRaceAsync(bool active, bool joined, bool official = false)
+    {
+        if (official)
+        {
+            await OpenGameAsync("horse", 0, false);
+            await RunAsync(() => HorseActionAsync(joined ? "official_leave" : "official_join", "", true));
+            return;
+        }
+        if (!long.TryParse(LocalPreferences.Read("games.horseRaceAmount", "100"), out var amount) || amount < 100)
+        {
+            Status.Text = "报名額应至少为 100 银元。";
+            Status.Visibility = Visibility.Visible;
+            return;
+        }
+        if (!active)
+        {
+            await RunAsync(() => QuickCreateHorseAsync(amount));
+            return;
+        }
+        await OpenGameAsync("horse", 0, false);
+        await RunAsync(() => HorseActionAsync("join", "", true, amount));
+    }
+
+    /// <summary>
+    /// The lobby card's care buttons, after the horse game opens: "feed" gives the feed picked in
+    /// the card (its index kept in games.horseFeed) by its key; "walk" walks the horse.
+    /// </summary>
+    private async Task HorseCareAsync(string action)
+    {
+        var feeds = JsonData.Array(JsonData.Get(_lobby.GetValueOrDefault("horse"), "horse"), "feeds");
+        var key = action == "feed" && feeds.Length > 0 ? JsonData.Text(feeds[Math.Clamp(LocalPreferences.Read<int>("games.horseFeed", 0), 0, feeds.Length - 1)], "key") : "";
+        await OpenGameAsync("horse", 0, false);
+        await RunAsync(() => HorseActionAsync(action, key));
     }
 }

@@ -81,7 +81,7 @@ public sealed class GameSessionTests
     public async Task LostTexasReplyIsResentUnderItsKeyAndBlocksOtherActions()
     {
         _portal.On("POST games/texas/action", new HttpRequestException("connection reset"), Table);
-        _portal.On("GET games/texas", Table);
+        _portal.On("GET games/texas?round=42", Table);
         using var client = Client();
         var texas = new TexasSession(client, 7, _store);
         var lost = await texas.SubmitAsync("raise", 200, 42, default);
@@ -119,18 +119,6 @@ public sealed class GameSessionTests
         var second = await texas.BoardAsync("today", default);
         Assert.Equal((1, ""), (first.Board.GetArrayLength(), first.Error));
         Assert.Equal((JsonValueKind.Undefined, "星海", "维护中"), (second.Board.ValueKind, second.Fallback[0].GetProperty("displayName").GetString(), second.Error));
-    }
-
-    [Theory]
-    [InlineData("7", true)]
-    [InlineData("8", false)]
-    public async Task EmoteIsSentAtTheCurrentTableOnlyForItsOwner(string owner, bool sent)
-    {
-        _portal.On("GET games/texas", Table);
-        _portal.On("POST games/emote", "{}");
-        using var client = Client();
-        await new TexasSession(client, 7, _store).EmoteAsync("cheer", owner);
-        Assert.Equal(sent, _portal.Requests.Contains(("POST games/emote", "{\"emote\":\"cheer\",\"round\":42}")));
     }
 
     [Fact]
@@ -188,6 +176,37 @@ public sealed class GameSessionTests
     }
 
     [Fact]
+    public void LobbyPollFetchesTheTableKindsAndEveryKindAtMostOnceAMinute()
+    {
+        var last = default(DateTime);
+        var start = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var kinds = GameMenuOrder.Default;
+        var first = GameLobbyRefresh.Cycle(kinds, ref last, start);
+        Assert.Equal((kinds.Length, true, start), (first.Kinds.Length, first.Deep, last));
+        var quick = GameLobbyRefresh.Cycle(kinds, ref last, start.AddSeconds(45));
+        Assert.Equal(("zhajinhua,showhand,tenhalf,texas", false), (string.Join(",", quick.Kinds), quick.Deep));
+        Assert.True(GameLobbyRefresh.Cycle(kinds, ref last, start.AddSeconds(61)).Deep);
+        Assert.Equal(start.AddSeconds(61), last);
+    }
+
+    [Fact]
+    public void DiceSendsOutcomeCodesAtLeast30AndAtMost1000Rounds()
+    {
+        Assert.Equal("small,big,triple,straight", string.Join(",", new[] { "小", "大", "豹子", "顺子" }.Select(GameDice.Code)));
+        Assert.Equal(30, GameDice.Amount(" 30"));
+        Assert.Throws<InvalidOperationException>(() => GameDice.Amount("29"));
+        Assert.Equal(1000, GameDice.Rounds("1000"));
+        Assert.Throws<InvalidOperationException>(() => GameDice.Rounds("1001"));
+    }
+
+    [Fact]
+    public void LobbyTableEntryCarriesItsCardsKindAndRound()
+    {
+        var entry = GameLobby.Entry("showhand", Json("{\"roundId\":12,\"action\":\"join\"}"));
+        Assert.Equal(("showhand", 12L), (GameLobby.Kind(entry), GameLobby.Round(entry)));
+    }
+
+    [Fact]
     public async Task SignupJoinsTheExactRoundAndConfirmsIt()
     {
         const string open = "{\"game\":{\"roundId\":9,\"active\":true,\"ante\":200,\"actions\":[\"join\"]}}";
@@ -208,6 +227,7 @@ public sealed class GameSessionTests
     {
         var open = "{\"game\":{\"roundId\":5,\"active\":true,\"amount\":500,\"actions\":[\"join\"]}}";
         _portal.On($"GET games/{kind}", open);
+        _portal.On($"GET games/{kind}?round=5", open);
         _portal.On($"POST games/{kind}/action", new HttpRequestException("connection reset"));
         using var client = Client();
         var signup = new GameSignupSession(client, 7, new GameSignupNotice(kind, 5, long.MaxValue, 0), () => true, () => 0, _store);
