@@ -1,9 +1,11 @@
 /*
- * Places dice bets from locally saved preferences, either by handing the whole selection to the
- * portal's automation start call or by submitting each selected bet in turn, and runs table poker
- * actions; on success both paths reload the page and refresh the account. Single dice bets keep a
- * batch identity, per-item request keys and a completed set in fields shared across calls, so
- * retrying the same batch resends the same keys and skips items already submitted.
+ * Places dice bets from locally saved preferences, after the member confirms the total, either by
+ * handing the whole selection to the portal's automation start call (unless a session already
+ * runs) or by submitting each selected bet in turn, and runs table poker actions, checking a new
+ * table's buy-in and an action's table first; on success both paths reload the page and refresh
+ * the account. Single dice bets keep a batch identity, per-item request keys and a completed set
+ * in fields shared across calls, so retrying the same batch resends the same keys and skips items
+ * already submitted.
  */
 using System.Text.Json;
 using PelleNor.Services;
@@ -19,6 +21,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
     {
         List<(string Type, long Amount)> bets = new();
         List<string> paused = new();
+        List<string> shown = new();
         // A type is recorded as paused whether or not it is selected, so the paused list can name
         // types that are not being bet.
         foreach (string type in new[] { "小", "大", "豹子", "顺子" })
@@ -29,12 +32,25 @@ public partial class GamesView : System.Windows.Controls.UserControl
             // whole call before any request is sent.
             long amount = GameDice.Amount(LocalPreferences.Read<string>($"dice.amount.{type}", "100"));
             bets.Add((GameDice.Code(type), amount));
+            shown.Add($"{type} {amount:N0}");
         }
         if (bets.Count == 0) throw new InvalidOperationException("请至少选择一种下注类型。");
+        // Rounds default to "5"; zero is accepted, more than 1000 is not.
+        int target = automation ? GameDice.Rounds(LocalPreferences.Read<string>("dice.rounds", "5")) : 0;
+        // Nothing is sent unless the member answers Yes. The total is the sum of the selected
+        // amounts, so 小 100 and 顺子 200 show 300.
+        if (System.Windows.MessageBox.Show(
+            automation
+                ? $"将用 {bets.Sum(bet => bet.Amount):N0} 魔力开始自动下注（每轮 30 秒间隔）。消息内容由本地小程序随机生成，不向论坛透露账号或 Mana。是否继续？"
+                : $"将用 {bets.Sum(bet => bet.Amount):N0} 魔力回复论坛下注：{string.Join("、", shown)}。是否继续？",
+            automation ? "开启骰子自动下注" : "确认骰子下注",
+            MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         if (automation)
         {
-            // Rounds default to "5"; zero is accepted, more than 1000 is not.
-            int target = GameDice.Rounds(LocalPreferences.Read<string>("dice.rounds", "5"));
+            // A session that is already RUNNING or STARTING is not restarted; the state is read
+            // again rather than taken from the rendered page.
+            if (JsonData.Text(JsonData.Get(await Portal.GameAsync("dice", 0, _lifetime.Token), "autoBet"), "status") is "RUNNING" or "STARTING")
+                throw new InvalidOperationException("骰子自动下注会话已经在运行。若要调整选项、轮数或暂停条件，请先在此页面点击“暂停”或“停止”。");
             JsonElement progress = await Portal.DiceAutomationAsync("start", bets, target, paused.ToArray(), _lifetime.Token);
             await LoadAsync();
             await Main.RefreshAfterGameAsync();
@@ -79,6 +95,25 @@ public partial class GamesView : System.Windows.Controls.UserControl
         // The owner is captured before the await, so a result that arrives after the signed-in
         // user has changed is dropped at the check below.
         long owner = _texasOwner;
+        if (_texas?.Pending(false) is null && action == "create")
+        {
+            if (amount <= 0) throw new InvalidOperationException("创建牌局必须填写买入银元。");
+            // A member seated at a table is asked before a new one is created; the old table
+            // stays in the lobby list.
+            var current = JsonData.Get(await Portal.GameAsync("texas", 0, _lifetime.Token), "game");
+            if (JsonData.Flag(JsonData.Get(current, "self"), "joined") && JsonData.Number(current, "roundId") > 0 &&
+                System.Windows.MessageBox.Show($"当前有牌局 #{JsonData.Number(current, "roundId")}，确认仍创建新牌局？旧牌局会保留在房间列表。", "只创建新牌局",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        }
+        else if (_texas?.Pending(false) is null)
+        {
+            // Only a live table takes an action, and one not joined yet takes "join" whatever was
+            // pressed.
+            var table = JsonData.Get(await Portal.GameAsync("texas", _round, _lifetime.Token), "game");
+            if (JsonData.Text(table, "phase") is not ("waiting" or "joining" or "preflop" or "flop" or "turn" or "river"))
+                throw new InvalidOperationException("这桌已结算，请回到房间列表重新选择当前牌局。");
+            if (!JsonData.Flag(JsonData.Get(table, "self"), "joined")) action = "join";
+        }
         _texasGeneration++;
         // "create" always sends round 0, and every other action sends the current round.
         var result = await _texas.SubmitAsync(action, amount, action == "create" ? 0 : _round, _lifetime.Token);

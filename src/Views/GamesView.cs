@@ -534,7 +534,7 @@ public partial class GamesView : UserControl
         {
             dialog.Closing += (_, _) => cancellation.Cancel();
             var requests = new Dictionary<string, string>();
-            // Bets already placed in this dialog are skipped if Submit is pressed again after a
+            // Codes already placed in this dialog are skipped if Submit is pressed again after a
             // partial failure, so a retry does not bet the same outcome twice.
             var submitted = new HashSet<string>();
             // The submission validates, saves the choices, then starts the automation or places
