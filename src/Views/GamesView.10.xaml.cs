@@ -207,8 +207,20 @@ public partial class GamesView : System.Windows.Controls.UserControl
                 ShowDropToast(item);
                 await Main.RefreshAfterGameAsync();
             }
+            // A successful poll undoes a back-off.
+            _dropPoll.Interval = TimeSpan.FromSeconds(2);
         }
-        catch (Exception) {}
+        catch (HttpRequestException error) when (error.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        {
+            // A lost session resets the queue to owner 0 and hides the toast, so the next
+            // signed-in poll starts afresh.
+            _dropQueue.Reset(0);
+            _lastDropRead = 0;
+            _dropClose.Stop();
+            _dropToast.Visibility = Visibility.Collapsed;
+        }
+        // Any other failure slows polling to 5.5 s until a poll succeeds.
+        catch (Exception) { _dropPoll.Interval = TimeSpan.FromSeconds(5.5); }
         finally { _dropBusy = false; }
     }
 }

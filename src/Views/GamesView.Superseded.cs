@@ -227,7 +227,8 @@ public partial class GamesView : UserControl
     }
 
     // The drop poll of GamesView.xaml.cs. The build reaches PollGameDropsAsync of
-    // GamesView.10.xaml.cs over PortalClient.GameDropsAsync (games/drops after a cursor). This one
+    // GamesView.10.xaml.cs over PortalClient.GameDropsAsync (games/drops after a cursor), with this
+    // one's back-off and reset on a lost session (a 401). This one
     // reads Main.Api's GetGameDropsAsync and ConfirmGameDropAsync (uid, passkey, EventId), the drop
     // queue's Accept and RestoreOwner, IsCurrentOwner, ApiAuthenticationException and a drop's
     // EventId and ExpiresAtMs, none of which the build holds.

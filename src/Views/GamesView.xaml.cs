@@ -156,16 +156,16 @@ public partial class GamesView : UserControl
         }
         autoBox.Children.Add(pauses);
         var state = JsonData.Text(auto, "status", "");
-        // A session in RUNNING, PAUSED or ERROR gets buttons that pause or resume it, or stop it.
-        // Any other status, including an empty one, gets a start button that is gated only on the
-        // cookie, not on canBet.
+        // A session in RUNNING, PAUSED or ERROR gets buttons that send toggle or stop. Any other
+        // status, including an empty one, gets a start button that is gated only on the cookie,
+        // not on canBet.
         if (state is "RUNNING" or "PAUSED" or "ERROR")
         {
             autoBox.Children.Add(GameUi.Row(
                 GameUi.Button(state is "RUNNING" ? "暂停" : "继续",
-                    () => RunAsync(() => DiceControlAsync(state is "RUNNING" ? "pause" : "resume"))),
+                    () => UpdateAutoAsync("toggle")),
                 GameUi.Button("停止",
-                    () => RunAsync(() => DiceControlAsync("stop")))));
+                    () => UpdateAutoAsync("stop"))));
         }
         else
         {
@@ -217,6 +217,13 @@ public partial class GamesView : UserControl
             GameUi.Stack(GameUi.Card(currentMisses, "#7B6944"),
                 GameUi.Card(records, "#284353"))));
     }
+
+    /// <summary>
+    /// The dice page's automation buttons: "toggle" pauses a RUNNING session and resumes any other
+    /// (as the page's status shows it); other actions are sent as they are.
+    /// </summary>
+    private Task UpdateAutoAsync(string action) => RunAsync(() => DiceControlAsync(action != "toggle" ? action
+        : JsonData.Text(JsonData.Get(_root, "autoBet"), "status") == "RUNNING" ? "pause" : "resume"));
 
     /// <summary>
     /// Sets up the drop pop-up. It spans _dropToast over three rows at Z-index 100, makes
