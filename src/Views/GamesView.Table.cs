@@ -148,8 +148,8 @@ public partial class GamesView
             GameUi.Text($"{(kind == "texas" ? "买入" : "底注")} {JsonData.Number(table, "ante", JsonData.Number(table, "amount")):N0} · " +
                         $"{JsonData.Number(table, "playerCount", JsonData.Number(table, "players"))}{(kind == "texas" ? " 人" : $"/{JsonData.Number(table, "maxPlayers", 6)} 人")} · 奖池 {JsonData.Number(table, "pot"):N0}", 11, GameUi.Muted));
         // The primary button opens with table set to true; watching opens the same round without
-        // it.
-        // "报名" joins through LobbyJoin, whose Tag is the entry with its kind and round.
+        // it. As "报名" the primary button joins through LobbyJoin instead, with the entry (its
+        // kind and round) as its Tag.
         var primary = GameUi.Button(action == "join" ? "报名" : action == "joined" ? "进入牌局" : "查看", () => action == "join" ? Task.CompletedTask : OpenGameAsync(kind, round, true), true);
         if (action == "join") { primary.Tag = GameLobby.Entry(kind, table); primary.Click += LobbyJoin; }
         panel.Children.Add(GameUi.Row(
