@@ -33,7 +33,6 @@ public sealed record EmbyItem(
     public string MediaPath { get; set; } = "";
     public string VideoType { get; set; } = "";
     public string MediaDescription { get; set; } = "";
-    public string SourceDescription { get; set; } = "";
     public string SourceLabel { get; set; } = "";
     public IReadOnlyList<EmbySourceMetadata> Sources { get; set; } = [];
     public bool HasDolbyVision { get; set; }

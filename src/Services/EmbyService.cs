@@ -549,10 +549,10 @@ public sealed partial class EmbyService : IDisposable
         // With exactly one source, the item element fills format fields the source lacks; with
         // several sources, each is labelled from its own data only.
         item.Sources = sources.Select(source => { var sourceId = Text(source, "Id"); return new EmbySourceMetadata(sourceId, SourceLabel(source, session, id, sources.Length == 1 ? value : default)); }).ToArray();
-        // CatalogLabel wins; when there are sources the description stays empty because each
+        // CatalogLabel wins; when there are sources the version label stays empty because each
         // source carries its own label; only a source-less item gets a label built from the item
         // element itself.
-        item.SourceDescription = Text(value, "CatalogLabel") is { Length: > 0 } label ? label
+        item.SourceLabel = Text(value, "CatalogLabel") is { Length: > 0 } label ? label
             : sources.Length > 0 ? "" : SourceLabel(value, session, id);
         // Dolby Vision also counts a positive DvProfile, a DOVI range type, or the whole-word DV
         // marker, on top of the codec and profile checks used for HDR.

@@ -274,6 +274,7 @@ public sealed partial class WatchView
         DetailTitle.Text = selected.DisplayTitle;
         DetailOverview.Text = selected.Overview;
         UpdateDetailInformation(selected);
+        RenderDirectoryPeople(selected);
         UpdateDetailStateButtons(selected);
         // Episodes grouped by series id go to InstallSeasons; without any episodes, version
         // buttons and the play target are set directly.

@@ -92,6 +92,9 @@ public sealed partial class WatchView
             catch (Exception exception) { shelf.Status = $"读取失败：{exception.Message}"; }
             finally { limiter.Release(); }
         }));
+        // The directory behind the "已识别剧集" shelf is rebuilt once the shelves stand; a newer
+        // load drops its result.
+        await RefreshRecognizedDirectoryAsync(session, generation);
         if (MultiEmbyEnabled && _session == session) { ApplyMultiEmbyPresentation(); RefreshMultiEmbyAsync(); }
         // Sorting, clearing the status and refreshing the hero run only if this load is still the
         // current one.

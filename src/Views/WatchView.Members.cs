@@ -282,7 +282,7 @@ public sealed partial class WatchView
     /// </summary>
     private async Task HydrateDirectorySeasonAsync()
     {
-        if (_hybrid is not { } hybrid || _publicDirectoryDetail is not { } catalog || _detailItem is not { } detail) return;
+        if (_hybrid is not { } hybrid || _publicDirectoryDetail is not { } catalog || _detailItem is not { } detail || _session is not { } session) return;
         _hybridPersonalRequest?.Cancel();
         using var request = CancellationTokenSource.CreateLinkedTokenSource(_hybridLifetime?.Token ?? default);
         _hybridPersonalRequest = request;
@@ -290,7 +290,11 @@ public sealed partial class WatchView
         var detailGeneration = _detailGeneration;
         try
         {
-            var hydrated = await hybrid.HydratePersonalAsync(catalog, catalog.Related.Concat(catalog.Episodes).Select(item => item.Id), request.Token);
+            // The session's own user data is read from its server into the local store, which
+            // HydratePersonalAsync then merges into the catalog.
+            var ids = catalog.Related.Concat(catalog.Episodes).Select(item => item.Id).ToArray();
+            await _emby.GetHybridUserDataAsync(session, ids, request.Token);
+            var hydrated = await hybrid.HydratePersonalAsync(catalog, ids, request.Token);
             if (generation != _hybridSeasonGeneration || detailGeneration != _detailGeneration || !ReferenceEquals(_publicDirectoryDetail, catalog)) return;
             _publicDirectoryDetail = hydrated;
             var selected = hydrated.Related.FirstOrDefault(item => item.Id == detail.Id) ?? detail;

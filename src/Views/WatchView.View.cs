@@ -154,7 +154,7 @@ public sealed partial class WatchView : UserControl
         // settings instead.
         if (_session is null)
         {
-            ToggleLogin_Click(sender, e);
+            LoginCard.Visibility = Visibility.Visible;
             return;
         }
         ShowRoutesPopup(false);

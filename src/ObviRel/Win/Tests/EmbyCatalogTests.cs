@@ -1,6 +1,6 @@
 /*
  * Checks the Emby media jobs against a fake server and a temp folder: EmbyService lists a library
- * page by page and parses items, and turns error answers into HttpRequestException; EmbyGrouping
+ * page by page and parses items and their version labels (Pure first once sorted), and turns error answers into HttpRequestException; EmbyGrouping
  * merges copies of one work only when kind, provider ids, catalog keys and years allow it, and
  * turns episode files listed as movies into one virtual series; EmbyVersions matches episodes
  * across groups, marks missing ones unavailable and offers Pure sources first; EmbyCatalogStore keeps a synced catalog across
@@ -79,6 +79,22 @@ public sealed class EmbyCatalogTests
         Assert.Equal(message, error.Message);
         Assert.Equal((HttpStatusCode)status, error.StatusCode);
         Assert.Single(server.Requests);
+    }
+
+    [Fact]
+    public async Task VersionLabelsAreReadFromTheServerAndPureComesFirst()
+    {
+        var server = new FakeEmby(_ => (HttpStatusCode.OK, """
+            {"TotalRecordCount":3,"Items":[
+              {"Id":"v1","Name":"Dune","Type":"Movie","CatalogLabel":"2160p HDR"},
+              {"Id":"v2","Name":"Dune","Type":"Movie","CatalogLabel":"1080p Pure"},
+              {"Id":"v3","Name":"Dune","Type":"Movie","CatalogLabel":"1080p"}]}
+            """));
+        using var emby = new EmbyService(new MemorySessionStore(), server);
+
+        var sorted = EmbySourceOrdering.Sort((await emby.GetLibraryItemsAsync(Session, "lib1"))!);
+
+        Assert.Equal([("v2", "1080p Pure"), ("v1", "2160p HDR"), ("v3", "1080p")], sorted.Select(v => (v.Id, v.SourceLabel)));
     }
 
     [Fact]
