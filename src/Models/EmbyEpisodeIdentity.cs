@@ -23,6 +23,11 @@ public static class EmbyEpisodeIdentity
     public static bool IsVirtual(string id) => id.StartsWith(VirtualPrefix, StringComparison.Ordinal);
 
     /// <summary>
+    /// Whether a grouped version is the item asked for: server item ids compare ordinally.
+    /// </summary>
+    public static bool MatchesVersion(string versionId, string itemId) => string.Equals(versionId, itemId, StringComparison.Ordinal);
+
+    /// <summary>
     /// Digits are parsed directly; otherwise Chinese numerals are summed. For 二十三, 十 adds 2×10,
     /// then 三 leaves 3, giving 23. For 十五, 十 with no pending digit counts as 10, giving 15. Unknown
     /// characters reset the pending digit to 0.

@@ -1044,15 +1044,15 @@ public sealed partial class EmbyService : IDisposable
     }
     /// <summary>
     /// Watched episodes are filtered to played ones and sorted by play date; otherwise Filters is
-    /// sent empty and episodes are sorted by creation date, up to 100 either way.
+    /// sent empty and episodes are sorted by creation date, up to limit (100) either way.
     /// </summary>
     public Task<IReadOnlyList<EmbyItem>?> GetRecentEpisodesAsync(EmbySession session,
-        bool watched, CancellationToken token) => GetPagedItemsAsync(session, new()
+        bool watched, CancellationToken token, int limit = 100) => GetPagedItemsAsync(session, new()
         {
             ["Recursive"] = "true", ["IncludeItemTypes"] = "Episode",
             ["Filters"] = watched ? "IsPlayed" : "",
             ["SortBy"] = watched ? "DatePlayed" : "DateCreated", ["SortOrder"] = "Descending"
-        }, token, 100);
+        }, token, limit);
     /// <summary>
     /// Limit 1 keeps the response small while TotalRecordCount still counts everything; null when
     /// the count is missing or not an int.

@@ -5,7 +5,7 @@
  * drops a coin button onto the _watchDrops canvas, and ClaimWatchDrop submits it to the portal;
  * _watchKey, _dropId and _dropClaiming keep a late claim result away from a newer session or drop.
  * The same class writes JSON diagnostics under local app data, and saves and restores browser
- * scroll offsets per location.
+ * scroll offsets per location. Its first route dialog waits, left out, in WatchView.Routes.Excluded.cs.
  */
 using System.IO;
 using System.Net.Http;

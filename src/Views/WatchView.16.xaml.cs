@@ -3,7 +3,8 @@
  * modal route manager in code. The manager's local closures share one set of route lists and UI
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
- * and tests every route when the dialog loads, timing a library read on each route's address.
+ * and tests every route when the dialog loads, timing a library read on each route's address
+ * (probeRouteAsync and applyRouteAsync were the closure classes wc and wb of WatchView.17).
  * Add, delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */
@@ -126,8 +127,9 @@ public sealed partial class WatchView
                 content.Children.Add(health[route]);
                 content.Children.Add(throughput[route]);
                 Button button = new() { Content = content, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(12), Style = (Style)FindResource("FlatButton"), Background = (Brush)FindResource("SidebarBackground") };
-                // Clicking the row body switches to that route.
-                button.Click += async (_, _) => await SwitchRouteAsync(route);
+                // Clicking the row body switches to that route, one switch at a time, and reports
+                // the outcome.
+                button.Click += async (_, _) => await applyRouteAsync(route, button);
                 DockPanel row = new();
                 // Hidden when only one route exists, matching the guard in deleteAsync.
                 Button deleteButton = new() { Content = new AppIcon { Kind = "trash", Width = 18, Height = 18 }, Style = (Style)FindResource("FlatButton"), Padding = new Thickness(10), VerticalAlignment = VerticalAlignment.Center, ToolTip = "删除线路", Visibility = routes.Count > 1 ? Visibility.Visible : Visibility.Collapsed };
@@ -182,35 +184,7 @@ public sealed partial class WatchView
             {
                 // Continuations resume on the WPF UI thread, so updates to routes, delays and the
                 // text blocks never run in parallel.
-                await Task.WhenAll(measured.Select(async route =>
-                {
-                    string url = route.Url;
-                    await limiter.WaitAsync();
-                    try
-                    {
-                        using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(popupToken);
-                        timeout.CancelAfter(TimeSpan.FromSeconds(12));
-                        // The current session is tried against the route's address, so the live
-                        // session stays untouched; the latency is the wall time of that request.
-                        var clock = System.Diagnostics.Stopwatch.StartNew();
-                        await _emby.GetLibrariesAsync(session with { ServerUrl = url }, timeout.Token);
-                        // Rows were rebuilt while this route was measured, so its text block is
-                        // detached and the result is discarded.
-                        if (batchGeneration != renderGeneration) return;
-                        health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
-                        health[route].Foreground = (Brush)FindResource("MintColor");
-                        // Only passing routes take part in the recommendation.
-                        delays[route] = clock.Elapsed.TotalMilliseconds;
-                    }
-                    catch (Exception exception)
-                    {
-                        // Only the UI update is skipped when the rows were rebuilt meanwhile.
-                        if (batchGeneration != renderGeneration) return;
-                        health[route].Text = "连接测试：" + exception.Message;
-                        health[route].Foreground = (Brush)FindResource("DangerColor");
-                    }
-                    finally { limiter.Release(); }
-                }));
+                await Task.WhenAll(measured.Select(route => probeRouteAsync(route, limiter, batchGeneration)));
                 // Runs once after every route has finished, adding the current and recommended
                 // markers.
                 refreshRows();
@@ -218,6 +192,63 @@ public sealed partial class WatchView
             }
             catch (OperationCanceledException) { return; }
             finally { testing = false; test.IsEnabled = !editing; refreshAddEnabled(); }
+        }
+        // Times one GetLibrariesAsync call against the route's URL using the current session, then
+        // writes status to the route's health line and the latency to delays. The generation checks
+        // before and after the await discard results for a replaced batch or a route no longer
+        // listed.
+        async Task probeRouteAsync(EmbyRoute route, SemaphoreSlim limiter, int batchGeneration)
+        {
+            await limiter.WaitAsync(popupToken);
+            try
+            {
+                if (batchGeneration != renderGeneration || !health.TryGetValue(route, out var text)) return;
+                text.Text = "连接测试：正在测试…";
+                using var budget = CancellationTokenSource.CreateLinkedTokenSource(popupToken);
+                // Each probe gets at most 10 seconds; popup cancellation also ends it, and both
+                // cases reach the OperationCanceledException branch.
+                budget.CancelAfter(TimeSpan.FromSeconds(10));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                await _emby.GetLibrariesAsync(session with { ServerUrl = route.Url }, budget.Token);
+                if (batchGeneration != renderGeneration || !health.ContainsKey(route)) return;
+                // Latency is the wall time of the whole request, stored unrounded; for example
+                // 183.4 ms is kept as is and shown as 183 ms.
+                delays[route] = clock.Elapsed.TotalMilliseconds;
+                health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
+            }
+            catch (OperationCanceledException)
+            {
+                if (batchGeneration == renderGeneration && health.TryGetValue(route, out var text)) text.Text = "连接测试：超时或取消";
+            }
+            catch (Exception)
+            {
+                if (batchGeneration == renderGeneration && health.TryGetValue(route, out var text)) text.Text = "连接测试：不可用，请检查地址、线路或账号";
+            }
+            finally
+            {
+                // Releasing in finally frees the slot even after a failed or cancelled probe; the
+                // marks are refreshed after every probe unless the popup token was cancelled.
+                limiter.Release();
+                if (!popupToken.IsCancellationRequested) refreshRows();
+            }
+        }
+        // Does nothing while editing or while another switch runs; the switching flag and the
+        // disabled button keep a second click from starting an overlapping switch.
+        async Task applyRouteAsync(EmbyRoute route, Button button)
+        {
+            if (editing || switching) return;
+            switching = true;
+            button.IsEnabled = false;
+            try
+            {
+                await SwitchRouteAsync(route);
+                refreshRows();
+                // Success is judged by comparing URLs without trailing slashes, so a URL ending in
+                // / matches the same URL without it; a mismatch or a null session reports failure.
+                notice.Text = route.Url.TrimEnd('/') == _session?.ServerUrl.TrimEnd('/')
+                    ? $"已选择：{route.Name}" : "线路切换失败，请检查连接测试结果。";
+            }
+            finally { switching = false; button.IsEnabled = true; }
         }
         async Task testThroughputAsync()
         {

@@ -83,8 +83,8 @@ public sealed partial class WatchView
         try { directory = directory.Concat(await _emby.SearchAsync(session, EmbyGrouping.SearchTitle(initial), token)).ToArray(); }
         catch { }
         token.ThrowIfCancellationRequested();
-        var match = EmbyGrouping.Group(directory).FirstOrDefault(v => v.Id == initial.Id
-            || initial.RelatedVersions.Any(r => v.Id == r.Id));
+        var match = EmbyGrouping.Group(directory).FirstOrDefault(v => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, initial.Id)
+            || initial.RelatedVersions.Any(r => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, r.Id)));
         // The item is appended before DistinctBy, so the member list always holds at least the
         // item itself.
         var members = (match?.RelatedVersions ?? initial.RelatedVersions).Append(initial).DistinctBy(v => v.Id).Select(PelleNor.Models.EmbyEpisodeIdentity.PlaybackEpisode).ToArray();

@@ -156,9 +156,76 @@ public sealed partial class WatchView : UserControl
             Resources = Resources,
             Content = new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
         };
-        // Builds one row per library in the current layout order: a visibility checkbox, the
-        // trimmed name with a full-name tooltip, and up and down buttons.
-        void Render()
+        // Rebuilds the whole list from scratch on every call: a header row with the close button,
+        // then one row per library in the current layout order, each with a toggle and up/down
+        // buttons.
+        void RenderRows()
+        {
+            // Clearing first keeps a re-render after an edit from appending a second copy of every
+            // row.
+            rows.Children.Clear();
+            DockPanel dockPanel = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 14.0) };
+            Button button2 = new Button { Content = "完成" };
+            button2.Click += CloseDialog;
+            // The title TextBlock is added last and undocked, so it fills the space left of the
+            // right-docked button.
+            DockPanel.SetDock(button2, Dock.Right);
+            dockPanel.Children.Add(button2);
+            dockPanel.Children.Add(new TextBlock { Text = "媒体库显隐与排序", FontSize = 21.0, FontWeight = FontWeights.Bold });
+            rows.Children.Add(dockPanel);
+            // Maps each entry of _allShelves to its library, then lets the current layout put them
+            // in order. The same list is passed to Move, so moves work on the order the user sees.
+            IReadOnlyList<EmbyLibrary> libraries = _libraryLayout.Ordered(_allShelves.Select(shelf => shelf.Library));
+            for (int i = 0; i < libraries.Count; i++)
+            {
+                // Declared inside the loop so each button's closure captures its own library
+                // rather than the last one.
+                EmbyLibrary library = libraries[i];
+                DockPanel dockPanel2 = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 10.0) };
+                // The label follows whether the library's Id is in the layout's Hidden set;
+                // pressing it toggles that membership.
+                Button button4 = new Button { Content = (!_libraryLayout.Hidden.Contains(library.Id)) ? "隐藏" : "显示", Margin = new Thickness(0.0, 0.0, 10.0, 0.0) };
+                // Toggle yields the layout to apply; ApplyLayout saves it and re-renders, which
+                // also flips this label.
+                button4.Click += (_, _) => ApplyLayout(_libraryLayout.Toggle(library.Id));
+                DockPanel.SetDock(button4, Dock.Left);
+                dockPanel2.Children.Add(button4);
+                Button downButton = new Button { Content = "↓", IsEnabled = (i < libraries.Count - 1), ToolTip = ("下移" + library.Name) };
+                downButton.Click += (_, _) => ApplyLayout(_libraryLayout.Move(libraries, library.Id, 1));
+                // Docked right before the up button, so it sits at the far right with the up
+                // button to its left.
+                DockPanel.SetDock(downButton, Dock.Right);
+                dockPanel2.Children.Add(downButton);
+                // Disabled on the first row, matching the down button's guard at the other end.
+                Button button6 = new Button { Content = "↑", IsEnabled = (i > 0), ToolTip = ("上移" + library.Name), Margin = new Thickness(0.0, 0.0, 6.0, 0.0) };
+                button6.Click += (_, _) => ApplyLayout(_libraryLayout.Move(libraries, library.Id, -1));
+                DockPanel.SetDock(button6, Dock.Right);
+                dockPanel2.Children.Add(button6);
+                dockPanel2.Children.Add(new TextBlock { Text = library.Name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+                rows.Children.Add(dockPanel2);
+            }
+        }
+
+        void CloseDialog(object sender, RoutedEventArgs e)
+        {
+            dialog.Close();
+        }
+
+        // Saves first, then re-renders, so button labels and enabled states come from the layout
+        // just stored.
+        void ApplyLayout(LibraryLayout layout)
+        {
+            SaveLibraryLayoutEdit(layout);
+            RenderRows();
+        }
+
+        RenderRows(); dialog.ShowDialog();
+    }
+
+    // Builds one row per library in the current layout order: a visibility checkbox, the
+    // trimmed name with a full-name tooltip, and up and down buttons. An edit is saved but the
+    // rows are not redrawn, so LibraryLayout_Click draws its rows with RenderRows instead.
+    private void RenderLibraryLayoutChecks(StackPanel rows)
         {
             rows.Children.Clear();
             var libraries = _allShelves.Select(shelf => shelf.Library).ToArray();
@@ -201,9 +268,6 @@ public sealed partial class WatchView : UserControl
                 var down = LayoutButton("下移", () => Move(1)); Grid.SetColumn(down, 3); row.Children.Add(down);
                 rows.Children.Add(row);
             }
-        }
-
-        Render(); dialog.ShowDialog();
     }
 
     private void InitializeLibraryOrderSync()

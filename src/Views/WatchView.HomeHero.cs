@@ -174,13 +174,13 @@ public sealed partial class WatchView
         if(_homePreviewRequest!=null||DateTimeOffset.UtcNow<_homePreviewDue)return;
         // All three requests share a 12-second timeout.
         using var request=new CancellationTokenSource(TimeSpan.FromSeconds(12));_homePreviewRequest=request;_homePreviewDue=DateTimeOffset.UtcNow.AddMinutes(1);var owner=_autoCloudUid;
-        // Resume (25), latest (30) and update sections load at the same time. The finally
+        // Resume (25), latest (30) and update (48) sections load at the same time. The finally
         // clears the field only if it still holds this request, because a cancel or a newer
         // request may have replaced it.
         try{await Task.WhenAll(
             RefreshWatchSectionAsync(async()=>await _emby.GetContinueWatchingAsync(session,request.Token,25)??[],()=>_resumeItems,ApplyResumeList),
             RefreshWatchSectionAsync(()=>_emby.GetLibraryPreviewAsync(session,"obvirel.virtual.recently-added",request.Token,30),()=>_homePreviewRecent??Array.Empty<PelleNor.Models.EmbyItem>(),items=>_homePreviewRecent=items),
-            RefreshWatchSectionAsync(async()=>EmbyMultiServer.Updates((await _emby.GetRecentEpisodesAsync(session,false,request.Token)??[]).Select(item=>EmbyMultiServer.Tag(item,"obvirel","ObviRel"))),()=>_homePreviewUpdates??Array.Empty<PelleNor.Models.EmbyUpdateCard>(),cards=>_homePreviewUpdates=cards));
+            RefreshWatchSectionAsync(async()=>EmbyMultiServer.Updates((await _emby.GetRecentEpisodesAsync(session,false,request.Token,48)??[]).Select(item=>EmbyMultiServer.Tag(item,"obvirel","ObviRel"))),()=>_homePreviewUpdates??Array.Empty<PelleNor.Models.EmbyUpdateCard>(),cards=>_homePreviewUpdates=cards));
         }finally{if(_homePreviewRequest==request)_homePreviewRequest=null;}
     }
     private IEnumerable<PelleNor.Models.EmbyItem> HomeResumeItems=>_resumeItems;
