@@ -88,22 +88,12 @@ public sealed class MpvVideoHost : HwndHost
         finally { _loads--; }
     }
 
-    public Task ReplaceAsync(string source) => PlayAsync(source);
     public MpvSnapshot ReadSnapshot() => Instance.ReadSnapshot();
     public Task StopAsync() => Instance.StopAsync();
     public Task TogglePauseAsync() => Instance.TogglePauseAsync();
     public Task SeekAsync(double seconds, bool absolute = false) => Instance.SeekAsync(seconds, absolute);
     public void SetVolume(double volume) => Instance.SetVolume(volume);
     public Task SetMuteAsync(bool muted) => Instance.SetMuteAsync(muted);
-    public Task SetSpeedAsync(double speed) => Instance.SetSpeedWithAudioAsync(speed);
-
-    /// <summary>"stretch" drops the aspect ratio, "fill" crops to the frame, anything else fits.</summary>
-    public async Task SetAspectAsync(string mode)
-    {
-        await Instance.SetPropertyAsync("video-aspect-override", "-1");
-        await Instance.SetPropertyAsync("keepaspect", mode != "stretch");
-        await Instance.SetPropertyAsync("panscan", mode == "fill" ? 1 : 0);
-    }
 
     public Task<IReadOnlyList<MpvTrack>> GetTracksAsync() => Instance.GetTracksAsync();
     public Task SelectTrackAsync(MpvTrack track) => Instance.SelectTrackAsync(track.Type, track.Id);
