@@ -9,7 +9,8 @@
  * EmbyClient, DeviceProfile, EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog is
  * ShowRoutesPopup in WatchView.16.xaml.cs, whose probe (10 s budget, "正在测试…", "超时或取消", the
  * "推荐" mark) and guarded switch with feedback come from the closure classes wc / wb of
- * WatchView.17.xaml.cs.
+ * WatchView.17.xaml.cs. The two WatchView.16 fragments at the end keep their lines as they stood
+ * inside that dialog, whose locals (routes, health, delays, renderGeneration) they use.
  */
 using System.IO;
 using System.Net.Http;
