@@ -241,7 +241,10 @@ public sealed partial class WatchView
             button.IsEnabled = false;
             try
             {
-                await SwitchRouteAsync(route);
+                // The switch gets its own 25-second limit on top of popupToken.
+                using var selectionStop = CancellationTokenSource.CreateLinkedTokenSource(popupToken);
+                selectionStop.CancelAfter(TimeSpan.FromSeconds(25));
+                await SwitchRouteAsync(route, selectionStop.Token);
                 refreshRows();
                 // Success is judged by comparing URLs without trailing slashes, so a URL ending in
                 // / matches the same URL without it; a mismatch or a null session reports failure.

@@ -177,10 +177,10 @@ public sealed partial class WatchView : UserControl
         else
             MenuAction(menu, "管理线路与账号", (_, _) => { LoginCard.Visibility = Visibility.Visible; BrowserPanel.Visibility = Visibility.Visible; });
     }
-    private async Task SwitchRouteAsync(EmbyRoute route)
+    private async Task SwitchRouteAsync(EmbyRoute route, CancellationToken token = default)
     {
         // Does nothing for external Emby, with no session, or when the route already matches the
-        // current server URL.
+        // current server URL. token limits the test of the new route.
         if (ExternalEmbyActive || _session is null || route.Url.TrimEnd('/') == _session.ServerUrl.TrimEnd('/')) return;
         var old = _session;
         try
@@ -190,7 +190,7 @@ public sealed partial class WatchView : UserControl
             var candidate = old with { ServerUrl = route.Url, PrimaryServerUrl = old.PrimaryServerUrl ?? _cloudConfig?.ServerUrl ?? old.ServerUrl };
             // This call tests the new route. If it throws, the catch runs before anything is
             // stopped or replaced, so the old session stays in use.
-            await _emby.GetLibrariesAsync(candidate);
+            await _emby.GetLibrariesAsync(candidate, token);
             // The playing item and its position are read before StopEmbyReportAsync, so playback
             // can resume at the same second on the new route.
             var item = PlayerPanel.IsVisible ? _playingEmbyItem : null;
