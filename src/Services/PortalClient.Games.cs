@@ -64,6 +64,14 @@ public sealed partial class PortalClient
         GameReply(await PostAsync("games/dice/bet", new { type, amount, requestKey = key }, token));
 
     /// <summary>
+    /// After a bet whose reply carries manualRetry the member posts it on the forum by hand; this
+    /// asks the portal to verify that bet (same type, amount and key), retry carrying the reply's
+    /// forceRetry.
+    /// </summary>
+    public async Task<JsonElement> DiceBetVerifyAsync(string type, long amount, bool retry, string key, CancellationToken token) =>
+        GameReply(await PostAsync($"games/dice/bet?verify=1&retry={(retry ? 1 : 0)}", new { type, amount, requestKey = key }, token));
+
+    /// <summary>
     /// action is "start", "pause", "resume" or "stop"; bets, rounds (0 runs on until stopped) and
     /// pauseOn (the outcomes after which the automation pauses) matter only for "start".
     /// </summary>
@@ -156,18 +164,27 @@ public sealed partial class PortalClient
     /// <summary>
     /// The random drops won by playing, after the id after; without one the portal returns the
     /// latest drops, from which the caller takes its starting cursor. Reply:
-    /// {drops:[{id, amount, createdAtMs, message}]}; entries without a positive id are skipped.
+    /// {drops:[{id, amount, createdAtMs, message}], minimumPollMs}; entries without a positive id
+    /// are skipped. Interval, the wait before the next poll, is minimumPollMs (2500 when absent)
+    /// held to 2–10 s.
     /// </summary>
-    public async Task<IReadOnlyList<GameDropEvent>> GameDropsAsync(long? after, CancellationToken token)
+    public async Task<(IReadOnlyList<GameDropEvent> Drops, TimeSpan Interval)> GameDropsAsync(long? after, CancellationToken token)
     {
         var reply = GameReply(await GetAsync("games/drops" + (after is long cursor ? "?after=" + cursor : ""), token));
         var drops = JsonData.Get(reply, "drops");
         if (drops.ValueKind != JsonValueKind.Array) throw new InvalidDataException("游戏掉落回复无效。");
-        return drops.EnumerateArray()
+        return (drops.EnumerateArray()
             .Where(drop => drop.Number("id") > 0)
             .Select(drop => new GameDropEvent(drop.Number("id"), drop.Number("amount"), drop.Number("createdAtMs"), drop.Text("message")))
-            .ToArray();
+            .ToArray(), TimeSpan.FromMilliseconds(Math.Clamp(reply.Number("minimumPollMs", 2500), 2000, 10000)));
     }
+
+    /// <summary>
+    /// Tells the portal which drop the member is shown, by its id; null when none is (the first
+    /// read for a member, or the read after the shown drop expired).
+    /// </summary>
+    public async Task ConfirmGameDropAsync(long? eventId, CancellationToken token) =>
+        await PostAsync("games/drops/confirm", new { eventId }, token);
 
     /// <summary>
     /// The room's recent messages from the start, as the chat dialog shows them.

@@ -194,7 +194,14 @@ public partial class GamesView : System.Windows.Controls.UserControl
         _lastDropRead = now;
         try
         {
-            var items = await Portal.GameDropsAsync(_dropQueue.Initialized ? _dropQueue.Cursor : null, _lifetime.Token);
+            // The first read for a member, and the first after the shown drop expired, confirm
+            // that no drop is on show.
+            if (!_dropQueue.Initialized || _dropExpires > 0 && now >= _dropExpires)
+            {
+                await Portal.ConfirmGameDropAsync(null, _lifetime.Token);
+                _dropExpires = 0;
+            }
+            var (items, interval) = await Portal.GameDropsAsync(_dropQueue.Initialized ? _dropQueue.Cursor : null, _lifetime.Token);
             if (Main?.Profile?.Uid != owner || _dropQueue.Owner != owner || generation != _dropGeneration)
                 return;
             _dropQueue.Receive(items, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -204,11 +211,15 @@ public partial class GamesView : System.Windows.Controls.UserControl
             if (_dropToast.Visibility != Visibility.Visible &&
                 _dropQueue.Next(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) is { } item)
             {
+                // The drop to be shown is confirmed by its id; a member change meanwhile drops it.
+                await Portal.ConfirmGameDropAsync(item.Id, _lifetime.Token);
+                if (Main?.Profile?.Uid != owner || generation != _dropGeneration) return;
                 ShowDropToast(item);
                 await Main.RefreshAfterGameAsync();
             }
-            // A successful poll undoes a back-off.
-            _dropPoll.Interval = TimeSpan.FromSeconds(2);
+            // The portal's minimumPollMs (held to 2–10 s) sets the next interval, which also undoes
+            // a back-off.
+            _dropPoll.Interval = interval;
         }
         catch (HttpRequestException error) when (error.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {

@@ -5,7 +5,8 @@
  * table's buy-in and an action's table first; on success both paths reload the page and refresh
  * the account. Single dice bets keep a batch identity, per-item request keys and a completed set
  * in fields shared across calls, so retrying the same batch resends the same keys and skips items
- * already submitted.
+ * already submitted; a bet the portal asks to post by hand is verified after the member does, and
+ * the batch ends with a message.
  */
 using System.Text.Json;
 using PelleNor.Services;
@@ -64,6 +65,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         // A new identity discards keys and completed items from an earlier batch, while a retry
         // with the same identity keeps them.
         if (_diceBatchIdentity != identity) { _diceBatchIdentity = identity; _diceRequestKeys.Clear(); _diceCompleted.Clear(); }
+        string message = "下注提交成功。开奖可能有延迟，页面将按轮询状态更新。";
         for (int index = 0; index < bets.Count; index++)
         {
             var bet = bets[index];
@@ -80,10 +82,26 @@ public partial class GamesView : System.Windows.Controls.UserControl
             // A key is created once per item and sent again on every retry of that item within the
             // batch.
             if (!_diceRequestKeys.TryGetValue(item, out string? key)) _diceRequestKeys[item] = key = "windows_" + Guid.NewGuid().ToString("N");
-            await (Portal.DiceBetAsync(bet.Type, bet.Amount, key, _lifetime.Token));
+            JsonElement result = await (Portal.DiceBetAsync(bet.Type, bet.Amount, key, _lifetime.Token));
             // An item is marked completed only after the bet call returns without throwing.
             _diceCompleted.Add(item);
+            // A bet the portal could not match to the forum's draw (manualRetry) is posted by hand;
+            // the verify request follows (retry=1 when forceRetry is set), and the member's answer
+            // decides the final message.
+            if (JsonData.Flag(result, "manualRetry"))
+            {
+                string kind = JsonData.Text(result, "kind"), amount = JsonData.Text(result, "amount");
+                System.Windows.MessageBox.Show(
+                    $"论坛尚未返回 [quote…]开奖[/quote] 引用编号，系统没有写入 Cookie 验证标记，也不会再次扣费。\n\n请打开论坛骰子页面，手动发送论坛容许的下注消息：小/大/豹子/顺子，并选择上面的金额{(kind.Length == 0 || amount.Length == 0 ? "" : $"（当前诊断：{kind} {amount}）")}。\n\n发送成功后再点击“我已人工发送”；发送失败或金额/选项有误请点击“取消并重试”。最近结构：{JsonData.Text(result, "structure")}",
+                    "需要人工验证骰子开奖编号", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+                await Portal.DiceBetVerifyAsync(bet.Type, bet.Amount, JsonData.Flag(result, "forceRetry"), key, _lifetime.Token);
+                message = System.Windows.MessageBox.Show("请确认这笔骰子是否已经手动发送到论坛。若论坛产生费用但系统没有记录，会导致余额不一致。",
+                    "确认骰子下注结果", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes
+                    ? "Cookie 已人工验证并锁定；系统将不会再次自动下注这笔费用。"
+                    : "已取消等待验证的骰子下注；请修正选项/金额后重新手动发送并点击提交。";
+            }
         }
+        System.Windows.MessageBox.Show(message, "ObviRel 游戏", MessageBoxButton.OK);
         await LoadAsync();
         await Main.RefreshAfterGameAsync();
         if (!automation) { _diceBatchIdentity = ""; _diceRequestKeys.Clear(); _diceCompleted.Clear(); }

@@ -37,7 +37,9 @@ namespace PelleNor.Views;
 public partial class GamesView : UserControl
 {
     // The dice page's submit of GamesView.xaml.cs. The build reaches SubmitDicePageAsync of
-    // GamesView.11.xaml.cs (with this one's confirmation and running check). This one posts through
+    // GamesView.11.xaml.cs (with this one's confirmation, running check, manual retry through
+    // PortalClient.DiceBetVerifyAsync, games/dice/bet?verify=1&retry=, and final message; it sends
+    // each bet in turn where this one sends one choices map). This one posts through
     // Main.Api (GetGamesAsync, PostGameAsync with the uid and passkey: dice/bet with a choices map,
     // dice/autobet, bet?verify=1&retry=), Main.RunBusyAsync, AppPage, CurrentPage and
     // LoadCurrentPageAsync, and finds its fields by Tag in DetailBody, none of which the build holds.
@@ -228,8 +230,11 @@ public partial class GamesView : UserControl
 
     // The drop poll of GamesView.xaml.cs. The build reaches PollGameDropsAsync of
     // GamesView.10.xaml.cs over PortalClient.GameDropsAsync (games/drops after a cursor), with this
-    // one's back-off and reset on a lost session (a 401). This one
-    // reads Main.Api's GetGameDropsAsync and ConfirmGameDropAsync (uid, passkey, EventId), the drop
+    // one's back-off, reset on a lost session (a 401), confirm of the shown drop by its id and with
+    // no id on the first read and after the shown drop expired (PortalClient.ConfirmGameDropAsync),
+    // and next interval from minimumPollMs held to 2–10 s; the drop's id serves as its EventId, the
+    // toast's 5 s as its ExpiresAtMs, and the local clock as observedAtMs. This one
+    // reads Main.Api's GetGameDropsAsync and ConfirmGameDropAsync (uid, passkey), the drop
     // queue's Accept and RestoreOwner, IsCurrentOwner, ApiAuthenticationException and a drop's
     // EventId and ExpiresAtMs, none of which the build holds.
     /// <summary>

@@ -3,8 +3,8 @@
  * through RunAsync. RenderDicePage fills DetailBody with bet, auto-bet, streak and record cards,
  * and saves the user's choices in LocalPreferences, where SubmitDicePageAsync reads them to place
  * the bets or start the automation. StartDropMonitor sets up the drop pop-up and a polling timer.
- * On each tick PollGameDropsAsync fetches drops, lets _dropQueue pick one to show and shows the
- * toast. When the signed-in user changes, ResetDropOwner bumps _dropGeneration so that polls
+ * On each tick PollGameDropsAsync fetches drops, lets _dropQueue pick one to show, confirms it and
+ * shows the toast. When the signed-in user changes, ResetDropOwner bumps _dropGeneration so that polls
  * started for the old user throw their results away.
  */
 using System.Windows;

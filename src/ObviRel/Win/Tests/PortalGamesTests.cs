@@ -1,7 +1,7 @@
 /*
  * Checks the games area of PortalClient against a stand-in portal: game reads reach their GET
  * paths, actions post their fields with the request key under the session's bearer token, drops
- * are read into the models, malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a result of an old session.
+ * are read into the models with the next poll's interval, a drop is confirmed by its id, malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a result of an old session.
  */
 using System.Net;
 using System.Text;
@@ -59,6 +59,7 @@ public sealed class PortalGamesTests
     [InlineData("horse", "POST games/horse/action", "{\"action\":\"adopt\",\"value\":\"Nova\",\"race\":false,\"amount\":0,\"requestKey\":\"k1\"}")]
     [InlineData("lucky", "POST games/lucky/spin", "{\"count\":3,\"requestKey\":\"k1\"}")]
     [InlineData("dice-bet", "POST games/dice/bet", "{\"type\":\"big\",\"amount\":100,\"requestKey\":\"k1\"}")]
+    [InlineData("dice-verify", "POST games/dice/bet?verify=1&retry=1", "{\"type\":\"big\",\"amount\":100,\"requestKey\":\"k1\"}")]
     [InlineData("dice-auto", "POST games/dice/automation", "{\"action\":\"start\",\"bets\":[{\"type\":\"small\",\"amount\":100},{\"type\":\"triple\",\"amount\":50}],\"rounds\":5,\"pauseOn\":[\"triple\"]}")]
     [InlineData("auto-start", "POST games/tenhalf/automation", "{\"mode\":\"start\",\"enabled\":true,\"minAmount\":300,\"maxAmount\":300,\"rounds\":4,\"requestKey\":\"k1\"}")]
     [InlineData("auto-signup", "POST games/showhand/automation", "{\"mode\":\"signup\",\"enabled\":false,\"minAmount\":100,\"maxAmount\":900,\"rounds\":10,\"requestKey\":\"k1\"}")]
@@ -73,6 +74,7 @@ public sealed class PortalGamesTests
             "horse" => client.HorseActionAsync("adopt", "Nova", false, 0, "k1", default),
             "lucky" => client.LuckySpinAsync(3, "k1", default),
             "dice-bet" => client.DiceBetAsync("big", 100, "k1", default),
+            "dice-verify" => client.DiceBetVerifyAsync("big", 100, true, "k1", default),
             "dice-auto" => client.DiceAutomationAsync("start", [("small", 100), ("triple", 50)], 5, ["triple"], default),
             "auto-start" => client.AutomaticGameActionAsync("tenhalf", true, true, 300, 0, 4, "k1", default),
             "auto-signup" => client.GameAutomationAsync("showhand", false, false, 100, 900, 10, "k1", default),
@@ -82,14 +84,30 @@ public sealed class PortalGamesTests
         Assert.Equal((route, body, "session-1"), Assert.Single(_portal.Requests));
     }
 
-    [Fact]
-    public async Task DropsAreReadAfterTheCursor()
+    [Theory]
+    [InlineData("", 2500)]
+    [InlineData(",\"minimumPollMs\":500", 2000)]
+    [InlineData(",\"minimumPollMs\":30000", 10000)]
+    public async Task DropsAreReadAfterTheCursorWithTheNextPollHeldTo2To10Seconds(string poll, int interval)
     {
         _portal.Replies["GET games/drops?after=7"] = (HttpStatusCode.OK,
-            "{\"drops\":[{\"id\":9,\"amount\":88,\"createdAtMs\":1700000000000,\"message\":\"刮刮卡结算\"},{\"id\":0,\"amount\":5}]}");
+            "{\"drops\":[{\"id\":9,\"amount\":88,\"createdAtMs\":1700000000000,\"message\":\"刮刮卡结算\"},{\"id\":0,\"amount\":5}]" + poll + "}");
         using var client = Client();
-        var drops = await client.GameDropsAsync(7, default);
+        var (drops, next) = await client.GameDropsAsync(7, default);
         Assert.Equal(new GameDropEvent(9, 88, 1700000000000, "刮刮卡结算"), Assert.Single(drops));
+        Assert.Equal(TimeSpan.FromMilliseconds(interval), next);
+    }
+
+    [Fact]
+    public async Task ADropIsConfirmedByItsEventIdOrWithNone()
+    {
+        _portal.Replies["POST games/drops/confirm"] = (HttpStatusCode.OK, "{}");
+        using var client = Client();
+        await client.ConfirmGameDropAsync(9, default);
+        await client.ConfirmGameDropAsync(null, default);
+        Assert.Equal([
+            ("POST games/drops/confirm", "{\"eventId\":9}", (string?)"session-1"),
+            ("POST games/drops/confirm", "{\"eventId\":null}", "session-1")], _portal.Requests);
     }
 
     [Fact]
