@@ -1,10 +1,11 @@
 /*
  * Checks the Emby media jobs against a fake server and a temp folder: EmbyService lists a library
- * page by page and parses items and their version labels (Pure first once sorted), and turns error answers into HttpRequestException; EmbyGrouping
- * merges copies of one work only when kind, provider ids, catalog keys and years allow it, and
- * turns episode files listed as movies into one virtual series; EmbyVersions matches episodes
- * across groups, marks missing ones unavailable and offers Pure sources first; EmbyCatalogStore keeps a synced catalog across
- * restarts, refetches stale works, and rejects or ignores unsafe and corrupt data.
+ * page by page and parses items and their version labels (Pure first once sorted), and turns error
+ * answers into HttpRequestException; EmbyGrouping merges copies of one work only when kind,
+ * provider ids, catalog keys and years allow it, and turns episode files listed as movies into one
+ * virtual series; EmbyVersions matches episodes across groups, marks missing ones unavailable and
+ * offers Pure sources first; EmbyCatalogStore keeps a synced catalog across restarts, refetches
+ * stale works, and rejects or ignores unsafe and corrupt data.
  */
 using System.Net;
 using System.Text;

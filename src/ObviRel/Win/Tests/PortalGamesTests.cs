@@ -1,7 +1,9 @@
 /*
  * Checks the games area of PortalClient against a stand-in portal: game reads reach their GET
  * paths, actions post their fields with the request key under the session's bearer token, drops
- * are read into the models with the next poll's interval, a drop is confirmed by its id, malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a result of an old session.
+ * are read into the models with the next poll's interval, a drop is confirmed by its id,
+ * malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a
+ * result of an old session.
  */
 using System.Net;
 using System.Text;
