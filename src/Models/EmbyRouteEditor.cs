@@ -25,6 +25,17 @@ public static class EmbyRouteEditor
         return existing.Where(route => route.Id != id).ToArray();
     }
 
+    /// <summary>
+    /// The route dialog's copy: the route under a new id, named with " 副本", right after its source.
+    /// </summary>
+    public static IReadOnlyList<EmbyRoute> Copy(IReadOnlyList<EmbyRoute> existing, string id)
+    {
+        var index = existing.ToList().FindIndex(route => route.Id == id);
+        if (index < 0) throw new InvalidOperationException("线路已不存在，请重新打开线路列表。");
+        if (existing.Count >= 100) throw new InvalidOperationException("最多保存 100 条线路。");
+        return existing.Take(index + 1).Append(existing[index] with { Id = Guid.NewGuid().ToString("N"), Name = existing[index].Name + " 副本" }).Concat(existing.Skip(index + 1)).ToArray();
+    }
+
     public static IReadOnlyList<EmbyRoute> Add(IReadOnlyList<EmbyRoute> existing, string name, string input)
     {
         var rows = input.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

@@ -5,7 +5,7 @@
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
  * and tests every route when the dialog loads, timing a library read on each route's address
  * (probeRouteAsync and applyRouteAsync were the closure classes wc and wb of WatchView.17).
- * Add, delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
+ * Add, copy, two-click delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */
 using System;
@@ -85,6 +85,8 @@ public sealed partial class WatchView
         Dictionary<EmbyRoute, TextBlock> titles = [], health = [], throughput = [];
         Dictionary<EmbyRoute, Border> rows = [];
         Dictionary<EmbyRoute, Button> deleteButtons = [];
+        // Routes whose delete button has had its first click and now reads "确认删除".
+        HashSet<EmbyRoute> confirmDelete = [];
         // Bumped by each renderRows; a test batch remembers it and drops its results once it
         // changes, because the rows it would write to are gone.
         int renderGeneration = 0;
@@ -112,6 +114,7 @@ public sealed partial class WatchView
             // Delays are cleared too, so a re-render also drops the recommendation until the next
             // test.
             titles.Clear(); health.Clear(); throughput.Clear(); delays.Clear(); rows.Clear(); deleteButtons.Clear();
+            confirmDelete.Clear();
             foreach (EmbyRoute route in routes)
             {
                 StackPanel content = new();
@@ -138,9 +141,15 @@ public sealed partial class WatchView
                 deleteButton.Click += async (_, _) => await deleteAsync(route);
                 DockPanel.SetDock(deleteButton, Dock.Right);
                 row.Children.Add(deleteButton);
+                Button copyButton = new() { Content = "复制", Style = (Style)FindResource("FlatButton"), Padding = new Thickness(10), VerticalAlignment = VerticalAlignment.Center, ToolTip = "复制 " + route.Name };
+                copyButton.Click += (_, _) => copyRoute(route);
+                DockPanel.SetDock(copyButton, Dock.Right);
+                row.Children.Add(copyButton);
                 row.Children.Add(button);
                 Border border = new() { Child = row, CornerRadius = new CornerRadius(14), Background = (Brush)FindResource("SidebarBackground"), Margin = new Thickness(0, 0, 0, 8) };
                 rows[route] = border;
+                // Leaving the row turns an unconfirmed delete back into the trash icon.
+                border.MouseLeave += (_, _) => { if (!editing && confirmDelete.Remove(route)) deleteButton.Content = new AppIcon { Kind = "trash", Width = 18, Height = 18 }; };
                 routeList.Children.Add(border);
             }
             refreshRows();
@@ -371,10 +380,31 @@ public sealed partial class WatchView
         test.GotFocus += (_, _) => dialog.Activate();
         throughputButton.GotFocus += (_, _) => dialog.Activate();
 
+        // Copies a route (name plus " 副本", right after it), saves the list as an add does and
+        // redraws the rows.
+        void copyRoute(EmbyRoute route)
+        {
+            if (editing || switching) return;
+            try
+            {
+                IReadOnlyList<EmbyRoute> copied = EmbyRouteEditor.Copy(routes, route.Id);
+                EmbyCloudConfig updated = (_cloudConfig ?? new EmbyCloudConfig(1, session.ServerUrl, session.UserName, "", session.AccessToken, session.UserId, session.UserName, routes)) with { Routes = copied };
+                _cloudStore.Save(JsonSerializer.Serialize(updated));
+                _cloudConfig = updated;
+                routes = copied.ToList();
+                PopulateRoutes();
+                renderRows();
+                UpdateConnection();
+                notice.Text = "已复制：" + route.Name;
+            }
+            catch (Exception exception) { notice.Text = "复制线路失败：" + exception.Message; }
+        }
         async Task deleteAsync(EmbyRoute route)
         {
             // Ignored during another delete or a switch, and the last route can never be removed.
             if (editing || switching || routes.Count < 2) return;
+            // Deleting takes two clicks: the first only asks for confirmation.
+            if (confirmDelete.Add(route)) { deleteButtons[route].Content = "确认删除"; return; }
             editing = true;
             // The row list and the add and test buttons stay disabled until the finally block.
             routeList.IsEnabled = false;

@@ -4,7 +4,8 @@
  * routes; saved resume dates override the server's only for the same position; the multi-server
  * resume row keeps one entry per work and its furthest copy; the episodes of several sources merge
  * into one row per episode and the playback queue keeps the chosen source; the watch-drop limit
- * follows the portal's day; and a remote .iso is recognised by its volume descriptor.
+ * follows the portal's day; a copied route follows its source; and a remote .iso is recognised
+ * by its volume descriptor.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -33,6 +34,16 @@ public sealed class WatchTests
 
         Assert.Equal(("https://b.media-two.example/emby", "https://a.media-one.example", "tok"), (session.ServerUrl, session.PrimaryServerUrl, session.AccessToken));
         Assert.Contains("b.media-two.example", store.Value);
+    }
+
+    [Fact]
+    public void CopiedRouteFollowsItsSourceUnderANewIdAndCopyName()
+    {
+        var copied = EmbyRouteEditor.Copy(Cloud.Routes, "a");
+
+        Assert.Equal(["主线路", "主线路 副本", "备用"], copied.Select(route => route.Name));
+        Assert.Equal(Cloud.Routes[0].Url, copied[1].Url);
+        Assert.DoesNotContain(copied[1].Id, Cloud.Routes.Select(route => route.Id));
     }
 
     [Theory]
