@@ -172,6 +172,9 @@ public sealed partial class WatchView
             throughputButton.RenderTransform = new ScaleTransform(_throughputScale.ScaleX, _throughputScale.ScaleY);
         }
         Button cloud = new() { Content = "云同步账号…", Width = 132, Style = (Style)FindResource("FlatButton") };
+        // The notes the first route dialog gave for its cloud button and its relay speed test.
+        cloud.ToolTip = "线路云同步与备份：PortalService async-task 后端提供完整同步；客户端会校验 format 1、UTF-8、线路数量与域名，并用 If-Match 与 409 防浅并发。";
+        throughputButton.ToolTip = "下载测速最多读取 32 MiB 或持续 10 秒，测速与播放共用带宽。";
         // Adding needs text in the address box and no test or delete in progress.
         void refreshAddEnabled() => add.IsEnabled = !testing && !editing && !string.IsNullOrWhiteSpace(addresses.Text);
         async Task resetAsync()
