@@ -368,6 +368,9 @@ public sealed partial class WatchView
             Content = grid
         };
         dialog.Closed += httpCancelOnDestroyed;
+        // Over the player (its speed test) the dialog sits above the player overlay, and the player
+        // keeps its keys and controls to itself until the dialog closes.
+        if (PlayerPanel.IsVisible && _playerOverlay is not null) dialog.Owner = _playerOverlay;
         close.Click += (_, _) => dialog.Close();
         // A connection test runs as soon as the dialog is shown.
         dialog.Loaded += async (_, _) =>
@@ -470,7 +473,9 @@ public sealed partial class WatchView
         renderRows();
         // Blocks until the window closes; the token is then cancelled, the Closed handler removed,
         // and the token source disposed on return.
+        _playerMenuOpen = true;
         dialog.ShowDialog();
+        _playerMenuOpen = false;
         popupCancellation.Cancel();
         dialog.Closed -= httpCancelOnDestroyed;
     }
