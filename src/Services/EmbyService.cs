@@ -454,6 +454,16 @@ public sealed partial class EmbyService : IDisposable
     public void Logout() => _sessionStore.Clear();
 
     /// <summary>
+    /// Ends a session's token on its server (POST Sessions/Logout); the route test signs its own
+    /// sign-in out this way once it has read the route.
+    /// </summary>
+    public async Task LogoutAsync(EmbySession session, CancellationToken cancellationToken = default)
+    {
+        using var request = AuthenticatedRequest(session, HttpMethod.Post, "Sessions/Logout");
+        using var response = await _http.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>
     /// Written with the same shape that RestoreSession deserializes.
     /// </summary>
     private void SaveSession(EmbySession session) => _sessionStore.Save(JsonSerializer.Serialize(session, JsonOptions));

@@ -3,9 +3,10 @@
  * modal route manager in code. The manager's local closures share one set of route lists and UI
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
- * and tests every route when the dialog loads, timing a library read on each route's address
- * (probeRouteAsync and applyRouteAsync were the closure classes wc and wb of WatchView.17).
- * Add, copy, two-click delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
+ * and tests every route when the dialog loads: a client of its own signs in on each route's
+ * address and times a library read there (probeRouteAsync and applyRouteAsync were the closure
+ * classes wc and wb of WatchView.17). Add, copy, two-click delete and switch update the saved cloud
+ * config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */
 using System;
@@ -20,6 +21,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using PelleNor.Controls;
 using PelleNor.Models;
+using PelleNor.Services;
 
 namespace PelleNor.Views;
 
@@ -205,10 +207,10 @@ public sealed partial class WatchView
             catch (OperationCanceledException) { return; }
             finally { testing = false; test.IsEnabled = !editing; refreshAddEnabled(); }
         }
-        // Times one GetLibrariesAsync call against the route's URL using the current session, then
-        // writes status to the route's health line and the latency to delays. The generation checks
-        // before and after the await discard results for a replaced batch or a route no longer
-        // listed.
+        // Signs in on the route's URL and times one GetLibrariesAsync call there, then writes status
+        // to the route's health line (mint when live, red when not) and the latency to delays. The
+        // generation checks before and after the await discard results for a replaced batch or a
+        // route no longer listed.
         async Task probeRouteAsync(EmbyRoute route, SemaphoreSlim limiter, int batchGeneration)
         {
             await limiter.WaitAsync(popupToken);
@@ -220,8 +222,14 @@ public sealed partial class WatchView
                 // Each probe gets at most 10 seconds; popup cancellation also ends it, and both
                 // cases reach the OperationCanceledException branch.
                 budget.CancelAfter(TimeSpan.FromSeconds(10));
+                // A client of its own signs in on the route with the cloud account (the live
+                // session stays untouched), reads the libraries there and signs out again.
+                using EmbyService client = new(new WindowsCredentialStore("PelleNor/EmbySession"));
+                EmbySession routeSession = await client.AuthenticateAsync(route.Url, _cloudConfig?.LoginName ?? session.UserName, _cloudConfig?.Password ?? "", budget.Token, persist: false);
                 var clock = System.Diagnostics.Stopwatch.StartNew();
-                await _emby.GetLibrariesAsync(session with { ServerUrl = route.Url }, budget.Token);
+                await client.GetLibrariesAsync(routeSession, budget.Token);
+                clock.Stop();
+                await client.LogoutAsync(routeSession, budget.Token);
                 if (batchGeneration != renderGeneration || !health.ContainsKey(route)) return;
                 // Latency is the wall time of the whole request, stored unrounded; for example
                 // 183.4 ms is kept as is and shown as 183 ms.
@@ -241,6 +249,8 @@ public sealed partial class WatchView
                 // Releasing in finally frees the slot even after a failed or cancelled probe; the
                 // marks are refreshed after every probe unless the popup token was cancelled.
                 limiter.Release();
+                // A live route's line is mint, a failed one red.
+                if (batchGeneration == renderGeneration && health.TryGetValue(route, out var shown)) shown.Foreground = (Brush)FindResource(delays.ContainsKey(route) ? "MintColor" : "DangerColor");
                 if (!popupToken.IsCancellationRequested) refreshRows();
             }
         }

@@ -1,16 +1,25 @@
 /*
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit route dialog of
- * WatchView.10.xaml.cs (ShowRoutesPopup: copy a route, two-click delete, a RouteConnectivity probe
- * per route, a 25-second guarded selection, the relay throughput test) and the per-route sign-in
- * and health record of WatchView.16.xaml.cs's batch test. They wait for members no piece holds:
- * RouteConnectivity, SelectRouteAsync, AdvanceAsync, RunSerialAsync, EmbyService.CopyRouteAsync /
- * DeleteRouteAsync, AddRouteAsync, EnsureMediaRelayAsync, RelayThroughputAsync, EmbyRoute's
- * Discriminator / Disabled / AddressWithoutScheme, EmbySession.Route / Active, FindAncestor, and
- * EmbyClient, DeviceProfile, EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog is
- * ShowRoutesPopup in WatchView.16.xaml.cs, whose probe (10 s budget, "正在测试…", "超时或取消", the
- * "推荐" mark) and guarded switch with feedback come from the closure classes wc / wb of
- * WatchView.17.xaml.cs. The two WatchView.16 fragments at the end keep their lines as they stood
- * inside that dialog, whose locals (routes, health, delays, renderGeneration) they use.
+ * WatchView.10.xaml.cs (ShowRoutesPopup) and the per-route sign-in and health record of
+ * WatchView.16.xaml.cs's batch test. They call members no piece holds: RouteConnectivity,
+ * SelectRouteAsync, AdvanceAsync, RunSerialAsync, EmbyService.CopyRouteAsync / DeleteRouteAsync,
+ * AddRouteAsync, EnsureMediaRelayAsync, RelayThroughputAsync, EmbyRoute's Discriminator / Disabled
+ * / AddressWithoutScheme, EmbySession.Route / Active, FindAncestor, and EmbyClient, DeviceProfile,
+ * EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog, ShowRoutesPopup in WatchView.16.xaml.cs,
+ * carries their behaviour: the probe (10 s budget, "正在测试…", "超时或取消", "推荐") and the guarded
+ * 25-second switch with feedback (the closure classes wc / wb of WatchView.17); copy a route
+ * (EmbyRouteEditor.Copy, " 副本"); the two-click delete ("确认删除", reset on leaving the row);
+ * the relay speed test (MeasureRouteThroughputAsync over MediaRelay.MeasureSpeedAsync, 32 MiB or
+ * 10 s), the dialog over the player sitting above its overlay with _playerMenuOpen set; the cloud
+ * and speed-test notes as tooltips; the per-route sign-in on a client of its own (an EmbyService,
+ * the cloud account, signed out through LogoutAsync) with a mint or red health line. Only here
+ * stay: the copy's discriminator (EmbyRoute has none; a copy has its own Id), the health record
+ * written into the route list (EmbyRouteHealth: EmbyRoute and the saved cloud config carry no
+ * health and nothing reads it), CheckHealthAsync's server name and port text, the sign-in with an
+ * empty password (AuthenticateAsync refuses one; the built one uses the cloud account's), and a
+ * delete refused for the current route (the built one switches away first). The two WatchView.16
+ * fragments at the end keep their lines as they stood inside that dialog, whose locals (routes,
+ * health, delays, renderGeneration) they use.
  */
 using System.IO;
 using System.Net.Http;
