@@ -1,13 +1,16 @@
 /*
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit player menu
- * handler of WatchView.20.xaml.cs, SourceButton_Click, whose Opened / Closed handlers hide the
- * controls and cursor once the pointer has left and restart the hide timers while playing, and
- * whose entries call the actions inline. It waits for the player's auto-hide timers
- * (StopControlsHideTimer, ResetControlsTimer, RestartStaleCursorHider, HideControlsNow,
- * HidePlayerCursor, IsPlaybackRunning, _popupJustOpened), OpenChoiceAsync, PlayEmbyVariantAsync,
- * ShowMoreAsync, LoadEpisodePageAsync, RebuildLocalWindow and SleepButton, which no piece holds.
- * The built handler is PlayerMenu_Click (WatchView.20.xaml.cs) with the action factories and
- * PlayerMenu_Opened / PlayerMenu_Closed of WatchView.4.cs.
+ * handler of WatchView.20.xaml.cs, SourceButton_Click, whose entries call the actions inline and
+ * whose Opened / Closed handlers drive the player's auto-hide. It calls members no piece holds:
+ * the auto-hide timers and cursor hider (StopControlsHideTimer, ResetControlsTimer,
+ * RestartStaleCursorHider, HidePlayerCursor, IsPlaybackRunning, _popupJustOpened), HideControlsNow,
+ * OpenChoiceAsync, PlayEmbyVariantAsync, ShowMoreAsync, LoadEpisodePageAsync, RebuildLocalWindow
+ * and SleepButton. The built handler is PlayerMenu_Click (WatchView.20.xaml.cs) with the action
+ * factories of WatchView.4.cs, whose PlayerMenu_Closed now does what this Closed did without
+ * timers: only the active menu reacts, and once the pointer has left the view and its player
+ * overlay the controls hide at once. Only here stay the cursor hiding and the timers stopped on
+ * opening and restarted while playing: the player has no auto-hide timers or cursor hider at all
+ * (its controls hide on a click on the surface), so they would be a new subsystem.
  */
 using System.Globalization;
 using System.IO;
