@@ -241,6 +241,17 @@ public sealed partial class EmbyService : IDisposable
     }
 
     /// <summary>
+    /// The movies sharing any of the given provider ids (AnyProviderIdEquals as "imdb.tt0123"), so
+    /// a version filed under another title is found too.
+    /// </summary>
+    public Task<IReadOnlyList<EmbyItem>?> GetProviderVersionsAsync(EmbySession session, IReadOnlyDictionary<string, string> providerIds, CancellationToken cancellationToken = default) => GetPagedItemsAsync(session, new Dictionary<string, string>
+    {
+        ["Recursive"] = "true",
+        ["IncludeItemTypes"] = "Movie",
+        ["AnyProviderIdEquals"] = string.Join(",", providerIds.Select(pair => pair.Key.ToLowerInvariant() + "." + pair.Value))
+    }, cancellationToken, 200);
+
+    /// <summary>
     /// Resumable items across all libraries, most recently played first, capped at maxItems.
     /// Episodes are included here, unlike the library listings.
     /// </summary>

@@ -3,9 +3,9 @@
  * episodes. It tries sources in a fixed order and returns from the first one that yields a result.
  * The offline fixture is used only in offline inspection mode. Otherwise the combined detail
  * lookup comes first, then the shared catalog when signed in with neither external nor hybrid mode
- * on, and last a direct search over the local directory and the server. Library names from the
- * first two remote sources are merged into _detailLibraryNames, and the shared catalog object is
- * kept across calls.
+ * on, and last a direct search over the local directory and the server (by title, and for a
+ * movie by its provider ids). Library names from the first two remote sources are merged into
+ * _detailLibraryNames, and the shared catalog object is kept across calls.
  */
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -82,6 +82,11 @@ public sealed partial class WatchView
         // A failed search is ignored and matching proceeds with the directory as built so far.
         try { directory = directory.Concat(await _emby.SearchAsync(session, EmbyGrouping.SearchTitle(initial), token)).ToArray(); }
         catch { }
+        // A movie's versions are looked up by its provider ids too, as the first version lookup did,
+        // so one filed under another title joins its group.
+        if (initial.Type == "Movie" && initial.ProviderIds.Count > 0)
+            try { directory = directory.Concat(await _emby.GetProviderVersionsAsync(session, initial.ProviderIds, token) ?? []).ToArray(); }
+            catch { }
         token.ThrowIfCancellationRequested();
         var match = EmbyGrouping.Group(directory).FirstOrDefault(v => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, initial.Id)
             || initial.RelatedVersions.Any(r => PelleNor.Models.EmbyEpisodeIdentity.MatchesVersion(v.Id, r.Id)));

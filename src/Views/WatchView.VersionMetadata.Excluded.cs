@@ -2,10 +2,16 @@
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit
  * LoadVersionMetadataAsync of WatchView.View.cs, which gathers versions by season
  * (GetEpisodeVersionLibraryAsync) and by provider id (GetProviderVersionsAsync) with a
- * GetItemAsync / GetVersionsAsync fallback. It waits for those EmbyService calls,
- * EmbyItem.IsVersion / GroupedVersions / Versions and EmbyVersions.SamePresentation, which no
- * piece holds. The built LoadVersionMetadataAsync is WatchView.19.xaml.cs's (the inspection
- * fixture, the hybrid detail, the shared catalog, the directory and a title search).
+ * GetItemAsync / GetVersionsAsync fallback. It calls GetEpisodeVersionLibraryAsync, GetItemAsync,
+ * GetVersionsAsync, EmbyItem.IsVersion / GroupedVersions / Versions and
+ * EmbyVersions.SamePresentation, which no piece holds. The built LoadVersionMetadataAsync is
+ * WatchView.19.xaml.cs's (the inspection fixture, the hybrid detail, the shared catalog, the
+ * directory and a title search) and carries this one's behaviour: a movie's versions by provider
+ * id (EmbyService.GetProviderVersionsAsync, AnyProviderIdEquals, grouped by EmbyGrouping in place
+ * of SamePresentation); an episode's versions from its series' episodes (GetEpisodesAsync matched
+ * by EmbyVersions.MatchEpisode, the whole series rather than one season); the item itself read
+ * again (GetItemDetailAsync, whose media sources are its versions) with the listed item when that
+ * fails, and the item alone when nothing else is found.
  */
 using System.Windows.Controls;
 using PelleNor.Models;

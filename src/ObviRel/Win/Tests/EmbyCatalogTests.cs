@@ -1,6 +1,7 @@
 /*
  * Checks the Emby media jobs against a fake server and a temp folder: EmbyService lists a library
- * page by page and parses items and their version labels (Pure first once sorted), and turns error answers into HttpRequestException; EmbyGrouping
+ * page by page and parses items and their version labels (Pure first once sorted), finds a movie's
+ * versions by any of its provider ids, and turns error answers into HttpRequestException; EmbyGrouping
  * merges copies of one work only when kind, provider ids, catalog keys and years allow it, and
  * turns episode files listed as movies into one virtual series; EmbyVersions matches episodes
  * across groups, marks missing ones unavailable and offers Pure sources first; EmbyCatalogStore keeps a synced catalog across
@@ -19,6 +20,18 @@ public sealed class EmbyCatalogTests
 {
     static readonly EmbySession Session = new("https://emby.example/emby", "tok", "u1", "user", "dev");
     static readonly string ServerKey = new('f', 64), WorkKey = new('a', 64), Digest1 = new('1', 64), Digest2 = new('2', 64);
+
+    [Fact]
+    public async Task ProviderVersionsAskForMoviesWithAnyOfTheIds()
+    {
+        var server = new FakeEmby(_ => (HttpStatusCode.OK, """{"TotalRecordCount":1,"Items":[{"Id":"m2","Name":"沙丘","Type":"Movie"}]}"""));
+        using var emby = new EmbyService(new MemorySessionStore(), server);
+
+        var item = Assert.Single((await emby.GetProviderVersionsAsync(Session, new Dictionary<string, string> { ["Imdb"] = "tt1160419", ["Tmdb"] = "438631" }))!);
+
+        var query = System.Web.HttpUtility.ParseQueryString(Assert.Single(server.Requests).RequestUri!.Query);
+        Assert.Equal(("m2", "imdb.tt1160419,tmdb.438631", "Movie"), (item.Id, query["AnyProviderIdEquals"], query["IncludeItemTypes"]));
+    }
 
     [Fact]
     public async Task LibraryListingIsParsedFromTheServer()
