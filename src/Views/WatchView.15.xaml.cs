@@ -3,9 +3,9 @@
  * closure class tn here, are LibraryLayout_Click's local functions in WatchView.2.cs). The library-order sync and auto-cloud
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
- * and shelves with bounded concurrency and tags each item with its server. After each await the code
- * re-checks owner, cycle and session, so results from a signed-out user, a superseded refresh or a
- * replaced session are dropped.
+ * and shelves with bounded concurrency (a failed shelf read keeps the earlier shelves) and tags
+ * each item with its server. After each await the code re-checks owner, cycle and session, so
+ * results from a signed-out user, a superseded refresh or a replaced session are dropped.
  */
 using System.Linq;
 using System.Windows;
@@ -125,6 +125,18 @@ public sealed partial class WatchView : UserControl
                     // external servers use their own continue-watching list, capped at 200.
                     System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> resume = (builtIn ? view.ReadSyncedResumeAsync(account.Session, token) : view._emby.GetContinueWatchingAsync(account.Session, token, 200));
                     System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> shelves = view.ReadServerShelvesAsync(account.Session, token);
+                    // A failed shelf read keeps the earlier shelves, from the stored feed or else
+                    // from this account's shelves on screen, so the other lists still refresh.
+                    async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> OrEarlierShelves(System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> read)
+                    {
+                        try { return await read; }
+                        catch (System.Exception) when (!token.IsCancellationRequested)
+                        {
+                            return (builtIn ? view._mainEmbyFeed : view._externalFeeds.GetValueOrDefault(account.Id))?.Shelves
+                                ?? view._allShelves.Where(shelf => shelf.ServerAccountId == account.Id).Select(shelf => new EmbyServerShelf(shelf.Library, shelf.Total, [.. shelf.Items.Select(item => EmbyMultiServer.Tag(item, account.Id, account.Label))])).ToArray();
+                        }
+                    }
+                    shelves = OrEarlierShelves(shelves);
                     // All five requests run concurrently; a failure in any one lands in the catch
                     // below.
                     await System.Threading.Tasks.Task.WhenAll(favorites, recentMovies, recentEpisodes, resume, shelves);
