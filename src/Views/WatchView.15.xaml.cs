@@ -3,8 +3,8 @@
  * closure class tn here, are LibraryLayout_Click's local functions in WatchView.2.cs). The library-order sync and auto-cloud
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
- * and shelves with bounded concurrency (a failed shelf read keeps the earlier shelves) and tags
- * each item with its server. After each await the code re-checks owner, cycle and session, so
+ * and shelves with bounded concurrency (a failed shelf read keeps the earlier shelves), tags
+ * each item with its server and names each server loaded or failing in the status line. After each await the code re-checks owner, cycle and session, so
  * results from a signed-out user, a superseded refresh or a replaced session are dropped.
  */
 using System.Linq;
@@ -205,17 +205,20 @@ public sealed partial class WatchView : UserControl
                     // combined view is rebuilt.
                     view._externalErrors.Remove(account.Id);
                     view.ApplyMultiEmbyPresentation();
+                    if (!builtIn) view.BrowserStatusText.Text = $"已加载 {account.Label}。";
                 }
                 catch (System.Exception) when (cycle.IsCancellationRequested)
                 {
                 }
-                catch (System.Exception)
+                catch (System.Exception failure)
                 {
                     // Records an error only for the current owner and cycle. The stored feed is
-                    // left as it was, so the last good results stay visible.
+                    // left as it was, so the last good results stay visible; the status line says
+                    // which server failed and why.
                     if (view.ResumeOwner == owner && view._multiRefresh == cycle)
                     {
                         view._externalErrors[account.Id] = "连接暂不可用，保留上次结果";
+                        view.BrowserStatusText.Text = $"{account.Label} 暂时无法访问：{failure.Message}";
                     }
                 }
             }
