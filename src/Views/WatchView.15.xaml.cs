@@ -4,8 +4,9 @@
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
  * and shelves with bounded concurrency (a failed shelf read keeps the earlier shelves), tags
- * each item with its server and names each server loaded or failing in the status line. After each await the code re-checks owner, cycle and session, so
- * results from a signed-out user, a superseded refresh or a replaced session are dropped.
+ * each item with its server and names each server loaded or failing in the status line. After
+ * each await the code re-checks owner, cycle and session, so results from a signed-out user, a
+ * superseded refresh or a replaced session are dropped.
  */
 using System.Linq;
 using System.Windows;
