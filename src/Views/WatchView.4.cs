@@ -94,10 +94,11 @@ public sealed partial class WatchView : UserControl
    private void PlayerMenu_Closed(object sender, RoutedEventArgs e)
    {
       // Only the menu recorded as active reacts when it closes. Once the pointer has left the view
-      // and its player overlay, the controls hide at once instead of showing again.
+      // (read from the pointer's position, as the menu's popup held it until now), the controls
+      // hide at once instead of showing again; picture-in-picture keeps its own controls.
       if (!ReferenceEquals(_activePlayerMenu, sender)) return;
       _playerMenuOpen = false;
-      if (!IsMouseOver && _playerOverlay?.IsMouseOver != true) { PlayerHeader.Visibility = PlayerTransport.Visibility = Visibility.Collapsed; return; }
+      if (_pipWindow is null && !new Rect(RenderSize).Contains(Mouse.GetPosition(this))) { PlayerHeader.Visibility = PlayerTransport.Visibility = Visibility.Collapsed; return; }
       RevealPlayerControls();
    }
 

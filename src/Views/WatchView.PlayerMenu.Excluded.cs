@@ -7,8 +7,8 @@
  * OpenChoiceAsync, PlayEmbyVariantAsync, ShowMoreAsync, LoadEpisodePageAsync, RebuildLocalWindow
  * and SleepButton. The built handler is PlayerMenu_Click (WatchView.20.xaml.cs) with the action
  * factories of WatchView.4.cs, whose PlayerMenu_Closed now does what this Closed did without
- * timers: only the active menu reacts, and once the pointer has left the view and its player
- * overlay the controls hide at once. Only here stay the cursor hiding and the timers stopped on
+ * timers: only the active menu reacts, and once the pointer has left the view the controls hide
+ * at once. Only here stay the cursor hiding and the timers stopped on
  * opening and restarted while playing: the player has no auto-hide timers or cursor hider at all
  * (its controls hide on a click on the surface), so they would be a new subsystem.
  */
