@@ -3,10 +3,11 @@
  * closure class tn here, are LibraryLayout_Click's local functions in WatchView.2.cs). The library-order sync and auto-cloud
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
- * and shelves with bounded concurrency (a failed shelf read keeps the earlier shelves), tags
- * each item with its server and names each server loaded or failing in the status line. After
- * each await the code re-checks owner, cycle and session, so results from a signed-out user, a
- * superseded refresh or a replaced session are dropped.
+ * and shelves with bounded concurrency and tags each item with its server. After each await the code
+ * re-checks owner, cycle and session, so results from a signed-out user, a superseded refresh or a
+ * replaced session are dropped.
+ * A failed shelf read keeps the earlier shelves, and the status line names each server loaded or
+ * failing.
  */
 using System.Linq;
 using System.Windows;
@@ -214,8 +215,8 @@ public sealed partial class WatchView : UserControl
                 catch (System.Exception failure)
                 {
                     // Records an error only for the current owner and cycle. The stored feed is
-                    // left as it was, so the last good results stay visible; the status line says
-                    // which server failed and why.
+                    // left as it was, so the last good results stay visible.
+                    // The status line says which server failed and why.
                     if (view.ResumeOwner == owner && view._multiRefresh == cycle)
                     {
                         view._externalErrors[account.Id] = "连接暂不可用，保留上次结果";

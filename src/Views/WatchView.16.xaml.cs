@@ -207,10 +207,10 @@ public sealed partial class WatchView
             catch (OperationCanceledException) { return; }
             finally { testing = false; test.IsEnabled = !editing; refreshAddEnabled(); }
         }
-        // Signs in on the route's URL and times one GetLibrariesAsync call there, then writes status
-        // to the route's health line (mint when live, red when not) and the latency to delays. The
-        // generation checks before and after the await discard results for a replaced batch or a
-        // route no longer listed.
+        // Signs in on the route's URL with its own client and times one GetLibrariesAsync there, then
+        // writes status to the route's health line and the latency to delays. The generation checks
+        // before and after the await discard results for a replaced batch or a route no longer
+        // listed.
         async Task probeRouteAsync(EmbyRoute route, SemaphoreSlim limiter, int batchGeneration)
         {
             await limiter.WaitAsync(popupToken);

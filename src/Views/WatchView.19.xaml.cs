@@ -3,9 +3,10 @@
  * episodes. It tries sources in a fixed order and returns from the first one that yields a result.
  * The offline fixture is used only in offline inspection mode. Otherwise the combined detail
  * lookup comes first, then the shared catalog when signed in with neither external nor hybrid mode
- * on, and last a direct search over the local directory and the server (by title, and for a
- * movie by its provider ids). Library names from the first two remote sources are merged into
- * _detailLibraryNames, and the shared catalog object is kept across calls.
+ * on, and last a direct search over the local directory and the server. Library names from the
+ * first two remote sources are merged into _detailLibraryNames, and the shared catalog object is
+ * kept across calls.
+ * The direct search asks by title and, for a movie, by its provider ids.
  */
 using System.Buffers.Binary;
 using System.Collections.Concurrent;

@@ -55,8 +55,8 @@ public sealed partial class WatchView
         menu.Resources = new ResourceDictionary { MergedDictionaries = { Resources } };
         AppAppearance.InstallDark(menu);
         menu.Style = (Style)FindResource(typeof(ContextMenu));
-        // The open flag follows the menu; closing it shows the player controls again, or hides
-        // them when the pointer has left the player.
+        // The open flag follows the menu, and closing it shows the player controls again.
+        // (PlayerMenu_Closed hides them instead once the pointer has left the view.)
         menu.Opened += PlayerMenu_Opened;
         menu.Closed += PlayerMenu_Closed;
 
