@@ -241,6 +241,17 @@ public sealed partial class EmbyService : IDisposable
     }
 
     /// <summary>
+    /// The movies sharing any of the given provider ids (AnyProviderIdEquals as "imdb.tt0123"), so
+    /// a version filed under another title is found too.
+    /// </summary>
+    public Task<IReadOnlyList<EmbyItem>?> GetProviderVersionsAsync(EmbySession session, IReadOnlyDictionary<string, string> providerIds, CancellationToken cancellationToken = default) => GetPagedItemsAsync(session, new Dictionary<string, string>
+    {
+        ["Recursive"] = "true",
+        ["IncludeItemTypes"] = "Movie",
+        ["AnyProviderIdEquals"] = string.Join(",", providerIds.Select(pair => pair.Key.ToLowerInvariant() + "." + pair.Value))
+    }, cancellationToken, 200);
+
+    /// <summary>
     /// Resumable items across all libraries, most recently played first, capped at maxItems.
     /// Episodes are included here, unlike the library listings.
     /// </summary>
@@ -452,6 +463,16 @@ public sealed partial class EmbyService : IDisposable
     /// left untouched.
     /// </summary>
     public void Logout() => _sessionStore.Clear();
+
+    /// <summary>
+    /// Ends a session's token on its server (POST Sessions/Logout); the route test signs its own
+    /// sign-in out this way once it has read the route.
+    /// </summary>
+    public async Task LogoutAsync(EmbySession session, CancellationToken cancellationToken = default)
+    {
+        using var request = AuthenticatedRequest(session, HttpMethod.Post, "Sessions/Logout");
+        using var response = await _http.SendAsync(request, cancellationToken);
+    }
 
     /// <summary>
     /// Written with the same shape that RestoreSession deserializes.

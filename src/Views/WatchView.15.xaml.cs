@@ -6,6 +6,8 @@
  * and shelves with bounded concurrency and tags each item with its server. After each await the code
  * re-checks owner, cycle and session, so results from a signed-out user, a superseded refresh or a
  * replaced session are dropped.
+ * A failed shelf read keeps the earlier shelves, and the status line names each server loaded or
+ * failing.
  */
 using System.Linq;
 using System.Windows;
@@ -125,6 +127,18 @@ public sealed partial class WatchView : UserControl
                     // external servers use their own continue-watching list, capped at 200.
                     System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyItem>> resume = (builtIn ? view.ReadSyncedResumeAsync(account.Session, token) : view._emby.GetContinueWatchingAsync(account.Session, token, 200));
                     System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> shelves = view.ReadServerShelvesAsync(account.Session, token);
+                    // A failed shelf read keeps the earlier shelves, from the stored feed or else
+                    // from this account's shelves on screen, so the other lists still refresh.
+                    async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> OrEarlierShelves(System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<EmbyServerShelf>> read)
+                    {
+                        try { return await read; }
+                        catch (System.Exception) when (!token.IsCancellationRequested)
+                        {
+                            return (builtIn ? view._mainEmbyFeed : view._externalFeeds.GetValueOrDefault(account.Id))?.Shelves
+                                ?? view._allShelves.Where(shelf => shelf.ServerAccountId == account.Id).Select(shelf => new EmbyServerShelf(shelf.Library, shelf.Total, [.. shelf.Items.Select(item => EmbyMultiServer.Tag(item, account.Id, account.Label))])).ToArray();
+                        }
+                    }
+                    shelves = OrEarlierShelves(shelves);
                     // All five requests run concurrently; a failure in any one lands in the catch
                     // below.
                     await System.Threading.Tasks.Task.WhenAll(favorites, recentMovies, recentEpisodes, resume, shelves);
@@ -193,17 +207,20 @@ public sealed partial class WatchView : UserControl
                     // combined view is rebuilt.
                     view._externalErrors.Remove(account.Id);
                     view.ApplyMultiEmbyPresentation();
+                    if (!builtIn) view.BrowserStatusText.Text = $"已加载 {account.Label}。";
                 }
                 catch (System.Exception) when (cycle.IsCancellationRequested)
                 {
                 }
-                catch (System.Exception)
+                catch (System.Exception failure)
                 {
                     // Records an error only for the current owner and cycle. The stored feed is
                     // left as it was, so the last good results stay visible.
+                    // The status line says which server failed and why.
                     if (view.ResumeOwner == owner && view._multiRefresh == cycle)
                     {
                         view._externalErrors[account.Id] = "连接暂不可用，保留上次结果";
+                        view.BrowserStatusText.Text = $"{account.Label} 暂时无法访问：{failure.Message}";
                     }
                 }
             }

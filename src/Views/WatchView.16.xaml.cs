@@ -3,9 +3,10 @@
  * modal route manager in code. The manager's local closures share one set of route lists and UI
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
- * and tests every route when the dialog loads, timing a library read on each route's address
- * (probeRouteAsync and applyRouteAsync were the closure classes wc and wb of WatchView.17).
- * Add, delete and switch update the saved cloud config, the main view and the rows. Boolean flags and a render generation counter keep tests,
+ * and tests every route when the dialog loads: a client of its own signs in on each route's
+ * address and times a library read there (probeRouteAsync and applyRouteAsync were the closure
+ * classes wc and wb of WatchView.17). Add, copy, two-click delete and switch update the saved cloud
+ * config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */
 using System;
@@ -20,6 +21,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using PelleNor.Controls;
 using PelleNor.Models;
+using PelleNor.Services;
 
 namespace PelleNor.Views;
 
@@ -85,6 +87,8 @@ public sealed partial class WatchView
         Dictionary<EmbyRoute, TextBlock> titles = [], health = [], throughput = [];
         Dictionary<EmbyRoute, Border> rows = [];
         Dictionary<EmbyRoute, Button> deleteButtons = [];
+        // Routes whose delete button has had its first click and now reads "确认删除".
+        HashSet<EmbyRoute> confirmDelete = [];
         // Bumped by each renderRows; a test batch remembers it and drops its results once it
         // changes, because the rows it would write to are gone.
         int renderGeneration = 0;
@@ -112,6 +116,7 @@ public sealed partial class WatchView
             // Delays are cleared too, so a re-render also drops the recommendation until the next
             // test.
             titles.Clear(); health.Clear(); throughput.Clear(); delays.Clear(); rows.Clear(); deleteButtons.Clear();
+            confirmDelete.Clear();
             foreach (EmbyRoute route in routes)
             {
                 StackPanel content = new();
@@ -138,9 +143,15 @@ public sealed partial class WatchView
                 deleteButton.Click += async (_, _) => await deleteAsync(route);
                 DockPanel.SetDock(deleteButton, Dock.Right);
                 row.Children.Add(deleteButton);
+                Button copyButton = new() { Content = "复制", Style = (Style)FindResource("FlatButton"), Padding = new Thickness(10), VerticalAlignment = VerticalAlignment.Center, ToolTip = "复制 " + route.Name };
+                copyButton.Click += (_, _) => copyRoute(route);
+                DockPanel.SetDock(copyButton, Dock.Right);
+                row.Children.Add(copyButton);
                 row.Children.Add(button);
                 Border border = new() { Child = row, CornerRadius = new CornerRadius(14), Background = (Brush)FindResource("SidebarBackground"), Margin = new Thickness(0, 0, 0, 8) };
                 rows[route] = border;
+                // Leaving the row turns an unconfirmed delete back into the trash icon.
+                border.MouseLeave += (_, _) => { if (!editing && confirmDelete.Remove(route)) deleteButton.Content = new AppIcon { Kind = "trash", Width = 18, Height = 18 }; };
                 routeList.Children.Add(border);
             }
             refreshRows();
@@ -163,6 +174,9 @@ public sealed partial class WatchView
             throughputButton.RenderTransform = new ScaleTransform(_throughputScale.ScaleX, _throughputScale.ScaleY);
         }
         Button cloud = new() { Content = "云同步账号…", Width = 132, Style = (Style)FindResource("FlatButton") };
+        // The notes the first route dialog gave for its cloud button and its relay speed test.
+        cloud.ToolTip = "线路云同步与备份：PortalService async-task 后端提供完整同步；客户端会校验 format 1、UTF-8、线路数量与域名，并用 If-Match 与 409 防浅并发。";
+        throughputButton.ToolTip = "下载测速最多读取 32 MiB 或持续 10 秒，测速与播放共用带宽。";
         // Adding needs text in the address box and no test or delete in progress.
         void refreshAddEnabled() => add.IsEnabled = !testing && !editing && !string.IsNullOrWhiteSpace(addresses.Text);
         async Task resetAsync()
@@ -193,7 +207,7 @@ public sealed partial class WatchView
             catch (OperationCanceledException) { return; }
             finally { testing = false; test.IsEnabled = !editing; refreshAddEnabled(); }
         }
-        // Times one GetLibrariesAsync call against the route's URL using the current session, then
+        // Signs in on the route's URL with its own client and times one GetLibrariesAsync there, then
         // writes status to the route's health line and the latency to delays. The generation checks
         // before and after the await discard results for a replaced batch or a route no longer
         // listed.
@@ -208,8 +222,14 @@ public sealed partial class WatchView
                 // Each probe gets at most 10 seconds; popup cancellation also ends it, and both
                 // cases reach the OperationCanceledException branch.
                 budget.CancelAfter(TimeSpan.FromSeconds(10));
+                // A client of its own signs in on the route with the cloud account (the live
+                // session stays untouched), reads the libraries there and signs out again.
+                using EmbyService client = new(new WindowsCredentialStore("PelleNor/EmbySession"));
+                EmbySession routeSession = await client.AuthenticateAsync(route.Url, _cloudConfig?.LoginName ?? session.UserName, _cloudConfig?.Password ?? "", budget.Token, persist: false);
                 var clock = System.Diagnostics.Stopwatch.StartNew();
-                await _emby.GetLibrariesAsync(session with { ServerUrl = route.Url }, budget.Token);
+                await client.GetLibrariesAsync(routeSession, budget.Token);
+                clock.Stop();
+                await client.LogoutAsync(routeSession, budget.Token);
                 if (batchGeneration != renderGeneration || !health.ContainsKey(route)) return;
                 // Latency is the wall time of the whole request, stored unrounded; for example
                 // 183.4 ms is kept as is and shown as 183 ms.
@@ -229,6 +249,8 @@ public sealed partial class WatchView
                 // Releasing in finally frees the slot even after a failed or cancelled probe; the
                 // marks are refreshed after every probe unless the popup token was cancelled.
                 limiter.Release();
+                // A live route's line is mint, a failed one red.
+                if (batchGeneration == renderGeneration && health.TryGetValue(route, out var shown)) shown.Foreground = (Brush)FindResource(delays.ContainsKey(route) ? "MintColor" : "DangerColor");
                 if (!popupToken.IsCancellationRequested) refreshRows();
             }
         }
@@ -356,6 +378,9 @@ public sealed partial class WatchView
             Content = grid
         };
         dialog.Closed += httpCancelOnDestroyed;
+        // Over the player (its speed test) the dialog sits above the player overlay, and the player
+        // keeps its keys and controls to itself until the dialog closes.
+        if (PlayerPanel.IsVisible && _playerOverlay is not null) dialog.Owner = _playerOverlay;
         close.Click += (_, _) => dialog.Close();
         // A connection test runs as soon as the dialog is shown.
         dialog.Loaded += async (_, _) =>
@@ -371,10 +396,31 @@ public sealed partial class WatchView
         test.GotFocus += (_, _) => dialog.Activate();
         throughputButton.GotFocus += (_, _) => dialog.Activate();
 
+        // Copies a route (name plus " 副本", right after it), saves the list as an add does and
+        // redraws the rows.
+        void copyRoute(EmbyRoute route)
+        {
+            if (editing || switching) return;
+            try
+            {
+                IReadOnlyList<EmbyRoute> copied = EmbyRouteEditor.Copy(routes, route.Id);
+                EmbyCloudConfig updated = (_cloudConfig ?? new EmbyCloudConfig(1, session.ServerUrl, session.UserName, "", session.AccessToken, session.UserId, session.UserName, routes)) with { Routes = copied };
+                _cloudStore.Save(JsonSerializer.Serialize(updated));
+                _cloudConfig = updated;
+                routes = copied.ToList();
+                PopulateRoutes();
+                renderRows();
+                UpdateConnection();
+                notice.Text = "已复制：" + route.Name;
+            }
+            catch (Exception exception) { notice.Text = "复制线路失败：" + exception.Message; }
+        }
         async Task deleteAsync(EmbyRoute route)
         {
             // Ignored during another delete or a switch, and the last route can never be removed.
             if (editing || switching || routes.Count < 2) return;
+            // Deleting takes two clicks: the first only asks for confirmation.
+            if (confirmDelete.Add(route)) { deleteButtons[route].Content = "确认删除"; return; }
             editing = true;
             // The row list and the add and test buttons stay disabled until the finally block.
             routeList.IsEnabled = false;
@@ -437,7 +483,9 @@ public sealed partial class WatchView
         renderRows();
         // Blocks until the window closes; the token is then cancelled, the Closed handler removed,
         // and the token source disposed on return.
+        _playerMenuOpen = true;
         dialog.ShowDialog();
+        _playerMenuOpen = false;
         popupCancellation.Cancel();
         dialog.Closed -= httpCancelOnDestroyed;
     }

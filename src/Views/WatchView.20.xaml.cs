@@ -56,6 +56,7 @@ public sealed partial class WatchView
         AppAppearance.InstallDark(menu);
         menu.Style = (Style)FindResource(typeof(ContextMenu));
         // The open flag follows the menu, and closing it shows the player controls again.
+        // (PlayerMenu_Closed hides them instead once the pointer has left the view.)
         menu.Opened += PlayerMenu_Opened;
         menu.Closed += PlayerMenu_Closed;
 
