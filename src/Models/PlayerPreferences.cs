@@ -23,7 +23,8 @@ public sealed record PlayerPreferences
     public string PassthroughCodecs { get; init; } = "ac3,eac3,dts,dts-hd,truehd";
     public bool ExclusivePcm { get; init; }
 
-    private static string FilePath => Path.Combine(
+    /// <summary>The settings file; the tests point it at a temporary folder.</summary>
+    internal static string FilePath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "PelleNor", "player.json");
 

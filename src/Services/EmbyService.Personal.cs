@@ -15,7 +15,8 @@ namespace PelleNor.Services;
 
 public sealed partial class EmbyService
 {
-    private static readonly string PersonalPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObviRel", "emby-personal.sqlite");
+    /// <summary>The store's file; the tests point it at a temporary folder.</summary>
+    internal static string PersonalPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObviRel", "emby-personal.sqlite");
 
     /// <summary>
     /// Opens the store, creating the file and the UserData table when missing; the caller disposes

@@ -11,7 +11,8 @@ namespace PelleNor.Services;
 // Device-local UI state, stored under LocalApplicationData.
 public sealed class LocalPreferences
 {
-    static readonly string PathName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+    // The tests point it at a temporary folder.
+    internal static string PathName { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "PelleNor", "preferences.json");
     static readonly object Gate = new();
 

@@ -373,8 +373,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // id.
             _publicChatCursor = Math.Max(_publicChatCursor, snapshot.LastMessageId);
             if (after == 0) _lastChatIdentitySnapshot = DateTime.UtcNow;
-            MergeChat(snapshot);
+            // The sync line comes before the merge, so a reply notice that MergeChat raises stays.
             if (!IsChatBusy && (!quiet || ChatStatus == _chatSyncLine)) ChatStatus = _chatSyncLine = snapshot.SelfNickname + " · 消息实时同步";
+            MergeChat(snapshot);
             // The portal repeats a drop while it lasts; each event is announced once per sign-in.
             if (snapshot.RandomDrop is { } drop && _chatDropKeys.Add(drop.EventKey)) ChatDropReceived?.Invoke(drop);
         }
@@ -1330,8 +1331,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _chatOutbox.Clear();
         _chatReceipts.Clear();
         _chatDropKeys.Clear();
-        // A notice meant for the previous account gives way to the last sync line.
-        ChatStatus = _chatSyncLine;
+        // A notice or sync line of the previous account gives way to the opening text.
+        ChatStatus = _chatSyncLine = "进入聊天室后自动同步最新消息。";
         WalletEntries.Clear();
         ChatMessages.Clear();
         ChatReply = null;

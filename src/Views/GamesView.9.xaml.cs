@@ -2,7 +2,8 @@
  * Handles the horse-race buttons. Each handler opens the horse game view where needed, then runs a
  * create, join or feed request through RunAsync. Any stake typed into the race box is checked
  * before a request is sent. The handlers are HorsePanel's, whose race box and match they read;
- * the lobby card's buttons reach the same rules through HorseRaceAsync and HorseCareAsync.
+ * nothing builds a HorsePanel now, and the lobby card's buttons reach the same rules through
+ * HorseRaceAsync and HorseCareAsync.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -4,7 +4,7 @@
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
  * and tests every route when the dialog loads: a client of its own signs in on each route's
- * address and times a library read there (probeRouteAsync and applyRouteAsync were the closure
+ * address with the cloud account (or the live session is used) and times a library read there (probeRouteAsync and applyRouteAsync were the closure
  * classes wc and wb of WatchView.17). Add, copy, two-click delete and switch update the saved cloud
  * config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
@@ -207,8 +207,8 @@ public sealed partial class WatchView
             catch (OperationCanceledException) { return; }
             finally { testing = false; test.IsEnabled = !editing; refreshAddEnabled(); }
         }
-        // Signs in on the route's URL with its own client and times one GetLibrariesAsync there, then
-        // writes status to the route's health line and the latency to delays. The generation checks
+        // Signs in on the route's URL with its own client (or uses the live session) and times one
+        // GetLibrariesAsync there, then writes status to the route's health line and the latency to delays. The generation checks
         // before and after the await discard results for a replaced batch or a route no longer
         // listed.
         async Task probeRouteAsync(EmbyRoute route, SemaphoreSlim limiter, int batchGeneration)
@@ -222,19 +222,25 @@ public sealed partial class WatchView
                 // Each probe gets at most 10 seconds; popup cancellation also ends it, and both
                 // cases reach the OperationCanceledException branch.
                 budget.CancelAfter(TimeSpan.FromSeconds(10));
-                // A client of its own signs in on the route with the cloud account (the live
-                // session stays untouched), reads the libraries there and signs out again.
+                // With the cloud account's password a client of its own signs in on the route
+                // (the live session stays untouched), reads the libraries there and signs out
+                // again once the result is recorded; without one (AuthenticateAsync refuses an
+                // empty password) the live session reads the route's libraries.
                 using EmbyService client = new(new WindowsCredentialStore("PelleNor/EmbySession"));
-                EmbySession routeSession = await client.AuthenticateAsync(route.Url, _cloudConfig?.LoginName ?? session.UserName, _cloudConfig?.Password ?? "", budget.Token, persist: false);
+                EmbySession? routeSession = _cloudConfig?.Password is { Length: > 0 } password
+                    ? await client.AuthenticateAsync(route.Url, _cloudConfig.LoginName, password, budget.Token, persist: false)
+                    : null;
                 var clock = System.Diagnostics.Stopwatch.StartNew();
-                await client.GetLibrariesAsync(routeSession, budget.Token);
+                await client.GetLibrariesAsync(routeSession ?? session with { ServerUrl = route.Url }, budget.Token);
                 clock.Stop();
-                await client.LogoutAsync(routeSession, budget.Token);
-                if (batchGeneration != renderGeneration || !health.ContainsKey(route)) return;
-                // Latency is the wall time of the whole request, stored unrounded; for example
-                // 183.4 ms is kept as is and shown as 183 ms.
-                delays[route] = clock.Elapsed.TotalMilliseconds;
-                health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
+                if (batchGeneration == renderGeneration && health.ContainsKey(route))
+                {
+                    // Latency is the wall time of the whole request, stored unrounded; for example
+                    // 183.4 ms is kept as is and shown as 183 ms.
+                    delays[route] = clock.Elapsed.TotalMilliseconds;
+                    health[route].Text = $"连接测试：在线 · 延迟 {clock.Elapsed.TotalMilliseconds:F0} ms";
+                }
+                if (routeSession is not null) await client.LogoutAsync(routeSession, budget.Token);
             }
             catch (OperationCanceledException)
             {
@@ -484,8 +490,8 @@ public sealed partial class WatchView
         // Blocks until the window closes; the token is then cancelled, the Closed handler removed,
         // and the token source disposed on return.
         _playerMenuOpen = true;
-        dialog.ShowDialog();
-        _playerMenuOpen = false;
+        try { dialog.ShowDialog(); }
+        finally { _playerMenuOpen = false; }
         popupCancellation.Cancel();
         dialog.Closed -= httpCancelOnDestroyed;
     }

@@ -92,13 +92,11 @@ public sealed partial class WatchView
             catch (Exception exception) { shelf.Status = $"读取失败：{exception.Message}"; }
             finally { limiter.Release(); }
         }));
-        // The directory behind the "已识别剧集" shelf is rebuilt once the shelves stand; a newer
-        // load drops its result.
-        await RefreshRecognizedDirectoryAsync(session, generation);
         if (MultiEmbyEnabled && _session == session) { ApplyMultiEmbyPresentation(); RefreshMultiEmbyAsync(); }
         // Sorting, clearing the status and refreshing the hero run only if this load is still the
-        // current one.
-        if (_session == session && generation == _homeGeneration) { SortHomeShelves(); BrowserStatusText.Text = ""; await RefreshHeroAsync(session, generation, token); }
+        // current one. Then the directory behind the "已识别剧集" shelf is rebuilt; a newer load
+        // drops its result.
+        if (_session == session && generation == _homeGeneration) { SortHomeShelves(); BrowserStatusText.Text = ""; await RefreshHeroAsync(session, generation, token); await RefreshRecognizedDirectoryAsync(session, generation); }
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) { if (session == _session && generation == _homeGeneration) BrowserStatusText.Text = $"影视库同步失败：{exception.Message}"; }

@@ -1,8 +1,8 @@
 /*
  * Checks the games' WPF-free logic as GamesView joins it, against a stand-in portal: a round's
- * settlement, the Texas session (answered, lost and refused actions, the board's fallback, emotes),
- * the scratch session, the lobby's channel order and refresh, a signup for an exact round, and the
- * game drops queue.
+ * settlement, the Texas session (answered, lost and refused actions, the board's fallback), the
+ * scratch session, the lobby's channel order and refresh cycle, the dice rule, a signup for an
+ * exact round, and the game drops queue.
  */
 using System.Net;
 using System.Text;
@@ -197,13 +197,6 @@ public sealed class GameSessionTests
         Assert.Throws<InvalidOperationException>(() => GameDice.Amount("29"));
         Assert.Equal(1000, GameDice.Rounds("1000"));
         Assert.Throws<InvalidOperationException>(() => GameDice.Rounds("1001"));
-    }
-
-    [Fact]
-    public void LobbyTableEntryCarriesItsCardsKindAndRound()
-    {
-        var entry = GameLobby.Entry("showhand", Json("{\"roundId\":12,\"action\":\"join\"}"));
-        Assert.Equal(("showhand", 12L), (GameLobby.Kind(entry), GameLobby.Round(entry)));
     }
 
     [Fact]

@@ -166,10 +166,6 @@ namespace ObviRel.Win.Tests
             Assert.Equal("媒体加载失败：loading failed ·  | stream: HTTP error 403 at [媒体地址]", error.Message);
         }
 
-        // Under the tests' own data folder (TestDataHome).
-        static readonly string PreferencesFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleNor", "player.json");
-
         [Theory]
         [InlineData("{\"AudioDevice\":\"directsound/x\",\"Speed\":1.5}", "auto", "ac3,eac3,dts,dts-hd,truehd", 1.5)]
         [InlineData("{\"AudioDevice\":\"wasapi/{0.0.1}\",\"PassthroughCodecs\":null}", "wasapi/{0.0.1}", "ac3,eac3,dts,dts-hd,truehd", 1.0)]
@@ -178,8 +174,8 @@ namespace ObviRel.Win.Tests
         [InlineData("{broken", "auto", "ac3,eac3,dts,dts-hd,truehd", 1.0)]
         public void LoadRepairsDoubtfulValues(string json, string device, string codecs, double speed)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(PreferencesFile)!);
-            File.WriteAllText(PreferencesFile, json);
+            Directory.CreateDirectory(Path.GetDirectoryName(PlayerPreferences.FilePath)!);
+            File.WriteAllText(PlayerPreferences.FilePath, json);
             var loaded = PlayerPreferences.Load();
             Assert.Equal((device, codecs, speed), (loaded.AudioDevice, loaded.PassthroughCodecs, loaded.Speed));
         }

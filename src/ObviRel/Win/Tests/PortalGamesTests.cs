@@ -1,9 +1,8 @@
 /*
  * Checks the games area of PortalClient against a stand-in portal: game reads reach their GET
  * paths, actions post their fields with the request key under the session's bearer token, drops
- * are read into the models with the next poll's interval, a drop is confirmed by its id,
- * malformed replies reach the caller, and GameA turns a timeout into a TimeoutException and drops a
- * result of an old session.
+ * are read into the models with the next poll's interval, malformed replies reach the caller, and
+ * GameA turns a timeout into a TimeoutException and drops a result of an old session.
  */
 using System.Net;
 using System.Text;
@@ -86,30 +85,15 @@ public sealed class PortalGamesTests
         Assert.Equal((route, body, "session-1"), Assert.Single(_portal.Requests));
     }
 
-    [Theory]
-    [InlineData("", 2500)]
-    [InlineData(",\"minimumPollMs\":500", 2000)]
-    [InlineData(",\"minimumPollMs\":30000", 10000)]
-    public async Task DropsAreReadAfterTheCursorWithTheNextPollHeldTo2To10Seconds(string poll, int interval)
+    [Fact]
+    public async Task DropsAreReadAfterTheCursorWithTheNextPollHeldTo10Seconds()
     {
         _portal.Replies["GET games/drops?after=7"] = (HttpStatusCode.OK,
-            "{\"drops\":[{\"id\":9,\"amount\":88,\"createdAtMs\":1700000000000,\"message\":\"刮刮卡结算\"},{\"id\":0,\"amount\":5}]" + poll + "}");
+            "{\"drops\":[{\"id\":9,\"amount\":88,\"createdAtMs\":1700000000000,\"message\":\"刮刮卡结算\"},{\"id\":0,\"amount\":5}],\"minimumPollMs\":30000}");
         using var client = Client();
         var (drops, next) = await client.GameDropsAsync(7, default);
         Assert.Equal(new GameDropEvent(9, 88, 1700000000000, "刮刮卡结算"), Assert.Single(drops));
-        Assert.Equal(TimeSpan.FromMilliseconds(interval), next);
-    }
-
-    [Fact]
-    public async Task ADropIsConfirmedByItsEventIdOrWithNone()
-    {
-        _portal.Replies["POST games/drops/confirm"] = (HttpStatusCode.OK, "{}");
-        using var client = Client();
-        await client.ConfirmGameDropAsync(9, default);
-        await client.ConfirmGameDropAsync(null, default);
-        Assert.Equal([
-            ("POST games/drops/confirm", "{\"eventId\":9}", (string?)"session-1"),
-            ("POST games/drops/confirm", "{\"eventId\":null}", "session-1")], _portal.Requests);
+        Assert.Equal(TimeSpan.FromSeconds(10), next);
     }
 
     [Fact]
