@@ -120,7 +120,7 @@ public sealed partial class PortalClient : ISecretaryService
     /// Reads {messages[], selfNickname, lastMessageId, randomDrop, serverTimeMs}. lastMessageId
     /// falls back to the highest message id in the reply.
     /// </summary>
-    private static CommunityChatSnapshot ReadChatSnapshot(JsonElement reply)
+    private CommunityChatSnapshot ReadChatSnapshot(JsonElement reply)
     {
         var messages = JsonData.Array(reply, "messages").Select(ReadChatMessage).OfType<CommunityChatMessage>().ToArray();
         var drop = JsonData.Get(reply, "randomDrop");
@@ -137,9 +137,10 @@ public sealed partial class PortalClient : ISecretaryService
     /// <summary>
     /// A row is a message's fields in camelCase; the replied-to message comes as a nested "reply"
     /// object {id, nickname, text, isSelf, avatarUrl}, whose isSelf stays null when absent so the
-    /// view model falls back to its own record of sent ids.
+    /// view model falls back to its own record of sent ids. Both avatarUrl values go through
+    /// ResolveAvatarUrl, as the game views' avatars do.
     /// </summary>
-    private static CommunityChatMessage? ReadChatMessage(JsonElement row)
+    private CommunityChatMessage? ReadChatMessage(JsonElement row)
     {
         var id = row.Number("id");
         if (id <= 0) return null;
@@ -160,7 +161,7 @@ public sealed partial class PortalClient : ISecretaryService
             row.Text("text"),
             created,
             row.Flag("isSelf"),
-            AvatarUrl: row.Text("avatarUrl") is { Length: > 0 } avatar ? avatar : null,
+            AvatarUrl: ResolveAvatarUrl(row.Text("avatarUrl")) is { Length: > 0 } avatar ? avatar : null,
             ReplyText: replyName.Length > 0 && replyText.Length > 0 ? replyName + "：" + replyText : replyText,
             RoomType: row.Text("roomType", "lobby"),
             GameKind: row.Text("gameKind"),
@@ -177,7 +178,7 @@ public sealed partial class PortalClient : ISecretaryService
             ReplyIsSelf: replySelf,
             SenderKey: row.Text("senderKey"),
             TelegramFirstName: row.Text("telegramFirstName"),
-            ReplyAvatarUrl: reply.Text("avatarUrl") is { Length: > 0 } replyAvatar ? replyAvatar : null,
+            ReplyAvatarUrl: ResolveAvatarUrl(reply.Text("avatarUrl")) is { Length: > 0 } replyAvatar ? replyAvatar : null,
             TelegramUsername: row.Text("telegramUsername"),
             GameSignup: GameSignupNotice.Parse(row));
     }

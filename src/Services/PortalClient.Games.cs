@@ -228,7 +228,7 @@ public sealed partial class PortalClient
     /// A room reply has the lobby chat's form (ReadChatSnapshot) and must hold a messages array;
     /// messages come in id order, and lastMessageId never goes below after.
     /// </summary>
-    private static CommunityChatSnapshot ReadGameChat(JsonElement reply, long after)
+    private CommunityChatSnapshot ReadGameChat(JsonElement reply, long after)
     {
         if (JsonData.Get(GameReply(reply), "messages").ValueKind != JsonValueKind.Array) throw new InvalidDataException("游戏聊天回复无效。");
         var snapshot = ReadChatSnapshot(reply);

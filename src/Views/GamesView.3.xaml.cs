@@ -127,7 +127,7 @@ namespace PelleNor.Views
                 GameUi.Text("抽奖次数", 18, null, true),
                 countField,
                 costText,
-                GameUi.Button("开始抽奖", async () =>
+                GameUi.Button("开始抽奖", () => RunAsync(async () =>
                 {
                     // If the field does not parse, spinCount is 0.
                     int.TryParse(countField.Text, out int spinCount);
@@ -139,7 +139,7 @@ namespace PelleNor.Views
                     // is refreshed.
                     Render(spin);
                     await Main.RefreshAfterGameAsync();
-                }, true)
+                }, true), true)
             ), "#284353", 18);
             var actionPanel = GameUi.Stack(actionCard);
             if (result.ValueKind == JsonValueKind.Object)

@@ -414,6 +414,9 @@ public sealed partial class WatchView : UserControl
         {
             // Edit gets the ids of all current shelves along with the new layout.
             _layoutSync.Edit(layout, _allShelves.Select(s => s.Library.Id));
+            // Taken at once so the dialog redraws from the stored layout; the queued Changed
+            // handler sets the same value later.
+            _libraryLayout = _layoutSync.State.Layout;
             // The 700 ms delay lets quick successive edits, such as several moves, go out in one
             // sync on a later tick.
             _layoutDue = DateTime.UtcNow.AddMilliseconds(700);
