@@ -137,8 +137,8 @@ public sealed partial class PortalClient : ISecretaryService
     /// <summary>
     /// A row is a message's fields in camelCase; the replied-to message comes as a nested "reply"
     /// object {id, nickname, text, isSelf, avatarUrl}, whose isSelf stays null when absent so the
-    /// view model falls back to its own record of sent ids. Both avatarUrl values go through
-    /// ResolveAvatarUrl, as the game views' avatars do.
+    /// view model falls back to its own record of sent ids. Both avatarUrl values are resolved on
+    /// the portal's origin (OnOrigin, as ResolveAvatarUrl does); any other address gives null.
     /// </summary>
     private CommunityChatMessage? ReadChatMessage(JsonElement row)
     {
@@ -161,7 +161,7 @@ public sealed partial class PortalClient : ISecretaryService
             row.Text("text"),
             created,
             row.Flag("isSelf"),
-            AvatarUrl: ResolveAvatarUrl(row.Text("avatarUrl")) is { Length: > 0 } avatar ? avatar : null,
+            AvatarUrl: OnOrigin(row.Text("avatarUrl")),
             ReplyText: replyName.Length > 0 && replyText.Length > 0 ? replyName + "：" + replyText : replyText,
             RoomType: row.Text("roomType", "lobby"),
             GameKind: row.Text("gameKind"),
@@ -178,7 +178,7 @@ public sealed partial class PortalClient : ISecretaryService
             ReplyIsSelf: replySelf,
             SenderKey: row.Text("senderKey"),
             TelegramFirstName: row.Text("telegramFirstName"),
-            ReplyAvatarUrl: ResolveAvatarUrl(reply.Text("avatarUrl")) is { Length: > 0 } replyAvatar ? replyAvatar : null,
+            ReplyAvatarUrl: OnOrigin(reply.Text("avatarUrl")),
             TelegramUsername: row.Text("telegramUsername"),
             GameSignup: GameSignupNotice.Parse(row));
     }
