@@ -28,8 +28,7 @@ public sealed class AdaptiveCardPanel : Panel
         // panel showing 4 switches only at 872 px.
         _columns = _columns == 0 ? detected
             : detected < _columns ? detected
-            : detected > _columns && width >= detected * (MinimumWidth + Gap) - Gap + Hysteresis ? detected
-            : _columns;
+            : Math.Max(_columns, Math.Min(detected, (int)((width + Gap - Hysteresis) / (MinimumWidth + Gap))));
         var total = 0.0;
         for (var start = 0; start < InternalChildren.Count; start += _columns)
         {
