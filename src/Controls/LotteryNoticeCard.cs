@@ -37,7 +37,12 @@ public sealed class LotteryNoticeCard : StackPanel
     private CancellationTokenSource? _request;
 
     public static readonly DependencyProperty NoticeProperty = DependencyProperty.Register(
-        nameof(Notice), typeof(LotteryNotice), typeof(LotteryNoticeCard), new PropertyMetadata(null, (d, _) => ((LotteryNoticeCard)d).Render()));
+        nameof(Notice), typeof(LotteryNotice), typeof(LotteryNoticeCard), new PropertyMetadata(null, (d, _) =>
+        {
+            var card = (LotteryNoticeCard)d;
+            card._request?.Cancel(); card._loading = false;
+            card.Render();
+        }));
     public LotteryNotice? Notice
     {
         get => (LotteryNotice?)GetValue(NoticeProperty);
@@ -52,7 +57,7 @@ public sealed class LotteryNoticeCard : StackPanel
         // renders and subscribes again.
         Unloaded += (_, _) =>
         {
-            _request?.Cancel();
+            _request?.Cancel(); _loading = false;
             if (_session is not null) _session.Changed -= Render;
             _session = null; _detail = null;
         };
@@ -75,7 +80,7 @@ public sealed class LotteryNoticeCard : StackPanel
         // both belong to the previous session.
         if (!ReferenceEquals(_session, session))
         {
-            _request?.Cancel(); _detail = null;
+            _request?.Cancel(); _loading = false; _detail = null;
             if (_session is not null) _session.Changed -= Render;
             _session = session; session.Changed += Render;
         }
@@ -115,9 +120,8 @@ public sealed class LotteryNoticeCard : StackPanel
         catch { }
         finally
         {
-            _loading = false;
-            // Clears the field only if it still holds this request, leaving a newer one untouched.
-            if (ReferenceEquals(_request, cancellation)) _request = null;
+            // Clears the fields only if they still belong to this request, leaving a newer one untouched.
+            if (ReferenceEquals(_request, cancellation)) { _request = null; _loading = false; }
         }
     }
 }
