@@ -183,7 +183,11 @@ internal sealed class MpvInstance : IDisposable
             // 100 so the bitstream is not scaled; when PCM returns, 60 is restored.
             if (_bitstream && !_wasEncoded)
             {
-                _pcmVolume = ReadDouble("volume");
+                lock (_nativeGate)
+                {
+                    if (_context == IntPtr.Zero) return;
+                    _pcmVolume = ReadDouble("volume");
+                }
                 await AudioSet("volume", 100);
             }
             else if (!_bitstream && _wasEncoded)
@@ -197,6 +201,7 @@ internal sealed class MpvInstance : IDisposable
     public event Action<string> PlaybackEvent;
     internal Guid InstanceIdentity { get; } = Guid.NewGuid();
     private IntPtr _context;
+    private readonly object _nativeGate = new();
     private readonly MpvIpc _ipc;
     private readonly Task _connectTask;
     public MpvInstance(IntPtr hostWindow, string videoOutput)
@@ -413,12 +418,16 @@ internal sealed class MpvInstance : IDisposable
 
     public void Dispose()
     {
-        // Cancelling first stops the polling loop before the native handle it reads is destroyed.
+        // Cancelling first ends the polling loop; the gate keeps a running refresh from reading
+        // the native handle while it is destroyed.
         _audioLifetime.Cancel();
-        if (_context != IntPtr.Zero)
+        lock (_nativeGate)
         {
-            MpvNative.mpv_terminate_destroy(_context);
-            _context = IntPtr.Zero;
+            if (_context != IntPtr.Zero)
+            {
+                MpvNative.mpv_terminate_destroy(_context);
+                _context = IntPtr.Zero;
+            }
         }
         _ipc.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
