@@ -133,7 +133,7 @@ public sealed class EmbyCatalogStore
             // document.
             _state.UserData=JsonData.Get(manifest,"parentUserData") is {ValueKind:JsonValueKind.Object} pud?pud.EnumerateObject().ToDictionary(p=>p.Name,p=>p.Value.Clone()):new();
             _state.Complete=false;
-            _state.Libraries=Clean(JsonData.Get(manifest,"libraries"));
+            if(JsonData.Get(manifest,"libraries").ValueKind!=JsonValueKind.Undefined)_state.Libraries=Clean(JsonData.Get(manifest,"libraries"));
             // Only digests that match the manifest are kept. If the state holds k:d1 and the
             // manifest says k:d2, k is dropped and has to be fetched again.
             _state.Digests=_state.Digests.Where(p=>desired.GetValueOrDefault(p.Key)==p.Value).ToDictionary(p=>p.Key,p=>p.Value);
