@@ -54,7 +54,7 @@ public sealed class EmbyDirectoryCoordinator
     /// An empty summaryVersion never forces a check by itself; a non-empty one that differs from
     /// the stored value does.
     /// </summary>
-    public bool Due(bool entry,string summaryVersion="")=>_checkpoint.Due(DateTimeOffset.UtcNow,false,true,_pending||(summaryVersion.Length>0&&summaryVersion!=_summaryVersion));
+    public bool Due(bool entry,string summaryVersion="")=>_checkpoint.Due(DateTimeOffset.UtcNow,entry,true,_pending||(summaryVersion.Length>0&&summaryVersion!=_summaryVersion));
     public void DeferFailure(){_pending=true;_checkpoint=_checkpoint.Failed(DateTimeOffset.UtcNow);Save();}
     public void ReportUnavailable(){Publish("目录服务暂不可用，请重试；本地数据保留",Progress?.Done??0,Progress?.Total??0,Version.Length==0,false,true);}
     /// <summary>
