@@ -241,6 +241,11 @@ public sealed class EmbyDirectoryDatabase
                     File.Move(scratch,path,true);return new(path);
                 }
                 catch(Exception ex) when(ex is SqliteException or IOException or JsonException or InvalidDataException or UnauthorizedAccessException){}
+                finally
+                {
+                    // A scratch copy that was not moved into place is removed with its side files.
+                    foreach(var f in new[]{scratch,scratch+"-wal",scratch+"-shm"})try{File.Delete(f);}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){}
+                }
             }
             // If no candidate passes, the target is returned, possibly empty.
             return target;
