@@ -82,7 +82,7 @@ public static class EmbyDirectoryPresentation
     }
     public static EmbyCatalog Parse(JsonElement raw, EmbyService emby, EmbySession session, bool personalKnown = false)
     {
-        var work = JsonData.Text(JsonData.Get(raw,"directory"), "id", "");
+        var work = JsonData.Text(JsonData.Get(raw,"directory"), "workID", JsonData.Text(JsonData.Get(raw,"directory"), "id", ""));
         var c = emby.ParseCatalog(raw, session, work);
         // Duplicate Id values make ToDictionary throw, and a related item absent from relatedItems
         // makes the lookup below throw.
