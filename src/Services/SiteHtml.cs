@@ -11,7 +11,7 @@ internal static class SiteHtml
     public static Match[] Matches(string pattern,string html)=>Regex.Matches(html,pattern,RegexOptions.IgnoreCase|RegexOptions.Singleline,TimeSpan.FromSeconds(2)).Cast<Match>().ToArray();
     public static string First(string pattern,string html)=>Matches(pattern,html).FirstOrDefault()?.Groups[1].Value ?? "";
     public static string Plain(string html)=>Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html,@"<!--[\s\S]*?-->|<script\b[\s\S]*?</script>|<style\b[\s\S]*?</style>|<[^>]+>"," ",RegexOptions.IgnoreCase,TimeSpan.FromSeconds(2))),@"\s+"," ").Trim();
-    public static string Attribute(string tag,string name)=>WebUtility.HtmlDecode(First($"(?:^|\\s){Regex.Escape(name)}\\s*=\\s*[\"']([^\"']*)[\"']",tag));
+    public static string Attribute(string tag,string name)=>WebUtility.HtmlDecode(First($"(?:^|\\s){Regex.Escape(name)}\\s*=\\s*(?<q>[\"'])(.*?)\\k<q>",tag));
     /// <summary>
     /// Pairs opening and closing tags of one name on a stack, so nesting is honoured. Stray closers
     /// are ignored, unclosed and self-closing tags are dropped, and tags inside comments are

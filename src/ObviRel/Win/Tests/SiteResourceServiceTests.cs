@@ -59,6 +59,8 @@ public sealed class SiteResourceServiceTests
         Assert.Equal(["uid=1; pass=x", "uid=1; pass=x"], site.Requests.Select(r => r.Cookie));
         Assert.Equal((7L, "Show.S01E02.1080p", "电视剧", 401, "1.5 GB", 12), (page.Items[0].Id, page.Items[0].Title, page.Items[0].Category, page.Items[0].CategoryId, page.Items[0].Size, page.Items[0].Seeders));
         Assert.Equal((2, true, false), (page.Page, page.HasNext, service.UsedCachedPage));
+        // An apostrophe inside a double-quoted attribute belongs to the value.
+        Assert.Equal("Kids' TV", SiteResourceParser.List(ListPage.Replace("电视剧", "Kids' TV"), 1).Items[0].Category);
         Assert.Equal(("/details.php?id=7&hit=1", "Show.S01E02.1080p", "第二集"), (site.Requests[1].Url, detail.Torrent.Title, detail.Torrent.Subtitle));
         Assert.Empty(portal.Requests);
     }
