@@ -113,7 +113,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         var generation = _texasGeneration;
         var navigation = _gameNavigation;
         var item = await Portal.GameAsync("texas", _round, _lifetime.Token);
-        if (_kind != "texas" || Main?.Profile?.Uid != owner || generation != _texasGeneration ||
+        if (_kind != "texas" || (Main?.Profile?.Uid ?? 0) != owner || generation != _texasGeneration ||
             navigation != _gameNavigation) return;
         RenderTexas(item);
         // The default time makes the first load always refresh; after that, boards refresh at most
