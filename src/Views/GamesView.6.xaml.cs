@@ -89,7 +89,7 @@ public partial class GamesView : UserControl
     /// <summary>
     /// Its token is passed to leaderboard requests.
     /// </summary>
-    private readonly CancellationTokenSource _lifetime = new();
+    private CancellationTokenSource _lifetime = new();
 
     public GamesView()
     {

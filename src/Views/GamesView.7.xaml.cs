@@ -13,6 +13,7 @@ using System.CodeDom.Compiler;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -30,7 +31,7 @@ public partial class GamesView : UserControl, IComponentConnector, IStyleConnect
     private static readonly string[] GameKinds = GameMenuOrder.Default;
     /// <summary>
     /// The _initialized guard stops a second Loaded event from adding duplicate handlers and
-    /// timers. Unloaded does not reset the flag, so timers stopped there are not restarted.
+    /// timers. Unloaded does not reset the flag; a later Loaded restarts the timers stopped there.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -48,6 +49,8 @@ public partial class GamesView : UserControl, IComponentConnector, IStyleConnect
         IsVisibleChanged += async (_,_) => { if(!IsVisible&&_signupSession!=null){ClearSignupRoute(); _gameNavigation++; _tableOpen=false; _round=0; LobbyHeader.Visibility=Channels.Visibility=Visibility.Visible; GameDetail.Visibility=ActionDock.Visibility=Visibility.Collapsed;} if (!_routing && IsVisible && Main?.IsAuthenticated==true) { if(Channels.IsVisible) await RefreshLobbyAsync(); else await RunAsync(LoadAsync,false); } };
         // The timer is local, so the Unloaded handler below captures it in order to stop it.
         var countdown=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)}; countdown.Tick+=(_,_)=>UpdateCountdown(); countdown.Start();
+        // After an unload, the next Loaded renews _lifetime and restarts both timers.
+        Loaded += (_,_) => { if (_poll.IsEnabled) return; if (_lifetime.IsCancellationRequested) _lifetime=new CancellationTokenSource(); _poll.Start(); countdown.Start(); };
         Unloaded += (_,_) =>
         {
             ClearSignupRoute();
