@@ -56,7 +56,7 @@ internal sealed class LotteryCreateForm : UserControl{
   _mode.SelectionChanged+=(_,_)=>UpdateConditions();_byCount.Click+=(_,_)=>UpdateConditions();_byTime.Click+=(_,_)=>UpdateConditions();_schedule.Click+=(_,_)=>UpdateConditions();UpdateConditions();
   // The handler is removed and then added again, so loading the control several times never
   // subscribes it twice. The context is fetched only on the first successful load.
-  Loaded+=async(_,_)=>{_model.PropertyChanged-=AccountChanged;_model.PropertyChanged+=AccountChanged;if(_context.ValueKind!=JsonValueKind.Object)await LoadContextAsync();};
+  Loaded+=async(_,_)=>{_model.PropertyChanged-=AccountChanged;_model.PropertyChanged+=AccountChanged;AccountChanged(this,new(null));if(_context.ValueKind!=JsonValueKind.Object)await LoadContextAsync();};
   Unloaded+=(_,_)=>_model.PropertyChanged-=AccountChanged;
  }
  /// <summary>
