@@ -59,6 +59,7 @@ internal sealed class LotteryCenterWindow:LotteryWindowBase
     {
         // State is reset before any await, so no earlier tab's items or cursor carry over.
         _kind=kind;_generation++;_items.Clear();_cursor=0;
+        if(_records.Parent is ScrollViewer old)old.Content=null;
         _page.Children.Clear();StatusText.Text="";
         // The same form instance is re-added, so its inputs survive tab switches.
         if(kind=="create"){_page.Children.Add(_form);return;}
