@@ -111,7 +111,7 @@ public sealed partial class WatchView
                 {
                     episodes[seriesId] = await _emby.GetEpisodesAsync(session, seriesId, token);
                 }
-                catch { episodes[seriesId] = []; }
+                catch { episodes.TryAdd(seriesId, []); }
                 finally { limit.Release(); }
             }));
             token.ThrowIfCancellationRequested();
