@@ -370,10 +370,14 @@ public sealed partial class WatchView
                 if (picker.ShowDialog(dialog) != true) return;
                 string stamp = DateTimeOffset.Now.ToString();
                 string title = NowPlayingText.Text;
-                string current = await _videoHost.GetDiagnosticsAsync();
-                await File.WriteAllTextAsync(
-                    picker.FileName,
-                    stamp + "\n" + title + "\n\n" + current);
+                try
+                {
+                    string current = await _videoHost.GetDiagnosticsAsync();
+                    await File.WriteAllTextAsync(
+                        picker.FileName,
+                        stamp + "\n" + title + "\n\n" + current);
+                }
+                catch (Exception ex) { PlaybackStatusText.Text = ex.Message; }
             };
             _playerMenuOpen = true;
             try { dialog.ShowDialog(); }
