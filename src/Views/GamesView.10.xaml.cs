@@ -131,7 +131,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         try
         {
             var data = await Portal.TexasLeaderboardsAsync(_lifetime.Token);
-            if (Main?.Profile?.Uid != owner) return;
+            if ((Main?.Profile?.Uid ?? 0) != owner) return;
             _texasBoards = data;
             _texasBoardError = "";
         }

@@ -135,7 +135,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
         _texasGeneration++;
         // "create" always sends round 0, and every other action sends the current round.
         var result = await _texas.SubmitAsync(action, amount, action == "create" ? 0 : _round, _lifetime.Token);
-        if (Main?.Profile?.Uid != owner) return;
+        if ((Main?.Profile?.Uid ?? 0) != owner) return;
         // The table view opens only after a successful create or join whose snapshot reports an
         // active game.
         if (result.Ok && (action == "create" || action == "join") && JsonData.Flag(JsonData.Get(result.Snapshot, "game"), "active", false))

@@ -459,7 +459,7 @@ public partial class GamesView : UserControl
         try
         {
             await RefreshTexasBoardsAsync();
-            if (_kind == "texas" && Main?.Profile?.Uid == uid && generation == _texasGeneration && navigation == _gameNavigation && GameDetail.IsVisible)
+            if (_kind == "texas" && (Main?.Profile?.Uid ?? 0) == uid && generation == _texasGeneration && navigation == _gameNavigation && GameDetail.IsVisible)
                 RenderTexas(_root);
         }
         catch (OperationCanceledException)
