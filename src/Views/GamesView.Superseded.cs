@@ -2,7 +2,7 @@
  * Left out of the build (README, "Files left out of the build"): the first versions of GamesView
  * members and pieces whose other version the build reaches, as the first commit wrote them. Each is
  * preceded by a note naming the version the build reaches and what this one calls that the build
- * does not hold. The first headers of GamesView.xaml.cs and GamesView.2.xaml.cs, which told of
+ * does not hold. The first headers of GamesView.xaml.cs and GamesView.Horse.cs, which told of
  * these versions, follow.
  *
  * GamesView.xaml.cs:
@@ -15,7 +15,7 @@
  * confirms it and shows the toast. When the signed-in user changes, ResetDropOwner bumps
  * _dropGeneration so that polls started for the old user throw their results away.
  *
- * GamesView.2.xaml.cs:
+ * GamesView.Horse.cs:
  * Builds the horse-stable detail page from a server JSON snapshot, adds a leaderboard tab strip,
  * opens games from route strings, and keeps the lobby's game cards current. Every horse button
  * goes through HorseActionAsync, which checks names and then calls SubmitHorseAsync; that posts to
@@ -37,7 +37,7 @@ namespace PelleNor.Views;
 public partial class GamesView : UserControl
 {
     // The dice page's submit of GamesView.xaml.cs. The build reaches SubmitDicePageAsync of
-    // GamesView.11.xaml.cs (with this one's confirmation, running check, manual retry through
+    // GamesView.Submit.cs (with this one's confirmation, running check, manual retry through
     // PortalClient.DiceBetVerifyAsync, games/dice/bet?verify=1&retry=, and final message; it sends
     // each bet in turn where this one sends one choices map). This one posts through
     // Main.Api (GetGamesAsync, PostGameAsync with the uid and passkey: dice/bet with a choices map,
@@ -229,7 +229,7 @@ public partial class GamesView : UserControl
     }
 
     // The drop poll of GamesView.xaml.cs. The build reaches PollGameDropsAsync of
-    // GamesView.10.xaml.cs over PortalClient.GameDropsAsync (games/drops after a cursor), with this
+    // GamesView.Polling.cs over PortalClient.GameDropsAsync (games/drops after a cursor), with this
     // one's back-off, reset on a lost session (a 401), confirm of the shown drop by its id and with
     // no id on the first read and after the shown drop expired (PortalClient.ConfirmGameDropAsync),
     // and next interval from minimumPollMs held to 2–10 s; the drop's id serves as its EventId, the
@@ -318,8 +318,8 @@ public partial class GamesView : UserControl
         }
     }
 
-    // The Texas submit of GamesView.6.xaml.cs. The build reaches SubmitTexasAsync of
-    // GamesView.11.xaml.cs over TexasSession.SubmitAsync (with this one's buy-in, new-table and
+    // The Texas submit of GamesView.Texas.cs. The build reaches SubmitTexasAsync of
+    // GamesView.Submit.cs over TexasSession.SubmitAsync (with this one's buy-in, new-table and
     // live-phase checks). This one resumes a table through GameResumeStore.ReadAsync and a session's
     // CreateAsync, OperateAsync, AcknowledgeAsync, ResumedTableId and Snapshot, builds a
     // TexasOperation from a snapshot, and calls Prompt.Confirm, BeginSubscription and
@@ -379,8 +379,8 @@ public partial class GamesView : UserControl
         }
     }
 
-    // The Texas emote button's first action (AddTexasEmotes, GamesView.6.xaml.cs), which let a
-    // refused emote escape. The button reaches SendTexasEmoteAsync (GamesView.2.cs).
+    // The Texas emote button's first action (AddTexasEmotes, GamesView.Texas.cs), which let a
+    // refused emote escape. The button reaches SendTexasEmoteAsync (GamesView.Modals.cs).
     void AddTexasEmoteButton(WrapPanel icons, JsonElement item, long uid, bool participant)
     {
             // The owner id is captured at render time. The busy flag is set before the await, and
@@ -399,8 +399,8 @@ public partial class GamesView : UserControl
             }, false, participant && !_texasEmoteBusy && DateTime.UtcNow - _lastTexasEmote > TimeSpan.FromSeconds(10)));
     }
 
-    // The leaderboard tab strip of GamesView.2.xaml.cs. The build's LoadLeaderboardAsync
-    // (GamesView.10.xaml.cs) keeps the boards the card pages and the 排行榜 dialog show. This one
+    // The leaderboard tab strip of GamesView.Horse.cs. The build's LoadLeaderboardAsync
+    // (GamesView.Polling.cs) keeps the boards the card pages and the 排行榜 dialog show. This one
     // inserts a tab strip of games from the official lobby list through GameSurface.Tabs,
     // GameLeaderboardTabs.Build and LoadAsync(kind), none of which the build holds.
     private async Task LoadLeaderboardAsync()
@@ -434,7 +434,7 @@ public partial class GamesView : UserControl
         catch { /* leaderboards are secondary; they never disturb the active table */ }
     }
 
-    // The lobby refresh of GamesView.2.xaml.cs. The build reaches RefreshLobbyAsync of
+    // The lobby refresh of GamesView.Horse.cs. The build reaches RefreshLobbyAsync of
     // GamesView.LobbyCards.cs, which keeps this one's cycle (GameLobbyRefresh.Cycle), skips unchanged
     // cards and keeps a card's last result with a note on failure. This one patches the first
     // text-only lobby cards (a Border over one TextBlock, with UiUpdate's metrics, Entries, BetText
@@ -494,7 +494,7 @@ public partial class GamesView : UserControl
     }
 
     // The dice dialog's first submit (DiceDialogAsync, GamesView.cs). The build reaches
-    // DiceSubmission.SubmitQueueAsync (GamesView.8.xaml.cs) with this one's outcome codes, 30
+    // DiceSubmission.SubmitQueueAsync (GamesView.Panels.cs) with this one's outcome codes, 30
     // minimum and 1000-round cap (GameDice). This one places manual bets through the site's forum
     // form: AdvancedForm, FormSnapshot, RenderedForms, SubmissionAttempt, Portal.DiceProofAsync,
     // DialogValueValidator and UserFacingException, none of which the build holds.

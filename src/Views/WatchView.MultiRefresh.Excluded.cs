@@ -1,10 +1,10 @@
 /*
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit per-server
- * refresh of WatchView.3.cs's RefreshMultiEmbyAsync (earlier shelves as a fallback, the feed cache
+ * refresh of WatchView.MultiServer.cs's RefreshMultiEmbyAsync (earlier shelves as a fallback, the feed cache
  * file, the selected route, the fall back to the built-in server, status text). It calls
  * EmbyAggregationPolicy, ReadFeedAsync, JsonlStateFile, JellyfinCacheDirectory, EmbyFeedFileName,
  * s_jsonl, RefreshBuiltInFeedAsync and an EmbyServerFeed with a working session and an error
- * message, which no piece holds. The built refresh runs MultiServerRefresh (WatchView.15.xaml.cs)
+ * message, which no piece holds. The built refresh runs MultiServerRefresh (WatchView.AsyncScopes.cs)
  * for every account and carries the earlier shelves (kept when the shelf read fails, from the
  * stored feed or the account's shelves on screen; a wholly failed read keeps the whole last feed)
  * and the status text ("已加载 …", "… 暂时无法访问：…"). Only here stay: the feed cache file (a

@@ -1,12 +1,12 @@
 /*
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit player menu
- * handler of WatchView.20.xaml.cs, SourceButton_Click, whose entries call the actions inline and
+ * handler of WatchView.PlayerOptions.cs, SourceButton_Click, whose entries call the actions inline and
  * whose Opened / Closed handlers drive the player's auto-hide. It calls members no piece holds:
  * the auto-hide timers and cursor hider (StopControlsHideTimer, ResetControlsTimer,
  * RestartStaleCursorHider, HidePlayerCursor, IsPlaybackRunning, _popupJustOpened), HideControlsNow,
  * OpenChoiceAsync, PlayEmbyVariantAsync, ShowMoreAsync, LoadEpisodePageAsync, RebuildLocalWindow
- * and SleepButton. The built handler is PlayerMenu_Click (WatchView.20.xaml.cs) with the action
- * factories of WatchView.4.cs, whose PlayerMenu_Closed now does what this Closed did without
+ * and SleepButton. The built handler is PlayerMenu_Click (WatchView.PlayerOptions.cs) with the action
+ * factories of WatchView.MenuActions.cs, whose PlayerMenu_Closed now does what this Closed did without
  * timers: only the active menu reacts, and once the pointer has left the view the controls hide
  * at once. Only here stay the cursor hiding and the timers stopped on
  * opening and restarted while playing: the player has no auto-hide timers or cursor hider at all

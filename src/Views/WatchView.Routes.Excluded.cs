@@ -1,13 +1,13 @@
 /*
  * Left out of the build (src/PelleNor.csproj "Excluded", README): the first-commit route dialog of
- * WatchView.10.xaml.cs (ShowRoutesPopup) and the per-route sign-in and health record of
- * WatchView.16.xaml.cs's batch test. They call members no piece holds: RouteConnectivity,
+ * WatchView.SilverDrops.cs (ShowRoutesPopup) and the per-route sign-in and health record of
+ * WatchView.RouteDialog.cs's batch test. They call members no piece holds: RouteConnectivity,
  * SelectRouteAsync, AdvanceAsync, RunSerialAsync, EmbyService.CopyRouteAsync / DeleteRouteAsync,
  * AddRouteAsync, EnsureMediaRelayAsync, RelayThroughputAsync, EmbyRoute's Discriminator / Disabled
  * / AddressWithoutScheme, EmbySession.Route / Active, FindAncestor, and EmbyClient, DeviceProfile,
- * EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog, ShowRoutesPopup in WatchView.16.xaml.cs,
+ * EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog, ShowRoutesPopup in WatchView.RouteDialog.cs,
  * carries their behaviour: the probe (10 s budget, "正在测试…", "超时或取消", "推荐") and the guarded
- * 25-second switch with feedback (the closure classes wc / wb of WatchView.17); copy a route
+ * 25-second switch with feedback (the closure classes wc / wb of WatchView.CloudRestore); copy a route
  * (EmbyRouteEditor.Copy, " 副本"); the two-click delete ("确认删除", reset on leaving the row);
  * the relay speed test (MeasureRouteThroughputAsync over MediaRelay.MeasureSpeedAsync, 32 MiB or
  * 10 s), the dialog over the player sitting above its overlay with _playerMenuOpen set; the cloud
@@ -17,7 +17,7 @@
  * written into the route list (EmbyRouteHealth: EmbyRoute and the saved cloud config carry no
  * health and nothing reads it), CheckHealthAsync's server name and port text, the sign-in with an
  * empty password (AuthenticateAsync refuses one; the built one uses the cloud account's), and a
- * delete refused for the current route (the built one switches away first). The two WatchView.16
+ * delete refused for the current route (the built one switches away first). The two WatchView.RouteDialog
  * fragments at the end keep their lines as they stood inside that dialog, whose locals (routes,
  * health, delays, renderGeneration) they use.
  */
@@ -234,7 +234,7 @@ public sealed partial class WatchView
 
 
     /// <summary>
-    /// The batch test's per-route body in WatchView.16.xaml.cs's dialog: a separate client signs in
+    /// The batch test's per-route body in WatchView.RouteDialog.cs's dialog: a separate client signs in
     /// on the route, checks its health and records the result in the route list.
     /// </summary>
     private async Task MeasureRouteHealthAsync(EmbySession session, EmbyRoute route, string url, SemaphoreSlim limiter, int batchGeneration)
@@ -276,7 +276,7 @@ public sealed partial class WatchView
     }
 
     /// <summary>
-    /// The row click of WatchView.16.xaml.cs's dialog before the guarded switch: it switches with
+    /// The row click of WatchView.RouteDialog.cs's dialog before the guarded switch: it switches with
     /// no guard, feedback or refresh.
     /// </summary>
     private void AttachRouteSwitch(Button button, EmbyRoute route)

@@ -3,7 +3,7 @@
  * and cloud account it works for, the generation counters and cancellation sources that let a
  * newer request drop an older one's result, the detail, hybrid, home-preview and installation
  * state, the player's playback, picture-in-picture, overlay and drop state, and the lowered
- * request records that the guard helpers of WatchView.13.xaml.cs take.
+ * request records that the guard helpers of WatchView.Guards.cs take.
  */
 using System.Windows;
 using System.Windows.Controls;

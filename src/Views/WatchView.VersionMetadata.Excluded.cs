@@ -5,7 +5,7 @@
  * GetItemAsync / GetVersionsAsync fallback. It calls GetEpisodeVersionLibraryAsync, GetItemAsync,
  * GetVersionsAsync, EmbyItem.IsVersion / GroupedVersions / Versions and
  * EmbyVersions.SamePresentation, which no piece holds. The built LoadVersionMetadataAsync is
- * WatchView.19.xaml.cs's (the inspection fixture, the hybrid detail, the shared catalog, the
+ * WatchView.Versions.cs's (the inspection fixture, the hybrid detail, the shared catalog, the
  * directory and a title search) and carries this one's behaviour: a movie's versions by provider
  * id (EmbyService.GetProviderVersionsAsync, AnyProviderIdEquals, grouped by EmbyGrouping in place
  * of SamePresentation); an episode's versions from its series' episodes (GetEpisodesAsync matched

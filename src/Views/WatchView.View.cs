@@ -5,7 +5,7 @@
  * "watch.*" keys in LocalPreferences and take effect at once. A route switch tests the new session
  * before it stops reporting, swaps and saves the session, then resumes the playing item or reloads
  * the libraries. Playback versions and episode queues come from LoadVersionMetadataAsync
- * (WatchView.19.xaml.cs).
+ * (WatchView.Versions.cs).
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
  * Restores and drives the Emby connection behind the watch view. It restores a signed-in cloud
  * user's session and routes (its route-probe and route-switch closures wc and wb are local
- * functions of ShowRoutesPopup in WatchView.16), matches items against an initial item, and toggles an item's
+ * functions of ShowRoutesPopup in WatchView.RouteDialog), matches items against an initial item, and toggles an item's
  * favorite or played flag. AutoRestoreCloudAsync keys all its state on the cloud uid and tracks
  * a single in-flight request in _autoCloudRequest. ChangeDetailStateAsync snapshots the session
  * and the detail generation before awaiting, and applies the result only if both are unchanged.

@@ -248,7 +248,7 @@ public partial class GamesView : UserControl, IComponentConnector, IStyleConnect
     /// Shows the current kind's today and total boards, with the first 20 rows of each. A board may
     /// be a bare array or an object with rows. Net gain falls back to silverGain and game count
     /// falls back to spins. Submit is hidden because the dialog only displays results.
-    /// This is the dialog's other version; the 排行榜 button reaches Leaderboards (GamesView.2.cs).
+    /// This is the dialog's other version; the 排行榜 button reaches Leaderboards (GamesView.Modals.cs).
     /// </summary>
     private async void LeaderboardTotals(object sender,RoutedEventArgs e) => await RunAsync(async () => { var root=JsonData.Get(JsonData.Get(await Portal.LeaderboardsAsync(_lifetime.Token),"leaderboards"),_kind); var dialog=new FormDialog(this,"游戏排行榜",640); foreach (var board in new[]{"today","total"}) { dialog.Text(board=="today"?"今日榜":"总榜"); var value=JsonData.Get(root,board); foreach (var row in (value.ValueKind==JsonValueKind.Array?JsonData.Items(value):JsonData.Array(value,"rows")).Take(20)) dialog.Text($"{GameIdentity.Name(row,"玩家")} · 净收益 {JsonData.Number(row,"netAmount",JsonData.Number(row,"silverGain",0)):N0} · 胜 {JsonData.Number(row,"wins",0)} / 场 {JsonData.Number(row,"games",JsonData.Number(row,"spins",0))}"); } dialog.Submit.Visibility=Visibility.Collapsed; dialog.ShowDialog(); });
 }

@@ -1,6 +1,6 @@
 /*
  * Holds the small state objects that async work captures (the layout dialog's rows, once the
- * closure class tn here, are LibraryLayout_Click's local functions in WatchView.2.cs). The library-order sync and auto-cloud
+ * closure class tn here, are LibraryLayout_Click's local functions in WatchView.LibraryLayout.cs). The library-order sync and auto-cloud
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
  * and shelves with bounded concurrency and tags each item with its server. After each await the code
