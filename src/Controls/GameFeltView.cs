@@ -65,7 +65,7 @@ public sealed class GameFeltView : Canvas
         // rounds up. For example, at a width of 900 with 6 players the limit is 900/4 − 8 = 217,
         // and it never drops below 24.
         if(_kind is "zhajinhua" or "showhand") width=Math.Min(width,Math.Max(24,ActualWidth/((players.Count+1)/2+1)-8));
-        for(int i=0;i<players.Count;i++)PlaceSeat(players[i],width,layoutPositions[i].Item1,layoutPositions[i].Item2);
+        for(int i=0;i<players.Count;i++)PlaceSeat(players[i],width,layoutPositions[i].X,layoutPositions[i].Y);
         // Tenhalf adds a dealer seat near the top, moved left when 8 or 9 players take the seat
         // positions. While handHidden is true its cards and points stay hidden, and it is marked
         // current during the dealer_draw phase.

@@ -198,12 +198,12 @@ public sealed class PosterCarousel : ContentControl
             return;
         }
 
-        double val = CarouselPaging.Target(_scroller.HorizontalOffset, _scroller.ViewportWidth, CardWidth, Spacing, itemsControl.Items.Count, direction);
+        double target = CarouselPaging.Target(_scroller.HorizontalOffset, _scroller.ViewportWidth, CardWidth, Spacing, itemsControl.Items.Count, direction);
         // Only the upper end is capped here, so the scroll never aims beyond ScrollableWidth.
-        double val2 = Math.Min(_scroller.ScrollableWidth, val);
+        double destination = Math.Min(_scroller.ScrollableWidth, target);
         if (!Motion.Enabled)
         {
-            _scroller.ScrollToHorizontalOffset(val2);
+            _scroller.ScrollToHorizontalOffset(destination);
             UpdateArrows();
             return;
         }
@@ -215,7 +215,7 @@ public sealed class PosterCarousel : ContentControl
         SetValue(AnimatedOffsetProperty, horizontalOffset);
         // The 280 ms ease in-out uses FillBehavior.Stop, which releases the property at the end;
         // Completed therefore writes the final value locally so the offset stays at the target.
-        DoubleAnimation doubleAnimation = new DoubleAnimation(horizontalOffset, val2, TimeSpan.FromMilliseconds(280.0))
+        DoubleAnimation animation = new DoubleAnimation(horizontalOffset, destination, TimeSpan.FromMilliseconds(280.0))
         {
             EasingFunction = new CubicEase
             {
@@ -223,12 +223,12 @@ public sealed class PosterCarousel : ContentControl
             },
             FillBehavior = FillBehavior.Stop
         };
-        doubleAnimation.Completed += delegate
+        animation.Completed += delegate
         {
-            SetValue(AnimatedOffsetProperty, val2);
+            SetValue(AnimatedOffsetProperty, destination);
             UpdateArrows();
         };
-        BeginAnimation(AnimatedOffsetProperty, doubleAnimation);
+        BeginAnimation(AnimatedOffsetProperty, animation);
     }
 
     private void Wheel(object sender, MouseWheelEventArgs e)
@@ -243,9 +243,9 @@ public sealed class PosterCarousel : ContentControl
             // Walks up the visual tree to the first ScrollViewer ancestor, scrolls it vertically
             // by the wheel delta, and marks the event handled. If no ancestor ScrollViewer exists,
             // the event continues unchanged.
-            for (DependencyObject dependencyObject = VisualTreeHelper.GetParent(this); dependencyObject != null; dependencyObject = VisualTreeHelper.GetParent(dependencyObject))
+            for (DependencyObject ancestor = VisualTreeHelper.GetParent(this); ancestor != null; ancestor = VisualTreeHelper.GetParent(ancestor))
             {
-                if (dependencyObject is ScrollViewer scrollViewer)
+                if (ancestor is ScrollViewer scrollViewer)
                 {
                     scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - e.Delta);
                     e.Handled = true;

@@ -27,11 +27,11 @@ public static class PosterTone
     {
         try
         {
-            FormatConvertedBitmap formatConvertedBitmap = new FormatConvertedBitmap(new TransformedBitmap(image, new ScaleTransform(24.0 / (double)image.PixelWidth, 24.0 / (double)image.PixelHeight)), PixelFormats.Bgra32, null, 0.0);
-            byte[] array = new byte[formatConvertedBitmap.PixelWidth * formatConvertedBitmap.PixelHeight * 4];
-            formatConvertedBitmap.CopyPixels(array, formatConvertedBitmap.PixelWidth * 4, 0);
-            (byte, byte, byte) @base = WatchBackdropTone.Extract(array, formatConvertedBitmap.PixelWidth, formatConvertedBitmap.PixelHeight);
-            return Color.FromRgb(@base.Item1, @base.Item2, @base.Item3);
+            FormatConvertedBitmap scaled = new FormatConvertedBitmap(new TransformedBitmap(image, new ScaleTransform(24.0 / (double)image.PixelWidth, 24.0 / (double)image.PixelHeight)), PixelFormats.Bgra32, null, 0.0);
+            byte[] pixels = new byte[scaled.PixelWidth * scaled.PixelHeight * 4];
+            scaled.CopyPixels(pixels, scaled.PixelWidth * 4, 0);
+            (byte R, byte G, byte B) tone = WatchBackdropTone.Extract(pixels, scaled.PixelWidth, scaled.PixelHeight);
+            return Color.FromRgb(tone.R, tone.G, tone.B);
         }
         catch (Exception)
         {

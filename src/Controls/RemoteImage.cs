@@ -113,19 +113,19 @@ public sealed class RemoteImage : System.Windows.Controls.Image
 
     private static void Changed(DependencyObject obj, DependencyPropertyChangedEventArgs e)
     {
-        RemoteImage remoteImage = (RemoteImage)obj;
+        RemoteImage image = (RemoteImage)obj;
         // The item Id takes precedence over the URL; with neither set, the identity is the empty
         // string.
-        string text = remoteImage.MetadataItem?.Id ?? remoteImage.SourceUrl ?? "";
-        if (remoteImage._itemId != text)
+        string identity = image.MetadataItem?.Id ?? image.SourceUrl ?? "";
+        if (image._itemId != identity)
         {
-            remoteImage.Source = null;
-            remoteImage._itemId = text;
+            image.Source = null;
+            image._itemId = identity;
         }
 
-        if (remoteImage.IsLoaded && remoteImage.IsVisible)
+        if (image.IsLoaded && image.IsVisible)
         {
-            remoteImage.Start();
+            image.Start();
         }
     }
 
@@ -150,10 +150,10 @@ public sealed class RemoteImage : System.Windows.Controls.Image
         {
             if (Valid(item, out var uri))
             {
-                System.Windows.Media.Imaging.BitmapImage? bitmapImage = ArtworkImageCache.Peek(uri, _width, scope);
-                if (bitmapImage != null)
+                System.Windows.Media.Imaging.BitmapImage? cached = ArtworkImageCache.Peek(uri, _width, scope);
+                if (cached != null)
                 {
-                    base.Source = bitmapImage;
+                    base.Source = cached;
                     break;
                 }
             }
@@ -201,16 +201,16 @@ public sealed class RemoteImage : System.Windows.Controls.Image
 
     private bool Valid(string? url, out Uri? uri)
     {
-        bool flag = Uri.TryCreate(url, UriKind.Absolute, out uri);
-        if (flag)
+        bool valid = Uri.TryCreate(url, UriKind.Absolute, out uri);
+        if (valid)
         {
             string scheme = uri!.Scheme;
-            flag = scheme == "http" || scheme == "https";
+            valid = scheme == "http" || scheme == "https";
         }
 
         // Accepted URLs are absolute http or https with no user info, and in public-poster mode
         // they must also pass TorrentNotice.IsPublicPoster.
-        return flag && uri!.UserInfo.Length == 0 && (!PublicPoster || TorrentNotice.IsPublicPoster(url));
+        return valid && uri!.UserInfo.Length == 0 && (!PublicPoster || TorrentNotice.IsPublicPoster(url));
     }
 
     private IEnumerable<string?> Supplement(MetadataSupplement? extra)
@@ -273,18 +273,18 @@ public sealed class RemoteImage : System.Windows.Controls.Image
                 urls = Ordered(metadataSupplement ?? cached);
             }
 
-            foreach (string url2 in urls)
+            foreach (string url in urls)
             {
                 // Second pass: loads through the gate, and the first bitmap obtained is applied
                 // and ends the method.
-                if (Valid(url2, out var uri3) && (await ArtworkImageCache.LoadAsync(uri3!, width, scope, artworkLoadGate, token, PublicPoster).ConfigureAwait(continueOnCapturedContext: true)) is { } bitmap2)
+                if (Valid(url, out var uri) && (await ArtworkImageCache.LoadAsync(uri!, width, scope, artworkLoadGate, token, PublicPoster).ConfigureAwait(continueOnCapturedContext: true)) is { } bitmap)
                 {
                     await artworkLoadGate.IdleAsync(token).ConfigureAwait(continueOnCapturedContext: true);
                     token.ThrowIfCancellationRequested();
                     // Uses the same 1.25 rule as the first pass, while portrait mode keeps its
                     // current Stretch.
-                    base.Stretch = ((MetadataLandscape && bitmap2.PixelWidth <= (double)bitmap2.PixelHeight * 1.25) ? Stretch.Uniform : (MetadataLandscape ? Stretch.UniformToFill : base.Stretch));
-                    base.Source = bitmap2;
+                    base.Stretch = ((MetadataLandscape && bitmap.PixelWidth <= (double)bitmap.PixelHeight * 1.25) ? Stretch.Uniform : (MetadataLandscape ? Stretch.UniformToFill : base.Stretch));
+                    base.Source = bitmap;
                     return;
                 }
             }
@@ -294,16 +294,16 @@ public sealed class RemoteImage : System.Windows.Controls.Image
             if (item != null && !needMetadata)
             {
                 MetadataSupplement metadataSupplement = await EmbyMetadataFallback.ResolveAsync(item, token).ConfigureAwait(continueOnCapturedContext: true);
-                foreach (string url3 in Supplement(metadataSupplement))
+                foreach (string url in Supplement(metadataSupplement))
                 {
-                    if (Valid(url3, out var uri2) && (await ArtworkImageCache.LoadAsync(uri2!, width, scope, artworkLoadGate, token, PublicPoster).ConfigureAwait(continueOnCapturedContext: true)) is { } bitmap3)
+                    if (Valid(url, out var uri) && (await ArtworkImageCache.LoadAsync(uri!, width, scope, artworkLoadGate, token, PublicPoster).ConfigureAwait(continueOnCapturedContext: true)) is { } bitmap)
                     {
                         await artworkLoadGate.IdleAsync(token).ConfigureAwait(continueOnCapturedContext: true);
                         token.ThrowIfCancellationRequested();
-                        base.Source = bitmap3;
+                        base.Source = bitmap;
                         if (MetadataLandscape)
                         {
-                            base.Stretch = ((bitmap3.PixelWidth > (double)bitmap3.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
+                            base.Stretch = ((bitmap.PixelWidth > (double)bitmap.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
                         }
 
                         break;

@@ -263,13 +263,13 @@ internal sealed class MpvIpc(string pipeName) : IAsyncDisposable
                     // log.
                     if (eventName.GetString() == "end-file" && String(root, "reason") == "error")
                     {
-                        var message2 = "媒体加载失败：" + String(root, "file_error")
+                        var failure = "媒体加载失败：" + String(root, "file_error")
                                        + " · " + _lastLoadError;
-                        var exception = new IOException(message2);
+                        var exception = new IOException(failure);
                         ClientDiagnostics.Capture("playback", exception, true);
                         _loading?.TrySetException(exception);
                         _restarted?.TrySetException(exception);
-                        PlaybackEvent?.Invoke(message2);
+                        PlaybackEvent?.Invoke(failure);
                     }
                 }
                 if (root.TryGetProperty("request_id", out var idValue)

@@ -75,10 +75,10 @@ public static class ClientDiagnostics
         {
             types.Add(ex.GetType().FullName ?? "Exception");
             codes.Add($"0x{ex.HResult:X8}");
-            if (ex is HttpRequestException http0)
+            if (ex is HttpRequestException httpError)
             {
-                if (http0.StatusCode is { } status) http = (int)status;
-                codes.Add(http0.HttpRequestError.ToString());
+                if (httpError.StatusCode is { } status) http = (int)status;
+                codes.Add(httpError.HttpRequestError.ToString());
             }
             // An exception that was never thrown has no trace, so the current call stack is used
             // instead, skipping this method's own frame.

@@ -189,11 +189,11 @@ public sealed partial class DownloaderClient:IDisposable{
         // qBittorrent's own numbers.
         if(config.Kind=="qbittorrent")return Parse(await QbAsync(config,password,"/api/v2/torrents/files?hash="+Uri.EscapeDataString(id),token:token)).Items().Select((f,i)=>new TorrentFileItem((int)f.Number("index",i),f.Text("name"),f.Number("size"),f.Decimal("progress"),(int)f.Number("priority"))).ToArray();
         var document=await TransmissionAsync(config,password,"torrent-get",new{ids=new[]{long.Parse(id)},fields=new[]{"id","files","fileStats"}},token);
-        var file=JsonData.Array(document,"torrents").FirstOrDefault();var stats=JsonData.Array(file,"fileStats");
+        var torrent=JsonData.Array(document,"torrents").FirstOrDefault();var stats=JsonData.Array(torrent,"fileStats");
         // files and fileStats are parallel arrays matched by position; a missing stats entry
         // becomes a default element. An unwanted file maps to 0, Transmission priority 1 (high)
         // maps to 6, and any other priority maps to 1, so the values match the qBittorrent scale.
-        return JsonData.Array(file,"files").Select((f,i)=>{var s=i<stats.Length?stats[i]:default;var length=f.Number("length");var priority=!s.Flag("wanted",true)?0:s.Number("priority") switch{-1=>1,1=>6,_=>1};
+        return JsonData.Array(torrent,"files").Select((f,i)=>{var s=i<stats.Length?stats[i]:default;var length=f.Number("length");var priority=!s.Flag("wanted",true)?0:s.Number("priority") switch{-1=>1,1=>6,_=>1};
             // Progress is bytesCompleted divided by length, so 250 of 1000 gives 0.25. A
             // zero-length file reports 0 to avoid dividing by zero.
             return new TorrentFileItem(i,f.Text("name"),length,length==0?0:(double)f.Number("bytesCompleted")/length,priority);}).ToArray();
@@ -236,24 +236,24 @@ public sealed partial class DownloaderClient:IDisposable{
     public async Task<QBDetails> QbDetailsAsync(DownloaderConfig config,string password,DownloadTaskItem task,CancellationToken token=default){
         if(config.Kind!="qbittorrent")throw new InvalidOperationException("此高级详情仅适用于 qBittorrent。");
         var hash=Uri.EscapeDataString(task.Id);
-        async Task<JsonElement> Q(string path)=>Parse(await QbAsync(config,password,"/api/v2/"+path,token:token));
+        async Task<JsonElement> GetJsonAsync(string path)=>Parse(await QbAsync(config,password,"/api/v2/"+path,token:token));
         // The torrent is fetched again instead of trusting the passed task, which is then replaced
         // with the fresh copy. A torrent that has been removed meanwhile throws.
-        var info=await Q("torrents/info?hashes="+hash);var torrent=info.Items().FirstOrDefault();
+        var info=await GetJsonAsync("torrents/info?hashes="+hash);var torrent=info.Items().FirstOrDefault();
         if(torrent.ValueKind!=JsonValueKind.Object)throw new InvalidOperationException("对应种子已不存在。");
-        task=DownloaderTaskParser.Qb(torrent);var props=await Q("torrents/properties?hash="+hash);var files=await FilesAsync(config,password,task.Id,token);
+        task=DownloaderTaskParser.Qb(torrent);var props=await GetJsonAsync("torrents/properties?hash="+hash);var files=await FilesAsync(config,password,task.Id,token);
         // Drops tracker entries whose url does not parse as an absolute http, https or udp URI.
-        var trackers=(await Q("torrents/trackers?hash="+hash)).Items().Where(t=>Uri.TryCreate(t.Text("url"),UriKind.Absolute,out var u)&&u.Scheme is "https" or "http" or "udp").Select(t=>new QBTracker(t.Text("url"),(int)t.Number("status"),t.Text("msg"),t.Number("num_seeds"),t.Number("num_peers"),t.Number("num_leeches"))).ToArray();
-        var peersObject=JsonData.Get(await Q("sync/torrentPeers?hash="+hash+"&rid=0"),"peers");
+        var trackers=(await GetJsonAsync("torrents/trackers?hash="+hash)).Items().Where(t=>Uri.TryCreate(t.Text("url"),UriKind.Absolute,out var u)&&u.Scheme is "https" or "http" or "udp").Select(t=>new QBTracker(t.Text("url"),(int)t.Number("status"),t.Text("msg"),t.Number("num_seeds"),t.Number("num_peers"),t.Number("num_leeches"))).ToArray();
+        var peersObject=JsonData.Get(await GetJsonAsync("sync/torrentPeers?hash="+hash+"&rid=0"),"peers");
         // The peer's key becomes its name, peers are sorted fastest download first, and a
         // non-object reply gives an empty array.
         var peers=peersObject.ValueKind==JsonValueKind.Object?peersObject.EnumerateObject().Select(p=>new QBPeer(p.Name,p.Value.Text("client","未知客户端"),p.Value.Decimal("progress"),p.Value.Number("dl_speed"),p.Value.Number("up_speed"),p.Value.Text("flags"))).OrderByDescending(p=>p.DownloadSpeed).ToArray():System.Array.Empty<QBPeer>();
-        var categoriesElement=await Q("torrents/categories");var categories=categoriesElement.ValueKind==JsonValueKind.Object?categoriesElement.EnumerateObject().Select(p=>p.Name).Order().ToArray():System.Array.Empty<string>();
-        var tags=(await Q("torrents/tags")).Items().Where(t=>t.ValueKind==JsonValueKind.String).Select(t=>t.GetString()!).Order().ToArray();
+        var categoriesElement=await GetJsonAsync("torrents/categories");var categories=categoriesElement.ValueKind==JsonValueKind.Object?categoriesElement.EnumerateObject().Select(p=>p.Name).Order().ToArray():System.Array.Empty<string>();
+        var tags=(await GetJsonAsync("torrents/tags")).Items().Where(t=>t.ValueKind==JsonValueKind.String).Select(t=>t.GetString()!).Order().ToArray();
         // The path choices are, in order: the task's save path, the default save path, the temp
         // path, then the scan folders. Blank entries and repeats are removed when the result is
         // built.
-        var preferences=await Q("app/preferences");var paths=new List<string>{task.SavePath,preferences.Text("save_path"),preferences.Text("temp_path")};
+        var preferences=await GetJsonAsync("app/preferences");var paths=new List<string>{task.SavePath,preferences.Text("save_path"),preferences.Text("temp_path")};
         var scans=JsonData.Get(preferences,"scan_dirs");if(scans.ValueKind==JsonValueKind.Object)paths.AddRange(scans.EnumerateObject().Select(p=>p.Name));
         // Each sharing-limit and speed value is read from the torrent with a second argument taken
         // from an alternate field, or -2. For example, ratio_limit is read with the max_ratio

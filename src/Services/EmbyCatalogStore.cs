@@ -142,8 +142,8 @@ public sealed class EmbyCatalogStore
             _state.Home=_state.Home.Where(p=>listed.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value);
             foreach(var id in _state.Home.Keys.ToArray())
             {
-                var es=_state.Home[id];
-                var enriched=JsonNode.Parse(es.GetRawText())!.AsObject();
+                var entry=_state.Home[id];
+                var enriched=JsonNode.Parse(entry.GetRawText())!.AsObject();
                 var ud=JsonData.Get(JsonData.Get(manifest,"parentUserData"),id);
                 // The stored user data is replaced with the manifest's copy, or with an empty
                 // object if the manifest has none for this Id.
@@ -206,14 +206,14 @@ public sealed class EmbyCatalogStore
             if(!_state.ItemWorks.TryGetValue(itemId,out var key)||!_state.Digests.TryGetValue(key,out var digest))return null;
             try
             {
-                var job=JsonNode.Parse(File.ReadAllText(WorkPath(key,digest)))!.AsObject();
+                var catalog=JsonNode.Parse(File.ReadAllText(WorkPath(key,digest)))!.AsObject();
                 // User data is added when the catalog is read, so the stored work files never need
                 // rewriting when it changes.
-                if(job["relatedItems"] is JsonArray related)foreach(var item in related.OfType<JsonObject>())
+                if(catalog["relatedItems"] is JsonArray related)foreach(var item in related.OfType<JsonObject>())
                 {
                     var id=item["Id"]?.ToString();if(id!=null)item["UserData"]=_state.UserData.TryGetValue(id,out var ud)?JsonNode.Parse(ud.GetRawText()):new JsonObject();
                 }
-                return JsonSerializer.SerializeToElement(job);
+                return JsonSerializer.SerializeToElement(catalog);
             }
             catch(Exception ex) when(ex is IOException or JsonException){return null;}
         }

@@ -191,10 +191,10 @@ public sealed class EmbyHybridCatalog
         var found=await Task.Run(()=>_directory.Database.Read(id,scope),token);
         if(found is{} row)
         {
-            using var document=JsonDocument.Parse(row.Item1);
+            using var document=JsonDocument.Parse(row.body);
             // For a directory row, the flag is true only when the row's version equals the
             // snapshot version.
-            return new(await Task.Run(()=>EmbyDirectoryPresentation.Parse(document.RootElement,_emby,_session,false),token),row.Item2==snapshot.Version);
+            return new(await Task.Run(()=>EmbyDirectoryPresentation.Parse(document.RootElement,_emby,_session,false),token),row.work==snapshot.Version);
         }
         // The id may be either the item id or its catalogue work key.
         var entry=snapshot.Items.FirstOrDefault(i=>i.Id==id||i.CatalogWorkKey==id);if(entry is null)return null;

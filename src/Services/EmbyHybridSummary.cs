@@ -97,7 +97,7 @@ public static class EmbyHybridData
     public static JsonElement CleanDetail(JsonElement raw)
     {
         var node=JsonNode.Parse(raw.GetRawText())!;
-        static void cur(JsonNode? current)
+        static void Scrub(JsonNode? current)
         {
             // Keys are copied to an array first because removing from a JsonObject while
             // enumerating it would fail.
@@ -106,11 +106,11 @@ public static class EmbyHybridData
                     // Removes UserData, Path, UserId, DirectStreamUrl, TranscodingUrl and ImageUrl
                     // in any case, any key containing token, password, cookie or apikey, and
                     // RequiredHttpHeaders in exact case. Only kept values are searched further.
-                    if (!key.Equals("UserData",StringComparison.OrdinalIgnoreCase)&&!key.Equals("Path",StringComparison.OrdinalIgnoreCase)&&!key.Equals("UserId",StringComparison.OrdinalIgnoreCase)&&!key.Contains("token",StringComparison.OrdinalIgnoreCase)&&!key.Contains("password",StringComparison.OrdinalIgnoreCase)&&!new[]{"DirectStreamUrl","TranscodingUrl","ImageUrl"}.Contains(key,StringComparer.OrdinalIgnoreCase)&&!key.Contains("cookie",StringComparison.OrdinalIgnoreCase)&&!key.Contains("apikey",StringComparison.OrdinalIgnoreCase)&&key!="RequiredHttpHeaders"){cur(o[key]);continue;}o.Remove(key);
+                    if (!key.Equals("UserData",StringComparison.OrdinalIgnoreCase)&&!key.Equals("Path",StringComparison.OrdinalIgnoreCase)&&!key.Equals("UserId",StringComparison.OrdinalIgnoreCase)&&!key.Contains("token",StringComparison.OrdinalIgnoreCase)&&!key.Contains("password",StringComparison.OrdinalIgnoreCase)&&!new[]{"DirectStreamUrl","TranscodingUrl","ImageUrl"}.Contains(key,StringComparer.OrdinalIgnoreCase)&&!key.Contains("cookie",StringComparison.OrdinalIgnoreCase)&&!key.Contains("apikey",StringComparison.OrdinalIgnoreCase)&&key!="RequiredHttpHeaders"){Scrub(o[key]);continue;}o.Remove(key);
                 }
-            else if(current is JsonArray a)foreach(var item in a)cur(item);
+            else if(current is JsonArray a)foreach(var item in a)Scrub(item);
         }
-        cur(node);var clean=JsonSerializer.SerializeToElement(node);EmbyDirectoryPresentation.ValidatePublic(clean,false);return clean;
+        Scrub(node);var clean=JsonSerializer.SerializeToElement(node);EmbyDirectoryPresentation.ValidatePublic(clean,false);return clean;
     }
     /// <summary>
     /// Returns, sorted, the manifest ids whose digest is new or differs from the baseline. Ids
