@@ -202,7 +202,7 @@ namespace PelleNor
             // diagnostics.
             if (e.Args.Contains("--pip-validation-preview"))
             {
-                var old = new Window
+                var pipWindow = new Window
                 {
                     Title = "OBVIREL 画中画 · 独立离线验证", Width = 1100, Height = 760,
                     Background = (System.Windows.Media.Brush)FindResource("AppBackground")
@@ -213,12 +213,12 @@ namespace PelleNor
                       Foreground = System.Windows.Media.Brushes.White });
                 var watch = new Views.WatchView();
                 prototypeHost.Children.Add(watch);
-                old.Content = prototypeHost;
-                MainWindow = old;
+                pipWindow.Content = prototypeHost;
+                MainWindow = pipWindow;
                 // Loaded runs the picture-in-picture inspection. On Closing, if the view is still
                 // loaded, it is made visible again before being asked to prepare for shutdown.
-                old.Loaded += async (_, _) => await watch.InspectPictureInPictureAsync();
-                old.Closing += async (_, args) =>
+                pipWindow.Loaded += async (_, _) => await watch.InspectPictureInPictureAsync();
+                pipWindow.Closing += async (_, args) =>
                 {
                     if (watch.IsLoaded)
                     {
@@ -226,7 +226,7 @@ namespace PelleNor
                         await watch.PrepareForShutdownAsync();
                     }
                 };
-                old.Show();
+                pipWindow.Show();
                 return;
             }
             if (e.Args.FirstOrDefault(value => value.StartsWith("--secretary-preview=", StringComparison.Ordinal))

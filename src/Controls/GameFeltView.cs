@@ -46,8 +46,8 @@ public sealed class GameFeltView : Canvas
         // For tenhalf the large number is the amount field, labelled as a per-player bet cap;
         // other kinds show the pot. The ante line reads amount and falls back to ante.
         long pot=_kind=="tenhalf"?JsonData.Number(_game,"amount",0):JsonData.Number(_game,"pot"); var center=GameUi.Stack(GameUi.Text(_kind=="tenhalf"?"单人下注上限":"当前奖池",11,GameUi.Muted),GameUi.Text(pot.ToString("N0"),34,GameUi.Gold,true),GameUi.Text("底注 "+JsonData.Number(_game,"amount",JsonData.Number(_game,"ante")).ToString("N0"),11,GameUi.Muted)); foreach(TextBlock t in center.Children)t.TextAlignment=TextAlignment.Center; center.Width=200;Children.Add(center);SetLeft(center,(ActualWidth-200)/2);SetTop(center,Height/2-32);
-        // Child entries are dropped except in tenhalf, and at most ten seats are drawn.
-        var players=GameSeats.Players(_game,_kind=="tenhalf",_kind,_selfName).Where(p=>_kind=="tenhalf" || !p.Child).Take(10).ToList();
+        // Folded entries are dropped except in tenhalf, and at most ten seats are drawn.
+        var players=GameSeats.Players(_game,_kind=="tenhalf",_kind,_selfName).Where(p=>_kind=="tenhalf" || !p.Folded).Take(10).ToList();
         // Moving the own player to index 0 gives them the first layout position.
         if(_kind is "zhajinhua" or "showhand" or "texas") { int own=players.FindIndex(p=>p.Self); if(own>0){var item=players[own];players.RemoveAt(own);players.Insert(0,item);} }
         if(_kind=="texas")

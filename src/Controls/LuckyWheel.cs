@@ -72,15 +72,15 @@ public sealed class LuckyWheel : FrameworkElement
             dc.DrawGeometry(GameUi.Color(i % 2 == 0 ? "#102F41" : "#173C4B"), new Pen(GameUi.Color("#315367"), .5), geometry);
             var angle = start * Math.PI / 180;
             // Icon and label sit on the slice's centre line at 67% of the radius.
-            var margin = new Point(center.X + Math.Cos(angle) * radius * .67, center.Y + Math.Sin(angle) * radius * .67);
+            var anchor = new Point(center.X + Math.Cos(angle) * radius * .67, center.Y + Math.Sin(angle) * radius * .67);
             var icon = JsonData.Text(_prizes[i], "icon", "");
             var fontSize = Math.Max(18, radius * .15);
             var emoji = ColorEmoji.Bitmap(icon);
             // Draws a colour emoji bitmap when one is available, otherwise the icon as plain text.
-            if (emoji is not null) dc.DrawImage(emoji, new Rect(margin.X - fontSize / 2, margin.Y - radius * .075 - fontSize / 2, fontSize, fontSize));
-            else DrawText(dc, icon, new Point(margin.X, margin.Y - radius * .075), fontSize, Brushes.White);
+            if (emoji is not null) dc.DrawImage(emoji, new Rect(anchor.X - fontSize / 2, anchor.Y - radius * .075 - fontSize / 2, fontSize, fontSize));
+            else DrawText(dc, icon, new Point(anchor.X, anchor.Y - radius * .075), fontSize, Brushes.White);
             var label = JsonData.Text(_prizes[i], "label", "");
-            DrawText(dc, label.Length > 9 ? label[..9] : label, new Point(margin.X, margin.Y + radius * .085), 11, Brushes.White);
+            DrawText(dc, label.Length > 9 ? label[..9] : label, new Point(anchor.X, anchor.Y + radius * .085), 11, Brushes.White);
         }
         dc.DrawEllipse(null, new Pen(GameUi.Gold, 3), center, radius, radius);
         // Ends the rotation, so the hub, its text and the pointer stay fixed.

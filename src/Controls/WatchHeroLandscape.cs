@@ -95,12 +95,12 @@ public sealed class WatchHero : Grid
         _previous.Source=_image.Source;
         _image.Source=selected.Art;
         _title.Text=selected.Item.DisplayTitle;_summary.Text=selected.Item.Overview;
-        var textColor=Color.FromRgb(7,17,27);
+        var shadeColor=Color.FromRgb(7,17,27);
         _title.Foreground=Brushes.White;_summary.Foreground=GameUi.Color("#E4EDF2");
         if(_openLabel!=null) _openLabel.Foreground=AppAppearance.Light?Brushes.White:GameUi.Color("#08131E");
         // The shade runs from transparent at the top to a dark tone at alpha 235 at the bottom,
         // behind the title and summary.
-        _shade.Background=new LinearGradientBrush(new GradientStopCollection{new GradientStop(Colors.Transparent,0),new GradientStop(Color.FromArgb(45,0,0,0),.35),new GradientStop(Color.FromArgb(155,textColor.R,textColor.G,textColor.B),.65),new GradientStop(Color.FromArgb(235,textColor.R,textColor.G,textColor.B),1)},new Point(0,0),new Point(0,1));
+        _shade.Background=new LinearGradientBrush(new GradientStopCollection{new GradientStop(Colors.Transparent,0),new GradientStop(Color.FromArgb(45,0,0,0),.35),new GradientStop(Color.FromArgb(155,shadeColor.R,shadeColor.G,shadeColor.B),.65),new GradientStop(Color.FromArgb(235,shadeColor.R,shadeColor.G,shadeColor.B),1)},new Point(0,0),new Point(0,1));
         ArtworkChanged?.Invoke(selected.Art);
         foreach(var child in _dots.Children.OfType<Button>())
         {

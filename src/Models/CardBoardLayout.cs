@@ -97,7 +97,7 @@ public sealed record GameSeat(string Name, string State, bool Current,
     public string Border => Current ? "#75D8E9" : "#23465B";
     public string Points { get; init; } = "";
     public bool Self { get; init; }
-    public bool Child { get; init; }
+    public bool Folded { get; init; }
     public int Order { get; init; }
     public bool Seen { get; init; }
     public string PeekLabel => Seen ? "已看牌" : "未看牌";
@@ -162,7 +162,7 @@ public static class GameSeats
                 if (cards.Count == 0 && count > 0) cards = Enumerable.Repeat(new GameCardFace("H", true),
                     (int)Math.Clamp(count, 0, MaximumCards)).ToArray();
                 // The turn is also set for the local player when GameIdentity.Turn holds for the
-                // game. A seat is marked Child when it folded, is not alive, or its action text
+                // game. A seat is marked Folded when it folded, is not alive, or its action text
                 // contains a fold word. OrderBy is stable, so seats with equal Order keep payload
                 // order.
                 return new GameSeat((me && selfName.Length > 0) ? selfName : GameIdentity.Name(p, $"玩家{index + 1}"),
@@ -172,7 +172,7 @@ public static class GameSeats
                         || (me && GameIdentity.Turn(game)),
                     cards) { Seen = kind == "showhand" ? JsonData.Flag(p, "holeCardViewed", me && JsonData.Flag(self, "holeCardViewed", false)) : JsonData.Flag(p, "seen", me && JsonData.Flag(self, "seen", false)),
                     Points = tenhalf ? PointState(game, p) : "", Self = me,
-                    Child = JsonData.Flag(p, "folded", false)
+                    Folded = JsonData.Flag(p, "folded", false)
                         || !JsonData.Flag(p, "alive", true)
                         || JsonData.Text(p, "lastAction", JsonData.Text(p, "status", "")).Contains("fold", StringComparison.OrdinalIgnoreCase)
                         || JsonData.Text(p, "lastAction", JsonData.Text(p, "status", "")).Contains("弃牌"),

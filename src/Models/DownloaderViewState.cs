@@ -33,7 +33,7 @@ namespace PelleNor.Models
         /// task uploading, qBittorrent's uploading and forcedUP), 下载中, 暂停上传 (finished, then
         /// paused), 暂停下载, 校验, 等待 and 错误; 9 (其他) has no name of its own.
         /// </summary>
-        public const int Seeding = 1, Stalled = 2, Downloading = 3, Completed = 4, Paused = 5, Checking = 6, Queued = 7, Error = 8;
+        public const int Seeding = 1, Uploading = 2, Downloading = 3, Completed = 4, Paused = 5, Checking = 6, Queued = 7, Error = 8;
         /// <summary>
         /// Checks run in priority order and the first match wins, so a task that is both erroring
         /// and paused gives 8. Returns 1 to 9, never 0. A generic paused task at progress 0.9995
@@ -76,7 +76,7 @@ namespace PelleNor.Models
             });
             return list.ToArray();
         }
-        public static (string[] Hashes, string[] Files) DeletePlan(IEnumerable<DownloadTaskItem> tasks, DownloaderDeleteOptions options)
+        public static (string[] Keep, string[] DeleteFiles) DeletePlan(IEnumerable<DownloadTaskItem> tasks, DownloaderDeleteOptions options)
         {
             // Seeding tasks (status 1) are dropped unless IncludeSeeding is set.
             var visible = tasks.Where(t => options.IncludeSeeding || Status(t) != 1).ToArray();

@@ -74,9 +74,9 @@ public static class EmbyGrouping
             // One candidate joins directly. Several merge only if every member of their union
             // could join the members of the other candidates. With no candidates the item starts
             // its own group.
-            var unique = found.Length == 1 || (found.Length > 1 && found.SelectMany(i => groups[i]).All(m => CanJoin(found.Where(i => !groups[i].Contains(m)).SelectMany(i => groups[i]).ToArray(), m)));
+            var joinable = found.Length == 1 || (found.Length > 1 && found.SelectMany(i => groups[i]).All(m => CanJoin(found.Where(i => !groups[i].Contains(m)).SelectMany(i => groups[i]).ToArray(), m)));
             int target;
-            if (unique)
+            if (joinable)
             {
                 target = found[0];
                 foreach (var source in found.Skip(1))

@@ -67,9 +67,9 @@ public sealed record EmbySourceFormat(
             audio = audios.FirstOrDefault(s => Get(s, "IsDefault").ValueKind == System.Text.Json.JsonValueKind.True);
         if (audio.ValueKind == System.Text.Json.JsonValueKind.Undefined) audio = audios.FirstOrDefault();
 
-        // Name and Path are searched together, case-insensitively, by the local Regex helper.
+        // Name and Path are searched together, case-insensitively, by the local NameMatches helper.
         string name = Text(source, "Name") + " " + Text(source, "Path");
-        bool Regex(string pattern) =>
+        bool NameMatches(string pattern) =>
             System.Text.RegularExpressions.Regex.IsMatch(name, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         string from = Text(source, "VideoType") + " " + Text(source, "Container");
@@ -77,11 +77,11 @@ public sealed record EmbySourceFormat(
         // Container, or disc tokens in the name, give "原盘"; then web tokens; then Blu-ray tokens.
         // The separator groups let "Movie.REMUX.mkv" match, but not a word that merely contains
         // REMUX.
-        string edition = Regex(@"(?:^|[ ._/-])REMUX(?:$|[ ._/-])") ? "REMUX" :
+        string edition = NameMatches(@"(?:^|[ ._/-])REMUX(?:$|[ ._/-])") ? "REMUX" :
             System.Text.RegularExpressions.Regex.IsMatch(from, "iso|bluray|dvd", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-            Regex(@"原盘|原盤|(?:^|[ ._/-])(?:BDMV|ISO|COMPLETE)(?:$|[ ._/-])") ? "原盘" :
-            Regex(@"WEB[ ._-]?(?:DL|RIP)|(?:^|[ ._/-])WEB(?:$|[ ._/-])") ? "Web" :
-            Regex(@"Blu[ ._-]?Ray|BDRip") ? "BluRay" : "";
+            NameMatches(@"原盘|原盤|(?:^|[ ._/-])(?:BDMV|ISO|COMPLETE)(?:$|[ ._/-])") ? "原盘" :
+            NameMatches(@"WEB[ ._-]?(?:DL|RIP)|(?:^|[ ._/-])WEB(?:$|[ ._/-])") ? "Web" :
+            NameMatches(@"Blu[ ._-]?Ray|BDRip") ? "BluRay" : "";
 
         double width = Num(video, "Width"), height = Num(video, "Height");
         // Either dimension is enough for a tier. 3840x1600 is 4K through its width, and 1440x1080
@@ -105,15 +105,15 @@ public sealed record EmbySourceFormat(
         // or DOVI token in the name.
         bool dolby = Num(video, "DvProfile") > 0 ||
             System.Text.RegularExpressions.Regex.IsMatch(videoRange, @"DOVI|Dolby.?Vision|\bDV\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-            Regex(@"(?:^|[ ._/-])(?:DV|DOVI)(?:$|[ ._/-])");
+            NameMatches(@"(?:^|[ ._/-])(?:DV|DOVI)(?:$|[ ._/-])");
         bool hdr = System.Text.RegularExpressions.Regex.IsMatch(videoRange, @"HDR|HLG", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-            transfer is "smpte2084" or "arib-std-b67" || Regex(@"\bHDR(?:10|10Plus|10\+)?\b");
+            transfer is "smpte2084" or "arib-std-b67" || NameMatches(@"\bHDR(?:10|10Plus|10\+)?\b");
         double blCompat = Num(video, "DvBlSignalCompatibilityId");
         // Some base-layer compatibility ids also count as HDR, so a Dolby Vision stream with one
         // of them is labelled "HDR DV".
         hdr |= blCompat is 1 or 2 or 4 or 6;
         bool sdr = System.Text.RegularExpressions.Regex.IsMatch(videoRange, "SDR", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-            transfer.Equals("bt709", StringComparison.OrdinalIgnoreCase) || Regex(@"\bSDR\b");
+            transfer.Equals("bt709", StringComparison.OrdinalIgnoreCase) || NameMatches(@"\bSDR\b");
         // HDR and DV combine into one label; SDR applies only when neither was found.
         string range = hdr && dolby ? "HDR DV" : dolby ? "DV" : hdr ? "HDR" : sdr ? "SDR" : "";
 

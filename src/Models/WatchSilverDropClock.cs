@@ -23,12 +23,12 @@ public sealed class WatchSilverDropClock
         for (var index = 0; index < Schedule.Length; index++)
         {
             var remaining = (13 - index - 1) * 7 * 60 * 1000L;
-            var lowerBound = WindowMilliseconds - 2 * VisibleMilliseconds - remaining;
+            var latest = WindowMilliseconds - 2 * VisibleMilliseconds - remaining;
             var earliest = index == 0 ? 8 * 60 * 1000L : Schedule[index - 1] + 7 * 60 * 1000L;
             // Clamping keeps drops at least 7 minutes apart and early enough that the rest still
-            // fit, so the last one lands by minute 178. earliest never passes lowerBound, because
+            // fit, so the last one lands by minute 178. earliest never passes latest, because
             // both grow by 7 minutes per index.
-            Schedule[index] = Math.Clamp(candidate, earliest, lowerBound);
+            Schedule[index] = Math.Clamp(candidate, earliest, latest);
             candidate = Schedule[index] + 14 * 60 * 1000L + random(-4 * 60 * 1000L, 4 * 60 * 1000L);
         }
     }

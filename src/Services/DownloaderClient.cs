@@ -324,11 +324,11 @@ public sealed partial class DownloaderClient:IDisposable{
             var info=Parse(await QbAsync(config,password,"/api/v2/transfer/info",token:token));
             var main=Parse(await QbAsync(config,password,"/api/v2/sync/maindata?rid=0",token:token));
             var state=JsonData.Get(main,"server_state");
-            var limits=Parse(await QbAsync(config,password,"/api/v2/app/preferences",token:token));
+            var preferences=Parse(await QbAsync(config,password,"/api/v2/app/preferences",token:token));
             // The version endpoint returns plain text, so it is decoded as UTF-8 instead of
             // parsed. Free space is read with -1 as its second argument, and all-time totals are
             // read with the alternate spelling of each field.
-            return new(Encoding.UTF8.GetString(await QbAsync(config,password,"/api/v2/app/version",token:token)),info.Number("dl_info_speed"),info.Number("up_info_speed"),state.Number("free_space_on_disk",-1),limits.Text("save_path"),torrents.Items().Select(DownloaderTaskParser.Qb).ToArray(),state.Number("alltime_dl",state.Number("all_time_dl")),state.Number("alltime_ul",state.Number("all_time_ul")),info.Number("dl_rate_limit"),info.Number("up_rate_limit"),info.Number("dl_info_data"),info.Number("up_info_data"));
+            return new(Encoding.UTF8.GetString(await QbAsync(config,password,"/api/v2/app/version",token:token)),info.Number("dl_info_speed"),info.Number("up_info_speed"),state.Number("free_space_on_disk",-1),preferences.Text("save_path"),torrents.Items().Select(DownloaderTaskParser.Qb).ToArray(),state.Number("alltime_dl",state.Number("all_time_dl")),state.Number("alltime_ul",state.Number("all_time_ul")),info.Number("dl_rate_limit"),info.Number("up_rate_limit"),info.Number("dl_info_data"),info.Number("up_info_data"));
         }
         var session=await TransmissionAsync(config,password,"session-get",token:token);
         var stats=await TransmissionAsync(config,password,"session-stats",token:token);

@@ -290,7 +290,7 @@ public static class EmbyDirectoryManifestReader
         // unrestricted scope. fallbackWorkIDs must be an empty array, so every work must come from
         // chunks.
         if(JsonData.Number(raw,"schemaVersion")!=1||JsonData.Text(raw,"codec")!="gzip"||JsonData.Text(raw,"serverKey")!=scope.ServerKey||!scope.Unrestricted
-           ||!EmbyHybridData.Hash(JsonData.Text(raw,"version"))||JsonData.Get(raw,"works") is not{ValueKind:JsonValueKind.Array}
+           ||!EmbyHybridData.IsHexDigest(JsonData.Text(raw,"version"))||JsonData.Get(raw,"works") is not{ValueKind:JsonValueKind.Array}
            || JsonData.Get(raw,"chunks") is not{ValueKind:JsonValueKind.Array}||JsonData.Get(raw,"fallbackWorkIDs") is not{ValueKind:JsonValueKind.Array}||JsonData.Array(raw,"fallbackWorkIDs").Length!=0)throw new InvalidDataException("目录清单无效或覆盖不完整");
         var allowed=allowedParents.ToHashSet(StringComparer.Ordinal);var seen=new HashSet<string>();var aliases=new HashSet<string>();
         // Types are checked before mapping, because the mapping below would turn a null string
@@ -302,13 +302,13 @@ public static class EmbyDirectoryManifestReader
         // Each work needs a unique ID of 1 to 1024 characters, a valid digest, a size from 1 byte
         // to 8 MiB and at least one item. Every item must be in allowedParents and belong to only
         // one work.
-        foreach(var w in works)if(w.Id.Length is<1or>1024||!seen.Add(w.Id)||!EmbyHybridData.Hash(w.Digest)||w.Bytes is<1or>8388608||w.ItemIds.Length==0||w.ItemIds.Any(id=>!allowed.Contains(id)||!aliases.Add(id)))throw new InvalidDataException("目录身份、大小或权限冲突");
+        foreach(var w in works)if(w.Id.Length is<1or>1024||!seen.Add(w.Id)||!EmbyHybridData.IsHexDigest(w.Digest)||w.Bytes is<1or>8388608||w.ItemIds.Length==0||w.ItemIds.Any(id=>!allowed.Contains(id)||!aliases.Add(id)))throw new InvalidDataException("目录身份、大小或权限冲突");
         var chunks=JsonData.Array(raw,"chunks").Select(c=>new EmbyDirectoryChunk(JsonData.Text(c,"id"),JsonData.Text(c,"sha256"),checked((int)JsonData.Number(c,"bytes")),checked((int)JsonData.Number(c,"rawBytes")),JsonData.Array(c,"workIDs").Select(i=>i.GetString()??"").ToArray())).ToArray();
         var covered=new HashSet<string>();
         var chunkIds=new HashSet<string>();
         // Chunks need unique non-empty IDs, a valid hash, at most 8 MiB compressed and 32 MiB raw,
         // and known works that appear in no other chunk.
-        foreach(var c in chunks)if(c.Id.Length==0||!chunkIds.Add(c.Id)||!EmbyHybridData.Hash(c.Sha256)||c.Bytes is<1or>8388608||c.RawBytes is<1or>33554432||c.WorkIds.Length==0||c.WorkIds.Any(id=>!seen.Contains(id)||!covered.Add(id)))throw new InvalidDataException("目录分片清单无效");
+        foreach(var c in chunks)if(c.Id.Length==0||!chunkIds.Add(c.Id)||!EmbyHybridData.IsHexDigest(c.Sha256)||c.Bytes is<1or>8388608||c.RawBytes is<1or>33554432||c.WorkIds.Length==0||c.WorkIds.Any(id=>!seen.Contains(id)||!covered.Add(id)))throw new InvalidDataException("目录分片清单无效");
         // Since no work can appear in two chunks, set equality means every work is in exactly one
         // chunk.
         if(!covered.SetEquals(seen))throw new InvalidDataException("目录分片缺失");

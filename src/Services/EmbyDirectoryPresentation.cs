@@ -86,9 +86,9 @@ public static class EmbyDirectoryPresentation
         var catalog = emby.ParseCatalog(raw, session, work);
         // Duplicate Id values make ToDictionary throw, and a related item absent from relatedItems
         // makes the lookup below throw.
-        var parents = JsonData.Array(raw, "relatedItems").ToDictionary(i=>JsonData.Text(i,"Id",""));
+        var relatedById = JsonData.Array(raw, "relatedItems").ToDictionary(i=>JsonData.Text(i,"Id",""));
         // A per-item CatalogDirectory takes precedence over the top-level directory. Episodes skip
         // Apply and only receive the top-level work id.
-        return catalog with { Related = catalog.Related.Select(i=>Apply(i, JsonData.Get(parents[i.Id],"CatalogDirectory").ValueKind==JsonValueKind.Object ? JsonData.Get(parents[i.Id],"CatalogDirectory") : JsonData.Get(raw,"directory"), JsonData.Get(parents[i.Id],"CatalogArtwork"), emby, session) with { PersonalStateKnown = personalKnown }).ToArray(), Episodes = catalog.Episodes.Select(i=>i with{PersonalStateKnown=personalKnown,CatalogWorkKey=work}).ToArray() };
+        return catalog with { Related = catalog.Related.Select(i=>Apply(i, JsonData.Get(relatedById[i.Id],"CatalogDirectory").ValueKind==JsonValueKind.Object ? JsonData.Get(relatedById[i.Id],"CatalogDirectory") : JsonData.Get(raw,"directory"), JsonData.Get(relatedById[i.Id],"CatalogArtwork"), emby, session) with { PersonalStateKnown = personalKnown }).ToArray(), Episodes = catalog.Episodes.Select(i=>i with{PersonalStateKnown=personalKnown,CatalogWorkKey=work}).ToArray() };
     }
 }

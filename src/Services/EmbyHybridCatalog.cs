@@ -160,10 +160,10 @@ public sealed class EmbyHybridCatalog
     }
     public async Task<EmbyCatalog?> DetailAsync(string id,CancellationToken token)
     {
-        var public_=await ReadPublicDetailAsync(id,token);if(public_==null)return null;
+        var publicDetail=await ReadPublicDetailAsync(id,token);if(publicDetail==null)return null;
         // Personal state is looked up for the related and episode ids. Main is merged only if its
         // id appears among them.
-        return await HydratePersonalAsync(public_.Catalog,public_.Catalog.Related.Concat(public_.Catalog.Episodes).Select(i=>i.Id),token);
+        return await HydratePersonalAsync(publicDetail.Catalog,publicDetail.Catalog.Related.Concat(publicDetail.Catalog.Episodes).Select(i=>i.Id),token);
     }
     /// <summary>
     /// Throws until BindPublicScopeAsync has opened the directory successfully. DirectoryDue checks
@@ -248,7 +248,7 @@ public sealed class EmbyHybridCatalog
         // Duplicate ids are removed. An empty list skips the database query entirely.
         var items=ids.Distinct().ToArray();
         var own=await Task.Run(()=>{var found=new Dictionary<string,JsonElement>();if(items.Length==0)return found;
-            using var pool=_emby.Connection();using var cmd=pool.CreateCommand();
+            using var connection=_emby.Connection();using var cmd=connection.CreateCommand();
             // The schema name is quoted with its inner quotes doubled. The ids go in as one JSON
             // array that SQLite's json_each expands, so the query text never varies with the id
             // count.

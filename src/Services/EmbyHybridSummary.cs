@@ -20,7 +20,7 @@ public static class EmbyHybridData
     /// True only for exactly 64 hex digits in either case, so a 63-character string or one
     /// containing "g" fails.
     /// </summary>
-    public static bool Hash(string value)=>value.Length==64&&value.All(Uri.IsHexDigit);
+    public static bool IsHexDigest(string value)=>value.Length==64&&value.All(Uri.IsHexDigit);
     /// <summary>
     /// The work an entry belongs to, as the site's detail endpoint names it: the catalogue work key
     /// (the summary's workKey or the directory's workID), or the item's own id when it has none.
@@ -50,7 +50,7 @@ public static class EmbyHybridData
     {
         // The size is measured on the raw JSON text, before any entry is read. schemaVersion must
         // be exactly 1.
-        if(root.GetRawText().Length>32*1024*1024||JsonData.Number(root,"schemaVersion")!=1||!Hash(JsonData.Text(root,"serverKey"))||!Hash(JsonData.Text(root,"version")))throw new InvalidDataException("摘要格式无效");
+        if(root.GetRawText().Length>32*1024*1024||JsonData.Number(root,"schemaVersion")!=1||!IsHexDigest(JsonData.Text(root,"serverKey"))||!IsHexDigest(JsonData.Text(root,"version")))throw new InvalidDataException("摘要格式无效");
         if(JsonData.Get(root,"entries").ValueKind!=JsonValueKind.Array||JsonData.Get(root,"libraries").ValueKind!=JsonValueKind.Array||JsonData.Get(root,"rootIDs").ValueKind!=JsonValueKind.Array)throw new InvalidDataException("摘要缺少完整清单");
         // The private-field scan runs over the whole root before any item is parsed.
         Public(root);
@@ -70,7 +70,7 @@ public static class EmbyHybridData
             // Because && binds tighter than ||, workKey must be a valid hash only when the entry
             // has no directory object. The id must also match the raw item's own Id and point to a
             // listed library.
-            if(id.Length==0||!ids.Add(id)||id!=JsonData.Text(raw,"Id")||!libraries.Any(l=>l.Id==library)||!Hash(JsonData.Text(entry,"digest"))||JsonData.Get(entry,"directory").ValueKind!=JsonValueKind.Object&&!Hash(JsonData.Text(entry,"workKey")))throw new InvalidDataException("摘要条目无效");
+            if(id.Length==0||!ids.Add(id)||id!=JsonData.Text(raw,"Id")||!libraries.Any(l=>l.Id==library)||!IsHexDigest(JsonData.Text(entry,"digest"))||JsonData.Get(entry,"directory").ValueKind!=JsonValueKind.Object&&!IsHexDigest(JsonData.Text(entry,"workKey")))throw new InvalidDataException("摘要条目无效");
             var directory=JsonData.Get(entry,"directory");
             if(directory.ValueKind==JsonValueKind.Object&&(JsonData.Number(directory,"schemaVersion")!=1||JsonData.Text(directory,"workID").Length==0))throw new InvalidDataException("目录摘要身份无效");
             // Season numbers come from the directory when one exists, otherwise from the entry.
@@ -125,7 +125,7 @@ public static class EmbyHybridData
     {
         if(JsonData.Get(manifest,"entries").ValueKind!=JsonValueKind.Array)throw new InvalidDataException("摘要缺少清单");
         // Every manifest entry needs a non-empty id, a hash digest and an id not seen before.
-        var result=new Dictionary<string,string>();foreach(var e in JsonData.Array(manifest,"entries"))if(JsonData.Text(e,"id").Length==0||!Hash(JsonData.Text(e,"digest"))||!result.TryAdd(JsonData.Text(e,"id"),JsonData.Text(e,"digest")))throw new InvalidDataException("摘要清单无效");
+        var result=new Dictionary<string,string>();foreach(var e in JsonData.Array(manifest,"entries"))if(JsonData.Text(e,"id").Length==0||!IsHexDigest(JsonData.Text(e,"digest"))||!result.TryAdd(JsonData.Text(e,"id"),JsonData.Text(e,"digest")))throw new InvalidDataException("摘要清单无效");
         if(result.Count>100000)throw new InvalidDataException("摘要清单过大");
         return result;
     }
@@ -199,7 +199,7 @@ public sealed class EmbyHybridStore
     private static bool Matches(JsonElement value,EmbyHybridScope scope)
     {
         // A missing property or a wrong value kind counts as a non-match instead of throwing.
-        try{return EmbyHybridData.Hash(value.GetProperty("version").GetString()??"")&&scope.Permits(value.GetProperty("serverKey").GetString()??"",value.GetProperty("rootIDs").EnumerateArray().Select(x=>x.GetString()??"").ToArray());}
+        try{return EmbyHybridData.IsHexDigest(value.GetProperty("version").GetString()??"")&&scope.Permits(value.GetProperty("serverKey").GetString()??"",value.GetProperty("rootIDs").EnumerateArray().Select(x=>x.GetString()??"").ToArray());}
         catch(Exception ex) when(ex is KeyNotFoundException or InvalidOperationException){return false;}
     }
     /// <summary>

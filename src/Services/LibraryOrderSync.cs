@@ -40,8 +40,8 @@ public sealed class LibraryOrderSync(ILibraryOrderApi api, LibraryOrderState sta
         Validate(entries);
         // Validate runs before the generation is raised, so a rejected layout leaves State
         // unchanged.
-        var revision = State.Generation + 1;
-        Commit(new LibraryOrderState(layout, entries, revision));
+        var generation = State.Generation + 1;
+        Commit(new LibraryOrderState(layout, entries, generation));
         Status = "布局已保存，等待同步";
     }
 

@@ -48,10 +48,10 @@ public sealed record MetadataQuery(string Kind, string Title, int Year, string T
         // turns dots and underscores into spaces, so "The.Matrix.1999.1080p" becomes "The Matrix".
         var title = Regex.Replace(EmbyGrouping.SearchTitle(item), @"[ ._\-\[(]+(?:19\d{2}|20\d{2}|2160p|1080p|720p|bluray|web[ .\-]?dl|remux)\b.*$", "", RegexOptions.IgnoreCase).Replace('.', ' ').Replace('_', ' ').Trim();
         if (title.Length == 0) return null;
-        var name = Regex.Match(item.Name, @"[ ._]((?:19|20)\d{2})(?=$|[ ._)])");
+        var nameYear = Regex.Match(item.Name, @"[ ._]((?:19|20)\d{2})(?=$|[ ._)])");
         // The item's own year wins; otherwise the year is taken from the name, so "Heat.1995.mkv"
         // with Year 0 yields 1995.
-        var year = item.Year > 0 ? item.Year : name.Success ? int.Parse(name.Groups[1].Value) : 0;
+        var year = item.Year > 0 ? item.Year : nameYear.Success ? int.Parse(nameYear.Groups[1].Value) : 0;
         return new(type is "series" or "season" or "episode" ? "tv" : "movie", title, child ? 0 : year, Id("tmdb", @"^[1-9][0-9]*$"), Id("imdb", @"^tt[0-9]+$"));
     }
 }
@@ -155,9 +155,9 @@ public static class EmbyPublicCacheIdentity
 {
     public static string Key(EmbySession session, long uid, EmbyHybridScope scope)
     {
-        // Rejects the scope unless it is unrestricted, its server key passes EmbyHybridData.Hash,
+        // Rejects the scope unless it is unrestricted, its server key passes EmbyHybridData.IsHexDigest,
         // the user ID is set, and every root ID is non-blank and unique.
-        if (!scope.Unrestricted || !EmbyHybridData.Hash(scope.ServerKey) || string.IsNullOrWhiteSpace(session.UserId) || scope.RootIds.Any(string.IsNullOrWhiteSpace) || scope.RootIds.Distinct(StringComparer.Ordinal).Count() != scope.RootIds.Length) throw new UnauthorizedAccessException("公共目录权限范围无效");
+        if (!scope.Unrestricted || !EmbyHybridData.IsHexDigest(scope.ServerKey) || string.IsNullOrWhiteSpace(session.UserId) || scope.RootIds.Any(string.IsNullOrWhiteSpace) || scope.RootIds.Distinct(StringComparer.Ordinal).Count() != scope.RootIds.Length) throw new UnauthorizedAccessException("公共目录权限范围无效");
         // Roots are sorted ordinally, so the same set in any order gives the same key.
         return EmbyCatalogStore.Hash(JsonSerializer.Serialize(new { schema = 2, server = scope.ServerKey, user = session.UserId, uid, roots = scope.RootIds.Order(StringComparer.Ordinal).ToArray() }));
     }

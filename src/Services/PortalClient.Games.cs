@@ -5,7 +5,7 @@
  * games/; actions are POSTs carrying the caller's request key as "requestKey", so a repeated
  * submit is recognised by the portal. Game replies are passed on as the JSON objects the views
  * render; a reply that is not an object is rejected. Chat replies are read into
- * CommunityChatSnapshot. GameA runs a game action under its own deadline.
+ * CommunityChatSnapshot. RunGameActionAsync runs a game action under its own deadline.
  */
 using System.IO;
 using System.Net;
@@ -27,7 +27,7 @@ public enum GameActivities
 public sealed partial class PortalClient
 {
     /// <summary>
-    /// The deadline GameA gives one game action, below the HTTP client's own 30 s.
+    /// The deadline RunGameActionAsync gives one game action, below the HTTP client's own 30 s.
     /// </summary>
     private static readonly TimeSpan GameActionTimeout = TimeSpan.FromSeconds(20);
 
@@ -115,7 +115,7 @@ public sealed partial class PortalClient
     /// here or in the HTTP client, reaches the caller as a TimeoutException with a readable message
     /// rather than as a cancellation, which the views would show as "request cancelled".
     /// </summary>
-    public async Task GameA(Func<CancellationToken, Task> action)
+    public async Task RunGameActionAsync(Func<CancellationToken, Task> action)
     {
         using var deadline = new CancellationTokenSource(GameActionTimeout);
         try { await action(deadline.Token); }
@@ -126,10 +126,10 @@ public sealed partial class PortalClient
     }
 
     /// <summary>
-    /// As GameA, for an action with a result; a result that arrives after the session changed
+    /// As RunGameActionAsync, for an action with a result; a result that arrives after the session changed
     /// belongs to the earlier account and is dropped as a cancellation.
     /// </summary>
-    public async Task<T> GameA<T>(Func<CancellationToken, Task<T>> action)
+    public async Task<T> RunGameActionAsync<T>(Func<CancellationToken, Task<T>> action)
     {
         var session = SessionIdentity;
         T result;

@@ -46,9 +46,9 @@ public static class PosterFileCache
                 // Without a local original, the bytes are copied in from a second folder keyed by
                 // ArtworkIdentity.Hash of the absolute URI. If neither file exists, the result is
                 // null.
-                var svgOriginal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObviRel", "poster-artwork", ArtworkIdentity.Hash(uri.AbsoluteUri) + ".img");
-                if (!File.Exists(svgOriginal)) return null;
-                await AtomicAsync(original, await File.ReadAllBytesAsync(svgOriginal, token), token);
+                var sharedOriginal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObviRel", "poster-artwork", ArtworkIdentity.Hash(uri.AbsoluteUri) + ".img");
+                if (!File.Exists(sharedOriginal)) return null;
+                await AtomicAsync(original, await File.ReadAllBytesAsync(sharedOriginal, token), token);
             }
             var image = await DecodeAsync(await File.ReadAllBytesAsync(original, token), width, token);
             if (image is not null)

@@ -63,8 +63,8 @@ public sealed class WindowsUpdater : IDisposable
     {
         static Version Core(string value)
             => Version.TryParse(value.Split('-')[0], out var v) ? v : new Version(0, 0, 0);
-        var revision = Core(release.VersionName).CompareTo(Core(currentVersion));
-        return revision > 0 || revision == 0 && release.BuildNumber > currentBuild;
+        var comparison = Core(release.VersionName).CompareTo(Core(currentVersion));
+        return comparison > 0 || comparison == 0 && release.BuildNumber > currentBuild;
     }
     public async Task<WindowsRelease> CheckAsync(CancellationToken token = default)
     {

@@ -365,8 +365,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _chatSyncBusy = true; if (!quiet) ChatStatus = "正在同步聊天室…";
         try
         {
-            var identity = DateTime.UtcNow - _lastChatIdentitySnapshot >= TimeSpan.FromSeconds(30);
-            var after = ChatMessages.Count == 0 || identity ? 0 : _publicChatCursor;
+            var requestAll = DateTime.UtcNow - _lastChatIdentitySnapshot >= TimeSpan.FromSeconds(30);
+            var after = ChatMessages.Count == 0 || requestAll ? 0 : _publicChatCursor;
             var snapshot = await _portal.GetChatAsync(after, cancellationToken, quiet && after > 0);
             if (!IsAuthenticated || Profile?.Uid != owner) return;
             // Math.Max keeps the cursor from moving backwards if a snapshot reports a lower last

@@ -20,7 +20,7 @@ public sealed class DownloaderStatusBrush : IValueConverter
         {
             DownloaderTaskPolicy.Completed => "MintColor",
             DownloaderTaskPolicy.Downloading or DownloaderTaskPolicy.Checking => "AccentColor",
-            DownloaderTaskPolicy.Queued or DownloaderTaskPolicy.Stalled or DownloaderTaskPolicy.Paused or DownloaderTaskPolicy.Seeding => "GoldColor",
+            DownloaderTaskPolicy.Queued or DownloaderTaskPolicy.Uploading or DownloaderTaskPolicy.Paused or DownloaderTaskPolicy.Seeding => "GoldColor",
             DownloaderTaskPolicy.Error => "DangerColor",
             _ => "MutedText",
         } : "MutedText";

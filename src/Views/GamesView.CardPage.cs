@@ -118,8 +118,8 @@ public partial class GamesView : UserControl
         slider.ValueChanged += (_, _) => { LocalPreferences.Save("games.seatScale", slider.Value); table.SeatScale = slider.Value; };
         DetailBody.Children.Add(GameUi.Row(GameUi.Text("牌桌座位大小", 12, GameUi.Muted), slider));
         DetailBody.Children.Add(table);
-        // Seats flagged Child are listed again in a separate side-table card with their state.
-        var children = GameSeats.Players(game).Where(seat => seat.Child).ToArray();
+        // Seats flagged Folded are listed again in a separate side-table card with their state.
+        var children = GameSeats.Players(game).Where(seat => seat.Folded).ToArray();
         if (children.Length > 0)
         {
             var child = GameUi.Stack(GameUi.Text("副桌 · 已结束操作", 17, GameUi.Cyan, true));
@@ -167,8 +167,8 @@ public partial class GamesView : UserControl
             // The key string includes lower, upper and total, so changed settings produce a
             // different key.
             var key = MutationKey((start ? "signup:stop:" : "signup:start-next:") + lower + ":" + upper + ":" + total);
-            // The page reload starts after GameA returns and is not awaited.
-            await Portal.GameA(async token =>
+            // The page reload starts after RunGameActionAsync returns and is not awaited.
+            await Portal.RunGameActionAsync(async token =>
             {
                 var response = await Portal.AutomaticGameActionAsync(_kind, start, enabled.IsChecked == true, lower, upper, total, key, token);
                 _requestKeys.Complete(key); ShowCreatedGame(_kind, response, true);
@@ -226,7 +226,7 @@ public partial class GamesView : UserControl
         stack.Children.Add(contents); Show("today");
         stack.Children.Add(GameUi.Button("查看全部排行", async () => await RunAsync(async () =>
         {
-            var page = await Portal.GameA(t => Portal.GameLeaderboardPageAsync(kind, token: t));
+            var page = await Portal.RunGameActionAsync(t => Portal.GameLeaderboardPageAsync(kind, token: t));
             _leaderboards = page;
             RenderLeaderboards(_kind);
         })));

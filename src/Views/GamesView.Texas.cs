@@ -187,9 +187,9 @@ public partial class GamesView : UserControl
             };
             DetailBody.Children.Add(GameUi.Row(GameUi.Text("座位大小 70%–200%", 12, GameUi.Muted), slider));
             DetailBody.Children.Add(felt);
-            // Players whose Child flag is set are listed in the fold area, each with their card
+            // Players whose Folded flag is set are listed in the fold area, each with their card
             // faces.
-            var folded = GameSeats.Players(game, false, "texas", Main?.Profile?.DisplayName ?? "").Where(p => p.Child).ToArray();
+            var folded = GameSeats.Players(game, false, "texas", Main?.Profile?.DisplayName ?? "").Where(p => p.Folded).ToArray();
             var foldedPanel = GameUi.Stack(GameUi.Text("小孩桌 · 弃牌区", 18, GameUi.Cyan, true));
             if (folded.Length == 0)
                 foldedPanel.Children.Add(GameUi.Text("暂无弃牌玩家", 13, GameUi.Muted));

@@ -134,7 +134,7 @@ public sealed class DownloaderClientTests
     [InlineData("stoppedUP", 1.0, DownloaderTaskPolicy.Completed)]
     [InlineData("pausedDL", 0.5, DownloaderTaskPolicy.Paused)]
     [InlineData("stalledUP", 1.0, DownloaderTaskPolicy.Seeding)]
-    [InlineData("forcedUP", 1.0, DownloaderTaskPolicy.Stalled)]
+    [InlineData("forcedUP", 1.0, DownloaderTaskPolicy.Uploading)]
     [InlineData("metaDL", 0.0, DownloaderTaskPolicy.Downloading)]
     [InlineData("moving", 0.5, 9)]
     public void QbStatesFallIntoTheirStatusGroups(string state, double progress, int group)

@@ -2,7 +2,7 @@
  * Checks the games area of PortalClient against a stand-in portal: game reads reach their GET
  * paths, actions post their fields with the request key under the session's bearer token, drops
  * are read into the models with the next poll's interval, malformed replies reach the caller, and
- * GameA turns a timeout into a TimeoutException and drops a result of an old session.
+ * RunGameActionAsync turns a timeout into a TimeoutException and drops a result of an old session.
  */
 using System.Net;
 using System.Text;
@@ -48,7 +48,7 @@ public sealed class PortalGamesTests
             "game" => client.GameAsync("zhajinhua", 42),
             "lobby-official" => client.ListGamesAsync("leaderboard", GameActivities.Official, default),
             "leaderboards" => client.LeaderboardsAsync(default),
-            "leaderboard-page" => client.GameA(t => client.GameLeaderboardPageAsync("showhand", token: t)),
+            "leaderboard-page" => client.RunGameActionAsync(t => client.GameLeaderboardPageAsync("showhand", token: t)),
             _ => client.TexasLeaderboardsAsync(default),
         });
         Assert.Equal(42, JsonData.Number(JsonData.Get(reply, "game"), "roundId"));
@@ -128,7 +128,7 @@ public sealed class PortalGamesTests
     {
         using var client = Client();
         var failure = await Assert.ThrowsAsync<TimeoutException>(() =>
-            client.GameA(_ => Task.FromException(new TaskCanceledException("timeout", new TimeoutException()))));
+            client.RunGameActionAsync(_ => Task.FromException(new TaskCanceledException("timeout", new TimeoutException()))));
         Assert.IsType<TaskCanceledException>(failure.InnerException);
     }
 
@@ -137,7 +137,7 @@ public sealed class PortalGamesTests
     {
         _portal.Replies["GET games/leaderboards"] = (HttpStatusCode.OK, "{}");
         using var client = Client();
-        await Assert.ThrowsAsync<OperationCanceledException>(() => client.GameA(async t =>
+        await Assert.ThrowsAsync<OperationCanceledException>(() => client.RunGameActionAsync(async t =>
         {
             var reply = await client.LeaderboardsAsync(t);
             _store.Value = "session-2";
