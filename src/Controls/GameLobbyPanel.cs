@@ -16,7 +16,7 @@ public sealed class GameLobbyPanel : Panel
     {
         // An unbounded width falls back to 400, and the previous column count is passed in along
         // with the width.
-        double width=double.IsFinite(available.Width)?Math.Max(1,available.Width):400;_columns=Models.GameLobbyLayout.Columns(width,_columns,InternalChildren.Count);
+        double width=double.IsFinite(available.Width)?Math.Max(1,available.Width):Models.GameLobbyLayout.MinimumCardWidth;_columns=Models.GameLobbyLayout.Columns(width,_columns,InternalChildren.Count);
         double card=Models.GameLobbyLayout.CardWidth(width,_columns);
         double[] heights=new double[_columns];
         for(int i=0;i<InternalChildren.Count;i++)
@@ -25,7 +25,7 @@ public sealed class GameLobbyPanel : Panel
             int column=i%_columns;
             // The gap is added only between cards; for example, cards of height 100 and 120 in one
             // column total 238.
-            if(heights[column]>0)heights[column]+=18;
+            if(heights[column]>0)heights[column]+=Models.GameLobbyLayout.Gap;
             heights[column]+=child.DesiredSize.Height;
         }
         return new Size(width,heights.Max());
@@ -39,8 +39,8 @@ public sealed class GameLobbyPanel : Panel
         {
             int column=i%columns;UIElement child=InternalChildren[i];
             double height=child.DesiredSize.Height;
-            child.Arrange(new Rect(column*(width+18),tops[column],width,height));
-            tops[column]+=height+18;
+            child.Arrange(new Rect(column*(width+Models.GameLobbyLayout.Gap),tops[column],width,height));
+            tops[column]+=height+Models.GameLobbyLayout.Gap;
         }
         return final;
     }

@@ -27,7 +27,7 @@ public static class PosterTone
     {
         try
         {
-            FormatConvertedBitmap scaled = new FormatConvertedBitmap(new TransformedBitmap(image, new ScaleTransform(24.0 / (double)image.PixelWidth, 24.0 / (double)image.PixelHeight)), PixelFormats.Bgra32, null, 0.0);
+            FormatConvertedBitmap scaled = new FormatConvertedBitmap(new TransformedBitmap(image, new ScaleTransform(24.0 / image.PixelWidth, 24.0 / image.PixelHeight)), PixelFormats.Bgra32, null, 0.0);
             byte[] pixels = new byte[scaled.PixelWidth * scaled.PixelHeight * 4];
             scaled.CopyPixels(pixels, scaled.PixelWidth * 4, 0);
             (byte R, byte G, byte B) tone = WatchBackdropTone.Extract(pixels, scaled.PixelWidth, scaled.PixelHeight);

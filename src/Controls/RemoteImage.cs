@@ -108,7 +108,7 @@ public sealed class RemoteImage : System.Windows.Controls.Image
         // Before layout, ActualWidth is at most 1, so 240 DIPs is assumed for public posters and
         // 320 otherwise. The value is scaled by DPI: 152 DIPs at 150% becomes 228 pixels before
         // ArtworkIdentity.Width maps it.
-        return ArtworkIdentity.Width((double)((base.ActualWidth > 1.0) ? base.ActualWidth : (PublicPoster ? 240 : 320)) * VisualTreeHelper.GetDpi(this).DpiScaleX);
+        return ArtworkIdentity.Width(((base.ActualWidth > 1.0) ? base.ActualWidth : (PublicPoster ? 240 : 320)) * VisualTreeHelper.GetDpi(this).DpiScaleX);
     }
 
     private static void Changed(DependencyObject obj, DependencyPropertyChangedEventArgs e)
@@ -251,7 +251,7 @@ public sealed class RemoteImage : System.Windows.Controls.Image
                 {
                     // Images wider than 1.25:1 fill the frame: 1920×1080 (about 1.78) uses
                     // UniformToFill, while 1000×1000 is letterboxed with Uniform.
-                    base.Stretch = ((bitmap.PixelWidth > (double)bitmap.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
+                    base.Stretch = ((bitmap.PixelWidth > bitmap.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
                 }
 
                 // A cache hit ends the work only if it is exact for this width, not stale, and no
@@ -283,7 +283,7 @@ public sealed class RemoteImage : System.Windows.Controls.Image
                     token.ThrowIfCancellationRequested();
                     // Uses the same 1.25 rule as the first pass, while portrait mode keeps its
                     // current Stretch.
-                    base.Stretch = ((MetadataLandscape && bitmap.PixelWidth <= (double)bitmap.PixelHeight * 1.25) ? Stretch.Uniform : (MetadataLandscape ? Stretch.UniformToFill : base.Stretch));
+                    base.Stretch = ((MetadataLandscape && bitmap.PixelWidth <= bitmap.PixelHeight * 1.25) ? Stretch.Uniform : (MetadataLandscape ? Stretch.UniformToFill : base.Stretch));
                     base.Source = bitmap;
                     return;
                 }
@@ -303,7 +303,7 @@ public sealed class RemoteImage : System.Windows.Controls.Image
                         base.Source = bitmap;
                         if (MetadataLandscape)
                         {
-                            base.Stretch = ((bitmap.PixelWidth > (double)bitmap.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
+                            base.Stretch = ((bitmap.PixelWidth > bitmap.PixelHeight * 1.25) ? Stretch.UniformToFill : Stretch.Uniform);
                         }
 
                         break;

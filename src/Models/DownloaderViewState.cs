@@ -43,15 +43,15 @@ namespace PelleNor.Models
         {
             // Lowercased once so raw states such as pausedDL match the lowercase checks below.
             string raw = task.RawStatus.ToLowerInvariant();
-            if (task.Status.Contains("错误") || raw.Contains("error") || raw.Contains("missing")) return 8;
-            if (task.Status.Contains("校验") || raw.Contains("checking")) return 6;
-            if (task.Status.Contains("等待") || task.Status.Contains("排队") || raw.Contains("queued") || raw.Contains("pending")) return 7;
-            if (raw.Contains("pausedup") || raw.Contains("stoppedup")) return 4;
-            if (raw.Contains("pauseddl") || raw.Contains("stoppeddl")) return 5;
-            if (task.Status.Contains("暂停")) return task.Progress >= 0.999 ? 4 : 5;
-            if (task.Status.Contains("做种") || task.Status == "已完成") return 1;
-            if (task.Status == "上传中" || raw == "uploading" || raw == "forcedup") return 2;
-            if (task.Status == "下载中" || raw.Contains("downloading") || raw == "stalleddl" || raw == "metadl" || raw == "forceddl") return 3;
+            if (task.Status.Contains("错误") || raw.Contains("error") || raw.Contains("missing")) return Error;
+            if (task.Status.Contains("校验") || raw.Contains("checking")) return Checking;
+            if (task.Status.Contains("等待") || task.Status.Contains("排队") || raw.Contains("queued") || raw.Contains("pending")) return Queued;
+            if (raw.Contains("pausedup") || raw.Contains("stoppedup")) return Completed;
+            if (raw.Contains("pauseddl") || raw.Contains("stoppeddl")) return Paused;
+            if (task.Status.Contains("暂停")) return task.Progress >= 0.999 ? Completed : Paused;
+            if (task.Status.Contains("做种") || task.Status == "已完成") return Seeding;
+            if (task.Status == "上传中" || raw == "uploading" || raw == "forcedup") return Uploading;
+            if (task.Status == "下载中" || raw.Contains("downloading") || raw == "stalleddl" || raw == "metadl" || raw == "forceddl") return Downloading;
             return 9;
         }
         public static DownloadTaskItem[] Filter(IEnumerable<DownloadTaskItem> tasks, DownloaderFilters filters)
@@ -79,7 +79,7 @@ namespace PelleNor.Models
         public static (string[] Keep, string[] DeleteFiles) DeletePlan(IEnumerable<DownloadTaskItem> tasks, DownloaderDeleteOptions options)
         {
             // Seeding tasks (status 1) are dropped unless IncludeSeeding is set.
-            var visible = tasks.Where(t => options.IncludeSeeding || Status(t) != 1).ToArray();
+            var visible = tasks.Where(t => options.IncludeSeeding || Status(t) != Seeding).ToArray();
             static bool DeleteFiles(DownloadTaskItem t, DownloaderDeleteOptions o) => o.DeleteFiles || (o.NoSeedsFiles && t.Seeds == 0);
             // Each remaining task goes into exactly one list: first the ids whose files stay, then
             // the ids whose files are deleted. For example, under NoSeedsFiles a task with zero

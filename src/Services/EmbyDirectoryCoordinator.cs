@@ -23,7 +23,7 @@ public sealed class EmbyDirectoryCoordinator
 {
     private readonly EmbyDirectoryDatabase _database;
     private readonly SemaphoreSlim _gate=new(1);
-    private HybridSyncCheckpoint _checkpoint=new((DateTimeOffset?)null,false,0,(DateTimeOffset?)null);
+    private HybridSyncCheckpoint _checkpoint=new(null,false,0,null);
     /// <summary>
     /// Starts true so a check is forced until a stored state with a matching Version is loaded.
     /// </summary>

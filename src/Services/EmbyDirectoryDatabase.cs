@@ -193,7 +193,7 @@ public sealed class EmbyDirectoryDatabase
         // Each read rehashes the body and rejects anything over 8,388,608 bytes (8 MiB), the same
         // ceiling Parse sets for a work, so corruption on disk surfaces as an exception instead of
         // wrong data.
-        var body=(byte[])r[0];if(body.Length>8388608||EmbyDirectoryCodec.Sha(body)!=r.GetString(2))throw new InvalidDataException("本地目录损坏");
+        var body=(byte[])r[0];if(body.Length>EmbyDirectoryCodec.BodyLimit||EmbyDirectoryCodec.Sha(body)!=r.GetString(2))throw new InvalidDataException("本地目录损坏");
         return(body,r.GetString(1),r.GetString(2));
     }
 
@@ -266,7 +266,7 @@ public sealed class EmbyDirectoryDatabase
             while(reader.Read())
             {
                 token.ThrowIfCancellationRequested();if(reader.IsDBNull(0))throw new InvalidDataException("旧库作品缺失");
-                var body=(byte[])reader[0];if(body.Length>8388608||EmbyDirectoryCodec.Sha(body)!=reader.GetString(1))throw new InvalidDataException("旧库作品损坏");
+                var body=(byte[])reader[0];if(body.Length>EmbyDirectoryCodec.BodyLimit||EmbyDirectoryCodec.Sha(body)!=reader.GetString(1))throw new InvalidDataException("旧库作品损坏");
             }
         }
         using var cmd=c.CreateCommand();
@@ -302,13 +302,13 @@ public static class EmbyDirectoryManifestReader
         // Each work needs a unique ID of 1 to 1024 characters, a valid digest, a size from 1 byte
         // to 8 MiB and at least one item. Every item must be in allowedParents and belong to only
         // one work.
-        foreach(var w in works)if(w.Id.Length is<1or>1024||!seen.Add(w.Id)||!EmbyHybridData.IsHexDigest(w.Digest)||w.Bytes is<1or>8388608||w.ItemIds.Length==0||w.ItemIds.Any(id=>!allowed.Contains(id)||!aliases.Add(id)))throw new InvalidDataException("目录身份、大小或权限冲突");
+        foreach(var w in works)if(w.Id.Length is<1or>1024||!seen.Add(w.Id)||!EmbyHybridData.IsHexDigest(w.Digest)||w.Bytes is<1or>EmbyDirectoryCodec.BodyLimit||w.ItemIds.Length==0||w.ItemIds.Any(id=>!allowed.Contains(id)||!aliases.Add(id)))throw new InvalidDataException("目录身份、大小或权限冲突");
         var chunks=JsonData.Array(raw,"chunks").Select(c=>new EmbyDirectoryChunk(JsonData.Text(c,"id"),JsonData.Text(c,"sha256"),checked((int)JsonData.Number(c,"bytes")),checked((int)JsonData.Number(c,"rawBytes")),JsonData.Array(c,"workIDs").Select(i=>i.GetString()??"").ToArray())).ToArray();
         var covered=new HashSet<string>();
         var chunkIds=new HashSet<string>();
         // Chunks need unique non-empty IDs, a valid hash, at most 8 MiB compressed and 32 MiB raw,
         // and known works that appear in no other chunk.
-        foreach(var c in chunks)if(c.Id.Length==0||!chunkIds.Add(c.Id)||!EmbyHybridData.IsHexDigest(c.Sha256)||c.Bytes is<1or>8388608||c.RawBytes is<1or>33554432||c.WorkIds.Length==0||c.WorkIds.Any(id=>!seen.Contains(id)||!covered.Add(id)))throw new InvalidDataException("目录分片清单无效");
+        foreach(var c in chunks)if(c.Id.Length==0||!chunkIds.Add(c.Id)||!EmbyHybridData.IsHexDigest(c.Sha256)||c.Bytes is<1or>EmbyDirectoryCodec.CompressedLimit||c.RawBytes is<1or>EmbyDirectoryCodec.RawLimit||c.WorkIds.Length==0||c.WorkIds.Any(id=>!seen.Contains(id)||!covered.Add(id)))throw new InvalidDataException("目录分片清单无效");
         // Since no work can appear in two chunks, set equality means every work is in exactly one
         // chunk.
         if(!covered.SetEquals(seen))throw new InvalidDataException("目录分片缺失");
