@@ -111,7 +111,7 @@ public static class PosterFileCache
     private static async Task AtomicAsync(string path, byte[] bytes, CancellationToken token)
     {
         Directory.CreateDirectory(Root);
-        // STE-280: 随机化临时文件名，避免并发写入同一路径时互相覆盖。
+        // 随机化临时文件名，避免并发写入同一路径时互相覆盖。
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         // Bytes land in the temp file first and Move then replaces the target, so readers see
         // either the old file or the complete new one. The finally block removes the temp file if
@@ -126,7 +126,7 @@ public static class PosterFileCache
         // The lock guards only the timestamp; the scan itself runs on the thread pool without it.
         lock (CleanupGate)
         {
-            // STE-273: 缓存上限清理纳入 1 小时节流 gate，避免每次保存都触发一次
+            // 缓存上限清理纳入 1 小时节流 gate，避免每次保存都触发一次
             if (DateTime.UtcNow - _lastCleanup < TimeSpan.FromHours(1)) return;
             _lastCleanup = DateTime.UtcNow;
         }
