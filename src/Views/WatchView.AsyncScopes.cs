@@ -1,6 +1,6 @@
 /*
- * Holds the small state objects that async work captures (the layout dialog's rows, once the
- * closure class tn here, are LibraryLayout_Click's local functions in WatchView.LibraryLayout.cs). The library-order sync and auto-cloud
+ * Holds the small state objects that async work captures (the layout dialog's rows are drawn by
+ * RenderRows, a local function of LibraryLayout_Click in WatchView.LibraryLayout.cs). The library-order sync and auto-cloud
  * checks tie work to the user who started it. A per-server refresh (MultiServerRefresh, which
  * RefreshMultiEmbyAsync runs for every account) fetches favourites, recent items, resume lists
  * and shelves with bounded concurrency and tags each item with its server. After each await the code
@@ -255,7 +255,7 @@ public sealed partial class WatchView : UserControl
         }
     }
 
-    private sealed partial class uk
+    private sealed partial class OtherServerSearchScope
     {
         public WatchView view;
         public EmbyItem item;

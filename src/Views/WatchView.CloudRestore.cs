@@ -1,6 +1,6 @@
 /*
  * Restores and drives the Emby connection behind the watch view. It restores a signed-in cloud
- * user's session and routes (its route-probe and route-switch closures wc and wb are local
+ * user's session and routes (its route probe and route switch, probeRouteAsync and applyRouteAsync, are local
  * functions of ShowRoutesPopup in WatchView.RouteDialog), matches items against an initial item, and toggles an item's
  * favorite or played flag. AutoRestoreCloudAsync keys all its state on the cloud uid and tracks
  * a single in-flight request in _autoCloudRequest. ChangeDetailStateAsync snapshots the session
@@ -28,47 +28,47 @@ namespace PelleNor.Views;
 public sealed partial class WatchView : UserControl
 {
     /// <summary>
-    /// Captured state for one catalog lookup. gwy and gxa accept an item that is the initial item
+    /// Captured state for one catalog lookup. MatchesInitial and MatchesInitialVersion accept an item that is the initial item
     /// or that lists it among its RelatedVersions, and their predicates are created once and cached
-    /// in gwv and gww.
+    /// in isInitial and isInitialVersion.
     /// </summary>
-    private sealed class wq
+    private sealed class CatalogLookupScope
     {
         public MainViewModel main;
         public EmbySession session;
         public EmbyItem initial;
         public SemaphoreSlim limit;
         public CancellationToken token;
-        public WatchView gwu;
+        public WatchView view;
         public Dictionary<string, IReadOnlyList<EmbyItem>> episodes;
-        public Func<EmbyItem, bool> gwv;
-        public Func<EmbyItem, bool> gww;
-        public wq()
+        public Func<EmbyItem, bool> isInitial;
+        public Func<EmbyItem, bool> isInitialVersion;
+        public CatalogLookupScope()
         {
         }
-        internal Task<JsonElement> gwx(string id, CancellationToken ct)
+        internal Task<JsonElement> FetchCatalogAsync(string id, CancellationToken ct)
         {
             return main.Portal.EmbyCatalogAsync(session, id, ct);
         }
-        internal bool gwy(EmbyItem g)
+        internal bool MatchesInitial(EmbyItem g)
         {
-            if (!(g.Id == initial.Id)) return g.RelatedVersions.Any(gwv ?? (gwv = gwz));
+            if (!(g.Id == initial.Id)) return g.RelatedVersions.Any(isInitial ?? (isInitial = IsInitial));
             return true;
         }
-        internal bool gwz(EmbyItem i)
+        internal bool IsInitial(EmbyItem i)
         {
             return i.Id == initial.Id;
         }
-        internal bool gxa(EmbyItem g)
+        internal bool MatchesInitialVersion(EmbyItem g)
         {
-            if (!(g.Id == initial.Id)) return g.RelatedVersions.Any(gww ?? (gww = gxb));
+            if (!(g.Id == initial.Id)) return g.RelatedVersions.Any(isInitialVersion ?? (isInitialVersion = IsInitialVersion));
             return true;
         }
-        internal bool gxb(EmbyItem v)
+        internal bool IsInitialVersion(EmbyItem v)
         {
             return v.Id == initial.Id;
         }
-        internal async Task gxc(string id)
+        internal async Task LoadEpisodeContextAsync(string id)
         {
             // Fetches episode context for one id under the shared limit. The lock serializes
             // writes when several calls run at once, and a failed fetch leaves no entry for that
@@ -76,7 +76,7 @@ public sealed partial class WatchView : UserControl
             await limit.WaitAsync(token);
             try
             {
-                var value = await gwu.EpisodeContextAsync(session, id, token);
+                var value = await view.EpisodeContextAsync(session, id, token);
                 lock (episodes) episodes[id] = value;
             }
             catch { }
@@ -84,16 +84,16 @@ public sealed partial class WatchView : UserControl
         }
     }
 
-    private sealed class xc
+    private sealed class SameIdFilter
     {
         public EmbyItem item;
-        public xc()
+        public SameIdFilter()
         {
         }
         /// <summary>
         /// Matches by Id against the captured item.
         /// </summary>
-        internal bool gyd(EmbyItem i)
+        internal bool Matches(EmbyItem i)
         {
             return i.Id == item.Id;
         }

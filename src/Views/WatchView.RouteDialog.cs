@@ -4,8 +4,8 @@
  * dictionaries. RefreshHistoryAsync starts the cloud exchange alongside the Emby request and falls
  * back to the plain list when the cloud side is late. ShowRoutesPopup renders one row per route
  * and tests every route when the dialog loads: a client of its own signs in on each route's
- * address with the cloud account (or the live session is used) and times a library read there (probeRouteAsync and applyRouteAsync were the closure
- * classes wc and wb of WatchView.CloudRestore). Add, copy, two-click delete and switch update the saved cloud
+ * address with the cloud account (or the live session is used) and times a library read there (probeRouteAsync and applyRouteAsync are the dialog's
+ * local functions that probe and switch a route). Add, copy, two-click delete and switch update the saved cloud
  * config, the main view and the rows. Boolean flags and a render generation counter keep tests,
  * edits and stale results from overlapping, and closing the dialog cancels throughput work.
  */

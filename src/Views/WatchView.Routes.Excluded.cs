@@ -7,7 +7,7 @@
  * / AddressWithoutScheme, EmbySession.Route / Active, FindAncestor, and EmbyClient, DeviceProfile,
  * EmbyHealth, EmbyRouteHealth, EmbyCloud. The built dialog, ShowRoutesPopup in WatchView.RouteDialog.cs,
  * carries their behaviour: the probe (10 s budget, "正在测试…", "超时或取消", "推荐") and the guarded
- * 25-second switch with feedback (the closure classes wc / wb of WatchView.CloudRestore); copy a route
+ * 25-second switch with feedback (its local functions probeRouteAsync / applyRouteAsync); copy a route
  * (EmbyRouteEditor.Copy, " 副本"); the two-click delete ("确认删除", reset on leaving the row);
  * the relay speed test (MeasureRouteThroughputAsync over MediaRelay.MeasureSpeedAsync, 32 MiB or
  * 10 s), the dialog over the player sitting above its overlay with _playerMenuOpen set; the cloud
