@@ -246,16 +246,16 @@ internal partial class DownloaderQBView
         priority.Click += (_, _) =>
         {
             var menu = new ContextMenu();
-            (string, int)[] levels = [("不下载", 0), ("普通", 1), ("高", 6), ("最高", 7)];
+            (string Label, int Priority)[] levels = [("不下载", 0), ("普通", 1), ("高", 6), ("最高", 7)];
             for (var i = 0; i < levels.Length; ++i)
             {
                 // Copying the tuple into a per-iteration local gives each handler its own level;
                 // capturing i would read its final value, 4, which is out of range.
                 var option = levels[i];
-                var item = new MenuItem { Header = option.Item1 };
+                var item = new MenuItem { Header = option.Label };
                 // The id list is copied from _files when the item is clicked, and the selection is
                 // kept after the reload.
-                item.Click += async (_, _) => await MutateAsync(() => _client.FilePriorityAsync(_config, _password, _task.Id, [.. _files], option.Item2));
+                item.Click += async (_, _) => await MutateAsync(() => _client.FilePriorityAsync(_config, _password, _task.Id, [.. _files], option.Priority));
                 menu.Items.Add(item);
             }
             menu.PlacementTarget = priority;

@@ -170,10 +170,10 @@ internal sealed partial class DownloaderQBView : UserControl, IDisposable
             Width = 52, Height = 52, CornerRadius = new CornerRadius(26), Background = Brush("AccentSoft"), Margin = new Thickness(0, 0, 12, 0),
             Child = new TextBlock { Text = "qB", FontSize = 20, FontWeight = FontWeights.Bold, Foreground = Brush("AccentColor"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         });
-        var title_panel = new StackPanel();
-        title_panel.Children.Add(Text(title, 18));
-        if (subtitle.Length > 0) title_panel.Children.Add(Text(subtitle, 11, true));
-        header.Children.Add(title_panel);
+        var titlePanel = new StackPanel();
+        titlePanel.Children.Add(Text(title, 18));
+        if (subtitle.Length > 0) titlePanel.Children.Add(Text(subtitle, 11, true));
+        header.Children.Add(titlePanel);
         _content.Children.Add(header);
     }
 

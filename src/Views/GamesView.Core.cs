@@ -145,10 +145,10 @@ public partial class GamesView : UserControl, IComponentConnector, IStyleConnect
         Tables.Visibility=tableItems.Length==0?Visibility.Collapsed:Visibility.Visible;
         foreach (var action in GameActionPresentation.Ordered(game,_kind,_tableOpen))
         {
-            var b=GameUi.Button(GameActionPresentation.Label(action,_kind,JsonData.Flag(self,"foldConfirm")),()=>RunAsync(()=>SubmitCardAsync(action)),true,true,false);
-            b.Background=GameUi.Color(GameActionPresentation.Fill(action.Key)); b.Foreground=Brushes.White;
-            if (b.Content is TextBlock text) text.Foreground=Brushes.White;
-            Actions.Children.Add(b);
+            var button=GameUi.Button(GameActionPresentation.Label(action,_kind,JsonData.Flag(self,"foldConfirm")),()=>RunAsync(()=>SubmitCardAsync(action)),true,true,false);
+            button.Background=GameUi.Color(GameActionPresentation.Fill(action.Key)); button.Foreground=Brushes.White;
+            if (button.Content is TextBlock text) text.Foreground=Brushes.White;
+            Actions.Children.Add(button);
         }
         History.ItemsSource=JsonData.Array(game,"history").Select(h=>{
             var settlement=JsonData.Get(JsonData.Get(h,"settlement"),"self");

@@ -64,34 +64,34 @@ public partial class GamesView
             status.Children.Add(GameUi.Text($"喂养 {JsonData.Number(stats, "feedCountToday", JsonData.Number(stats, "feedCount"))}/{JsonData.Number(stats, "feedMax", 3)} · 遛马 {JsonData.Number(stats, "walkCountToday", JsonData.Number(stats, "walkCount"))}/{JsonData.Number(stats, "walkMax", 4)}", 12, GameUi.Cyan));
             left.Children.Add(GameUi.Card(status, border: "#284353"));
             // Competitions
-            var competitions = GameUi.Stack(GameUi.Text("赛马", 20, null, true));
-            var competitions2 = JsonData.Get(horse, "competitions");
-            var official = JsonData.Get(competitions2, "official");
-            var match = JsonData.Get(competitions2, "match");
+            var competitionsCard = GameUi.Stack(GameUi.Text("赛马", 20, null, true));
+            var competitions = JsonData.Get(horse, "competitions");
+            var official = JsonData.Get(competitions, "official");
+            var match = JsonData.Get(competitions, "match");
             var cap = JsonData.Number(official, "maxEntrants");
             // The entrant cap is shown only when maxEntrants is above zero; a missing or zero cap
             // prints just the count.
-            competitions.Children.Add(GameUi.Text($"每日官方赛 · {JsonData.Text(official, "status")} · {JsonData.Number(official, "entrantCount")} 人{(cap > 0 ? $" / 上限 {cap}" : "")}", 13, GameUi.Gold));
+            competitionsCard.Children.Add(GameUi.Text($"每日官方赛 · {JsonData.Text(official, "status")} · {JsonData.Number(official, "entrantCount")} 人{(cap > 0 ? $" / 上限 {cap}" : "")}", 13, GameUi.Gold));
             // The join or leave choice is read from the same snapshot when clicked. A stale page
             // can therefore send the opposite of the server's current state until the next render.
-            competitions.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "免费报名", () => RunAsync(() => HorseActionAsync(JsonData.Flag(official, "joined") ? "official_leave" : "official_join", "", true), true), true, !dead, true));
+            competitionsCard.Children.Add(GameUi.Button(JsonData.Flag(official, "joined") ? "退出官方赛" : "免费报名", () => RunAsync(() => HorseActionAsync(JsonData.Flag(official, "joined") ? "official_leave" : "official_join", "", true), true), true, !dead, true));
             if (JsonData.Flag(match, "active"))
             {
-                competitions.Children.Add(GameUi.Text($"玩家养马赛 #{JsonData.Number(match, "roundId")} · 报名额 {JsonData.Number(match, "amount"):N0} · {JsonData.Number(match, "entrantCount")}/{JsonData.Number(match, "maxEntrants", 6)} 人", 13, GameUi.Cyan));
+                competitionsCard.Children.Add(GameUi.Text($"玩家养马赛 #{JsonData.Number(match, "roundId")} · 报名额 {JsonData.Number(match, "amount"):N0} · {JsonData.Number(match, "entrantCount")}/{JsonData.Number(match, "maxEntrants", 6)} 人", 13, GameUi.Cyan));
                 // Joining is disabled while the horse is dead or already entered; the button text
                 // switches to the joined label.
-                competitions.Children.Add(GameUi.Button(JsonData.Flag(match, "joined") ? "已加入" : "加入本局", () => RunAsync(() => HorseActionAsync("join", "", true), true), primary: true, enabled: !dead && !JsonData.Flag(match, "joined")));
+                competitionsCard.Children.Add(GameUi.Button(JsonData.Flag(match, "joined") ? "已加入" : "加入本局", () => RunAsync(() => HorseActionAsync("join", "", true), true), primary: true, enabled: !dead && !JsonData.Flag(match, "joined")));
             }
             else
             {
                 var amount = GameUi.Amount(LocalPreferences.Read("games.horseRaceAmount", "100"), v => LocalPreferences.Save("games.horseRaceAmount", v));
-                competitions.Children.Add(GameUi.Text("玩家养马赛 · 报名额", 13, GameUi.Cyan));
-                competitions.Children.Add(amount);
+                competitionsCard.Children.Add(GameUi.Text("玩家养马赛 · 报名额", 13, GameUi.Cyan));
+                competitionsCard.Children.Add(amount);
                 // The entry amount is checked at click time, inside the RunAsync lambda. "50" or
                 // "abc" throws before any request, while "100" creates the race and joins it.
-                competitions.Children.Add(GameUi.Button("创建并加入", () => RunAsync(() => { if (!long.TryParse(amount.Text, out var value) || value < 100) throw new InvalidOperationException("报名額应至少为 100 银元。"); return QuickCreateHorseAsync(value); }, true), primary: true, enabled: !dead));
+                competitionsCard.Children.Add(GameUi.Button("创建并加入", () => RunAsync(() => { if (!long.TryParse(amount.Text, out var value) || value < 100) throw new InvalidOperationException("报名額应至少为 100 银元。"); return QuickCreateHorseAsync(value); }, true), primary: true, enabled: !dead));
             }
-            left.Children.Add(GameUi.Card(competitions, border: "#284353"));
+            left.Children.Add(GameUi.Card(competitionsCard, border: "#284353"));
             // Feeding
             var feed = GameUi.Stack(GameUi.Text("马匹养护", 20, null, true));
             foreach (var item in JsonData.Array(horse, "feeds"))

@@ -32,19 +32,19 @@ public partial class GamesView : UserControl
         void RememberAmount(string value) => LocalPreferences.Save("game.amount." + kind, value);
         // Restores the last stake typed for this kind. Every keystroke is saved, valid or not, and
         // the value is checked only on create.
-        var @field = new TextBox { Width = 90, Text = LocalPreferences.Read("game.amount." + kind, ante.ToString()), HorizontalContentAlignment = HorizontalAlignment.Center };
-        @field.TextChanged += (_, _) => RememberAmount(@field.Text);
+        var anteBox = new TextBox { Width = 90, Text = LocalPreferences.Read("game.amount." + kind, ante.ToString()), HorizontalContentAlignment = HorizontalAlignment.Center };
+        anteBox.TextChanged += (_, _) => RememberAmount(anteBox.Text);
         Task CreateAsync()
         {
             // The amount must land on the step grid counted from min. With min 100, max 1000 and
             // step 50, 250 passes because (250-100)%50 = 0, while 220 leaves 20 and is rejected.
-            if (!long.TryParse(@field.Text, out var amount) || amount < min || amount > max || (amount - min) % step != 0)
+            if (!long.TryParse(anteBox.Text, out var amount) || amount < min || amount > max || (amount - min) % step != 0)
                 throw new InvalidOperationException($"底注应为 {min:N0}–{max:N0}，步长 {step:N0}。");
             return kind == "texas" ? QuickCreateTexasAsync(amount) : QuickCreateCardAsync(kind, amount);
         }
         return new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0), Children = {
             new TextBlock { Text = "底注", Style = (Style)FindResource("Sub"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) },
-            @field,
+            anteBox,
             new Button { Content = "快速开桌", Style = (Style)FindResource("P"), Margin = new Thickness(10, 0, 0, 0), Command = new AsyncRelayCommand(async () => await RunAsync(CreateAsync)) },
             new Button { Content = "进入", Margin = new Thickness(10, 0, 0, 0), Command = new AsyncRelayCommand(() => OpenGameAsync(kind, 0, false)) }
         } };

@@ -53,20 +53,20 @@ public partial class GamesView : UserControl
                 LocalPreferences.Save("games.luckyCount", value);
         }
         var cost = new TextBlock { Style = (Style)FindResource("Sub") };
-        var @field = new TextBox { Width = 70, Text = _luckyVisitCount, MaxLength = 4, HorizontalContentAlignment = HorizontalAlignment.Center };
+        var countBox = new TextBox { Width = 70, Text = _luckyVisitCount, MaxLength = 4, HorizontalContentAlignment = HorizontalAlignment.Center };
         // Free spins are used first. 5 spins with 2 free at 10 each estimate (5-2)*10 = 30. When
         // the free spins cover the count, Math.Max keeps the cost at 0.
-        void RefreshCost() => cost.Text = int.TryParse(@field.Text, out var n) && n > 0
+        void RefreshCost() => cost.Text = int.TryParse(countBox.Text, out var n) && n > 0
             ? $"优先使用免费次数 · 预计消耗 {Math.Max(0, n - Models.JsonData.Number(lucky, "freeSpins")) * Models.JsonData.Number(lucky, "costPerSpin"):N0} 银元"
             : "请输入有效抽奖次数";
-        @field.TextChanged += (_, _) => RefreshCost();
-        @field.TextChanged += (_, _) => RememberCount(@field.Text);
+        countBox.TextChanged += (_, _) => RefreshCost();
+        countBox.TextChanged += (_, _) => RememberCount(countBox.Text);
         RefreshCost();
         async Task SpinAsync()
         {
             // maxSpins is read again at click time, and a bad count is rejected before any key or
             // animation starts.
-            if (!int.TryParse(@field.Text, out var count) || count < 1 || count > Models.JsonData.Number(lucky, "maxSpins", 100)) throw new InvalidOperationException("抽奖次数超出范围。");
+            if (!int.TryParse(countBox.Text, out var count) || count < 1 || count > Models.JsonData.Number(lucky, "maxSpins", 100)) throw new InvalidOperationException("抽奖次数超出范围。");
             // 幂等键必须在用户点击抽奖时入册，覆盖所有路径（含请求阶段失败后以为按钮需释放而再点）
             var key = MutationKey($"lucky:{count}");
             wheel.StartWaiting();
@@ -108,7 +108,7 @@ public partial class GamesView : UserControl
                 stopButton,
                 new Button { Content = "✨ 抽奖", Style = (Style)FindResource("P"), Margin = new Thickness(0, 0, 10, 0), Command = new AsyncRelayCommand(() => RunAsync(SpinAsync)) },
                 new TextBlock { Text = "次数", Style = (Style)FindResource("Sub"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) },
-                @field, cost } },
+                countBox, cost } },
             new TextBlock { Text = "页面加载顺序：先读取 fruits.php?n=N 的奖项计划；视觉动画与 gameapi.php?act=luckySpin 并行，成功结果出现后才把实测停靠停在对应奖项。", Style = (Style)FindResource("Muted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) }
         } };
     }

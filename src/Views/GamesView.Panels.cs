@@ -39,9 +39,9 @@ if(options.Count==0) throw new InvalidOperationException("请至少选择一种�
 foreach(var f in fields){Services.LocalPreferences.Save("dice.selected."+f.Kind,f.Check.IsChecked==true);Services.LocalPreferences.Save("dice.amount."+f.Kind,f.Amount.Text);if(automation)Services.LocalPreferences.Save("dice.pause."+f.Kind,f.Pause?.IsChecked==true);}
 if(automation){
 // Zero rounds passes this check; negative, non-numeric or more than 1000 rounds throw.
-int ar=GameDice.Rounds(rounds.Text);
+int roundCount=GameDice.Rounds(rounds.Text);
 Services.LocalPreferences.Save("dice.rounds",rounds.Text);
-await view.Portal.DiceAutomationAsync("start",options,ar,fields.Where(f=>f.Pause?.IsChecked==true).Select(f=>GameDice.Code(f.Kind)).ToArray(),cancellation.Token);
+await view.Portal.DiceAutomationAsync("start",options,roundCount,fields.Where(f=>f.Pause?.IsChecked==true).Select(f=>GameDice.Code(f.Kind)).ToArray(),cancellation.Token);
 }
 else{
 int sent=0;
@@ -77,9 +77,9 @@ sealed class DicePanel
  // amounts "100" and "abc" total 100.
  total.Text=$"合计 {fields.Where(f=>f.Check.IsChecked==true).Sum(f=>long.TryParse(f.Amount.Text,out long v)&&v>0&&v<1000000000L?v:0):N0} 魔力";
  }
- internal void AmountChanged(object a,TextChangedEventArgs b){UpdateTotal();}
- internal void SelectionChecked(object a,RoutedEventArgs b){UpdateTotal();}
- internal void SelectionUnchecked(object a,RoutedEventArgs b){UpdateTotal();}
+ internal void AmountChanged(object sender,TextChangedEventArgs e){UpdateTotal();}
+ internal void SelectionChecked(object sender,RoutedEventArgs e){UpdateTotal();}
+ internal void SelectionUnchecked(object sender,RoutedEventArgs e){UpdateTotal();}
  internal Task Continue(){return view.RunAsync(()=>view.SubmitDicePageAsync(false),true);}
  /// <summary>
  /// A state of "RUNNING" sends pause; any other state sends resume.
@@ -107,8 +107,8 @@ sealed class GameChat
  public string lastText=null!;public long lastReply;public string requestKey=null!;
  public CheckBox subscribed=null!;
  public DispatcherTimer timer=null!;
- internal void SubscriptionChecked(object a,RoutedEventArgs b){subscriptionChanged=true;}
- internal void SubscriptionUnchecked(object a,RoutedEventArgs b){subscriptionChanged=true;}
+ internal void SubscriptionChecked(object sender,RoutedEventArgs e){subscriptionChanged=true;}
+ internal void SubscriptionUnchecked(object sender,RoutedEventArgs e){subscriptionChanged=true;}
  /// <summary>
  /// Only unseen ids are added, in ascending id order, after the existing messages. The oldest
  /// entries are then dropped so that at most 80 remain.
@@ -129,8 +129,8 @@ sealed class GameChat
    ApplySnapshot(result);
   }catch(OperationCanceledException){}catch(Exception x){dialog.Notice(x.Message);}finally{busy=false;}
  }
- internal async void SendMessage(object a,RoutedEventArgs b){
-  if(sending)return;sending=true;((UIElement)send).IsEnabled=false;
+ internal async void SendMessage(object sender,RoutedEventArgs e){
+  if(sending)return;sending=true;send.IsEnabled=false;
   var text=draft.Text.Trim();
   // The selected message becomes the reply target; 0 means the message is not a reply.
   var reply=(timeline.SelectedItem as CommunityChatMessage)?.Id??0;
@@ -146,18 +146,18 @@ sealed class GameChat
    timeline.UnselectAll();
    requestKey="";
    dialog.Notice("消息已发送。");
-  }catch(OperationCanceledException){}catch(Exception x){dialog.Notice(x.Message);}finally{sending=false;((UIElement)send).IsEnabled=true;}
+  }catch(OperationCanceledException){}catch(Exception x){dialog.Notice(x.Message);}finally{sending=false;send.IsEnabled=true;}
  }
  internal Task SaveSubscriptionAsync(){
   if(!subscriptionChanged)return Task.CompletedTask;
   return view.Portal.SetGameChatSubscriptionAsync(kind,round,subscribed.IsChecked==true,cancel.Token);
  }
- internal async void OnOpened(object a,EventArgs b){await SyncAsync();}
- internal async void StartupSync(object a,RoutedEventArgs b){await SyncAsync();timer.Start();}
+ internal async void OnOpened(object sender,EventArgs e){await SyncAsync();}
+ internal async void StartupSync(object sender,RoutedEventArgs e){await SyncAsync();timer.Start();}
  /// <summary>
  /// Cancelling the shared token ends any poll or send still in flight.
  /// </summary>
- internal void OnClosed(object a,EventArgs b){timer.Stop();cancel.Cancel();}
+ internal void OnClosed(object sender,EventArgs e){timer.Stop();cancel.Cancel();}
 }
 sealed partial class HorsePanel
 {
@@ -167,7 +167,7 @@ public GamesView view=null!;
 public TextBox race=null!;
 public JsonElement match;
 public JsonElement official;
-internal void FeedChanged(object a,SelectionChangedEventArgs b){Services.LocalPreferences.Save("games.horseFeed",picker.SelectedIndex);}
+internal void FeedChanged(object sender,SelectionChangedEventArgs e){Services.LocalPreferences.Save("games.horseFeed",picker.SelectedIndex);}
 internal async Task ChooseHorseAsync(){
 // Nothing happens when no feed is selected.
 if(picker.SelectedIndex<0)return;

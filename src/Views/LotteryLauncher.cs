@@ -46,10 +46,9 @@ internal sealed class LotteryCenterWindow:LotteryWindowBase
         root.RowDefinitions.Add(new RowDefinition());
         Body.Children.Add(root);
         WrapPanel buttons=new();
-        foreach(var item in new[]{("create","发布抽奖"),("created","发布记录"),("participated","参与记录"),("won","中奖记录")})
+        foreach(var (key,title) in new[]{("create","发布抽奖"),("created","发布记录"),("participated","参与记录"),("won","中奖记录")})
         {
-            string key=item.Item1;
-            buttons.Children.Add(GameUi.Button(item.Item2,()=>SelectAsync(key)));
+            buttons.Children.Add(GameUi.Button(title,()=>SelectAsync(key)));
         }
         root.Children.Add(buttons);Grid.SetRow(_page,1);root.Children.Add(_page);
         _form=new(model);

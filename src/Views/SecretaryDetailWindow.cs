@@ -409,13 +409,13 @@ public sealed class SecretaryDetailWindow : Window
     {
         var grid = new StackPanel();
         grid.Children.Add(SecretaryUi.Text("此刻的她 · 全部公开属性", 22, "AccentColor"));
-        var a = JsonData.Get(life, "attributes");
+        var attributes = JsonData.Get(life, "attributes");
         var panel = new WrapPanel();
-        if (a.ValueKind == JsonValueKind.Object)
+        if (attributes.ValueKind == JsonValueKind.Object)
         {
             // Sorting by key keeps the card order stable across rebuilds, whatever order the
             // server sends.
-            foreach (var property in a.EnumerateObject().OrderBy(p => p.Name))
+            foreach (var property in attributes.EnumerateObject().OrderBy(p => p.Name))
             {
                 var card = new StackPanel { Width = 190, Margin = new Thickness(0, 0, 18, 18) };
                 // Keys without a display name are shown raw.

@@ -135,15 +135,15 @@ public sealed class SecretaryOverlay : StackPanel
         _wasActive = SecretaryActivity.ActiveDrop(_session.Drop, _session.Now);
         if (_wasActive)
         {
-            var d = _session.Drop;
+            var drop = _session.Drop;
             var text = new StackPanel();
-            text.Children.Add(new ChatMessageText { MessageText = "✨ " + JsonData.Text(d, "title", "呲呲呲掉落"), FontSize = 15, Foreground = SecretaryUi.Brush(AppAppearance.Light ? "PrimaryText" : "AccentColor") });
-            text.Children.Add(SecretaryUi.Text($"剩余 {JsonData.Number(d, "remainingCount")}/{JsonData.Number(d, "totalCount")} 份", 13, "PrimaryText"));
+            text.Children.Add(new ChatMessageText { MessageText = "✨ " + JsonData.Text(drop, "title", "呲呲呲掉落"), FontSize = 15, Foreground = SecretaryUi.Brush(AppAppearance.Light ? "PrimaryText" : "AccentColor") });
+            text.Children.Add(SecretaryUi.Text($"剩余 {JsonData.Number(drop, "remainingCount")}/{JsonData.Number(drop, "totalCount")} 份", 13, "PrimaryText"));
             // When canClaim is false, disabledReason is shown, or the default text if it is
             // absent.
-            text.Children.Add(SecretaryUi.Text(JsonData.Flag(d, "canClaim") ? $"本时段已领 {JsonData.Number(d, "myClaimCount")}/{JsonData.Number(d, "claimLimit")} · 去领取" : JsonData.Text(d, "disabledReason", "本时段已领满"), 11, "MutedText"));
-            var b = SecretaryUi.Button("", () => Open(false)); b.Content = text; b.Padding = new(0);
-            Children.Add(SecretaryUi.Card(b));
+            text.Children.Add(SecretaryUi.Text(JsonData.Flag(drop, "canClaim") ? $"本时段已领 {JsonData.Number(drop, "myClaimCount")}/{JsonData.Number(drop, "claimLimit")} · 去领取" : JsonData.Text(drop, "disabledReason", "本时段已领满"), 11, "MutedText"));
+            var button = SecretaryUi.Button("", () => Open(false)); button.Content = text; button.Padding = new(0);
+            Children.Add(SecretaryUi.Card(button));
         }
         // Any session message becomes the tooltip of the whole overlay, and an empty message
         // clears it.

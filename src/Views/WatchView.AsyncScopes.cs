@@ -194,14 +194,14 @@ public sealed partial class WatchView : UserControl
                         }).ToArray();
                     }
 
-                    EmbyServerFeed value2 = new EmbyServerFeed(ItemsForAccount(await resume), ItemsForAccount(await favorites), ItemsForAccount(await recentMovies), ItemsForAccount(await recentEpisodes), await shelves);
+                    EmbyServerFeed feed = new EmbyServerFeed(ItemsForAccount(await resume), ItemsForAccount(await favorites), ItemsForAccount(await recentMovies), ItemsForAccount(await recentEpisodes), await shelves);
                     if (builtIn)
                     {
-                        view._mainEmbyFeed = value2;
+                        view._mainEmbyFeed = feed;
                     }
                     else
                     {
-                        view._externalFeeds[account.Id] = value2;
+                        view._externalFeeds[account.Id] = feed;
                     }
                     // A successful refresh clears any earlier error for this account before the
                     // combined view is rebuilt.
@@ -247,11 +247,11 @@ public sealed partial class WatchView : UserControl
 
         internal System.Collections.Generic.IReadOnlyList<EmbyItem> ReplaceResume(System.Collections.Generic.IReadOnlyList<EmbyItem> previous)
         {
-            System.Collections.Generic.IEnumerable<EmbyItem> enumerable = previous.Where((EmbyItem row) => row.Id != item.Id);
+            System.Collections.Generic.IEnumerable<EmbyItem> others = previous.Where((EmbyItem row) => row.Id != item.Id);
             // Removes any existing row with the same Id, then puts the updated item first unless
             // it is at least 95% watched. With 3600 s runtime, 1800 s (0.5) goes to the front,
             // while 3500 s (about 0.97) leaves it out. A runtime of zero or less always keeps it.
-            return ((item.RuntimeSeconds <= 0.0 || seconds / item.RuntimeSeconds < 0.95) ? enumerable.Prepend(updated) : enumerable).ToArray();
+            return ((item.RuntimeSeconds <= 0.0 || seconds / item.RuntimeSeconds < 0.95) ? others.Prepend(updated) : others).ToArray();
         }
     }
 

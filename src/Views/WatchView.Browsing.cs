@@ -431,7 +431,7 @@ public sealed partial class WatchView : UserControl
             // Episodes of every version in the metadata are merged into a single list by
             // EmbyCatalog.MergeEpisodes.
             var cache = await LoadVersionMetadataAsync(session, series);
-            var filtered = EmbyCatalog.MergeEpisodes(cache.Item2.Values.SelectMany(items => items));
+            var filtered = EmbyCatalog.MergeEpisodes(cache.Groups.Values.SelectMany(items => items));
             if (generation != _browseGeneration || session != _session) return;
             // An empty merge only reports the situation and leaves the current view as it is.
             if (filtered.Count == 0) { ItemCountText.Text = "此剧集没有可播放的单集。"; return; }

@@ -47,14 +47,14 @@ public sealed partial class WatchView
         {
             // Binding a TcpListener to port 0 makes the system pick a free loopback port. That
             // listener is then stopped so the HttpListener can take the same port.
-            var port=new TcpListener(IPAddress.Loopback,0); port.Start(); var freePort=((IPEndPoint)port.LocalEndpoint).Port; port.Stop(); using var listener=new HttpListener(); listener.Prefixes.Add($"http://127.0.0.1:{freePort}/");
+            var probe=new TcpListener(IPAddress.Loopback,0); probe.Start(); var freePort=((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); using var listener=new HttpListener(); listener.Prefixes.Add($"http://127.0.0.1:{freePort}/");
             // The landscape fixture is 1200x600 (2:1) and the portrait fixture is 300x600 (1:2),
             // so the cache's orientation check has one image of each kind.
             listener.Start(); var landscape=FixtureArtwork(1200,600); var portrait=FixtureArtwork(300,600);
             // Any URL containing "portrait" gets the portrait bytes and every other URL gets the
             // landscape bytes. Stopping the listener makes GetContextAsync throw, and the catch
             // ends the loop, so awaiting serve finishes after Stop.
-            var serve=Task.Run(async()=>{try{while(listener.IsListening){var c=await listener.GetContextAsync(); var bytes=c.Request.RawUrl!.Contains("portrait")?portrait:landscape; c.Response.ContentType="image/jpeg";c.Response.ContentLength64=bytes.Length;await c.Response.OutputStream.WriteAsync(bytes);c.Response.Close();}}catch(Exception){}});
+            var serve=Task.Run(async()=>{try{while(listener.IsListening){var context=await listener.GetContextAsync(); var bytes=context.Request.RawUrl!.Contains("portrait")?portrait:landscape; context.Response.ContentType="image/jpeg";context.Response.ContentLength64=bytes.Length;await context.Response.OutputStream.WriteAsync(bytes);context.Response.Close();}}catch(Exception){}});
             var session=new EmbySession($"http://127.0.0.1:{freePort}","local-fixture","inspection","inspection","test");
             var item=new EmbyItem("fixture","本地布局验证 · 横向大海报","Series","验证轮播标点、固定操作区、滚动融合与缓存恢复。此图片为布局样例。","", "", "",2026,0,0,0,false,false,false,false,null){BackdropUrl=session.ServerUrl+"/landscape.jpg"};
             // The check passes only if the cache returns null for the portrait image.
@@ -81,9 +81,9 @@ public sealed partial class WatchView
                 // transparent.
                 if(offset==0 && (WatchToolbar.Opacity!=1||HeroBackground.Opacity!=0)) throw new Exception("Initial hero transparency");
                 if(offset>80 && WatchToolbar.IsHitTestVisible) throw new Exception("Hidden toolbar intercepts clicks");
-                var b=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32);b.Render(this);var p=new PngBitmapEncoder();p.Frames.Add(BitmapFrame.Create(b));
+                var bitmap=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32);bitmap.Render(this);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 // The loop writes hero-0.png and hero-120.png.
-                using var file=File.Create(Path.Combine(root,$"hero-{offset}.png"));p.Save(file);
+                using var file=File.Create(Path.Combine(root,$"hero-{offset}.png"));encoder.Save(file);
             }
             // This line is reached only when every check above has passed without throwing, so all
             // the flags are written as true.
@@ -98,8 +98,8 @@ public sealed partial class WatchView
     private static byte[] FixtureArtwork(int width,int height)
     {
         var visual=new DrawingVisual();using(var context=visual.RenderOpen()) context.DrawRectangle(new LinearGradientBrush(Colors.DarkSlateBlue,Colors.Teal,25),null,new Rect(0,0,width,height));
-        var bitmap=new RenderTargetBitmap(width,height,96,96,PixelFormats.Pbgra32);bitmap.Render(visual);var enc=new JpegBitmapEncoder();enc.Frames.Add(BitmapFrame.Create(bitmap));
-        using var stream=new MemoryStream();enc.Save(stream);return stream.ToArray();
+        var bitmap=new RenderTargetBitmap(width,height,96,96,PixelFormats.Pbgra32);bitmap.Render(visual);var encoder=new JpegBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream=new MemoryStream();encoder.Save(stream);return stream.ToArray();
     }
     private async Task RefreshFavoritesAsync(CancellationToken token=default)
     {

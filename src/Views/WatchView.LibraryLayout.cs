@@ -164,15 +164,15 @@ public sealed partial class WatchView : UserControl
             // Clearing first keeps a re-render after an edit from appending a second copy of every
             // row.
             rows.Children.Clear();
-            DockPanel dockPanel = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 14.0) };
-            Button button2 = new Button { Content = "完成" };
-            button2.Click += CloseDialog;
+            DockPanel header = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 14.0) };
+            Button doneButton = new Button { Content = "完成" };
+            doneButton.Click += CloseDialog;
             // The title TextBlock is added last and undocked, so it fills the space left of the
             // right-docked button.
-            DockPanel.SetDock(button2, Dock.Right);
-            dockPanel.Children.Add(button2);
-            dockPanel.Children.Add(new TextBlock { Text = "媒体库显隐与排序", FontSize = 21.0, FontWeight = FontWeights.Bold });
-            rows.Children.Add(dockPanel);
+            DockPanel.SetDock(doneButton, Dock.Right);
+            header.Children.Add(doneButton);
+            header.Children.Add(new TextBlock { Text = "媒体库显隐与排序", FontSize = 21.0, FontWeight = FontWeights.Bold });
+            rows.Children.Add(header);
             // Maps each entry of _allShelves to its library, then lets the current layout put them
             // in order. The same list is passed to Move, so moves work on the order the user sees.
             IReadOnlyList<EmbyLibrary> libraries = _libraryLayout.Ordered(_allShelves.Select(shelf => shelf.Library));
@@ -181,28 +181,28 @@ public sealed partial class WatchView : UserControl
                 // Declared inside the loop so each button's closure captures its own library
                 // rather than the last one.
                 EmbyLibrary library = libraries[i];
-                DockPanel dockPanel2 = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 10.0) };
+                DockPanel row = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 10.0) };
                 // The label follows whether the library's Id is in the layout's Hidden set;
                 // pressing it toggles that membership.
-                Button button4 = new Button { Content = (!_libraryLayout.Hidden.Contains(library.Id)) ? "隐藏" : "显示", Margin = new Thickness(0.0, 0.0, 10.0, 0.0) };
+                Button toggleButton = new Button { Content = (!_libraryLayout.Hidden.Contains(library.Id)) ? "隐藏" : "显示", Margin = new Thickness(0.0, 0.0, 10.0, 0.0) };
                 // Toggle yields the layout to apply; ApplyLayout saves it and re-renders, which
                 // also flips this label.
-                button4.Click += (_, _) => ApplyLayout(_libraryLayout.Toggle(library.Id));
-                DockPanel.SetDock(button4, Dock.Left);
-                dockPanel2.Children.Add(button4);
+                toggleButton.Click += (_, _) => ApplyLayout(_libraryLayout.Toggle(library.Id));
+                DockPanel.SetDock(toggleButton, Dock.Left);
+                row.Children.Add(toggleButton);
                 Button downButton = new Button { Content = "↓", IsEnabled = (i < libraries.Count - 1), ToolTip = ("下移" + library.Name) };
                 downButton.Click += (_, _) => ApplyLayout(_libraryLayout.Move(libraries, library.Id, 1));
                 // Docked right before the up button, so it sits at the far right with the up
                 // button to its left.
                 DockPanel.SetDock(downButton, Dock.Right);
-                dockPanel2.Children.Add(downButton);
+                row.Children.Add(downButton);
                 // Disabled on the first row, matching the down button's guard at the other end.
-                Button button6 = new Button { Content = "↑", IsEnabled = (i > 0), ToolTip = ("上移" + library.Name), Margin = new Thickness(0.0, 0.0, 6.0, 0.0) };
-                button6.Click += (_, _) => ApplyLayout(_libraryLayout.Move(libraries, library.Id, -1));
-                DockPanel.SetDock(button6, Dock.Right);
-                dockPanel2.Children.Add(button6);
-                dockPanel2.Children.Add(new TextBlock { Text = library.Name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-                rows.Children.Add(dockPanel2);
+                Button upButton = new Button { Content = "↑", IsEnabled = (i > 0), ToolTip = ("上移" + library.Name), Margin = new Thickness(0.0, 0.0, 6.0, 0.0) };
+                upButton.Click += (_, _) => ApplyLayout(_libraryLayout.Move(libraries, library.Id, -1));
+                DockPanel.SetDock(upButton, Dock.Right);
+                row.Children.Add(upButton);
+                row.Children.Add(new TextBlock { Text = library.Name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+                rows.Children.Add(row);
             }
         }
 

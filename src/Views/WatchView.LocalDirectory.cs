@@ -240,8 +240,8 @@ public sealed partial class WatchView
         if (!HybridBrowsing || hybrid is null) return false;
         // Cancels when either the caller's token or the hybrid lifetime ends.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, _hybridLifetime!.Token);
-        EmbyPublicDetail? public_;
-        try { public_ = await hybrid.ReadPublicDetailAsync(initial.Type == "Episode" && initial.SeriesId.Length > 0 ? initial.SeriesId : initial.Id, linked.Token); }
+        EmbyPublicDetail? publicDetail;
+        try { publicDetail = await hybrid.ReadPublicDetailAsync(initial.Type == "Episode" && initial.SeriesId.Length > 0 ? initial.SeriesId : initial.Id, linked.Token); }
         catch (OperationCanceledException) when (linked.IsCancellationRequested) { throw; }
         catch
         {
@@ -258,12 +258,12 @@ public sealed partial class WatchView
         if (session != _session || !ReferenceEquals(hybrid, _hybrid)
             || generation != _detailGeneration)
             return true;
-        if (public_ is null)
+        if (publicDetail is null)
         {
             if (initial.DirectoryKind.Length > 0) DetailStatus.Text = "共享资料暂未就绪，请刷新后重试";
             return initial.DirectoryKind.Length > 0;
         }
-        var remote = public_.Catalog;
+        var remote = publicDetail.Catalog;
         _publicDirectoryDetail = remote;
         // Prefers the related entry matching the requested id, otherwise the first; an empty list
         // returns false.

@@ -208,8 +208,8 @@ public sealed partial class WatchView : UserControl
       return Task.CompletedTask;
    };
 
-   private EmbyItem ParseCatalogEntry(EmbySession session, (JsonElement, string) entry) =>
-       _emby.ParseCatalogItem(entry.Item1, session, entry.Item2);
+   private EmbyItem ParseCatalogEntry(EmbySession session, (JsonElement Entry, string Work) entry) =>
+       _emby.ParseCatalogItem(entry.Entry, session, entry.Work);
 
    private bool IsLibraryVisible(EmbyLibrary library) => !_libraryLayout.Hidden.Contains(library.Id);
 

@@ -51,7 +51,7 @@ public sealed partial class WatchView
                 var map = store.LibraryMap();
                 // Entries that ParseCatalogEntry cannot turn into an EmbyItem are dropped by
                 // OfType before the library mapping is applied.
-                return home.Item2.Values
+                return home.Cached.Values
                     .Select(entry => ParseCatalogEntry(session, entry))
                     .OfType<EmbyItem>()
                     .Select(item => MapEpisodeLibrary(map, item))

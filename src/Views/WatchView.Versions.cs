@@ -94,7 +94,7 @@ public sealed partial class WatchView
         // The item is appended before DistinctBy, so the member list always holds at least the
         // item itself.
         var members = (match?.RelatedVersions ?? initial.RelatedVersions).Append(initial).DistinctBy(v => v.Id).Select(PelleNor.Models.EmbyEpisodeIdentity.PlaybackEpisode).ToArray();
-        foreach (var group2 in members.Where(i => i.Type == "Episode").GroupBy(i => i.SeriesId)) episodes[group2.Key] = group2.ToArray();
+        foreach (var group in members.Where(i => i.Type == "Episode").GroupBy(i => i.SeriesId)) episodes[group.Key] = group.ToArray();
         // Virtual ids are skipped because only real series ids are fetched below; empty SeriesId
         // values are filtered out too.
         var seriesIds = members.Where(i => i.Type == "Series" && !PelleNor.Models.EmbyEpisodeIdentity.IsVirtual(i.Id)).Select(i => i.Id)
