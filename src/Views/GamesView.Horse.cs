@@ -160,7 +160,7 @@ public partial class GamesView
             var split = route.Split(':');
             // "texas:42" opens texas with id 42 and a third argument of true. "dice" opens with 0
             // and false. "texas:abc" gets id 0 but still true, because a second part exists.
-            await OpenGameAsync(split[0], split.Length > 1 && long.TryParse(split[1], out var sid) ? sid : 0, split.Length > 1);
+            await OpenGameAsync(split[0], split.Length > 1 && long.TryParse(split[1], out var round) ? round : 0, split.Length > 1);
         }
         finally { _routing = false; }
     }

@@ -311,13 +311,13 @@ namespace PelleNor.Views
         /// Only name actions (adopt and rename) and "start" open a form. Every other action is
         /// forwarded at once to SubmitHorseAsync.
         /// </summary>
-        private Task HorseDialogAsync(string action, string title, bool name = false, string value = "", bool race = false)
+        private Task HorseDialogAsync(string action, string title, bool askName = false, string value = "", bool race = false)
         {
-            if (!name && action != "start") return SubmitHorseAsync(action, value, race, 0);
+            if (!askName && action != "start") return SubmitHorseAsync(action, value, race, 0);
             var dialog = new FormDialog(this, title, 540);
             // The field asks for a name or for an entry amount that defaults to "100". The early
             // return above means input is never null when used.
-            var input = name ? dialog.Field("马匹名称") : action == "start" ? dialog.Field("参赛银元", "100") : null;
+            var input = askName ? dialog.Field("马匹名称") : action == "start" ? dialog.Field("参赛银元", "100") : null;
             dialog.Text("填写参数后直接提交到社区服务端。");
             // The key is fixed for this dialog, so retries after a failed submit reuse it.
             string key = "windows_" + Guid.NewGuid().ToString("N");
@@ -327,13 +327,13 @@ namespace PelleNor.Views
                 // The amount is parsed and checked only for "start"; other actions send 0.
                 if (action == "start" && (!long.TryParse(input.Text, out amount) || amount <= 0)) throw new InvalidOperationException("请输入有效参赛金额。");
 
-                if (name && string.IsNullOrWhiteSpace(input.Text))
+                if (askName && string.IsNullOrWhiteSpace(input.Text))
                 {
                     throw new InvalidOperationException("请输入马匹名称。");
                 }
                 // Name actions send the trimmed input. Others send the value the caller passed,
                 // such as a feed key, together with the race flag and amount.
-                var response = await Portal.HorseActionAsync(action, name ? input.Text.Trim() : value, race, amount, key, _lifetime.Token);
+                var response = await Portal.HorseActionAsync(action, askName ? input.Text.Trim() : value, race, amount, key, _lifetime.Token);
                 Render(response);
                 await Main.RefreshAfterGameAsync();
             });

@@ -71,11 +71,11 @@ public partial class GamesView
             // stored. Each edit is persisted, so the next card build shows the last stake.
             var field = GameUi.Amount(LocalPreferences.Read($"game.amount.{kind}", minimum.ToString()), value => LocalPreferences.Save($"game.amount.{kind}", value));
             var canCreate = GameLobby.CanCreate(kind, game);
-            var busy = JsonData.Flag(game, "active");
+            var roundActive = JsonData.Flag(game, "active");
             // An active flag only counts as "round in progress" for tenhalf and texas; for other
             // kinds a disabled button reads as not creatable.
-            if (busy && kind is not ("tenhalf" or "texas")) busy = false;
-            var create = GameUi.Button(canCreate ? "⊕ 快捷创建" : busy ? "本局进行中" : "暂不可创建", () => CreateTableAsync(kind, field.Text), true, canCreate, true);
+            if (roundActive && kind is not ("tenhalf" or "texas")) roundActive = false;
+            var create = GameUi.Button(canCreate ? "⊕ 快捷创建" : roundActive ? "本局进行中" : "暂不可创建", () => CreateTableAsync(kind, field.Text), true, canCreate, true);
             panel.Children.Add(GameVisuals.QuickRow(field, create));
             if (kind == "tenhalf" && game.ValueKind == JsonValueKind.Object)
             {
@@ -206,11 +206,11 @@ public partial class GamesView
         var order = _lobbyOrder.ToList();
         var list = dialog.MultiChoice("拖动或使用箭头调整顺序", order.Select(Title).ToArray(), "");
         list.AllowDrop = true;
-        list.PreviewMouseMove += (_, wheelEvent) =>
+        list.PreviewMouseMove += (_, moveEvent) =>
         {
             // Only starts a drag while the left button is held and some row is selected.
-            if (wheelEvent.LeftButton != System.Windows.Input.MouseButtonState.Pressed || list.SelectedIndex < 0) return;
-            var point = wheelEvent.GetPosition(list);
+            if (moveEvent.LeftButton != System.Windows.Input.MouseButtonState.Pressed || list.SelectedIndex < 0) return;
+            var point = moveEvent.GetPosition(list);
             if (System.Windows.Media.VisualTreeHelper.HitTest(list, point)?.VisualHit is DependencyObject hit)
             {
                 // Walks up from the hit visual to the enclosing ListBoxItem and selects it, so the

@@ -97,12 +97,12 @@ public partial class GamesView : UserControl
         // gives 本轮合计：100 魔力（2 笔）.
         void UpdateTotal()
         {
-            long enabled = form.Count(item => item.Checked.IsChecked == true);
+            long checkedCount = form.Count(item => item.Checked.IsChecked == true);
             long sum = form.Where(item => item.Checked.IsChecked == true)
                 .Sum(item => long.TryParse(item.Amount.Text, out var value)
                     ? value : 0);
-            total.Text = enabled == 0 ? "请选择下注选项"
-                : $"本轮合计：{sum:N0} 魔力（{enabled} 笔）";
+            total.Text = checkedCount == 0 ? "请选择下注选项"
+                : $"本轮合计：{sum:N0} 魔力（{checkedCount} 笔）";
         }
         // The handlers are attached only after the whole form list is built, because UpdateTotal
         // reads every entry. The direct call after the loop sets the starting text.

@@ -58,8 +58,8 @@ public partial class HomeView : UserControl
         {
             // The profile uid is used only when authenticated. A signed-out user and a missing
             // profile both give 0.
-            var marker = model.IsAuthenticated ? model.Profile?.Uid ?? 0 : 0;
-            var entries = watch.HomeWatchEntries(marker);
+            var uid = model.IsAuthenticated ? model.Profile?.Uid ?? 0 : 0;
+            var entries = watch.HomeWatchEntries(uid);
             // The arrays are compared element by element. Unchanged entries keep the existing
             // visuals, and the scroll positions of their rows, in place.
             if (previous?.SequenceEqual(entries) == true) return;

@@ -163,9 +163,9 @@ public sealed class ScratchView : StackPanel
         {
             // Price of the unopened cells; for example, 3 opened at cost 100 gives 6 × 100 = 600.
             // Cost falls back to 100.
-            var remaining = (9 - card.Opened) * (snapshot?.Cost ?? 100);
+            var remainingCost = (9 - card.Opened) * (snapshot?.Cost ?? 100);
             _actions.Children.Add(GameUi.Row(
-                GameUi.Button($"一键刮开 · {remaining:N0} 银元", () => ActAsync("all"), true, canAct, true),
+                GameUi.Button($"一键刮开 · {remainingCost:N0} 银元", () => ActAsync("all"), true, canAct, true),
                 GameUi.Button("放弃本张", () => ActAsync("abandon"), false, canAct, false)));
         }
         else

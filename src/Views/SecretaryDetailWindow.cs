@@ -131,14 +131,14 @@ public sealed class SecretaryDetailWindow : Window
         {
             // The id field used for matching depends on the mode: lifeId for the archive, roundId
             // for a drop.
-            var prefix = _life ? "lifeId" : "roundId";
+            var idKey = _life ? "lifeId" : "roundId";
             var updated = _life ? _session.Life : _session.Drop;
-            var prev = JsonData.Text(_original, prefix, "");
-            var upd = JsonData.Text(updated, prefix, "");
+            var originalId = JsonData.Text(_original, idKey, "");
+            var updatedId = JsonData.Text(updated, idKey, "");
             // Adopts the session's record when it exists and carries the same id as the shown one.
             // For example, round R5 stays bound to the newer R5 data, but a new R6 is ignored.
-            if (SecretaryActivity.Exists(updated) && upd == prev) { _original = updated; }
-            else if (!_life && JsonData.Text(_session.LastDrop, prefix, "") == prev) { _original = _session.LastDrop; }
+            if (SecretaryActivity.Exists(updated) && updatedId == originalId) { _original = updated; }
+            else if (!_life && JsonData.Text(_session.LastDrop, idKey, "") == originalId) { _original = _session.LastDrop; }
             // A drop that has moved from Drop to LastDrop with the same roundId is followed there;
             // otherwise the last adopted snapshot stays.
             return _original;
@@ -407,8 +407,8 @@ public sealed class SecretaryDetailWindow : Window
     // 【人物属性】全部公开属性，数值型属性附进度条
     private void Attributes(JsonElement life)
     {
-        var grid = new StackPanel();
-        grid.Children.Add(SecretaryUi.Text("此刻的她 · 全部公开属性", 22, "AccentColor"));
+        var attributesPanel = new StackPanel();
+        attributesPanel.Children.Add(SecretaryUi.Text("此刻的她 · 全部公开属性", 22, "AccentColor"));
         var attributes = JsonData.Get(life, "attributes");
         var panel = new WrapPanel();
         if (attributes.ValueKind == JsonValueKind.Object)
@@ -436,8 +436,8 @@ public sealed class SecretaryDetailWindow : Window
                 panel.Children.Add(card);
             }
         }
-        grid.Children.Add(panel);
-        _content.Children.Add(SecretaryUi.Card(grid));
+        attributesPanel.Children.Add(panel);
+        _content.Children.Add(SecretaryUi.Card(attributesPanel));
     }
 
     // 【人生足迹】档案章节，从最初到现在

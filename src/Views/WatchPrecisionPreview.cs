@@ -107,18 +107,18 @@ internal static class WatchPrecisionPreview
                 // warmAdditionalRequests can be written as 0 because this line is reached only
                 // after the warm check passed.
                 var report=new{passed=true,liveReadOnly=true,parents=catalog.Related.Count,episodes=catalog.Episodes.Count,libraryNames=catalog.LibraryNames.Values.Distinct().Count(),catalogRequests=calls,warmAdditionalRequests=0,assemblySha256=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(typeof(WatchView).Assembly.Location))),checks};
-                var api=Path.Combine(folder,"report.json");
-                await File.WriteAllTextAsync(api,JsonSerializer.Serialize(report,new JsonSerializerOptions{WriteIndented=true}));
+                var reportPath=Path.Combine(folder,"report.json");
+                await File.WriteAllTextAsync(reportPath,JsonSerializer.Serialize(report,new JsonSerializerOptions{WriteIndented=true}));
             }
             catch(Exception error)
             {
-                var api=Path.Combine(folder,"report.json");
+                var reportPath=Path.Combine(folder,"report.json");
                 // Only these three messages are copied into the report's check field; any other
                 // error leaves it empty and records just the type name.
                 var known=error.Message is "Detail hero crop geometry mismatch" or "Resources not visible" or "Reference image unavailable";
                 // authenticated records whether the portal session entry holds any text, which
                 // separates a missing sign-in from other failures.
-                await File.WriteAllTextAsync(api,JsonSerializer.Serialize(new{passed=false,stage,errorType=error.GetType().Name,check=known?error.Message:"",authenticated=!string.IsNullOrEmpty(new WindowsCredentialStore("PelleNor/PortalSession").Read())}));
+                await File.WriteAllTextAsync(reportPath,JsonSerializer.Serialize(new{passed=false,stage,errorType=error.GetType().Name,check=known?error.Message:"",authenticated=!string.IsNullOrEmpty(new WindowsCredentialStore("PelleNor/PortalSession").Read())}));
             }
             finally
             {

@@ -152,12 +152,12 @@ public sealed partial class WatchView : UserControl
         {
             // Only Unauthorized or Forbidden marks the stored session as rejected, which drops it
             // and logs out. Any other error keeps the credentials so a later refresh can retry.
-            var session = exception is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden };
-            if (session) { _session = null; _emby.Logout(); }
+            var sessionRejected = exception is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden };
+            if (sessionRejected) { _session = null; _emby.Logout(); }
             UpdateConnection();
             BrowserStatusText.Text = exception.Message;
             // The playback status text is left untouched during local playback.
-            if (!_isLocalPlayback) PlaybackStatusText.Text = session ? "Emby 会话已失效，请重新连接。" : "Emby 暂时无法连接，已保留登录信息，请刷新重试。";
+            if (!_isLocalPlayback) PlaybackStatusText.Text = sessionRejected ? "Emby 会话已失效，请重新连接。" : "Emby 暂时无法连接，已保留登录信息，请刷新重试。";
         }
     }
 

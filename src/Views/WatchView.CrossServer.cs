@@ -164,12 +164,12 @@ public sealed partial class WatchView
         using var slots = new SemaphoreSlim(3);
         // For episode lookups with no built-in session, keeps only servers whose loopback status
         // differs from the video host's.
-        var groups = await Task.WhenAll(sessions.Where(widget =>
-            widget.ServerUrl != _session!.ServerUrl &&
+        var groups = await Task.WhenAll(sessions.Where(session =>
+            session.ServerUrl != _session!.ServerUrl &&
             (!episode || BuiltInSession != null ||
-                new Uri(EmbyService.NormalizeExternalServer(widget.ServerUrl))
+                new Uri(EmbyService.NormalizeExternalServer(session.ServerUrl))
                     .IsLoopback != _videoHost.IsLoopback))
-            .Select(widget => SearchMultiEmbySessionAsync(widget, item, episode, slots, token)));
+            .Select(session => SearchMultiEmbySessionAsync(session, item, episode, slots, token)));
         // Results are discarded if the owner changed while waiting; duplicates are merged by TMDb
         // id and name.
         return owner == ResumeOwner

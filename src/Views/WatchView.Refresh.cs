@@ -129,9 +129,9 @@ public sealed partial class WatchView : System.Windows.Controls.UserControl
                 // The list is re-read each pass because added files and earlier selections can
                 // change it. Matching uses type, language, title, codec and channel count, not the
                 // old track object.
-                var now = await _videoHost.GetTracksAsync();
+                var currentTracks = await _videoHost.GetTracksAsync();
                 if (!IsPlaybackRecoverable(generation, cancel)) return;
-                var match = now.FirstOrDefault(t => t.Type == track.Type && t.Language == track.Language
+                var match = currentTracks.FirstOrDefault(t => t.Type == track.Type && t.Language == track.Language
                     && t.Title == track.Title && t.Codec == track.Codec && t.ChannelCount == track.ChannelCount);
                 if (match is not null) await _videoHost.SelectTrackAsync(match);
             }

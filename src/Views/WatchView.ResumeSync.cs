@@ -318,9 +318,9 @@ public sealed partial class WatchView : UserControl
             _resumeReadOwner = owner;
             _resumeRead = RefreshHistoryAsync(session, owner);
         }
-        IReadOnlyList<EmbyItem> playback = await _resumeRead.WaitAsync(token);
+        IReadOnlyList<EmbyItem> resume = await _resumeRead.WaitAsync(token);
         if (!BuiltInResumeCurrent(session, owner)) throw new OperationCanceledException();
-        return playback;
+        return resume;
     }
 
     /// <summary>
@@ -364,8 +364,8 @@ public sealed partial class WatchView : UserControl
         long owner = ResumeOwner;
         try
         {
-            IReadOnlyList<EmbyItem> playback = await ReadSyncedResumeAsync(session);
-            if (ResumeCurrent(session, owner)) ApplyResumeList(playback);
+            IReadOnlyList<EmbyItem> resume = await ReadSyncedResumeAsync(session);
+            if (ResumeCurrent(session, owner)) ApplyResumeList(resume);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
         {

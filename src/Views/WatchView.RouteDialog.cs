@@ -97,7 +97,7 @@ public sealed partial class WatchView
         using CancellationTokenSource popupCancellation = new();
         CancellationToken popupToken = popupCancellation.Token;
         // Closed handler that cancels the popup token unless complete is set.
-        void httpCancelOnDestroyed(object? _, EventArgs __) { if (!complete) popupCancellation.Cancel(); }
+        void cancelOnClosed(object? _, EventArgs __) { if (!complete) popupCancellation.Cancel(); }
         void refreshRows()
         {
             // MinBy picks the lowest delay, and with no passed routes nothing is marked. Example:
@@ -179,7 +179,7 @@ public sealed partial class WatchView
         throughputButton.ToolTip = "下载测速最多读取 32 MiB 或持续 10 秒，测速与播放共用带宽。";
         // Adding needs text in the address box and no test or delete in progress.
         void refreshAddEnabled() => add.IsEnabled = !testing && !editing && !string.IsNullOrWhiteSpace(addresses.Text);
-        async Task resetAsync()
+        async Task testAllRoutesAsync()
         {
             // A second batch, or a batch during a delete, is ignored.
             if (testing || editing) return;
@@ -321,14 +321,14 @@ public sealed partial class WatchView
                 notice.Text = "线路已保存，正在测试连接…";
                 // add is disabled while testing, so this batch is not skipped and new routes are
                 // measured right after saving.
-                await resetAsync();
+                await testAllRoutesAsync();
             }
             catch (Exception exception)
             {
                 notice.Text = "添加线路失败：" + exception.Message;
             }
         };
-        test.Click += async (_, _) => await resetAsync();
+        test.Click += async (_, _) => await testAllRoutesAsync();
         throughputButton.Click += async (_, _) => await testThroughputAsync();
         // Reuses the main cloud-account handler with this button as sender.
         cloud.Click += (_, _) => EmbyCloud_Click(cloud, new RoutedEventArgs());
@@ -383,7 +383,7 @@ public sealed partial class WatchView
             ResizeMode = ResizeMode.NoResize,
             Content = grid
         };
-        dialog.Closed += httpCancelOnDestroyed;
+        dialog.Closed += cancelOnClosed;
         // Over the player (its speed test) the dialog sits above the player overlay, and the player
         // keeps its keys and controls to itself until the dialog closes.
         if (PlayerPanel.IsVisible && _playerOverlay is not null) dialog.Owner = _playerOverlay;
@@ -391,7 +391,7 @@ public sealed partial class WatchView
         // A connection test runs as soon as the dialog is shown.
         dialog.Loaded += async (_, _) =>
         {
-            await resetAsync();
+            await testAllRoutesAsync();
             if (measureThroughput && !popupToken.IsCancellationRequested) await testThroughputAsync();
         };
         // Focusing any input or button re-activates the dialog window.
@@ -493,6 +493,6 @@ public sealed partial class WatchView
         try { dialog.ShowDialog(); }
         finally { _playerMenuOpen = false; }
         popupCancellation.Cancel();
-        dialog.Closed -= httpCancelOnDestroyed;
+        dialog.Closed -= cancelOnClosed;
     }
 }

@@ -36,9 +36,8 @@ public sealed partial class WatchView : UserControl
         _suppressTrackSelection = true;
         try
         {
-            var selectedAudio = tracks.Where(track => track.Type == "audio").ToArray();
             _audioTracks.Clear();
-            foreach (var track in selectedAudio) _audioTracks.Add(track);
+            foreach (var track in audio) _audioTracks.Add(track);
             AudioTrackPicker.IsEnabled = _audioTracks.Count > 0;
             // Prefer the active track, then the default one; null if neither exists.
             AudioTrackPicker.SelectedItem = _audioTracks.FirstOrDefault(track => track.IsSelected)

@@ -97,9 +97,9 @@ public sealed partial class WatchView : UserControl
         MenuAction(menu, "影视库首页", LibraryHome_Click);
         MenuAction(menu, "连接与账号设置", ToggleLogin_Click);
         menu.Items.Add(new Separator());
-        string[] postSizes = ["小", "中", "大"];
+        string[] posterSizes = ["小", "中", "大"];
         for (int i = 0; i < 3; i++)
-        { int size = i; MenuAction(menu, $"海报：{postSizes[i]}", (_, _) => PosterSizePicker.SelectedIndex = size, PosterSizePicker.SelectedIndex == i); }
+        { int size = i; MenuAction(menu, $"海报：{posterSizes[i]}", (_, _) => PosterSizePicker.SelectedIndex = size, PosterSizePicker.SelectedIndex == i); }
         menu.IsOpen = true;
     }
     private void HomeSort_Click(object sender, RoutedEventArgs e)

@@ -50,14 +50,14 @@ public sealed partial class WatchView
         var top = new DockPanel { Margin = new(10, 14, 10, 6) };
         _pipPlayIcon = new Controls.AppIcon { Kind = "pause", Foreground = Brushes.White, Width = 18, Height = 18 };
         // Errors are written to the status text so they are not raised from the async void lambda.
-        var pip = Button(_pipPlayIcon, async () =>
+        var playPause = Button(_pipPlayIcon, async () =>
         {
             try { await _videoHost.TogglePauseAsync(); }
             catch (Exception ex) { PlaybackStatusText.Text = ex.Message; }
         });
-        pip.ToolTip = "播放/暂停（空格）";
-        DockPanel.SetDock(pip, Dock.Left);
-        top.Children.Add(pip);
+        playPause.ToolTip = "播放/暂停（空格）";
+        DockPanel.SetDock(playPause, Dock.Left);
+        top.Children.Add(playPause);
         // Next reuses the main view's handler. Its enabled state is copied from NextEpisodeButton
         // on every snapshot.
         _pipNext = Button(new Controls.AppIcon { Kind = "next", Foreground = Brushes.White, Width = 18, Height = 18 }, () => Next_Click(this, new()));
