@@ -278,7 +278,7 @@ namespace PelleNor.Views
                         AddAction("遛马", () => HorseDialogAsync("walk", "遛马"));
                         // Each feed action passes the feed's "key" as the value and submits
                         // without a form.
-                        foreach (var feed in JsonData.Array(horse, "feeds")) { var item = feed; AddAction($"{JsonData.Text(item, "label")} · {JsonData.Number(item, "amount"):N0}", () => HorseDialogAsync("feed", "喂养：" + JsonData.Text(item, "label"), false, JsonData.Text(item, "key"))); }
+                        foreach (var feed in JsonData.Array(horse, "feeds")) { AddAction($"{JsonData.Text(feed, "label")} · {JsonData.Number(feed, "amount"):N0}", () => HorseDialogAsync("feed", "喂养：" + JsonData.Text(feed, "label"), false, JsonData.Text(feed, "key"))); }
                         var comp = JsonData.Get(horse, "competitions"); var match = JsonData.Get(comp, "match"); var official = JsonData.Get(comp, "official");
                         // The player race button disappears once joined. Joining an active match
                         // submits directly, while creating one ("start") opens a form asking for

@@ -52,7 +52,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
             // again rather than taken from the rendered page.
             if (JsonData.Text(JsonData.Get(await Portal.GameAsync("dice", 0, _lifetime.Token), "autoBet"), "status") is "RUNNING" or "STARTING")
                 throw new InvalidOperationException("骰子自动下注会话已经在运行。若要调整选项、轮数或暂停条件，请先在此页面点击“暂停”或“停止”。");
-            JsonElement progress = await Portal.DiceAutomationAsync("start", bets, target, paused.ToArray(), _lifetime.Token);
+            await Portal.DiceAutomationAsync("start", bets, target, paused.ToArray(), _lifetime.Token);
             await LoadAsync();
             await Main.RefreshAfterGameAsync();
             return;

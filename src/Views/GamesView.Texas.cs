@@ -161,9 +161,7 @@ public partial class GamesView : UserControl
         {
             foreach (var action in TexasModels.Actions(game))
             {
-                // A fresh local per iteration makes each button submit its own action.
-                var captured = action;
-                AddAction(captured.Label, () => SubmitTexasAsync(captured.Key, captured.Amount));
+                AddAction(action.Label, () => SubmitTexasAsync(action.Key, action.Amount));
             }
         }
         // Stops rebuilding while the user types in the detail area. This also skips the status
@@ -274,9 +272,8 @@ public partial class GamesView : UserControl
         var rounds = JsonData.Array(game, "history");
         if (rounds.Length == 0)
             panel.Children.Add(GameUi.Text("暂无已结算牌局", 13, GameUi.Muted));
-        foreach (var round in rounds.Take(10))
+        foreach (var entry in rounds.Take(10))
         {
-            var entry = round;
             var item = GameUi.Button(JsonData.Text(entry, "title", "德州结算"), () =>
             {
                 ShowTexasSettlement(entry);
@@ -399,10 +396,9 @@ public partial class GamesView : UserControl
         bool participant = JsonData.Flag(JsonData.Get(game, "self"), "joined", false) && new[] { "joining", "preflop", "flop", "turn", "river" }.Contains(JsonData.Text(game, "phase"));
         foreach (var emote in JsonData.Array(game, "emotes"))
         {
-            var item = emote;
             // The owner id is captured at render time. SendTexasEmoteAsync drops a second emote
             // while one is in flight and shows a refusal in Status.
-            icons.Children.Add(GameUi.Button(JsonData.Text(item, "icon") + " " + JsonData.Text(item, "label"), () => SendTexasEmoteAsync(item, uid),
+            icons.Children.Add(GameUi.Button(JsonData.Text(emote, "icon") + " " + JsonData.Text(emote, "label"), () => SendTexasEmoteAsync(emote, uid),
                 false, participant && !_texasEmoteBusy && DateTime.UtcNow - _lastTexasEmote > TimeSpan.FromSeconds(10)));
         }
         panel.Children.Add(icons);

@@ -87,11 +87,10 @@ internal sealed class LotteryCenterWindow:LotteryWindowBase
         _records.Children.Clear();
         foreach(var item in _items)
         {
-            LotteryItem snapshot=item;
-            Button row=GameUi.Button("",()=>{new LotteryDetailWindow(Model,snapshot.Id){Owner=this}.Show();return Task.CompletedTask;});
+            Button row=GameUi.Button("",()=>{new LotteryDetailWindow(Model,item.Id){Owner=this}.Show();return Task.CompletedTask;});
             // A NaN height lets the row grow to fit its two text lines.
             row.Height=double.NaN;row.HorizontalContentAlignment=System.Windows.HorizontalAlignment.Stretch;
-            row.Content=GameUi.Stack(GameUi.Text($"#{snapshot.Id} · {snapshot.Title}",16,bold:true),GameUi.Text(snapshot.Summary,12,GameUi.Muted));
+            row.Content=GameUi.Stack(GameUi.Text($"#{item.Id} · {item.Title}",16,bold:true),GameUi.Text(item.Summary,12,GameUi.Muted));
             _records.Children.Add(row);
         }
         if(_items.Count==0)_records.Children.Add(GameUi.Text("暂无记录",13,GameUi.Muted));

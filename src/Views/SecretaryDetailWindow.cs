@@ -325,10 +325,9 @@ public sealed class SecretaryDetailWindow : Window
         var nav = new WrapPanel();
         foreach (var name in new[] { "人生概览", "当前故事", "人物属性", "人生足迹" })
         {
-            var section = name;
             // A click sets the section and rebuilds; the changed _section alters the fingerprint,
             // so the rebuild cannot be skipped.
-            var button = SecretaryUi.Button(name, () => { _section = section; _scroll.ScrollToTop(); Render(); }, primary:name == _section);
+            var button = SecretaryUi.Button(name, () => { _section = name; _scroll.ScrollToTop(); Render(); }, primary:name == _section);
             button.Margin = new Thickness(0, 0, 8, 12);
             nav.Children.Add(button);
         }

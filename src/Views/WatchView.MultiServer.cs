@@ -67,9 +67,8 @@ public sealed partial class WatchView : UserControl
             else if (action.SelectedIndex == 3)
             {
                 if (_externalEmby.Length == 0) { throw new InvalidOperationException("没有可备份的外服账号。"); }
-                var backupOwner = owner;
                 // The local list is replaced by whatever the backup call returns.
-                SaveExternalAccounts(backupOwner, await _cloudModel.Portal.BackupExternalEmbyAsync(owner, _externalEmby, timeout.Token));
+                SaveExternalAccounts(owner, await _cloudModel.Portal.BackupExternalEmbyAsync(owner, _externalEmby, timeout.Token));
             }
             else if (action.SelectedIndex == 2)
             {

@@ -478,13 +478,9 @@ public sealed partial class WatchView : System.Windows.Controls.UserControl
             _episodeContexts[id] = episodes;
             _episodeContextTime[id] = DateTime.UtcNow;
             _detailRefreshState.Remove(detailKey);
-            // Keep the selected season while the episode list is replaced.
-            var season = _detailSeason;
-            var version = _seasonVersion;
             // Only this series' episodes are replaced in the combined list; other series' entries
             // stay.
             _seasonEpisodes = _seasonEpisodes.Where(e => e.SeriesId != id).Concat(episodes).DistinctBy(e => e.Id).ToArray();
-            _detailSeason = season; _seasonVersion = version;
             RenderSeasonSelection();
         }
         catch (OperationCanceledException) when (request.IsCancellationRequested) { }

@@ -70,7 +70,6 @@ public sealed partial class WatchView : UserControl
                 : MultiEmbyEnabled
                     ? source.GroupBy(static item => item.ServerAccountId).SelectMany(EmbyGrouping.Group).ToArray()
                     : await EmbyDerivedCache.GroupAsync(session!, source, "browse");
-            var grouped = groups;
             // The reference check also drops the result when _allItems was replaced during the
             // await, so the cache never pairs groups with a list they were not built from.
             if (generation != _filterGeneration || session != _session || !ReferenceEquals(source, _allItems))
@@ -78,12 +77,12 @@ public sealed partial class WatchView : UserControl
                 return;
             }
             _preparedSource = source;
-            _preparedGroups = grouped;
+            _preparedGroups = groups;
             // A group passes a filter when any of its RelatedVersions qualifies; filters combine
             // with AND, and with none active every group passes. Favorites and unwatched only
             // count versions whose PersonalStateKnown is true, so an unknown state never matches
             // either.
-            var query = grouped.Where(item =>
+            var query = groups.Where(item =>
                 (!_activeFilters.Contains("favorites") || item.RelatedVersions.Any(version => version.PersonalStateKnown && version.IsFavorite)) &&
                 (!_activeFilters.Contains("unwatched") || item.RelatedVersions.Any(version => version.PersonalStateKnown && !version.IsPlayed)) &&
                 (!_activeFilters.Contains("hdr") || item.RelatedVersions.Any(version => version.HasHdr)) &&
