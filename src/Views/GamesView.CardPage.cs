@@ -119,12 +119,12 @@ public partial class GamesView : UserControl
         DetailBody.Children.Add(GameUi.Row(GameUi.Text("牌桌座位大小", 12, GameUi.Muted), slider));
         DetailBody.Children.Add(table);
         // Seats flagged Folded are listed again in a separate side-table card with their state.
-        var children = GameSeats.Players(game).Where(seat => seat.Folded).ToArray();
-        if (children.Length > 0)
+        var folded = GameSeats.Players(game).Where(seat => seat.Folded).ToArray();
+        if (folded.Length > 0)
         {
-            var child = GameUi.Stack(GameUi.Text("副桌 · 已结束操作", 17, GameUi.Cyan, true));
-            foreach (var seat in children) child.Children.Add(GameUi.Text(seat.Name + " · " + seat.State, 13, GameUi.Muted));
-            DetailBody.Children.Add(GameUi.Card(child, "#284353", 18));
+            var sideTable = GameUi.Stack(GameUi.Text("副桌 · 已结束操作", 17, GameUi.Cyan, true));
+            foreach (var seat in folded) sideTable.Children.Add(GameUi.Text(seat.Name + " · " + seat.State, 13, GameUi.Muted));
+            DetailBody.Children.Add(GameUi.Card(sideTable, "#284353", 18));
         }
         // Cloud lines and emotes are shown only for zhajinhua.
         if (_kind == "zhajinhua") AddCloudLines(game);
