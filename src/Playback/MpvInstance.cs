@@ -183,11 +183,9 @@ internal sealed class MpvInstance : IDisposable
             // 100 so the bitstream is not scaled; when PCM returns, 60 is restored.
             if (_bitstream && !_wasEncoded)
             {
-                lock (_nativeGate)
-                {
-                    if (_context == IntPtr.Zero) return;
-                    _pcmVolume = ReadDouble("volume");
-                }
+                // A refresh that resumes after Dispose finds the handle zeroed and stops here.
+                if (_context == IntPtr.Zero) return;
+                _pcmVolume = ReadDouble("volume");
                 await AudioSet("volume", 100);
             }
             else if (!_bitstream && _wasEncoded)
@@ -201,7 +199,6 @@ internal sealed class MpvInstance : IDisposable
     public event Action<string> PlaybackEvent;
     internal Guid InstanceIdentity { get; } = Guid.NewGuid();
     private IntPtr _context;
-    private readonly object _nativeGate = new();
     private readonly MpvIpc _ipc;
     private readonly Task _connectTask;
     public MpvInstance(IntPtr hostWindow, string videoOutput)
@@ -418,16 +415,12 @@ internal sealed class MpvInstance : IDisposable
 
     public void Dispose()
     {
-        // Cancelling first ends the polling loop; the gate keeps a running refresh from reading
-        // the native handle while it is destroyed.
+        // Cancelling first stops the polling loop before the native handle it reads is destroyed.
         _audioLifetime.Cancel();
-        lock (_nativeGate)
+        if (_context != IntPtr.Zero)
         {
-            if (_context != IntPtr.Zero)
-            {
-                MpvNative.mpv_terminate_destroy(_context);
-                _context = IntPtr.Zero;
-            }
+            MpvNative.mpv_terminate_destroy(_context);
+            _context = IntPtr.Zero;
         }
         _ipc.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
