@@ -113,7 +113,8 @@ public partial class GamesView : System.Windows.Controls.UserControl
         // The owner is captured before the await, so a result that arrives after the signed-in
         // user has changed is dropped at the check below.
         long owner = _texasOwner;
-        if (_texas?.Pending(false) is null && action == "create")
+        var pending = _texas?.Pending(false);
+        if (pending is null && action == "create")
         {
             if (amount <= 0) throw new InvalidOperationException("创建牌局必须填写买入银元。");
             // A member seated at a table is asked before a new one is created; the old table
@@ -123,7 +124,7 @@ public partial class GamesView : System.Windows.Controls.UserControl
                 System.Windows.MessageBox.Show($"当前有牌局 #{JsonData.Number(current, "roundId")}，确认仍创建新牌局？旧牌局会保留在房间列表。", "只创建新牌局",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         }
-        else if (_texas?.Pending(false) is null)
+        else if (pending is null)
         {
             // Only a live table takes an action, and one not joined yet takes "join" whatever was
             // pressed.
