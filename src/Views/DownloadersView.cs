@@ -46,7 +46,7 @@ public sealed class DownloadersView : UserControl
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(3) };
     private DownloaderSnapshot? _snapshot;
     private DownloaderFilters _filters = new();
-    private bool _refreshing, _loaded;
+    private bool _loaded;
     /// <summary>
     /// The running poll, which a refresh asked for meanwhile waits for instead of starting another.
     /// </summary>
@@ -171,13 +171,12 @@ public sealed class DownloadersView : UserControl
     /// One poll of the chosen server, or the one already running; a poll that finishes after the
     /// choice changed is dropped.
     /// </summary>
-    private Task RefreshAsync() => _refreshing ? _refresh : _refresh = PollAsync();
+    private Task RefreshAsync() => _refresh.IsCompleted ? _refresh = PollAsync() : _refresh;
 
     private async Task PollAsync()
     {
         if (IsFixture) { Render(); return; }
         if (Current is not { } config) return;
-        _refreshing = true;
         try
         {
             var snapshot = await _client.RefreshAsync(config, _store.Password(config));
@@ -188,7 +187,6 @@ public sealed class DownloadersView : UserControl
             Render();
         }
         catch (Exception error) { _status.Text = "读取下载器失败：" + error.Message; }
-        finally { _refreshing = false; }
     }
 
     private void ApplyFilters(DownloaderFilters filters) { _filters = filters; Render(); }
