@@ -281,12 +281,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private CommunityChatMessage? _chatReply;
     private PortalTransferPreview? _pendingTransfer;
     private string _walletStatus = "账户数据尚未同步。";
-    private string _chatStatus = "进入聊天室后自动同步最新消息。";
+    private const string ChatOpeningLine = "进入聊天室后自动同步最新消息。";
+    private string _chatStatus = ChatOpeningLine;
     /// <summary>
     /// The status line the chat sync last wrote (at first the opening text), which a quiet refresh
     /// may replace.
     /// </summary>
-    private string _chatSyncLine = "进入聊天室后自动同步最新消息。";
+    private string _chatSyncLine = ChatOpeningLine;
     /// <summary>
     /// Polling needs both _chatVisible and _chatForeground, and _chatForeground starts true.
     /// _chatSyncBusy stops a poll tick and a manual refresh from overlapping.
@@ -1332,7 +1333,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _chatReceipts.Clear();
         _chatDropKeys.Clear();
         // A notice or sync line of the previous account gives way to the opening text.
-        ChatStatus = _chatSyncLine = "进入聊天室后自动同步最新消息。";
+        ChatStatus = _chatSyncLine = ChatOpeningLine;
         WalletEntries.Clear();
         ChatMessages.Clear();
         ChatReply = null;
