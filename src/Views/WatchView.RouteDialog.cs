@@ -303,19 +303,9 @@ public sealed partial class WatchView
                 // Builds a new list from the name and the pasted addresses; any rejection throws
                 // and is shown in the notice.
                 IReadOnlyList<EmbyRoute> added = EmbyRouteEditor.Add(routes, name.Text, addresses.Text);
-                // Falls back to a config built from the session when the field is null, and keeps
-                // every other field of an existing config.
-                EmbyCloudConfig updated = (_cloudConfig ?? new EmbyCloudConfig(1, session.ServerUrl, session.UserName, "", session.AccessToken, session.UserId, session.UserName, routes)) with { Routes = added };
-                // Saved before the in-memory fields change, so a failed save leaves config, routes
-                // and rows as they were.
-                _cloudStore.Save(JsonSerializer.Serialize(updated));
-                _cloudConfig = updated;
-                routes = added.ToList();
-                PopulateRoutes();
                 // Rebuilds the rows for the new list; the test that follows fills in their health
                 // lines.
-                renderRows();
-                UpdateConnection();
+                saveRoutes(added);
                 name.Clear();
                 addresses.Clear();
                 notice.Text = "线路已保存，正在测试连接…";
@@ -402,6 +392,22 @@ public sealed partial class WatchView
         test.GotFocus += (_, _) => dialog.Activate();
         throughputButton.GotFocus += (_, _) => dialog.Activate();
 
+        // Saves a new route list, as an add or a copy makes it, and redraws the rows.
+        void saveRoutes(IReadOnlyList<EmbyRoute> next)
+        {
+            // Falls back to a config built from the session when the field is null, and keeps
+            // every other field of an existing config.
+            EmbyCloudConfig updated = (_cloudConfig ?? new EmbyCloudConfig(1, session.ServerUrl, session.UserName, "", session.AccessToken, session.UserId, session.UserName, routes)) with { Routes = next };
+            // Saved before the in-memory fields change, so a failed save leaves config, routes
+            // and rows as they were.
+            _cloudStore.Save(JsonSerializer.Serialize(updated));
+            _cloudConfig = updated;
+            routes = next.ToList();
+            PopulateRoutes();
+            renderRows();
+            UpdateConnection();
+        }
+
         // Copies a route (name plus " 副本", right after it), saves the list as an add does and
         // redraws the rows.
         void copyRoute(EmbyRoute route)
@@ -409,14 +415,7 @@ public sealed partial class WatchView
             if (editing || switching) return;
             try
             {
-                IReadOnlyList<EmbyRoute> copied = EmbyRouteEditor.Copy(routes, route.Id);
-                EmbyCloudConfig updated = (_cloudConfig ?? new EmbyCloudConfig(1, session.ServerUrl, session.UserName, "", session.AccessToken, session.UserId, session.UserName, routes)) with { Routes = copied };
-                _cloudStore.Save(JsonSerializer.Serialize(updated));
-                _cloudConfig = updated;
-                routes = copied.ToList();
-                PopulateRoutes();
-                renderRows();
-                UpdateConnection();
+                saveRoutes(EmbyRouteEditor.Copy(routes, route.Id));
                 notice.Text = "已复制：" + route.Name;
             }
             catch (Exception exception) { notice.Text = "复制线路失败：" + exception.Message; }
