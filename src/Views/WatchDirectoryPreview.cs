@@ -36,8 +36,8 @@ internal static class WatchDirectoryPreview
                 var token = timeout.Token;
                 using var portal = new PortalClient(new WindowsCredentialStore("PelleNor/PortalSession"));
                 var profile = await portal.RestoreSessionAsync(token);
-                using var emby = new EmbyService(new MemoryStore());
-                var session = ReadSession();
+                using var emby = new EmbyService(new WatchHybridPreview.MemoryStore());
+                var session = WatchHybridPreview.ReadSession();
                 if (session is null)
                 {
                     var cloud = await portal.GetEmbyCloudAsync(token) ?? throw new InvalidOperationException("No cloud config");
@@ -71,17 +71,4 @@ internal static class WatchDirectoryPreview
         };
         window.Show();
     }
-
-    /// <summary>
-    /// A read or parse failure gives null, so the caller falls back to the cloud import.
-    /// </summary>
-    private static EmbySession? ReadSession()
-    {
-        try { return JsonSerializer.Deserialize<EmbySession>(new WindowsCredentialStore("PelleNor/EmbySession").Read() ?? "null"); } catch { return null; }
-    }
-
-    /// <summary>
-    /// Keeps nothing, so the run never writes the library session back.
-    /// </summary>
-    private sealed class MemoryStore : ISessionStore { public string Read() => ""; public void Save(string value) { } public void Clear() { } }
 }

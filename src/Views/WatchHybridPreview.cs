@@ -81,7 +81,7 @@ internal static class WatchHybridPreview
   };
   window.Show();
  }
- private static EmbySession? ReadSession()
+ internal static EmbySession? ReadSession()
  {
   // A read or parse failure gives null, and an absent entry becomes the JSON text null, so the
   // caller falls back to the cloud import.
@@ -100,5 +100,5 @@ internal static class WatchHybridPreview
  /// <summary>
  /// Keeps nothing: Read always returns null, and Save and Clear do nothing.
  /// </summary>
- private sealed class MemoryStore:ISessionStore{public string? Read()=>null;public void Save(string value){}public void Clear(){}}
+ internal sealed class MemoryStore:ISessionStore{public string? Read()=>null;public void Save(string value){}public void Clear(){}}
 }
