@@ -87,16 +87,8 @@ internal static class WatchHybridPreview
   // caller falls back to the cloud import.
   try{return JsonSerializer.Deserialize<EmbySession>(new WindowsCredentialStore("PelleNor/EmbySession").Read()??"null");}catch{return null;}
  }
- private static void Save(FrameworkElement root,string folder,string name)
- {
-  root.UpdateLayout();
-  // UpdateLayout makes ActualWidth and ActualHeight current; at 96 DPI the image has the element's
-  // laid-out size in pixels.
-  var render=new RenderTargetBitmap((int)root.ActualWidth,(int)root.ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32);
-  render.Render(root);
-  var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(render));
-  using var file=File.Create(Path.Combine(folder,name+".png"));encoder.Save(file);
- }
+ // At 96 DPI the image has the element's laid-out size in pixels.
+ private static void Save(FrameworkElement root,string folder,string name)=>PlayerPolishPreview.Save(root,Path.Combine(folder,name+".png"));
  /// <summary>
  /// Keeps nothing: Read always returns null, and Save and Clear do nothing.
  /// </summary>

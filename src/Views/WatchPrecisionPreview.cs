@@ -158,15 +158,7 @@ internal static class WatchPrecisionPreview
         // An unreadable or absent entry gives null, so the caller imports from the cloud instead.
         try{return JsonSerializer.Deserialize<EmbySession>(new WindowsCredentialStore("PelleNor/EmbySession").Read()??"null");}catch{return null;}
     }
-    private static void Save(FrameworkElement root,string folder,string name)
-    {
-        root.UpdateLayout();
-        var render=new RenderTargetBitmap((int)root.ActualWidth,(int)root.ActualHeight,96,96,PixelFormats.Pbgra32);
-        render.Render(root);
-        var encoder=new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(render));
-        using var file=File.Create(Path.Combine(folder,name+".png"));encoder.Save(file);
-    }
+    private static void Save(FrameworkElement root,string folder,string name)=>PlayerPolishPreview.Save(root,Path.Combine(folder,name+".png"));
     /// <summary>
     /// Holds one value in memory for this run only; nothing is persisted.
     /// </summary>

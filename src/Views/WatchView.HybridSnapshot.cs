@@ -456,13 +456,7 @@ public sealed partial class WatchView
     internal void SaveInstallationPreview(string path)
     {
         if (_installationWindow?.Content is not FrameworkElement element) return;
-        element.UpdateLayout();
-        var bitmap = new RenderTargetBitmap((int)element.ActualWidth, (int)element.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-        bitmap.Render(element);
-        var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(bitmap));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var stream = File.Create(path);
-        encoder.Save(stream);
+        PlayerPolishPreview.Save(element, path);
     }
 }
