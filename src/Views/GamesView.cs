@@ -177,20 +177,22 @@ public partial class GamesView : UserControl
                 sending = true;
                 send.IsEnabled = false;
                 draft.Clear();
-                // The route carries the subscribe checkbox state, so sending can also subscribe
-                // the user to this room.
-                Main.QueueChatMessage(text, null, new GameChatRoute(kind, round, subscribed.IsChecked == true));
+                // The message goes to this game room; the subscription is saved by the submit
+                // button.
+                Main.QueueChatMessage(text, null, new GameChatRoute(kind, round, true));
             };
             dialog.Submit.Content = "保存订阅并关闭";
-            // The stored subscription is overwritten whenever the checkbox was toggled during this
-            // dialog; the actual server update happens in SyncChatSubscriptionAsync when the
-            // dialog closes.
-            dialog.OnSubmit(() =>
+            // When the checkbox was toggled during this dialog, the server is told first and the
+            // stored subscription then records it, so SyncChatSubscriptionAsync on close compares
+            // against what the server holds.
+            dialog.OnSubmit(async () =>
             {
                 if (subscriptionChanged || Equals(_chatSubscription,
                     subscribed.IsChecked == true ? (kind, round) : null))
+                {
+                    await Portal.SetGameChatSubscriptionAsync(kind, round, subscribed.IsChecked == true, cancel.Token);
                     _chatSubscription = subscribed.IsChecked == true ? (kind, round) : null;
-                return Task.CompletedTask;
+                }
             });
             timer.Tick += async (_, _) =>
             {
@@ -205,8 +207,8 @@ public partial class GamesView : UserControl
                 // running.
                 try { if (!busy) { busy = true; await Load(cancel.Token); } }
                 catch (OperationCanceledException) { }
-                catch (Exception x) when (sending) { dialog.Close(); WithChatGeneration(kind, round, requestKey, cancel, () => FeedbackDialog.ShowFailure(this, "消息发送失败", $"你的消息没有发出：{HumanizeNetworkMessage(x.Message)}")); }
-                catch (Exception x) { draft.Text = x.Message + " 房间不会自动重试。关闭并重新打开后再发送。"; draft.IsReadOnly = true; sending = false; } finally { busy = false; }
+                catch (Exception x) when (sending) { dialog.Close(); WithChatGeneration(kind, round, requestKey, cancel, () => FeedbackDialog.ShowFailure(this, "房间消息载入失败", $"房间消息没有载入：{HumanizeNetworkMessage(x.Message)}")); }
+                catch (Exception x) { draft.Text = x.Message + " 房间不会自动重试。关闭并重新打开后再发送。"; draft.IsReadOnly = true; send.IsEnabled = false; sending = false; } finally { busy = false; }
                 if (messages.Count > 0 && (!lastReply.Equals(messages.Last().ReplyId) || !lastText.Equals(draft.Text))) { lastReply = messages.Last().ReplyId; lastText = draft.Text; }
             };
             dialog.Loaded += async (_, _) => { timer.Start(); await RefreshDialogMessages(kind, round, messages, requestKey, cancel.Token); };
@@ -221,7 +223,7 @@ public partial class GamesView : UserControl
     /// <summary>
     /// Runs one step of a room dialog for the generation the dialog opened with (its room, request
     /// key and cancellation, all captured at open); nothing of the view's current room is read, so a
-    /// late tick acts for its own dialog only. It runs even after the dialog closed, as the send
+    /// late tick acts for its own dialog only. It runs even after the dialog closed, as the load
     /// failure shown after closing needs.
     /// </summary>
     static void WithChatGeneration(string kind, long round, string requestKey, CancellationTokenSource cancel, Action action) => action();
@@ -379,9 +381,10 @@ public partial class GamesView : UserControl
     }
     /// <summary>
     /// A message with a known id replaces the stored record when it differs. A new message is
-    /// inserted before the first entry that has a larger id or a non-positive id, so pending local
-    /// messages stay at the end. Example: ids [3, 7, -1] plus 5 gives [3, 5, 7, -1]; plus 9 gives
-    /// [3, 7, 9, -1].
+    /// inserted before the first entry that has a larger id or a non-positive id, and a new pending
+    /// local message (non-positive id) is added at the end, so pending local messages stay at the
+    /// end. Example: ids [3, 7, -1] plus 5 gives [3, 5, 7, -1]; plus 9 gives [3, 7, 9, -1]; plus -2
+    /// gives [3, 7, -1, -2].
     /// </summary>
     void MergeRoomRecords(IEnumerable<CommunityChatMessage> messages)
     {
@@ -390,7 +393,7 @@ public partial class GamesView : UserControl
             var existing = _roomMessages.FirstOrDefault(m => m.Id == message.Id);
             if (existing is not null)
             { if (existing != message) _roomMessages[_roomMessages.IndexOf(existing)] = message; continue; }
-            int index = 0;
+            int index = message.Id > 0 ? 0 : _roomMessages.Count;
             while (index < _roomMessages.Count
                    && _roomMessages[index].Id > 0 && _roomMessages[index].Id < message.Id) index++;
             _roomMessages.Insert(index, message);
