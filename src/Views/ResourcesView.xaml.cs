@@ -158,7 +158,7 @@ public partial class ResourcesView : UserControl
                 image.EndInit(); image.Freeze();
                 poster.Source = image;
             }
-            catch (Exception error) when (error is IOException or HttpRequestException or NotSupportedException)
+            catch (Exception error) when (error is IOException or HttpRequestException or NotSupportedException or FileFormatException)
             {
                 dialog.Notice("海报暂时无法加载，仍可下载和推送种子。");
             }
@@ -380,7 +380,7 @@ public partial class ResourcesView : UserControl
                 scale.BeginAnimation(ScaleTransform.ScaleYProperty, animation);
             }
         }
-        catch (Exception error) when (error is IOException or OperationCanceledException or NotSupportedException or HttpRequestException)
+        catch (Exception error) when (error is IOException or OperationCanceledException or NotSupportedException or HttpRequestException or FileFormatException)
         {
         }
     }
