@@ -327,8 +327,9 @@ public sealed partial class WatchView
         TextBlock info = new() { Text = "当前 ObviRel 账号共享这些线路；可添加 Tailscale IP 或新域名，也可删除备用线路。切换会重建播放会话。当前" + (OperatingSystem.IsMacOS() ? "macOS" : "Windows") + "播放会先复用Emby原画兼容链路，仍黑屏时也可在列表中切换播放引擎。速度与原始速度都会逐点YouTube测速，播放前后各测一次。", TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("MutedText"), Margin = new Thickness(0, 0, 0, 12) };
         Grid grid = new();
         // Rows hold the info text, route list, notice (which takes the remaining height), name
-        // box, hint, address box and footer; info stays in row 0 by default.
-        grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(22) });
+        // box, hint, address box and footer; info stays in row 0 by default and takes the height
+        // of its wrapped lines.
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(240) });
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
