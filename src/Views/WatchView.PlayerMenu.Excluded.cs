@@ -206,9 +206,9 @@ public sealed partial class WatchView
                     break;
                 case "episode":
                     // Lists only Episode items from the queue and checks the one that is playing.
-                    foreach (var item in _embyQueue.Where(item => item.Type == "Episode"))
-                        AddMenuItem(menu, $"第{item.SeasonNumber}季 · {item.ContinueWatchingTitle}",
-                            async () => await LoadEpisodePageAsync(item.Id, true), item.Id == _playingEmbyItem?.Id);
+                    foreach (var episode in _embyQueue.Where(queued => queued.Type == "Episode"))
+                        AddMenuItem(menu, $"第{episode.SeasonNumber}季 · {episode.ContinueWatchingTitle}",
+                            async () => await LoadEpisodePageAsync(episode.Id, true), episode.Id == _playingEmbyItem?.Id);
 
                     if (_isLocalPlayback)
                         for (int i = 0; i < _localQueue.Count; i++)

@@ -42,8 +42,8 @@ public sealed partial class WatchView
         if (ExternalEmbyActive) { ShowExternalRoutes(); return; }
         if (_session is null) { LoginCard.Visibility = Visibility.Visible; return; }
         var session = _session;
-        // routes is a list copied when the dialog opens; RenderRoutes and the test loop iterate
-        // this copy.
+        // routes is a list copied when the dialog opens and again on every RenderRoutes, so an
+        // add, copy or delete shows; RenderRoutes and the test loop iterate this copy.
         var routes = AvailableRoutes.ToList();
         // The token source is cancelled when the dialog closes early and disposed by the outer
         // finally once ShowDialog returns.
@@ -97,13 +97,15 @@ public sealed partial class WatchView
         void UpdateRouteActions() { var hasAddress = !string.IsNullOrWhiteSpace(addresses.Text); var allowed = !editing && !switching && !testing && !_isLocalPlayback; add.IsEnabled = allowed && hasAddress; addresses.IsEnabled = !editing && !switching && !_isLocalPlayback; test.IsEnabled = !testing && !switching && !_isLocalPlayback; cloud.IsEnabled = allowed; }
         void RenderRoutes()
         {
+            routes = AvailableRoutes.ToList();
             // Only when the row count still matches routes, this captures each row's shown name,
             // detail, health, selection and delete state by index, so the rebuilt rows can keep
             // them.
             var preserved = ExternalEmbyActive && routeList.Children.Count == routes.Count ? routes.Select(route => (Route: route, Name: (titles[route].Inlines.FirstInline as Run)?.Text ?? route.Name, Detail: titles[route].Inlines.Skip(1).OfType<Run>().FirstOrDefault()?.Text ?? route.AddressWithoutScheme, Health: health[route].Text, Selected: rows[route].BorderBrush == (Brush)FindResource("Accent"), Enabled: deleteButtons[route].IsEnabled)).ToArray() : null;
             // All per-route maps are rebuilt together with the rows, so every handler below looks
             // up controls from the current render.
-            routeList.Children.Clear(); titles.Clear(); health.Clear(); speed.Clear(); delays.Clear(); rows.Clear(); deleteButtons.Clear();
+            // The last test's delays stay, so the recommendation below survives a re-render.
+            routeList.Children.Clear(); titles.Clear(); health.Clear(); speed.Clear(); rows.Clear(); deleteButtons.Clear();
             for (var index = 0; index < routes.Count; index++)
             {
                 var route = routes[index];
