@@ -182,12 +182,13 @@ public partial class GamesView : UserControl
                 Main.QueueChatMessage(text, null, new GameChatRoute(kind, round, true));
             };
             dialog.Submit.Content = "保存订阅并关闭";
-            // When the checkbox was toggled during this dialog, the server is told first and the
-            // stored subscription then records it, so SyncChatSubscriptionAsync on close compares
-            // against what the server holds.
+            // When the checkbox was toggled during this dialog and differs from the stored
+            // subscription, the server is told first and the stored subscription then records it,
+            // so SyncChatSubscriptionAsync on close compares against what the server holds. Saving
+            // with nothing changed asks the server nothing.
             dialog.OnSubmit(async () =>
             {
-                if (subscriptionChanged || Equals(_chatSubscription,
+                if (subscriptionChanged && !Equals(_chatSubscription,
                     subscribed.IsChecked == true ? (kind, round) : null))
                 {
                     await Portal.SetGameChatSubscriptionAsync(kind, round, subscribed.IsChecked == true, cancel.Token);
